@@ -1,0 +1,138 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace NorvaVel.Reports.Database.Migrations {
+    /// <summary>
+    /// These are the schema steps for the statistics tables, kept apart so a migration class can
+    /// call Up and Down.
+    /// </summary>
+    public static class PersistentStatisticsMigrationOperations {
+        public static void Up(MigrationBuilder migrationBuilder) {
+            // Process samples are keyed by a 36-character string Id, not by an identity column.
+            // InstanceId, HostName and SampledAtUtc are required, so every sample can be placed by
+            // process and time. UptimeSeconds and CpuPercent may be null when no value was
+            // measured.
+            _ = migrationBuilder.CreateTable(
+                name: "StatisticsProcessSamples",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
+                    InstanceId = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
+                    HostName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: false),
+                    ProcessId = table.Column<int>(type: "int", nullable: false),
+                    SampledAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
+                    UptimeSeconds = table.Column<long>(type: "bigint", nullable: true),
+                    CpuPercent = table.Column<double>(type: "double", nullable: true),
+                    ProcessorCount = table.Column<int>(type: "int", nullable: false),
+                    ProcessPrivateMemoryBytes = table.Column<int>(type: "int", nullable: false),
+                    ProcessWorkingSetBytes = table.Column<int>(type: "int", nullable: false),
+                    ManagedMemoryBytes = table.Column<int>(type: "int", nullable: false),
+                    ProcessHandleCount = table.Column<int>(type: "int", nullable: false),
+                    ThreadCount = table.Column<int>(type: "int", nullable: false),
+                    TotalQueuedReportCount = table.Column<int>(type: "int", nullable: false),
+                    PendingReportCount = table.Column<int>(type: "int", nullable: false),
+                    RunningReportCount = table.Column<int>(type: "int", nullable: false),
+                    CompletedReportCount = table.Column<int>(type: "int", nullable: false),
+                    FailedReportCount = table.Column<int>(type: "int", nullable: false),
+                    CancelledReportCount = table.Column<int>(type: "int", nullable: false)
+                },
+                constraints: table => {
+                    _ = table.PrimaryKey(name: "PK_StatisticsProcessSamples", x => x.Id);
+                });
+
+            // Report runs have no foreign key to the sample table or to scheduled reports. Rows
+            // can outlive the report they describe, and the two tables can be dropped in either
+            // order. Only Status, SubmittedAtUtc and RecordedAtUtc are required. The start, finish
+            // and duration columns stay null for runs that never started or finished.
+            _ = migrationBuilder.CreateTable(
+                name: "StatisticsReportActivities",
+                columns: table => new
+                {
+                    Id = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
+                    InstanceId = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
+                    HostName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: false),
+                    ScheduledReportId = table.Column<int>(type: "int", nullable: true),
+                    TileKey = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: true),
+                    ReportIdentifier = table.Column<string>(type: "varchar(500)", maxLength: 500, nullable: true),
+                    ReportName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: true),
+                    RequestedBy = table.Column<string>(type: "varchar(450)", maxLength: 450, nullable: true),
+                    SubmittedByUserName = table.Column<string>(type: "varchar(450)", maxLength: 450, nullable: true),
+                    ParameterSetName = table.Column<string>(type: "varchar(50)", maxLength: 50, nullable: true),
+                    DeliveryMethod = table.Column<string>(type: "varchar(50)", maxLength: 50, nullable: true),
+                    Status = table.Column<string>(type: "varchar(25)", maxLength: 25, nullable: false),
+                    SubmittedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
+                    StartedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: true),
+                    FinishedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: true),
+                    RecordedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
+                    ExecutionDurationMilliseconds = table.Column<long>(type: "bigint", nullable: true),
+                    ExecuteDurationTickAverageMilliseconds = table.Column<double>(type: "double", nullable: true)
+                },
+                constraints: table => {
+                    _ = table.PrimaryKey(name: "PK_StatisticsReportActivities", x => x.Id);
+                });
+
+            // This index supports per-host time-range lookups of samples. The leading HostName
+            // column lets it serve host-only filters too.
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsProcessSamples_HostName_SampledAtUtc",
+                table: "StatisticsProcessSamples",
+                columns: ["HostName", "SampledAtUtc"]);
+
+            // Only one sample may exist per process instance and timestamp. A second insert with
+            // the same InstanceId and SampledAtUtc fails, so callers must not write twice for one
+            // sampling tick. The datetime(6) column keeps microseconds, so two samples count as
+            // duplicates only when they match to the microsecond.
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsProcessSamples_InstanceId_SampledAtUtc",
+                table: "StatisticsProcessSamples",
+                columns: ["InstanceId", "SampledAtUtc"],
+                unique: true);
+
+            // This index serves time-range queries across all hosts, such as listing or purging by
+            // age, which the composite indexes cannot serve.
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsProcessSamples_SampledAtUtc",
+                table: "StatisticsProcessSamples",
+                column: "SampledAtUtc");
+
+            // Runs that have not finished have a null FinishedAtUtc. Range queries on finish time
+            // therefore leave them out on their own.
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsReportActivities_FinishedAtUtc",
+                table: "StatisticsReportActivities",
+                column: "FinishedAtUtc");
+
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsReportActivities_HostName_FinishedAtUtc",
+                table: "StatisticsReportActivities",
+                columns: ["HostName", "FinishedAtUtc"]);
+
+            // Submission time is always set, so this index covers every run, including those still
+            // queued.
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsReportActivities_HostName_SubmittedAtUtc",
+                table: "StatisticsReportActivities",
+                columns: ["HostName", "SubmittedAtUtc"]);
+
+            _ = migrationBuilder.CreateIndex(
+                name: "IX_StatisticsReportActivities_SubmittedAtUtc",
+                table: "StatisticsReportActivities",
+                column: "SubmittedAtUtc");
+        }
+
+        /// <summary>
+        /// The indexes are removed together with their tables, so they need no separate drop steps.
+        /// Running this removes all stored statistics for good.
+        /// </summary>
+        public static void Down(MigrationBuilder migrationBuilder) {
+            migrationBuilder.DropTable(
+                name: "StatisticsReportActivities");
+
+            migrationBuilder.DropTable(
+                name: "StatisticsProcessSamples");
+        }
+    }
+}
