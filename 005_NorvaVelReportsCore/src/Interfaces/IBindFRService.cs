@@ -1,8 +1,5 @@
 using System.Data;
 using NorvaVel.Reports.Core.Models.Connections;
-using NorvaVel.Reports.Core.Models.DS_Filter;
-using NorvaVel.Reports.Core.Models.Reports;
-using NorvaVel.Reports.Core.Models.Statement;
 using NorvaVel.Reports.Core.Models.Views;
 using DevExpress.XtraReports.UI;
 

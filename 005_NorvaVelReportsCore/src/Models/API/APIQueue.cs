@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using NorvaVel.Reports.Core.Models.Files;
 using DevExpress.XtraReports.UI;
 
 namespace NorvaVel.Reports.Core.Models.API
