@@ -1,7 +1,6 @@
 using DevExpress.AspNetCore.Reporting;
 using DevExpress.DashboardWeb;
 using DevExpress.DataAccess.Web;
-using DevExpress.XtraReports.Services;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Database;
@@ -14,7 +13,6 @@ using System.Security.Cryptography;
 using NorvaVel.Reports.Web.Models;
 using NorvaVel.Reports.Web.Services;
 using NorvaVel.Reports.Web.Extensions.Dashboards;
-using DevExpress.Dashboard.Native;
 using NorvaVel.Reports.Web.Validators;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Authentication.Cookies;

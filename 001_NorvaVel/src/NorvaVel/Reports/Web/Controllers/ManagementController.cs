@@ -24,9 +24,6 @@ using NorvaVel.Reports.Core.Models.DefineFields;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Database.Entities;
 using NorvaVel.Reports.Extensibility;
-using NorvaVel.Reports.Extensibility.Runtime;
-using NorvaVel.Reports.Extensibility.Testing;
-using NorvaVel.Reports.Extensibility.Validation;
 using NorvaVel.Reports.Services;
 using NorvaVel.Reports.Services.Templates;
 

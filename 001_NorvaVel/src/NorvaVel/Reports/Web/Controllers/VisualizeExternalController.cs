@@ -7,7 +7,6 @@ using NorvaVel.Reports.Web.HubConfig;
 using DevExpress.AspNetCore.Reporting.QueryBuilder;
 using DevExpress.AspNetCore.Reporting.ReportDesigner;
 using DevExpress.AspNetCore.Reporting.WebDocumentViewer;
-using DevExpress.DataAccess.Native.Excel;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;

@@ -1,5 +1,6 @@
 using System.Linq;
 using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Extensibility;
 using NorvaVel.Reports.Web.Extensions.CustomerModules;
 
 namespace NorvaVel.Reports.Web.Services;

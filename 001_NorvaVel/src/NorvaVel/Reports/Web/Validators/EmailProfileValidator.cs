@@ -1,5 +1,4 @@
 using NorvaVel.Reports.Core.Models;
-using DevExpress.XtraPrinting.Native.Navigation;
 using FluentValidation;
 using FluentValidation.Validators;
 using System;

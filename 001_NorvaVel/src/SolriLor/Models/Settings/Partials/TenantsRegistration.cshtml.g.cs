@@ -72,7 +72,6 @@ using DevExpress.Data;
 #nullable disable
 #nullable restore
 #line 8 "D:\Work\Programs to visual studio\NorvaVel.Reports\NorvaVel.Reports.Web\Views\_ViewImports.cshtml"
-using DevExpress.Dashboard;
 
 #line default
 #line hidden

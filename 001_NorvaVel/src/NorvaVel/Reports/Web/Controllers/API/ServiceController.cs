@@ -13,8 +13,6 @@ using NorvaVel.Reports.Services.Services;
 using NorvaVel.Reports.Web;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Models;
-using DevExpress.DataProcessing;
-using DevExpress.XtraReports.Security.ResourceTicket;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;

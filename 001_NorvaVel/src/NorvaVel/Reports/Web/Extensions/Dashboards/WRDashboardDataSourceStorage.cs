@@ -1,7 +1,5 @@
 using DevExpress.Data;
 using DevExpress.DashboardCommon;
-using DevExpress.DataAccess.Wizard.Services;
-using DevExpress.DashboardWeb.Native;
 
 namespace NorvaVel.Reports.Web.Extensions.Dashboards
 {

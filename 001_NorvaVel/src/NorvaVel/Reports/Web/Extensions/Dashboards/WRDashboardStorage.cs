@@ -1,7 +1,5 @@
 using DevExpress.DashboardCommon;
 using DevExpress.DashboardWeb;
-using DevExpress.DataAccess.Sql;
-using DevExpress.DataAccess.Wizard.Services;
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;

@@ -1,0 +1,11 @@
+// Stand-in for Okta.Sdk (no registry serves it): the client settings; OktaDomain names the local directory file.
+namespace Okta.Sdk.Configuration;
+
+public class OktaClientConfiguration
+{
+    public string ClientId { get; set; }
+
+    public string OktaDomain { get; set; }
+
+    public string Token { get; set; }
+}
