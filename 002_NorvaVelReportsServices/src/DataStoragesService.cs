@@ -24,7 +24,6 @@ using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 
-using DevExpress.Data.Extensions;
 using DevExpress.Spreadsheet;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
