@@ -13,31 +13,32 @@ namespace NorvaVel.Reports.Database.Migrations {
         public static void Up(MigrationBuilder migrationBuilder) {
             // Process samples are keyed by a 36-character string Id, not by an identity column.
             // InstanceId, HostName and SampledAtUtc are required, so every sample can be placed by
-            // process and time. UptimeSeconds and CpuPercent may be null when no value was
-            // measured.
+            // process and time. WorkingSetBytes and CpuPercent may be null when no value was
+            // measured. No column names a type: each provider maps the CLR type and length to its
+            // own (varchar(36) and datetime(6) on MySQL, nvarchar(36) and datetime2 on SQL Server).
             _ = migrationBuilder.CreateTable(
                 name: "StatisticsProcessSamples",
                 columns: table => new
                 {
-                    Id = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
-                    InstanceId = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
-                    HostName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: false),
-                    ProcessId = table.Column<int>(type: "int", nullable: false),
-                    SampledAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
-                    UptimeSeconds = table.Column<long>(type: "bigint", nullable: true),
-                    CpuPercent = table.Column<double>(type: "double", nullable: true),
-                    ProcessorCount = table.Column<int>(type: "int", nullable: false),
-                    ProcessPrivateMemoryBytes = table.Column<int>(type: "int", nullable: false),
-                    ProcessWorkingSetBytes = table.Column<int>(type: "int", nullable: false),
-                    ManagedMemoryBytes = table.Column<int>(type: "int", nullable: false),
-                    ProcessHandleCount = table.Column<int>(type: "int", nullable: false),
-                    ThreadCount = table.Column<int>(type: "int", nullable: false),
-                    TotalQueuedReportCount = table.Column<int>(type: "int", nullable: false),
-                    PendingReportCount = table.Column<int>(type: "int", nullable: false),
-                    RunningReportCount = table.Column<int>(type: "int", nullable: false),
-                    CompletedReportCount = table.Column<int>(type: "int", nullable: false),
-                    FailedReportCount = table.Column<int>(type: "int", nullable: false),
-                    CancelledReportCount = table.Column<int>(type: "int", nullable: false)
+                    Id = table.Column<string>(maxLength: 36, nullable: false),
+                    InstanceId = table.Column<string>(maxLength: 36, nullable: false),
+                    HostName = table.Column<string>(maxLength: 250, nullable: false),
+                    ProcessId = table.Column<int>(nullable: false),
+                    SampledAtUtc = table.Column<DateTime>(nullable: false),
+                    WorkingSetBytes = table.Column<long>(nullable: true),
+                    CpuPercent = table.Column<double>(nullable: true),
+                    InMemoryWaiting = table.Column<int>(nullable: false),
+                    InMemoryActive = table.Column<int>(nullable: false),
+                    SchedulerWaiting = table.Column<int>(nullable: false),
+                    SchedulerActive = table.Column<int>(nullable: false),
+                    InteractiveActive = table.Column<int>(nullable: false),
+                    QueueDownloadCompleted = table.Column<int>(nullable: false),
+                    InteractiveCompleted = table.Column<int>(nullable: false),
+                    SchedulerCompleted = table.Column<int>(nullable: false),
+                    Failed = table.Column<int>(nullable: false),
+                    QueueDownloadFailed = table.Column<int>(nullable: false),
+                    InteractiveFailed = table.Column<int>(nullable: false),
+                    SchedulerFailed = table.Column<int>(nullable: false)
                 },
                 constraints: table => {
                     _ = table.PrimaryKey(name: "PK_StatisticsProcessSamples", x => x.Id);
@@ -45,30 +46,31 @@ namespace NorvaVel.Reports.Database.Migrations {
 
             // Report runs have no foreign key to the sample table or to scheduled reports. Rows
             // can outlive the report they describe, and the two tables can be dropped in either
-            // order. Only Status, SubmittedAtUtc and RecordedAtUtc are required. The start, finish
-            // and duration columns stay null for runs that never started or finished.
+            // order. Only Status, SubmittedAtUtc and LastUpdatedAtUtc are required besides the ids
+            // and host. The start and finish columns stay null for runs that never started or
+            // finished.
             _ = migrationBuilder.CreateTable(
                 name: "StatisticsReportActivities",
                 columns: table => new
                 {
-                    Id = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
-                    InstanceId = table.Column<string>(type: "char(36)", maxLength: 36, nullable: false),
-                    HostName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: false),
-                    ScheduledReportId = table.Column<int>(type: "int", nullable: true),
-                    TileKey = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: true),
-                    ReportIdentifier = table.Column<string>(type: "varchar(500)", maxLength: 500, nullable: true),
-                    ReportName = table.Column<string>(type: "varchar(250)", maxLength: 250, nullable: true),
-                    RequestedBy = table.Column<string>(type: "varchar(450)", maxLength: 450, nullable: true),
-                    SubmittedByUserName = table.Column<string>(type: "varchar(450)", maxLength: 450, nullable: true),
-                    ParameterSetName = table.Column<string>(type: "varchar(50)", maxLength: 50, nullable: true),
-                    DeliveryMethod = table.Column<string>(type: "varchar(50)", maxLength: 50, nullable: true),
-                    Status = table.Column<string>(type: "varchar(25)", maxLength: 25, nullable: false),
-                    SubmittedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
-                    StartedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: true),
-                    FinishedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: true),
-                    RecordedAtUtc = table.Column<DateTime>(type: "datetime(6)", nullable: false),
-                    ExecutionDurationMilliseconds = table.Column<long>(type: "bigint", nullable: true),
-                    ExecuteDurationTickAverageMilliseconds = table.Column<double>(type: "double", nullable: true)
+                    Id = table.Column<string>(maxLength: 36, nullable: false),
+                    InstanceId = table.Column<string>(maxLength: 36, nullable: false),
+                    HostName = table.Column<string>(maxLength: 250, nullable: false),
+                    ProcessId = table.Column<int>(nullable: true),
+                    ReportName = table.Column<string>(maxLength: 250, nullable: true),
+                    ReportDescription = table.Column<string>(maxLength: 500, nullable: true),
+                    ConnectionName = table.Column<string>(maxLength: 250, nullable: true),
+                    UserId = table.Column<string>(maxLength: 450, nullable: true),
+                    UserName = table.Column<string>(maxLength: 450, nullable: true),
+                    QueueType = table.Column<string>(maxLength: 50, nullable: true),
+                    Action = table.Column<string>(maxLength: 50, nullable: true),
+                    Status = table.Column<string>(maxLength: 25, nullable: false),
+                    SubmittedAtUtc = table.Column<DateTime>(nullable: false),
+                    StartedAtUtc = table.Column<DateTime>(nullable: true),
+                    FinishedAtUtc = table.Column<DateTime>(nullable: true),
+                    LastUpdatedAtUtc = table.Column<DateTime>(nullable: false),
+                    MaximumWorkingSetBytes = table.Column<long>(nullable: true),
+                    MaximumCpuPercent = table.Column<double>(nullable: true)
                 },
                 constraints: table => {
                     _ = table.PrimaryKey(name: "PK_StatisticsReportActivities", x => x.Id);
@@ -83,8 +85,8 @@ namespace NorvaVel.Reports.Database.Migrations {
 
             // Only one sample may exist per process instance and timestamp. A second insert with
             // the same InstanceId and SampledAtUtc fails, so callers must not write twice for one
-            // sampling tick. The datetime(6) column keeps microseconds, so two samples count as
-            // duplicates only when they match to the microsecond.
+            // sampling tick. On MySQL the datetime(6) column keeps microseconds, so two samples
+            // count as duplicates only when they match to the microsecond.
             _ = migrationBuilder.CreateIndex(
                 name: "IX_StatisticsProcessSamples_InstanceId_SampledAtUtc",
                 table: "StatisticsProcessSamples",
