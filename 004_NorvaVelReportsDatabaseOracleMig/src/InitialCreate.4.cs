@@ -167,7 +167,7 @@ namespace NorvaVel.Reports.Database.Oracle.Migrations
                 name: "Reports",
                 columns: table => new
                 {
-                    ViewId = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "NEWID()"),
+                    ViewId = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "SYS_GUID()"),
                     Name = table.Column<string>(type: "NVARCHAR2(250)", maxLength: 250, nullable: true),
                     Category = table.Column<string>(type: "NVARCHAR2(250)", maxLength: 250, nullable: true),
                     Description = table.Column<string>(type: "NVARCHAR2(500)", maxLength: 500, nullable: true),
@@ -208,7 +208,7 @@ namespace NorvaVel.Reports.Database.Oracle.Migrations
                 name: "Settings",
                 columns: table => new
                 {
-                    Id = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "NEWID()"),
+                    Id = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "SYS_GUID()"),
                     WRVersion = table.Column<string>(type: "NVARCHAR2(2000)", nullable: true),
                     DBVersion = table.Column<string>(type: "NVARCHAR2(2000)", nullable: true),
                     VDMVersion = table.Column<string>(type: "NVARCHAR2(2000)", nullable: true)
@@ -469,7 +469,7 @@ namespace NorvaVel.Reports.Database.Oracle.Migrations
                 name: "DataStorage",
                 columns: table => new
                 {
-                    Id = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "NEWID()"),
+                    Id = table.Column<string>(type: "NVARCHAR2(450)", nullable: false, defaultValueSql: "SYS_GUID()"),
                     ReportType = table.Column<string>(type: "NVARCHAR2(2000)", nullable: true),
                     ExportFileType = table.Column<string>(type: "NVARCHAR2(50)", maxLength: 50, nullable: true),
                     CreationDate = table.Column<DateTime>(type: "TIMESTAMP(7)", nullable: false),

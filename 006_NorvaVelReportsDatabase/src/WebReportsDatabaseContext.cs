@@ -74,8 +74,9 @@ namespace NorvaVel.Reports.Database
 
             // Default GUID generator differs by provider:
             //   - MySQL:      uuid()
+            //   - Oracle:     SYS_GUID()
             //   - otherwise:  NEWID()
-            var guidDefaultSql = isMySql ? "(uuid())" : "NEWID()";
+            var guidDefaultSql = isMySql ? "(uuid())" : providerName.Contains("Oracle", StringComparison.OrdinalIgnoreCase) ? "SYS_GUID()" : "NEWID()";
 
             // ---- Reports -----------------------------------------------
             modelBuilder.Entity<ReportSchedule>()
@@ -162,8 +163,8 @@ namespace NorvaVel.Reports.Database
             modelBuilder.Entity<Report>()
                 .HasKey(p => p.ViewId);
 
-            // The report's key is a GUID that the database generates: uuid() under MySQL and
-            // NEWID() otherwise.
+            // The report's key is a GUID that the database generates: uuid() under MySQL,
+            // SYS_GUID() under Oracle and NEWID() otherwise.
             modelBuilder.Entity<Report>().Property(x => x.ViewId).HasDefaultValueSql(guidDefaultSql);
 
             modelBuilder.Entity<Report>()

@@ -1,46 +1,36 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using NorvaVel.Reports.Database;
+using SolriLor;
 using Xunit;
 
 namespace NorvaVel.Reports.Tests;
 
 public class MigrationScriptTests
 {
-    // The connection strings are never opened: the script is generated without a server.
-    private static WebReportsDatabaseContext Context(string databaseType)
-    {
-        var builder = new DbContextOptionsBuilder<WebReportsDatabaseContext>();
-        if (databaseType == "ORACLE")
-            builder.UseOracle("Data Source=nowhere", o => o.MigrationsAssembly("NorvaVel.Reports.Database.OracleMigrations"));
-        else
-            builder.UseSqlServer("Server=nowhere", o => o.MigrationsAssembly("NorvaVel.Reports.Database.Migration"));
-        return new WebReportsDatabaseContext(builder.Options);
-    }
-
+    // The connection string is never opened: the script is generated without a server.
     [Theory]
-    [InlineData("ORACLE")]
-    [InlineData("MSSQL")]
-    public void ScriptCreatesEveryMappedTable(string databaseType)
+    [InlineData("ORACLE", "Data Source=nowhere", "NEWID\\(")]
+    [InlineData("MSSQL", "Server=nowhere", "SYS_GUID\\(")]
+    public void ScriptCreatesEveryMappedTableWithTheProvidersTypes(string databaseType, string connectionString, string otherProvidersDefault)
     {
-        using var context = Context(databaseType);
+        IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["DatabaseType"] = databaseType,
+            ["ConnectionStrings:DefaultConnection"] = connectionString
+        }).Build();
+        var services = new ServiceCollection();
+        new Startup(configuration).ConfigureServices(services);
+        using var provider = services.BuildServiceProvider();
+        using var context = provider.CreateScope().ServiceProvider.GetRequiredService<WebReportsDatabaseContext>();
+
         var script = context.GetService<IMigrator>().GenerateScript();
 
         foreach (var table in context.Model.GetEntityTypes().Select(e => e.GetTableName()).Distinct())
             Assert.Matches($"CREATE TABLE\\s+[\\[\"]{table}[\\]\"]", script);
-    }
-
-    // Known failure until the shared 006 helper PersistentStatisticsMigrationOperations gets
-    // provider-valid types (separate work): its statistics tables are the only MySQL types left.
-    [Theory]
-    [InlineData("ORACLE")]
-    [InlineData("MSSQL")]
-    public void ScriptHoldsNoMySqlOnlyType(string databaseType)
-    {
-        using var context = Context(databaseType);
-        var script = context.GetService<IMigrator>().GenerateScript();
-
-        Assert.DoesNotMatch(@"datetime\(6\)|\bchar\(36\)|longtext|longblob|tinyint\(1\)|\bdouble\b|uuid\(\)", script);
+        Assert.DoesNotMatch(@"datetime\(6\)|\bchar\(36\)|longtext|longblob|tinyint\(1\)|\bdouble\b|uuid\(\)|" + otherProvidersDefault, script);
     }
 }
