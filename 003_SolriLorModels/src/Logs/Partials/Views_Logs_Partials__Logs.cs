@@ -177,7 +177,6 @@ namespace SolriLor.Models.Logs.Partials
 #nullable disable
 #nullable restore
     #line 3 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExtreme.AspNet.Mvc.Factories.Themes;
 
 #line default
 #line hidden

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Primitives;
 using DevExtreme.AspNet.Mvc;
 using DevExtreme.AspNet.Mvc.Factories;
-using DevExtreme.AspNet.Mvc.Builders.DataSources;
 using NorvaVel.Reports.Core.Models;
 using DevExtreme.AspNet.Mvc.Builders;
 using NorvaVel.Reports.Core.Models.Dashboards;

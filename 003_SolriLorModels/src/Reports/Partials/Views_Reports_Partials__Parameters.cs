@@ -58,7 +58,6 @@ using DevExpress.XtraReports.Native.ExtensionsProviding;
 #nullable disable
 #nullable restore
 #line 8 "/Views/Reports/Partials/_Parameters.cshtml"
-using DevExtreme.AspNet.Mvc.Extensions;
 
 #line default
 #line hidden

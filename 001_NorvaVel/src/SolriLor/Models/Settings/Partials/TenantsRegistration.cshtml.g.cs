@@ -85,7 +85,6 @@ using DevExtreme.AspNet;
 #nullable disable
 #nullable restore
 #line 10 "D:\Work\Programs to visual studio\NorvaVel.Reports\NorvaVel.Reports.Web\Views\_ViewImports.cshtml"
-using DevExtreme.AspNet.Core;
 
 #line default
 #line hidden
