@@ -72,7 +72,7 @@ public class AvailableReportsService : IAvailableReports
         {
 
             logger.LogApplication($"User: {user?.UserName} does not have permission to execute the report {reportQuery.Name}, connection {reportQuery.ConnectionId}, role {reportQuery.Role}.",
-                category: "Background",
+                appType: "Background",
                 userId:user?.UserName);
             // A missing assignment is reported by throwing rather than by returning null, so
             // callers must catch this to deny access.

@@ -1,6 +1,5 @@
 using AutoMapper;
 using NorvaVel.Reports.Core.Interfaces;
-using DevExpress.DataAccess.Sql.DataApi;
 using DevExpress.DataAccess;
 using System.Net;
 using Microsoft.Extensions.Configuration;
@@ -8,7 +7,6 @@ using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Database;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
-using NorvaVel.Reports.Core.Models.Execution;
 using Microsoft.AspNetCore.Http;
 using System.Security.Claims;
 using static Microsoft.AspNetCore.Http.StatusCodes;
@@ -204,14 +202,14 @@ namespace NorvaVel.Reports.Services
 
                 var context = newConnectionProfile.ConnectionProfileId.ToString();
                 newConnectionProfile.Data = atRestEncryptionService
-                    .Encrypt(dataString, registrationKey, EncryptionPurpose.ConnectionProfileSettings, context);
+                    .Encrypt(dataString, registrationKey, EncryptionPurpose.ConnectionProfile, context);
                 // Decrypting straight after encrypting proves the stored value can be read back
                 // with the same key, purpose and context before commit; any mismatch throws and
                 // the transaction is disposed uncommitted.
                 VerifyAtRest(
                     newConnectionProfile.Data,
                     dataString,
-                    EncryptionPurpose.ConnectionProfileSettings,
+                    EncryptionPurpose.ConnectionProfile,
                     context);
                 dbContext.SaveChanges();
                 transaction.Commit();
@@ -270,7 +268,7 @@ namespace NorvaVel.Reports.Services
                     updatedConnectionProfile.Data = atRestEncryptionService.Encrypt(
                         dataString,
                         registrationKey,
-                        EncryptionPurpose.ConnectionProfileSettings,
+                        EncryptionPurpose.ConnectionProfile,
                         connectionProfileToUpdate.ConnectionProfileId.ToString());
                     dbContext.SaveChanges();
                 }
@@ -305,7 +303,7 @@ namespace NorvaVel.Reports.Services
             var decryptionResult = atRestEncryptionService.Decrypt(
                 connectionProfile.Data,
                 registrationKey,
-                EncryptionPurpose.ConnectionProfileSettings,
+                EncryptionPurpose.ConnectionProfile,
                 connectionProfile.ConnectionProfileId.ToString());
             // A failed decrypt is not thrown; the sentinel text has no separator, splits to one
             // element, and so both blocks below are skipped, leaving only the mapper's values on
@@ -367,7 +365,7 @@ namespace NorvaVel.Reports.Services
             var decryptionResult = atRestEncryptionService.Decrypt(
                 privateConnection.Data,
                 registrationKey,
-                EncryptionPurpose.ConnectionProfilePrivateSettings,
+                EncryptionPurpose.ConnectionPrivate,
                 context);
             var plaintextSettings = decryptionResult.Succeeded ? decryptionResult.Plaintext! : "Incorrect Key";
             var settings = plaintextSettings.Split("!|!");
@@ -553,7 +551,7 @@ namespace NorvaVel.Reports.Services
                 var protectedData = atRestEncryptionService.Encrypt(
                     dataString,
                     registrationKey,
-                    EncryptionPurpose.ConnectionProfilePrivateSettings,
+                    EncryptionPurpose.ConnectionPrivate,
                     context);
 
                 if (connectionPrivate is not null)

@@ -191,7 +191,7 @@ namespace NorvaVel.Reports.Services
                     // so it is decrypted first here. Changing either side's order or key makes the
                     // data unreadable.
                     using var encryptedOstream = encryptionServiceCBC.Decrypt(compressedOstream, dataStorage.Id,
-                        EncryptionPurpose.ReportDataSet);
+                        EncryptionPurpose.ReportData);
                     using var ostream = streamZipService.Decompress(encryptedOstream);
                     // Length of the decompressed XML, reported to the monitor as the result size.
                     var resultDataBytes = ostream.Length;
@@ -285,7 +285,7 @@ namespace NorvaVel.Reports.Services
                 {
                     // Cache entries are encrypted with the ShortURL as context and are not
                     // compressed, so only a decrypt is needed here, unlike the database path.
-                    MemoryStream encryptedOstream = encryptionServiceCBC.Decrypt(compressedOstream, key, EncryptionPurpose.ReportDataSet);
+                    MemoryStream encryptedOstream = encryptionServiceCBC.Decrypt(compressedOstream, key, EncryptionPurpose.ReportData);
                     ds.ReadXml(encryptedOstream);
                 }
             }
@@ -396,7 +396,7 @@ namespace NorvaVel.Reports.Services
                     // dataset output, so they are decompressed before decrypting.
                     using var compressedOstream = streamZipService.Decompress(new MemoryStream(dataStorage.Data.Parameters));
                     using var encryptedOstream = encryptionServiceCBC.Decrypt(compressedOstream, dataStorage.Id,
-                        EncryptionPurpose.ParameterValues);
+                        EncryptionPurpose.ReportParameters);
                     var serializer = new XmlSerializer(typeof(List<Parameter>));
                     return (List<Parameter>)serializer.Deserialize(encryptedOstream);
                 });
@@ -430,7 +430,7 @@ namespace NorvaVel.Reports.Services
                 {
                     using var compressedOstream = streamZipService.Decompress(new MemoryStream(parametersData));
                     using var encryptedOstream = encryptionServiceCBC.Decrypt(compressedOstream, storageId,
-                        EncryptionPurpose.ParameterValues);
+                        EncryptionPurpose.ReportParameters);
                     var serializer = new XmlSerializer(typeof(List<Parameter>));
                     parameters = (List<Parameter>)serializer.Deserialize(encryptedOstream);
                 }
@@ -616,7 +616,7 @@ namespace NorvaVel.Reports.Services
                 LoggingExtension.LogApplication(logger, $"DataStoragesService | Compression completed; Starting Encryption (Queue): {reportName}, initial size(bytes): {compressedResultsSize:n0}",
                 "Executions", null, currentUserId, assignment.ConnectionProfileId, assignment.ViewId, 247);
                 using var encryptedTempOstream = encryptionServiceCBC.Encrypt(compressedOstream, dataStorage.Id,
-                    EncryptionPurpose.ReportDataSet);
+                    EncryptionPurpose.ReportData);
                 var encryptedTempResultsSize = encryptedTempOstream != null ? encryptedTempOstream.Length : 0;
                 LoggingExtension.LogApplication(logger, $"DataStoragesService | Final Compression (Queue): {reportName}, size(bytes): {encryptedTempResultsSize:n0}", "Executions", null, currentUserId,
                  assignment.ConnectionProfileId, assignment.ViewId, 249);
@@ -627,7 +627,7 @@ namespace NorvaVel.Reports.Services
                 // Encrypts the serialized parameters written to this stream above, despite its
                 // name.
                 var compressedOstreamParam = encryptionServiceCBC.Encrypt(encryptedOstream, dataStorage.Id,
-                    EncryptionPurpose.ParameterValues);
+                    EncryptionPurpose.ReportParameters);
                 using var encryptedOstreamParam = streamZipService.Compress(compressedOstreamParam);
 
                 dataStorage.Data = new DataContainer
@@ -775,7 +775,7 @@ namespace NorvaVel.Reports.Services
             // Download files are encrypted and then compressed, the reverse of Save's output.
             // GetFileForDownload must decompress first.
             var encryptedResultsOstream = encryptionServiceCBC.Encrypt(fileStream, dataStorage.Id,
-                EncryptionPurpose.ReportDataSet);
+                EncryptionPurpose.ReportData);
             var encryptedResultsSize = encryptedResultsOstream != null ? encryptedResultsOstream.Length : 0;
             LoggingExtension.LogApplication(logger, $"DataStoragesService |Encryption Completed, Starting compression (Download): {reportName}, size(bytes) {encryptedResultsSize:n0}",
                 "Executions", null, currentUserId, assignment.ConnectionProfileId, assignment.ViewId, 281);
@@ -786,7 +786,7 @@ namespace NorvaVel.Reports.Services
 
             // Parameters here use the same encrypt-then-compress order as in Save.
             var paramsStreamEncrypted = encryptionServiceCBC.Encrypt(paramsStream, dataStorage.Id,
-                EncryptionPurpose.ParameterValues);
+                EncryptionPurpose.ReportParameters);
             using var paramsStreamCompressed = streamZipService.Compress(paramsStreamEncrypted);
             dataStorage.Data = new DataContainer
             {
@@ -993,7 +993,7 @@ namespace NorvaVel.Reports.Services
             // Id.
             var encryptedOstreamCompressed = streamZipService.Decompress(new MemoryStream(dataStorage.Data.Output));
             var encryptedOstream = encryptionServiceCBC.Decrypt(encryptedOstreamCompressed, dataStorage.Id,
-                EncryptionPurpose.ReportDataSet);
+                EncryptionPurpose.ReportData);
             // The decrypted stream is handed to the caller, who owns and disposes it.
             return new DownloadFile
             {
@@ -1046,7 +1046,7 @@ namespace NorvaVel.Reports.Services
             LoggingExtension.LogApplication(logger, $"DataStoragesService | Compression completed; Starting Encryption: {reportName}, initial size(bytes): {compressedResultsSize:n0}",
              "Executions", null, currentUserId, assignment.ConnectionProfileId, assignment.ViewId, 275);
             var encryptedOstream = encryptionServiceCBC.Encrypt(compressedOstream, dataStorage.Id,
-                EncryptionPurpose.ReportDataSet);
+                EncryptionPurpose.ReportData);
             var encryptedResultsSize = encryptedOstream != null ? encryptedOstream.Length : 0;
             LoggingExtension.LogApplication(logger, $"DataStoragesService | Final Compression: {reportName}, size(bytes): {encryptedResultsSize:n0}",
                 "Executions", null, currentUserId, assignment.ConnectionProfileId, assignment.ViewId, 276);
@@ -1173,7 +1173,7 @@ namespace NorvaVel.Reports.Services
                     if (!inMemoryReportExists)
                     {
                         using var encryptedOstreamParam = encryptionServiceCBC.Encrypt(encryptedOstream, inMemoryReport.Id,
-                            EncryptionPurpose.ParameterValues);
+                            EncryptionPurpose.ReportParameters);
                         using var compressedOstreamParam = streamZipService.Compress(encryptedOstreamParam);
                         inMemoryReport.Data = new DataContainer();
                         inMemoryReport.Data.Parameters = compressedOstreamParam.ToArray();
@@ -1281,7 +1281,7 @@ namespace NorvaVel.Reports.Services
 
                     //params save
                     var encryptedOstreamParam = encryptionServiceCBC.Encrypt(paramterOverridePreSave, inMemoryReport.Id,
-                        EncryptionPurpose.ParameterValues);
+                        EncryptionPurpose.ReportParameters);
                     var compressedOstreamParam = streamZipService.Compress(encryptedOstreamParam);
                     inMemoryReport.Data = new DataContainer();
                     inMemoryReport.Data.Parameters = compressedOstreamParam.ToArray();
@@ -1295,7 +1295,7 @@ namespace NorvaVel.Reports.Services
                 // Cache entries are encrypted under the ShortURL and not compressed;
                 // GetStorageDataTableFromMemory relies on both.
                 var encryptedTempOstream = encryptionServiceCBC.Encrypt(resultsOstream, inMemoryReport.ShortURL,
-                    EncryptionPurpose.ReportDataSet);
+                    EncryptionPurpose.ReportData);
                 var container = cache.Get<DataContainer>(inMemoryReport.ShortURL);
                 if (container != null)
                 {
@@ -1312,7 +1312,7 @@ namespace NorvaVel.Reports.Services
                     // before caching.
                     using (var ms = new MemoryStream(cacheContainer.Output))
                     {
-                        var decryptedTempOstream = encryptionServiceCBC.Decrypt(ms, inMemoryReport.ShortURL, EncryptionPurpose.ReportDataSet);
+                        var decryptedTempOstream = encryptionServiceCBC.Decrypt(ms, inMemoryReport.ShortURL, EncryptionPurpose.ReportData);
                         ds.ReadXml(decryptedTempOstream);
                     }
                 }
@@ -2220,7 +2220,7 @@ namespace NorvaVel.Reports.Services
                         // Same encrypt-then-compress order as SaveForDownload, so
                         // GetFileForDownload can still read it.
                         var encryptedResultsOstream = encryptionServiceCBC.Encrypt(fileStream, dataStorage.Id,
-                            EncryptionPurpose.ReportDataSet);
+                            EncryptionPurpose.ReportData);
                         var encryptedResultsOstreamCompresed = streamZipService.Compress(encryptedResultsOstream);
                         dataStorage.CreationDate = DateTime.Now;
                         dataStorage.UserId = (user != null) ? user.Id : null;

@@ -135,7 +135,7 @@ namespace NorvaVel.Reports.Services
             logger.LogApplication(
                 "SQL Server index defragmentation started (reorganize at 20%, rebuild at 30%).",
                 "Background",
-                logAreaId: IndexMaintenanceLogId);
+                errorId: IndexMaintenanceLogId);
 
             using var command = dbContext.Database.GetDbConnection().CreateCommand();
             command.CommandText = @"SET NOCOUNT ON;
@@ -250,7 +250,7 @@ SELECT ObjectName, ErrorMessage FROM @Errors;";
                     logger.LogApplication(
                         "SQL Server index defragmentation skipped because another instance is maintaining this database.",
                         "Background",
-                        logAreaId: IndexMaintenanceLogId);
+                        errorId: IndexMaintenanceLogId);
                     return;
                 }
 
@@ -276,7 +276,7 @@ SELECT ObjectName, ErrorMessage FROM @Errors;";
                             $"SQL Server index defragmentation failed for {reader.GetString(0)}: {reader.GetString(1)}",
                             "Background",
                             "Error",
-                            logAreaId: IndexMaintenanceLogId);
+                            errorId: IndexMaintenanceLogId);
                     }
                 }
 
@@ -284,7 +284,7 @@ SELECT ObjectName, ErrorMessage FROM @Errors;";
                     $"SQL Server index defragmentation finished: {reorganized} indexes reorganized, {rebuilt} indexes/heaps rebuilt, {failures} failures.",
                     "Background",
                     failures == 0 ? "Info" : "Error",
-                    logAreaId: IndexMaintenanceLogId);
+                    errorId: IndexMaintenanceLogId);
             }
             finally
             {

@@ -128,7 +128,7 @@ namespace NorvaVel.Reports.Services
                 // Errors are logged and flagged rather than thrown, so callers must check
                 // ErrorOccurred.
                 stats.ErrorOccurred = true;
-                this.logger.LogApplication(ex: e, message: "Error : DatabaseMaintenance | " + e.Message, logAction: new LogAction() { ApplicationType = "WebReports", ErrorType = "Error" });
+                this.logger.LogApplication(ex: e, message: "Error : DatabaseMaintenance | " + e.Message, details: new LogAction() { ApplicationType = "WebReports", ErrorType = "Error" });
             }
             return stats;
         }

@@ -64,7 +64,7 @@ namespace NorvaVel.Reports.Services
 						// AddUserDefinedFieldsToUser, or values stored earlier will not decrypt.
 						var legacyPassphrase = BuildLegacyPassphrase(userId, userDefined.DefinedFieldId);
 						var legacyScope = $"{userDefined.DefinedFieldId}|{userId}";
-						var decryptionResult = atRestEncryptionService.Decrypt(userDefined.Value, legacyPassphrase, EncryptionPurpose.ReportParameter, legacyScope);
+						var decryptionResult = atRestEncryptionService.Decrypt(userDefined.Value, legacyPassphrase, EncryptionPurpose.UserDefinedField, legacyScope);
 						if (decryptionResult.Succeeded)
 						{
 							userDefined.Value = decryptionResult.Plaintext;
@@ -98,7 +98,7 @@ namespace NorvaVel.Reports.Services
 				{
 					var legacyPassphrase = BuildLegacyPassphrase(userId, userDefined.DefinedFieldId);
 					var legacyScope = $"{userDefined.DefinedFieldId}|{userId}";
-					var decryptionResult = atRestEncryptionService.Decrypt(userDefined.Value, legacyPassphrase, EncryptionPurpose.ReportParameter, legacyScope);
+					var decryptionResult = atRestEncryptionService.Decrypt(userDefined.Value, legacyPassphrase, EncryptionPurpose.UserDefinedField, legacyScope);
 					if (decryptionResult.Succeeded)
 					{
 						userDefined.Value = decryptionResult.Plaintext;
@@ -197,7 +197,7 @@ namespace NorvaVel.Reports.Services
 				// The scope is "fieldId|userId", for example "7|abc", and it must stay the same as
 				// the one used when decrypting.
 				var legacyScope = $"{defineFieldId}|{userId}";
-				value = atRestEncryptionService.Encrypt(value, legacyPassphrase, EncryptionPurpose.ReportParameter, legacyScope);
+				value = atRestEncryptionService.Encrypt(value, legacyPassphrase, EncryptionPurpose.UserDefinedField, legacyScope);
 			}
 			var definedField = new UserDefinedField() { DefinedFieldId = defineFieldId, UserId = userId, Value = value };
 			var user = dbContext.Users.AsQueryable().Where(d => d.Id == userId).FirstOrDefault();

@@ -29,7 +29,7 @@ namespace NorvaVel.Reports.Services
                 profile.SmtpServer,
                 profile.SmtpPassword,
                 profile.SmtpLogin,
-                profile.From,
+                profile.FromEmail,
                 profile.Port,
                 profile.EnableSSL,
                 ExtensionPrefix + Convert.ToBase64String(Encoding.UTF8.GetBytes(extension.ToString(Newtonsoft.Json.Formatting.None)))
@@ -48,7 +48,7 @@ namespace NorvaVel.Reports.Services
                 SmtpServer = values[0],
                 SmtpPassword = values[1],
                 SmtpLogin = values[2],
-                From = values[3],
+                FromEmail = values[3],
                 Port = values[4],
                 EnableSSL = enableSsl
             };
@@ -74,7 +74,7 @@ namespace NorvaVel.Reports.Services
 
         internal static EmailProfileViewModel ReadProtected(string data, int id, string key, IAtRestEncryptionService encryption)
         {
-            var result = encryption.Decrypt(data, key, EncryptionPurpose.Email, id.ToString());
+            var result = encryption.Decrypt(data, key, EncryptionPurpose.EmailProfile, id.ToString());
             if (!result.Succeeded)
                 throw new InvalidOperationException("The saved email profile could not be decrypted. Check the registration/encryption settings or restore a valid profile; the saved profile has not been changed.");
             return Deserialize(result.Plaintext, id);
@@ -83,8 +83,8 @@ namespace NorvaVel.Reports.Services
         internal static string WriteProtected(EmailProfileViewModel profile, int id, string key, IAtRestEncryptionService encryption)
         {
             var plaintext = Serialize(profile);
-            var encrypted = encryption.Encrypt(plaintext, key, EncryptionPurpose.Email, id.ToString());
-            var verification = encryption.Decrypt(encrypted, key, EncryptionPurpose.Email, id.ToString());
+            var encrypted = encryption.Encrypt(plaintext, key, EncryptionPurpose.EmailProfile, id.ToString());
+            var verification = encryption.Decrypt(encrypted, key, EncryptionPurpose.EmailProfile, id.ToString());
             if (!verification.Succeeded || !string.Equals(verification.Plaintext, plaintext, StringComparison.Ordinal))
                 throw new InvalidOperationException("Email profile encryption verification failed; the saved profile has not been changed.");
             return encrypted;

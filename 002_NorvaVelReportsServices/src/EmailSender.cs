@@ -57,7 +57,7 @@ namespace NorvaVel.Reports.Services
             if (profile == null) throw new EmailDeliveryException("Email profile is missing for WebReports.");
             using var message = new MailMessage
             {
-                From = new MailAddress(profile.From),
+                From = new MailAddress(profile.FromEmail),
                 IsBodyHtml = true,
                 SubjectEncoding = Encoding.UTF8,
                 BodyEncoding = Encoding.UTF8,

@@ -2,8 +2,6 @@ using NorvaVel.Reports.Core.Extensions;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
-using NorvaVel.Reports.Database.Models;
-using NorvaVel.Reports.Database.Repository;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System;

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using NorvaVel.Reports.Core.Extensions;
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Core.Models.Datasets;
 using NorvaVel.Reports.Core.Models.Tables;
 using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Database;
@@ -148,7 +147,7 @@ public class MDSService : IMDSService
             foreach (DataTable dataSource in dataSet.Tables)
             {
                 logger.LogApplication($"MDSService | Creating Temp Table: {dataSource.TableName}", "Executions",
-                        userId: currentUserId, viewId: viewInfo.ID, logId: 49);
+                        userId: currentUserId, viewId: viewInfo.ID, errorId: 49);
                 CreateMDBSQLTable(dataSource, dataSource.TableName, sqlConnection);
                 // Bulk insert into tempdb on sql server
                 var tempDB = new SqlBulkCopy(sqlConnection);
@@ -214,7 +213,7 @@ public class MDSService : IMDSService
             var query = sqlConnection.CreateCommand();
             query.CommandText = querySQL;
             logger.LogApplication($"MDSService | Sending MDS Query: {querySQL}", "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 50);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 50);
 
             var adapter = new SqlDataAdapter {SelectCommand = query};
             adapter.Fill(result);
@@ -222,13 +221,13 @@ public class MDSService : IMDSService
 
             logger.LogApplication($"MDSService | Query Results: {result.Rows.Count.ToString()}",
                     "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 51);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 51);
             return result;
         }
         catch (Exception ex)
         {
             logger.LogApplication($"ErrorMDSService | Error processing MDS: {ex.Message}", "Executions",
-                userId: currentUserId, viewId: viewInfo.ID, logId: 48);
+                userId: currentUserId, viewId: viewInfo.ID, errorId: 48);
             if (sqlConnection.State == ConnectionState.Open) sqlConnection.Close();
         }
 
@@ -258,7 +257,7 @@ public class MDSService : IMDSService
             foreach (DataTable dataSource in dataSet.Tables)
             {
                 logger.LogApplication($"MDSService | Creating Temp Table: {dataSource.TableName}", "Executions",
-                        userId: currentUserId, viewId: viewInfo.ID, logId: 49);
+                        userId: currentUserId, viewId: viewInfo.ID, errorId: 49);
                 CreateMDBSQLTable(dataSource, dataSource.TableName, oracleConnection);
                 var tempDB = new OracleBulkCopy(oracleConnection);
                 tempDB.DestinationTableName = dataSource.TableName.Replace(".", "_");
@@ -324,7 +323,7 @@ public class MDSService : IMDSService
             var query = oracleConnection.CreateCommand();
             query.CommandText = querySQL;
             logger.LogApplication($"MDSService | Sending MDS Query: {querySQL}", "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 50);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 50);
 
             var adapter = new OracleDataAdapter {SelectCommand = query};
             adapter.Fill(result);
@@ -332,13 +331,13 @@ public class MDSService : IMDSService
 
             logger.LogApplication($"MDSService | Query Results: {result.Rows.Count.ToString()}",
                     "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 51);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 51);
             return result;
         }
         catch (Exception ex)
         {
             logger.LogApplication($"ErrorMDSService | Error processing MDS: {ex.Message}", "Executions",
-                userId: currentUserId, viewId: viewInfo.ID, logId: 48);
+                userId: currentUserId, viewId: viewInfo.ID, errorId: 48);
             if (oracleConnection.State == ConnectionState.Open) oracleConnection.Close();
         }
 
@@ -362,7 +361,7 @@ public class MDSService : IMDSService
             foreach (DataTable dataSource in dataSet.Tables)
             {
                 logger.LogApplication($"MDSService | Creating Temp Table: {dataSource.TableName}", "Executions",
-                        userId: currentUserId, viewId: viewInfo.ID, logId: 238);
+                        userId: currentUserId, viewId: viewInfo.ID, errorId: 238);
                 CreateMDBSQLTable(dataSource, dataSource.TableName, sqlConnection);
                 BulkInsertMySQL(dataSource, dataSource.TableName, sqlConnection, viewInfo);
                 tableList = tableList + "[" + dataSource.TableName + "],";
@@ -422,7 +421,7 @@ public class MDSService : IMDSService
             var query = sqlConnection.CreateCommand();
             query.CommandText = querySQL;
             logger.LogApplication($"MDSService | Sending MDS Query: {querySQL}", "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 239);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 239);
 
             var adapter = new MySqlDataAdapter {SelectCommand = query};
             adapter.Fill(result);
@@ -433,13 +432,13 @@ public class MDSService : IMDSService
 
             logger.LogApplication($"MDSService | Query Results: {result.Rows.Count.ToString()}",
                     "Executions",
-                    userId: currentUserId, viewId: viewInfo.ID, logId: 240);
+                    userId: currentUserId, viewId: viewInfo.ID, errorId: 240);
             return result;
         }
         catch (Exception ex)
         {
             logger.LogApplication($"ErrorMDSService | Error processing MDS: {ex.Message}", "Executions",
-                "Error", currentUserId, viewId: viewInfo.ID, logId: 241);
+                "Error", currentUserId, viewId: viewInfo.ID, errorId: 241);
             if (sqlConnection.State == ConnectionState.Open)
             {
                 sqlConnection.Close();
@@ -475,7 +474,7 @@ public class MDSService : IMDSService
         var insertStatement = queryBuilder.ToString().TrimEnd("\n,\n".ToCharArray()) + ";";
 
         logger.LogApplication($"MDSService | MDS Insert Command (Only Columns): {INSERTQuery}", "Executions",
-                userId: currentUserId, viewId: viewInfo.ID, logId: 242);
+                userId: currentUserId, viewId: viewInfo.ID, errorId: 242);
         cmd.CommandText = INSERTQuery + insertStatement;
 
         // execution of insert statement
@@ -501,7 +500,7 @@ public class MDSService : IMDSService
     {
         var query = CreateMDBFromDataTableMySQL(tableName.Replace(".", "_"), dataTable);
         logger.LogApplication($"MDSService | MDS Create Command: {query}", "Executions",
-                userId: currentUserId, logId: 243);
+                userId: currentUserId, errorId: 243);
         MySqlCommand cmd2 = new(query, sqlConnection);
         return cmd2.ExecuteNonQuery();
     }
@@ -510,7 +509,7 @@ public class MDSService : IMDSService
     {
         var query = CreateMDBFromDataTableOracle(tableName.Replace(".", "_"), dataTable);
         logger.LogApplication($"MDSService | MDS Create Command: {query}", "Executions",
-                userId: currentUserId, logId: 243);
+                userId: currentUserId, errorId: 243);
         OracleCommand cmd2 = new(query, sqlConnection);
         return cmd2.ExecuteNonQuery();
     }

@@ -3,7 +3,6 @@ using NorvaVel.Reports.Core.Extensions;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.DefineFields;
-using NorvaVel.Reports.Core.Mappers;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using Microsoft.AspNetCore.Identity;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
-using DevExpress.XtraPrinting.BarCode;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 

@@ -821,7 +821,7 @@ namespace NorvaVel.Reports.Services
             var result = atRestEncryptionService.Decrypt(
                 registration.Data,
                 registrationKey,
-                registration.IsTenant ? EncryptionPurpose.RegistrationTenant : EncryptionPurpose.RegistrationMainframe,
+                registration.IsTenant ? EncryptionPurpose.TenantRegistration : EncryptionPurpose.ApplicationRegistration,
                 registration.Id.ToString());
 
             return result.Succeeded ? result.Plaintext : "Incorrect Key";
@@ -834,7 +834,7 @@ namespace NorvaVel.Reports.Services
 
         private string EncryptStoredRegistration(string plaintext, Registration registration)
         {
-            var purpose = registration.IsTenant ? EncryptionPurpose.RegistrationTenant : EncryptionPurpose.RegistrationMainframe;
+            var purpose = registration.IsTenant ? EncryptionPurpose.TenantRegistration : EncryptionPurpose.ApplicationRegistration;
             var ownerId = registration.Id.ToString();
             var encrypted = atRestEncryptionService.Encrypt(plaintext, registrationKey, purpose, ownerId);
             var verify = atRestEncryptionService.Decrypt(encrypted, registrationKey, purpose, ownerId);

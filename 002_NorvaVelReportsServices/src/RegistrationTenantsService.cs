@@ -451,7 +451,7 @@ namespace NorvaVel.Reports.Services
             var decryption = atRestEncryptionService.Decrypt(
                 registration.Data,
                 registrationKey,
-                registration.IsTenant ? EncryptionPurpose.TenantRegistrationData : EncryptionPurpose.RegistrationData,
+                registration.IsTenant ? EncryptionPurpose.TenantRegistration : EncryptionPurpose.ApplicationRegistration,
                 registration.Id.ToString());
             // A failed decryption yields a fixed text with no "!|!", so the field-splitting
             // callers see a single element and leave the view model fields unset.
@@ -464,7 +464,7 @@ namespace NorvaVel.Reports.Services
 
         private string EncryptStoredRegistration(string plaintext, Registration registration)
         {
-            var purpose = registration.IsTenant ? EncryptionPurpose.TenantRegistrationData : EncryptionPurpose.RegistrationData;
+            var purpose = registration.IsTenant ? EncryptionPurpose.TenantRegistration : EncryptionPurpose.ApplicationRegistration;
             var subjectId = registration.Id.ToString();
             var ciphertext = atRestEncryptionService.Encrypt(plaintext, registrationKey, purpose, subjectId);
             // Decrypting straight away proves the ciphertext can be read back under the same key,

@@ -54,7 +54,7 @@ namespace NorvaVel.Reports.Services
                         MemoryStream data = new();
                         new XmlSerializer(paramtersValues.GetType())
                             .Serialize(data, paramtersValues);
-                        data = encryptionServiceCBC.Encrypt(data, reportSchedule.Id.ToString(), EncryptionPurpose.ScheduleParameters);
+                        data = encryptionServiceCBC.Encrypt(data, reportSchedule.Id.ToString(), EncryptionPurpose.ScheduledReportParameters);
                         reportSchedule.Parameters = streamZipService.Compress(data).ToArray();
                         // A second save stores the compressed, encrypted parameter blob. When no
                         // parameters are given, Parameters stays as it was passed in.
@@ -517,7 +517,7 @@ async (tokne, scope) =>
                         // The decryption key input is the schedule Id string with the
                         // ScheduleParameters purpose, the same pair AddAsync used to encrypt.
                         // Changing either side leaves stored parameters unreadable.
-                        using var decryptedData = encryptionServiceCBC.Decrypt(dataStream, scheduledReport.Id.ToString(), EncryptionPurpose.ScheduleParameters);
+                        using var decryptedData = encryptionServiceCBC.Decrypt(dataStream, scheduledReport.Id.ToString(), EncryptionPurpose.ScheduledReportParameters);
                         var xmlSrl = new XmlSerializer(typeof(List<Parameter>));
                         parameters = (List<Parameter>)xmlSrl.Deserialize(decryptedData);
                     }

@@ -68,7 +68,7 @@ namespace NorvaVel.Reports.Services
         /// </summary>
         public void MaintainReport(string uniqueId, string dashboardName, string dashboardDefinition)
         {
-            logger.LogApplication($"ReportService | MaintainReport:{dashboardName}", Version: 80, methodName: "Background", userId: currentUserId);
+            logger.LogApplication($"ReportService | MaintainReport:{dashboardName}", errorId: 80, appType: "Background", userId: currentUserId);
             // The design is wrapped in marker lines and prefixed with the assembly version, then
             // saved as UTF-8 bytes. Whatever reads Definition back must strip these markers.
             var beltalorDashboardDefinition = $"!!Version!!{typeof(ReportService).Assembly.GetName().Version}{Environment.NewLine}!!StartVisualizeData!!{Environment.NewLine}{dashboardDefinition}{Environment.NewLine}!!EndVisualizeData!!";
@@ -100,7 +100,7 @@ namespace NorvaVel.Reports.Services
             }
             catch (Exception ex)
             {
-                logger.LogApplication($"Error : ReportService | Error MaintainReport: " + ex.Message, methodName: "Executions", action: "Error", userId: currentUserId);
+                logger.LogApplication($"Error : ReportService | Error MaintainReport: " + ex.Message, appType: "Executions", errorType: "Error", userId: currentUserId);
                 // The error is logged and rethrown unchanged, so the caller still sees the
                 // failure.
                 throw;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using NorvaVel.Reports.Core.Models.Tables;
 using System.Data.SqlClient;
 using NorvaVel.Reports.Core.Models.TreeList;
-using NorvaVel.Reports.Database.Models;
 using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Core.Models.Parameters;
 using NorvaVel.Reports.Core.Interfaces;

@@ -1,25 +1,13 @@
-using NorvaVel.Reports.Core.ApplicationTimeConfig;
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Core.Managers;
 using NorvaVel.Reports.Core.Models;
-using NorvaVel.Reports.Core.Models.Charts;
 using NorvaVel.Reports.Core.Models.Connections;
-using NorvaVel.Reports.Core.Models.Entities.Roles;
-using NorvaVel.Reports.Core.Models.Entities.Users;
 using NorvaVel.Reports.Core.Models.Parameters;
-using NorvaVel.Reports.Core.Models.Reports;
 using NorvaVel.Reports.Core.Models.Tables;
 using NorvaVel.Reports.Core.Models.TreeList;
 using NorvaVel.Reports.Core.Models.Views;
-using NorvaVel.Reports.Core.Utilities;
 using NorvaVel.Reports.Database;
 using DevExpress.DataAccess.Web;
-using DevExpress.Docs;
-using DevExpress.Export;
-using DevExpress.Export.Xl;
-using DevExpress.Printing.Exports;
 using DevExpress.XtraCharts;
-using DevExpress.XtraCharts.Native;
 using DevExpress.XtraReports.UI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
@@ -37,7 +25,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using IFilterNode = NorvaVel.Reports.Core.Models.TreeList.IFilterNode;
 
 namespace NorvaVel.Reports.Services
 {

@@ -196,7 +196,7 @@ public partial class ViewService : IView
 				{
 					report.UseAliasInQuery = false;
 				}
-				filterStatement = CreateFilterStatement(report, myParameterOperators, advancedFilter: true, useOperators: true, connectionName, API: true, filterTree);
+				filterStatement = CreateFilterStatement(report, myParameterOperators, ExcludeExpressions: true, UseTableName: true, connectionName, ExcludeConnection: true, filterTree);
 				List<string> checkTables = new List<string>();
 				if (report.VDMSourceTables.Count == 0)
 				{
@@ -757,9 +757,9 @@ public partial class ViewService : IView
 									break;
 								}
 							}
-							sQL = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sQL, classic: false, connectionName, currentUserId, userManager, roleManager);
-							sqlFields = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sqlFields, classic: false, connectionName, currentUserId, userManager, roleManager);
-							sqlFilter = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sqlFilter, classic: false, connectionName, currentUserId, userManager, roleManager);
+							sQL = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sQL, DoNotSetValue: false, connectionName, currentUserId, userManager, roleManager);
+							sqlFields = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sqlFields, DoNotSetValue: false, connectionName, currentUserId, userManager, roleManager);
+							sqlFilter = NorvaVel.Reports.Core.Models.ReservedWords.NonRangeReservedWords(res3.ReservedWordsList[n5], resMatch2.Value, p4, sqlFilter, DoNotSetValue: false, connectionName, currentUserId, userManager, roleManager);
 						}
 					}
 				}

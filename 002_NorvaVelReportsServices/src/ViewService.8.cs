@@ -9,8 +9,6 @@ using NorvaVel.Reports.Core.Models.AI;
 using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Core.Models.Tables;
 using NorvaVel.Reports.Core.Models.Views;
-using NorvaVel.Reports.Database.Logging;
-using NorvaVel.Reports.Services.Helpers;
 
 using DevExpress.XtraReports.UI;
 
@@ -1031,11 +1029,11 @@ public partial class ViewService : IView
                                 break;
                             case "FRViewerBeltalorSettings":
                                 test = "FRViewerBeltalorSettings";
-                                Result.FRViewerBeltalorSettings = BridgeitSettings.FromJsonPart(line[2],BeltalorChatType.FR);
+                                Result.FRViewerBeltalorSettings = BridgeitSettings.FromJsonPart(line[2],BeltalorChatType.FRViewer);
                                 break;
                             case "VizViewerBeltalorSettings":
                                 test = "VizViewerBeltalorSettings";
-                                Result.VizViewerBeltalorSettings = BridgeitSettings.FromJsonPart(line[2],BeltalorChatType.VIZ);
+                                Result.VizViewerBeltalorSettings = BridgeitSettings.FromJsonPart(line[2],BeltalorChatType.VizViewer);
                                 break;
                             case "FinishedReportDataTable":
                                 test = "FinishedReportDataTable";

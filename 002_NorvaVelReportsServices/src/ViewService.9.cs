@@ -2,7 +2,6 @@ using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models.Tables;
 using System.Collections.Generic;
 using System.Data;
-using static NorvaVel.Reports.Core.Common.ConnectionStringUtility;
 
 namespace NorvaVel.Reports.Services
 {

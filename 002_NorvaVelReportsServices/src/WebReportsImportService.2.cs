@@ -3,25 +3,15 @@ using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.Common;
 using System.Security.Cryptography;
-using DevExpress.DataAccess.Native.EntityFramework;
 using NorvaVel.Reports.Core;
-using NorvaVel.Reports.Core.DataTransferObjects;
-using NorvaVel.Reports.Core.Helpers;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
-using NorvaVel.Reports.Core.Security;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Connection = NorvaVel.Reports.Core.DataTransferObjects.Connection;
-using ConnectionProfiles = NorvaVel.Reports.Core.DataTransferObjects.ConnectionProfiles;
-using ConnectionType = NorvaVel.Reports.Database.Entities.ConnectionType;
-using SaveConnectionProfileRequest = NorvaVel.Reports.Core.DataTransferObjects.SaveConnectionProfileRequest;
-using Table = NorvaVel.Reports.Core.Models.Table;
-using User = NorvaVel.Reports.Core.DataTransferObjects.User;
 
 namespace NorvaVel.Reports.Services;
 

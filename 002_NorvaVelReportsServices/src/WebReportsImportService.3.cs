@@ -250,7 +250,7 @@ public partial class WebReportsImportService : IWebReportsImportService
             plainValue = DecryptAtRestOrThrow(
                 sourceValue,
                 importState.SourceUdfRegistrationKey,
-                EncryptionPurpose.BeltalorApiKey,
+                EncryptionPurpose.ConfigurationSecret,
                 "APISettings|Beltalor_APIKey",
                 atRestEncryptionService,
                 "Beltalor API key");
@@ -275,7 +275,7 @@ public partial class WebReportsImportService : IWebReportsImportService
         var encryptedValue = EncryptAtRestVerified(
             plainValue,
             importState.TargetUdfRegistrationKey,
-            EncryptionPurpose.BeltalorApiKey,
+            EncryptionPurpose.ConfigurationSecret,
             "APISettings|Beltalor_APIKey",
             atRestEncryptionService);
         // A non-version-2 result gets the "wrenc:" prefix so a later read can tell it from a
@@ -294,8 +294,8 @@ public partial class WebReportsImportService : IWebReportsImportService
 
         var isParameterBlob = string.Equals(blobName, "parameters", StringComparison.OrdinalIgnoreCase);
         var purpose = isParameterBlob
-            ? EncryptionPurpose.CompletedReportParameters
-            : EncryptionPurpose.CompletedReportDocument;
+            ? EncryptionPurpose.ReportParameters
+            : EncryptionPurpose.ReportData;
         var writeVersion2 = configuration.GetValue("Encryption:WriteVersion2", true);
         // Gzip is tried first because a payload may be stored compressed; if it does not
         // decompress or its contents do not decrypt, the raw bytes are tried as ciphertext before
@@ -339,7 +339,7 @@ public partial class WebReportsImportService : IWebReportsImportService
         // is the encryption context. Data bound to the source id must be rebound to the new id.
         if (TryReEncryptPayload(payload!, sourceScheduleId.ToString(), targetScheduleId.ToString(), importState.SourceCompletedReportsPassword,
             importState.SourceLegacyCompletedReportsPassword, importState.TargetCompletedReportsPassword,
-            importState.TargetLegacyCompletedReportsPassword, EncryptionPurpose.ScheduleParameters,
+            importState.TargetLegacyCompletedReportsPassword, EncryptionPurpose.ScheduledReportParameters,
             configuration.GetValue("Encryption:WriteVersion2", true), out var reEncryptedPayload))
         {
             // The result is always gzip-compressed, even when the stored parameters were not.

@@ -1,10 +1,6 @@
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Core.Interfaces.Repositories;
-using NorvaVel.Reports.Core.Interfaces.Services;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
-using NorvaVel.Reports.Core.Models.Enums;
-using NorvaVel.Reports.Core.Models.Import;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using Microsoft.Extensions.Caching.Memory;
@@ -19,7 +15,7 @@ namespace NorvaVel.Reports.Services
 		/// Private holder for tenant registration fields, visible only inside this service; every
 		/// property is a nullable string with no validation here.
 		/// </summary>
-		private sealed class TenantRegistrationData
+		private sealed partial class TenantRegistrationData
 		{
 			public string LicenseKey { get; set; }
 

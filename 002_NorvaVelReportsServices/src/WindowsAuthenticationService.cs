@@ -7,7 +7,6 @@ using Microsoft.Extensions.Options;
 using System.Collections.Generic;
 using System;
 using System.DirectoryServices.AccountManagement;
-using NorvaVel.Reports.Core.Models.Enums;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using System.Linq;

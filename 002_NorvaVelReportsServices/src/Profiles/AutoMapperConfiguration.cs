@@ -16,7 +16,7 @@ namespace NorvaVel.Reports.Services.Profiles
 			configuration.AddProfile<DataStoragesMapper>();
 			configuration.AddProfile<SettingsMapper>();
 			configuration.AddProfile<APIKeysProfileMapper>();
-			return new MapperConfiguration(configuration, loggerFactory).CreateMapper();
+			return new MapperConfiguration(configuration).CreateMapper();
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace NorvaVel.Reports.Core.Interfaces
     /// </summary>
     public interface IExpressionService
     {
-        DataTable ApplyExpressionTo(DataTable source, IEnumerable<ExpressionModel> expressions, bool detail);
+        DataTable ApplyExpressionTo(DataTable source, IEnumerable<ExpressionModel> expressions, bool detail = true);
         DataTable CleanExpressionTable(DataTable dataTable, ViewInfo viewInfo);
         IList<object> ConvertToDynamics(DataTable source);
         /// <summary>

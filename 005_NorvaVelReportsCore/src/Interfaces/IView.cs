@@ -13,7 +13,7 @@ namespace NorvaVel.Reports.Core.Interfaces
         ViewInfo GetView(string reportName, string userID = null, bool loadDynamicDefault = false, string ConID = "", Parameter parameterViewModel = null, IEnumerable<Parameter> cached = null);
         string GetQuery(ViewInfo report, string connectionName, bool processQueryOverrides = true);
         ArrayList GetMasterListQueries(string query, ViewInfo viewInfo);
-        string GetExpressionFilterStatement(ViewInfo report, string connectionName, bool MDS, bool MDSExp);
+        string GetExpressionFilterStatement(ViewInfo report, string connectionName, bool MDS, bool MDSExp = false);
         string GetClientSideSortStatement(ViewInfo report);
         string InsertView(ViewInfo viewInfo);
         string UpdateView(ViewInfo viewInfo);

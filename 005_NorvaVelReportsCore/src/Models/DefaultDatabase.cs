@@ -23,12 +23,12 @@ namespace NorvaVel.Reports.Core.Models
         /// Plaintext. WasLegacy is kept in both cases so callers can tell which value format was
         /// tried.
         /// </summary>
-        public static AtRestDecryptionResult Success(string plaintext, bool wasLegacy)
+        public static AtRestDecryptionResult Success(string plaintext, bool wasLegacy = false)
         {
             return new AtRestDecryptionResult(true, plaintext, wasLegacy);
         }
 
-        public static AtRestDecryptionResult Failure(bool wasLegacy)
+        public static AtRestDecryptionResult Failure(bool wasLegacy = false)
         {
             return new AtRestDecryptionResult(false, null, wasLegacy);
         }

@@ -11,18 +11,18 @@ namespace NorvaVel.Reports.Core.Models
     public class EmailProfileViewModel : EncryptionServiceCBC
     {
 
-        public int ID { get; set; }
+        public int Id { get; set; }
 
         public bool IsRegistered { get; set; }
 
         [MaxLength(50, ErrorMessage = "Host Must be 50 characthers or less")]
-        public string Host { get; set; }
+        public string SmtpServer { get; set; }
         [Display(Name = "Port", Description = "Port required for SMTP server communication")]
-        public int? Port { get; set; }
+        public string Port { get; set; }
         [MaxLength(50, ErrorMessage = "Name Must be 50 characthers or less")]
-        public string UserName { get; set; }
+        public string SmtpLogin { get; set; }
         [MaxLength(50, ErrorMessage = "Password Must be 50 characthers or less")]
-        public string Password { get; set; }
+        public string SmtpPassword { get; set; }
         public bool EnableSSL { get; set; }
         /// <summary>
         /// The MaxLength error message here names the from address, yet the field is WhiteList.
@@ -34,13 +34,17 @@ namespace NorvaVel.Reports.Core.Models
         /// <summary>
         /// The default transport is SMTP. The Graph fields belong to the MicrosoftGraph transport.
         /// </summary>
-        public EmailTransport DeliveryMethod { get; set; } = EmailTransport.Smtp;
+        public EmailTransport Transport { get; set; } = EmailTransport.Smtp;
         [MaxLength(100, ErrorMessage = "Tenant ID Must be 100 characters or less")]
         public string? GraphTenantId { get; set; }
         [MaxLength(100, ErrorMessage = "Client ID Must be 100 characters or less")]
         public string? GraphClientId { get; set; }
         [MaxLength(1000, ErrorMessage = "Client Secret Must be 1000 characters or less")]
         public string? GraphClientSecret { get; set; }
+        public string ViewMessage { get; set; }
+        public string EmailTemplate { get; set; }
+        public string PasswordResetEmailTemplate { get; set; }
+        public string ForgotUsernameEmailTemplate { get; set; }
 
 
         protected override EncryptionPurpose DecodePurpose => EncryptionPurpose.EmailProfile;

@@ -5,6 +5,8 @@ namespace NorvaVel.Reports.Core.Models;
 /// </summary>
 public enum EncryptionPurpose : byte
 {
+    // The purpose of the EncryptionServiceCBC overloads that take none; no other data uses 0.
+    General = 0,
     ApplicationRegistration = 1,
     TenantRegistration = 2,
     ConnectionProfile = 3,

@@ -196,6 +196,7 @@ namespace NorvaVel.Reports.Core.Models.Views
         public bool AdvancedFilteringOption { get; set; }
         public string AdvancedFiltering { get; set; }
         public string ManageMedOption { get; set; }
+        public string GaldeVelOption { get; set; }
         public List<Table> ReportTables { get; set; }
         public List<Table> VDMSourceTables { get; set; }
         public List<TableLink> TableLinks { get; set; }

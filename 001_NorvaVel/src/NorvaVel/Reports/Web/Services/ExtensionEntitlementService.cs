@@ -118,7 +118,7 @@ public sealed class ExtensionEntitlementService
 			var decrypted = encryption.Decrypt(
 				configuration.Value,
 				BuildPassphrase(registration!),
-				EncryptionPurpose.ExtensionEntitlementSnapshot,
+				EncryptionPurpose.ExtensionEntitlement,
 				BuildEncryptionContext(companyId, installationId));
 			// WasLegacy counts as a failure here: a value that decrypts but not in the current
 			// authenticated form is rejected, so the cache is only trusted in the current format.
@@ -294,12 +294,12 @@ public sealed class ExtensionEntitlementService
 		var protectedValue = encryption.Encrypt(
 			plaintext,
 			BuildPassphrase(registration),
-			EncryptionPurpose.ExtensionEntitlementSnapshot,
+			EncryptionPurpose.ExtensionEntitlement,
 			BuildEncryptionContext(companyId, installationId));
 		var decrypted = encryption.Decrypt(
 			protectedValue,
 			BuildPassphrase(registration),
-			EncryptionPurpose.ExtensionEntitlementSnapshot,
+			EncryptionPurpose.ExtensionEntitlement,
 			BuildEncryptionContext(companyId, installationId));
 		// The value is decrypted again and compared ordinally with the serialized envelope before
 		// anything is stored. A cache that could not be read back on the next start would

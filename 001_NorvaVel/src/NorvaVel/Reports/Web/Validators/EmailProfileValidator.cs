@@ -10,7 +10,7 @@ namespace NorvaVel.Reports.Web.Validators
     {
         public EmailProfileValidator()
         {
-            RuleFor(x => x.From)
+            RuleFor(x => x.FromEmail)
                 .NotNull()
                 .EmailAddress(EmailValidationMode.AspNetCoreCompatible);
 
@@ -40,7 +40,7 @@ namespace NorvaVel.Reports.Web.Validators
                 RuleFor(x => x.GraphClientSecret)
                     .NotEmpty()
                     .WithMessage("Client Secret is required for Microsoft Graph.");
-                RuleFor(x => x.From)
+                RuleFor(x => x.FromEmail)
                     .NotEmpty()
                     .WithMessage("Sender Mailbox is required for Microsoft Graph.");
             });
