@@ -19,7 +19,7 @@ namespace NorvaVel.Reports.Core.Models
         /// The host, connection and report names go into static properties, so every new instance
         /// overwrites them for all callers, and one built with no arguments sets them back to null.
         /// </summary>
-        public ReservedWords(string HostN = null, string Con = null, string rName = null)
+        public ReservedWords(string HostN = null, string connectionProfileName = null, string reportName = null)
         {
             // Each "[0-9]?" makes one digit optional, so a token can carry up to four or six
             // digits, or none. A token with no digits still matches here but later fails in
@@ -71,8 +71,8 @@ namespace NorvaVel.Reports.Core.Models
             };
 
             HostName = HostN;
-            ConName = Con;
-            ReportName = rName;
+            ConName = connectionProfileName;
+            ReportName = reportName;
 
         }
 

@@ -100,7 +100,7 @@ public class HomeController : BaseController
         if (title.found)
         {
             this.logger.LogApplication("ManagementController | SQL Injection detected. " + title.Message, "WebReports",
-                nameOperator: User?.FindFirstValue(ClaimTypes.NameIdentifier), eventID: EventIDEnum.SqlInjectionIgnored);
+                userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: (int)EventIDEnum.SqlInjectionIgnored);
         }
         apiQuery.PageTitle = title.value;
         TempData["ApiQueryData"] = JsonSerializer.Serialize(apiQuery);
@@ -112,7 +112,7 @@ public class HomeController : BaseController
         {
             if (item.RestrictList && apiQuery.ViewParameters.Any())
             {
-                    this.logger.LogApplication("HomeController | API URL detected restricted parameter and parameters were provided. This is not permitted. Please remove parameters from the API URL call, or remove restricted on the parameter " + item.Name.Replace("?","") + ".", "WebReports", eventID: EventIDEnum.RestrictedParameterProvided);
+                    this.logger.LogApplication("HomeController | API URL detected restricted parameter and parameters were provided. This is not permitted. Please remove parameters from the API URL call, or remove restricted on the parameter " + item.Name.Replace("?","") + ".", "WebReports", errorId: (int)EventIDEnum.RestrictedParameterProvided);
                     return RedirectToAction("PermissionDenied","Visualize");
             }
         }
@@ -260,12 +260,12 @@ public class HomeController : BaseController
                 if (result != null)
                 {
                     signInManager.SignInAsync(result, true).GetAwaiter().GetResult();
-                    logger.LogApplication($"{nameof(HomeController)} | User logged in:{usernameHeader}", "WebReports", eventID: EventIDEnum.SsoUserLoggedIn);
+                    logger.LogApplication($"{nameof(HomeController)} | User logged in:{usernameHeader}", "WebReports", errorId: (int)EventIDEnum.SsoUserLoggedIn);
                     return RedirectToAction("Index", "Reports");
                 }
                 else
                 {
-                    logger.LogApplication($"{nameof(HomeController)} | User does not exist:{usernameHeader}", "WebReports", "Error", eventID: EventIDEnum.SsoUserNotFound);
+                    logger.LogApplication($"{nameof(HomeController)} | User does not exist:{usernameHeader}", "WebReports", "Error", errorId: (int)EventIDEnum.SsoUserNotFound);
                     return RedirectToAction("PermissionDenied", "Home");
                 }
             }
@@ -290,14 +290,14 @@ public class HomeController : BaseController
                 var auth = Url.Action("OktaCallback", "Home");
                 var properties = signInManager.ConfigureExternalAuthenticationProperties("OpenIdConnect", auth,null);
               
-                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", eventID: EventIDEnum.ExternalLoginChallenge);
+                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", errorId: (int)EventIDEnum.ExternalLoginChallenge);
                 return new ChallengeResult("OpenIdConnect", properties);
             }
             if (!HttpContext.User.Identity.IsAuthenticated && authOptions.Value.IsCAIA)
             {
                 var auth = Url.Action("IDmeCallback", "Home");
                 var properties = signInManager.ConfigureExternalAuthenticationProperties(OAuthDefaults.DisplayName, auth, null);
-                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", eventID: EventIDEnum.ExternalLoginChallenge);
+                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", errorId: (int)EventIDEnum.ExternalLoginChallenge);
                 return new ChallengeResult(OAuthDefaults.DisplayName, properties);
             }
 
@@ -306,7 +306,7 @@ public class HomeController : BaseController
                 var auth = Url.Action("IDmeCallback", "Home");
                 var properties = signInManager.ConfigureExternalAuthenticationProperties(OAuthDefaults.DisplayName, auth, null);
      
-                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", eventID: EventIDEnum.ExternalLoginChallenge);
+                logger.LogApplication("HomeController | User logged in:" + HttpContext.User.Identity.Name, "WebReports", errorId: (int)EventIDEnum.ExternalLoginChallenge);
                 return new ChallengeResult(OAuthDefaults.DisplayName, properties);
             }
 
@@ -337,7 +337,7 @@ public class HomeController : BaseController
                     ModelState.AddModelError("Login", $"Your account has been locked out. " +
                         $"Please wait {authOptions.Value.LockoutTime} minutes before another try.");
 
-                    logger.LogApplication("HomeController | Account is locked out:" + model.UserName, "WebReports", eventID: EventIDEnum.AccountLockedOut);
+                    logger.LogApplication("HomeController | Account is locked out:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.AccountLockedOut);
                 }
 
                 if (authOptions.Value.MFAEnabled && result.Succeeded)
@@ -360,19 +360,19 @@ public class HomeController : BaseController
                     {
                         if (model.ReturnUrl.Contains("Visualize/Memory"))
                         {
-                            logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", eventID: EventIDEnum.UserLoggedInCompleted);
+                            logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.UserLoggedInCompleted);
                             return RedirectToAction("Completed", "Reports");
                         }
                         else
                         {
-                            logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", eventID: EventIDEnum.UserLoggedInReturnUrl);
+                            logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.UserLoggedInReturnUrl);
                             return Redirect(model.ReturnUrl);
 
                         }
                     }
                     else
                     {
-                        logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", eventID: EventIDEnum.UserLoggedIn);
+                        logger.LogApplication("HomeController | User logged in:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.UserLoggedIn);
                         return RedirectToAction("Index", "Reports");
                     }
                 }
@@ -380,13 +380,13 @@ public class HomeController : BaseController
                 if (!result.IsLockedOut)
                 {
                     ModelState.AddModelError("Login", "Login failed. Please verify your user name and password.");
-                    logger.LogApplication("HomeController | Login Failed:" + model.UserName, "WebReports", eventID: EventIDEnum.LoginFailed);
+                    logger.LogApplication("HomeController | Login Failed:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.LoginFailed);
                 }
             }
         }
         catch (Exception ex)
         {
-            logger.LogApplication("HomeController | Error logging in:" + ex.Message, "WebReports", eventID: EventIDEnum.LoginError);
+            logger.LogApplication("HomeController | Error logging in:" + ex.Message, "WebReports", errorId: (int)EventIDEnum.LoginError);
         }
         return View();
     }
@@ -457,7 +457,7 @@ public class HomeController : BaseController
                 if (user == null || userManager.IsLockedOutAsync(user).GetAwaiter().GetResult())
                 {
                     TempData["TempAuthenticationError"] = $"Your account has been locked out. Please wait {authOptions.Value.LockoutTime} minutes before another try.";
-                    logger.LogApplication("HomeController | MFA account is locked out:" + model.UserName, "WebReports", eventID: EventIDEnum.MfaFailed);
+                    logger.LogApplication("HomeController | MFA account is locked out:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.MfaFailed);
                     return RedirectToAction("Logout", "Home");
                 }
 
@@ -473,13 +473,13 @@ public class HomeController : BaseController
                     if (userManager.IsLockedOutAsync(user).GetAwaiter().GetResult())
                     {
                         TempData["TempAuthenticationError"] = $"Your account has been locked out. Please wait {authOptions.Value.LockoutTime} minutes before another try.";
-                        logger.LogApplication("HomeController | MFA account locked after failed authentication codes:" + model.UserName, "WebReports", eventID: EventIDEnum.MfaFailed);
+                        logger.LogApplication("HomeController | MFA account locked after failed authentication codes:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.MfaFailed);
                         return RedirectToAction("Logout", "Home");
                     }
 
 
                     ModelState.AddModelError("Authentication", "Invalid authentication code, please try again");
-                    logger.LogApplication("HomeController | Invalid authentication code:" + model.UserName, "WebReports", eventID: EventIDEnum.InvalidAuthenticationCode);
+                    logger.LogApplication("HomeController | Invalid authentication code:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.InvalidAuthenticationCode);
                     return View("LoginMFA", model);
                 }
 
@@ -501,14 +501,14 @@ public class HomeController : BaseController
                 if (autologin.IsLockedOut)
                 {
                     TempData["TempAuthenticationError"] = $"Your account has been locked out. Please wait {authOptions.Value.LockoutTime} minutes before another try.";
-                    logger.LogApplication("HomeController | MFA account locked after failed authentication codes:" + model.UserName, "WebReports", eventID: EventIDEnum.MfaFailed);
+                    logger.LogApplication("HomeController | MFA account locked after failed authentication codes:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.MfaFailed);
                     return RedirectToAction("Logout", "Home");
                 }
 
                 if (!autologin.Succeeded)
                 {
                     TempData["TempAuthenticationError"] = "We can't login you to application. Please verify login, password and authentication code.";
-                    logger.LogApplication("HomeController | Invalid authentication code/Password:" + model.UserName, "WebReports", eventID: EventIDEnum.MfaFailed);
+                    logger.LogApplication("HomeController | Invalid authentication code/Password:" + model.UserName, "WebReports", errorId: (int)EventIDEnum.MfaFailed);
                     return RedirectToAction("Logout", "Home");
                 }
 
@@ -531,7 +531,7 @@ public class HomeController : BaseController
         }
         catch (Exception ex)
         {
-            logger.LogApplication("HomeController | Login Failed:" + ex.Message, "WebReports", eventID: EventIDEnum.MfaLoginError);
+            logger.LogApplication("HomeController | Login Failed:" + ex.Message, "WebReports", errorId: (int)EventIDEnum.MfaLoginError);
             TempData["TempAuthenticationError"] = "We can't login you to application. Please verify login, password and authentication code.";
         }
 
@@ -542,7 +542,7 @@ public class HomeController : BaseController
     [Route("/Logout")]
     public async Task<IActionResult> Logout()
     {
-        logger.LogApplication("HomeController | User logged out. ", "WebReports", nameOperator: User?.FindFirstValue(ClaimTypes.NameIdentifier), eventID: EventIDEnum.UserLoggedOut);
+        logger.LogApplication("HomeController | User logged out. ", "WebReports", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: (int)EventIDEnum.UserLoggedOut);
 
         //Always delete auth cookie
 
@@ -635,7 +635,7 @@ public class HomeController : BaseController
                         var finalEmailText = emailText.Replace("[@PasswordResetLink]", resetLink);
 
                         emailSender.Send(user.Email, "WebReports - Password reset request ", finalEmailText);
-                        logger.LogApplication("HomeController | Password reset requested:" + model.Email, "WebReports",nameOperator: User?.FindFirstValue(ClaimTypes.NameIdentifier), eventID: EventIDEnum.PasswordResetRequested);
+                        logger.LogApplication("HomeController | Password reset requested:" + model.Email, "WebReports",userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: (int)EventIDEnum.PasswordResetRequested);
 
                     }
                 }).ConfigureAwait(false);
@@ -718,7 +718,7 @@ public class HomeController : BaseController
                 model.Token = model.Hash = null;
                 model.Password = model.RePassword = null;
 
-                logger.LogApplication("HomeController | Password reset:" + model.Email, "Background", nameOperator: User?.FindFirstValue(ClaimTypes.NameIdentifier), eventID: EventIDEnum.PasswordReset);
+                logger.LogApplication("HomeController | Password reset:" + model.Email, "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: (int)EventIDEnum.PasswordReset);
             }
         }
         catch (Exception ex)

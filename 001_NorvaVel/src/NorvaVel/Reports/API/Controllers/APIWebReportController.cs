@@ -3,6 +3,7 @@ using NorvaVel.Reports.Core.LocalModels;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.API;
 using NorvaVel.Reports.Core.Models.DataService;
+using Parameter = NorvaVel.Reports.Core.Models.Parameter;
 using NorvaVel.Reports.Core.Models.DefineFields;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
@@ -28,7 +29,7 @@ namespace NorvaVel.Reports.API.Controllers
     [ServiceFilter(typeof(ApiKeyPermissionFilter))]
     [Route("extapi/[controller]")]
     [ApiController]
-    [Authorize(Roles = AppUserRoles.ApiKey)]
+    [Authorize(Roles = Services.WebReportsKeys.Roles.API_KEY)]
     public class APIWebReportController : ControllerBase
     {
         #region constructor
@@ -71,7 +72,7 @@ namespace NorvaVel.Reports.API.Controllers
             this.roleManager = roleManager;
             this.seedData = seedData;
             this.registrationTenantsService = registrationTenantsService;
-            this.backgroundTaskQueue = taskQueueFactory.GetTaskQueue(Models.QueueDefaultName.BackgroundTaskQueue);
+            this.backgroundTaskQueue = taskQueueFactory.GetTaskQueue(Services.WebReportsKeys.TaskQueueTypes.BackgroundTaskQueue);
             this.windowsAuthenticationService = windowsAuthenticationService;
             this.cache = cache;
             this.logService = logService;
@@ -151,7 +152,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
 
             var taskQueueFactory = HttpContext.RequestServices.GetRequiredService<ITaskQueueFactory>();
-            var taskQueue = taskQueueFactory.GetTaskQueue(Models.QueueDefaultName.QueueDownloadTaskQueue);
+            var taskQueue = taskQueueFactory.GetTaskQueue(Services.WebReportsKeys.TaskQueueTypes.QueueDownloadTaskQueue);
 
             var assignmentLocal = assignment;
             var exportTypeLocal = aPIQueue.ExportType;
@@ -184,7 +185,7 @@ namespace NorvaVel.Reports.API.Controllers
                                 $"for Role:{assignmentLocal.Role} " +
                                 $"Connection: {assignmentLocal.ConnectionName} " +
                                 $"View:{assignmentLocal.Name} " +
-                                $"Initiated by:{userID?.UserName}.", Models.ApplicationNames.EXECUTIONS, LogLevels.Information, userID?.Id);
+                                $"Initiated by:{userID?.UserName}.", Models.ApplicationNames.EXECUTIONS, LogErrorType.Info, userID?.Id);
                             queueMetadata.SetResultDataBytes(dataStorageService.SaveForDownload(assignmentLocal.Name, assignmentLocal.Id, parametersLocal!, exportTypeLocal, userIdString, assignmentLocal.RoleId));
                         }
                         else
@@ -193,14 +194,14 @@ namespace NorvaVel.Reports.API.Controllers
                                         $"Download for user " +
                                         $"Initiated by:{userID?.UserName} " +
                                         $"Connection: {assignmentLocal.ConnectionName} " +
-                                        $"View:{assignmentLocal.Name}.", Models.ApplicationNames.EXECUTIONS, LogLevels.Information, userID?.Id);
+                                        $"View:{assignmentLocal.Name}.", Models.ApplicationNames.EXECUTIONS, LogErrorType.Info, userID?.Id);
                             queueMetadata.SetResultDataBytes(dataStorageService.SaveForDownload(assignmentLocal.Name, assignmentLocal.Id, parametersLocal!, exportTypeLocal, userIdString, null));
                         }
                     }
                     catch (Exception ex)
                     {
                         queueMetadata.MarkExecutionFailed();
-                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = Models.ErrorTypeTemplates.Error });
+                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = LogErrorType.Error });
                     }
                     return new ValueTask();
                 }, queueMetadata).GetAwaiter().GetResult();
@@ -221,7 +222,7 @@ namespace NorvaVel.Reports.API.Controllers
                                 $"for Role:{assignmentLocal.Role} " +
                                 $"Connection: {assignmentLocal.ConnectionName} " +
                                 $"View:{assignmentLocal.Name} " +
-                                $"Initiated by:{userID?.UserName}.", Models.ApplicationNames.EXECUTIONS, LogLevels.Information, userID?.Id);
+                                $"Initiated by:{userID?.UserName}.", Models.ApplicationNames.EXECUTIONS, LogErrorType.Info, userID?.Id);
                             queueMetadata.SetResultDataBytes(dataStorageService.Save(assignmentLocal.Name, assignmentLocal.Id, parametersLocal!, userIdString, assignmentLocal.RoleId));
                         }
                         else
@@ -230,14 +231,14 @@ namespace NorvaVel.Reports.API.Controllers
                                         $"Queue for user " +
                                         $"Initiated by:{userID?.UserName} " +
                                         $"Connection: {assignmentLocal.ConnectionName} " +
-                                        $"View:{assignmentLocal.Name}.", Models.ApplicationNames.EXECUTIONS, LogLevels.Information, userID?.Id);
+                                        $"View:{assignmentLocal.Name}.", Models.ApplicationNames.EXECUTIONS, LogErrorType.Info, userID?.Id);
                             queueMetadata.SetResultDataBytes(dataStorageService.Save(assignmentLocal.Name, assignmentLocal.Id, parametersLocal!, userIdString, null));
                         }
                     }
                     catch (Exception ex)
                     {
                         queueMetadata.MarkExecutionFailed();
-                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = Models.ErrorTypeTemplates.Error });
+                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = LogErrorType.Error });
                     }
                     return new ValueTask();
                 }, queueMetadata).GetAwaiter().GetResult();
@@ -285,7 +286,7 @@ namespace NorvaVel.Reports.API.Controllers
 
             logger.LogApplication($"{Models.ApplicationNames.API_CONTROLLER} | {SystemMessages.RETRIVINGCOMPLETEDREPORTS}", Models.ApplicationNames.WEBREPORTS, null, user.Result.Id.ToString());
 
-            var data = dataStoragesService.GetDataStoragesAsync(user.Result.Id.ToString()).GetAwaiter().GetResult().Where(a => a.ReportType != ExecutionEnum.InMemory.ToString()).ToList();
+            var data = dataStoragesService.GetDataStoragesAsync(user.Result.Id.ToString()).GetAwaiter().GetResult().Where(a => a.ReportType != Services.WebReportsKeys.ReportType.IN_MEMORY.ToString()).ToList();
             data = EncodedOutput(data, false, user.Id.ToString());
 
             foreach (var item in data)
@@ -460,7 +461,7 @@ namespace NorvaVel.Reports.API.Controllers
                 }
                 catch (Exception ex)
                 {
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Error adding defined field: {udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Error adding defined field: {udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 }
             }
             return "Success";
@@ -490,12 +491,12 @@ namespace NorvaVel.Reports.API.Controllers
                     }
                     else
                     {
-                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.CannotFindUDF} {udf.Name}", Models.ApplicationNames.WEBREPORTS, Models.LogLevelTemplates.Warning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.CannotFindUDF} {udf.Name}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     }
                 }
                 catch (Exception ex)
                 {
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUDF}{udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUDF}{udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     return $"Error deleting defined Field:{udf.Name}: {ex.Message}";
                 }
             }
@@ -531,7 +532,7 @@ namespace NorvaVel.Reports.API.Controllers
                 }
                 catch (Exception ex)
                 {
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorUpdatingDefinedField}{udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorUpdatingDefinedField}{udf.Name}: {ex.Message}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     return "Error updating defined field: " + udf.Name + ": " + ex.Message;
                 }
             }
@@ -607,7 +608,7 @@ namespace NorvaVel.Reports.API.Controllers
                 if (!status.Succeeded)
                 {
                     error = true;
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.ErrorUpdatingUserDefinedFieldDetails} {requestedUser.UserName} - {status.Message}", Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.ErrorUpdatingUserDefinedFieldDetails} {requestedUser.UserName} - {status.Message}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 }
             }
             logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {SystemMessages.FinishedUpdatingUserDefineFields}", Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
@@ -668,10 +669,10 @@ namespace NorvaVel.Reports.API.Controllers
                 if (!status.Succeeded)
                 {
                     error = true;
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.ErrorRemovingUserDefinedFields}{requestedUser.UserName} - {status.Message}", Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.ErrorRemovingUserDefinedFields}{requestedUser.UserName} - {status.Message}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 }
                 var appendSuccessRemoveMessage = "Removed user defined field(s): " + requestedUser.UserName;
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | " + appendSuccessRemoveMessage, Models.ApplicationNames.WEBREPORTS, LogLevels.Information, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | " + appendSuccessRemoveMessage, Models.ApplicationNames.WEBREPORTS, LogErrorType.Info, User?.FindFirstValue(ClaimTypes.NameIdentifier));
 
             }
             logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {SystemMessages.FinishedUpdatingUserDefineFields}", Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
@@ -736,7 +737,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Models.LoggingTemplates.ERRORRETRIEVEDATASOURCE}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Models.LoggingTemplates.ERRORRETRIEVEDATASOURCE}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
             }
             return new List<string>();
         }
@@ -762,7 +763,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Models.LoggingTemplates.ERRORRETRIEVEROLES}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Models.LoggingTemplates.ERRORRETRIEVEROLES}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
             }
             return new List<string>();
         }
@@ -866,10 +867,10 @@ namespace NorvaVel.Reports.API.Controllers
                     {
                         if (item.Roles == null)
                         {
-                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendNoRoles}" + item.UserName, Models.ApplicationNames.WEBREPORTS, Models.LogLevelTemplates.Warning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendNoRoles}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                             return "No Roles";
                         }
-                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, Models.LogLevelTemplates.Warning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                         return "User Not Found";
                     }
                 }
@@ -910,10 +911,10 @@ namespace NorvaVel.Reports.API.Controllers
                     {
                         if (item.Roles == null)
                         {
-                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendNoRoles}" + item.UserName, Models.ApplicationNames.WEBREPORTS, Models.LogLevelTemplates.Warning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendNoRoles}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                             return "No Roles";
                         }
-                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, Models.LogLevelTemplates.Warning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                         return "User Not Found";
                     }
                 }
@@ -1035,7 +1036,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUser}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUser}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Error";
             }
             return "Success";
@@ -1073,7 +1074,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorReturningReportAssignment}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorReturningReportAssignment}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return new List<ReportAssignment>();
             }
         }
@@ -1095,7 +1096,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingReportAssignments}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingReportAssignments}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Error";
             }
         }
@@ -1142,7 +1143,7 @@ namespace NorvaVel.Reports.API.Controllers
                     var result = availableReports.AddReportAssignment(reportItem).GetAwaiter().GetResult();
                     if (!result.Succeeded)
                     {
-                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Error adding New Report Assignment: " + reportItem.Name, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Error adding New Report Assignment: " + reportItem.Name, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     }
                     else
                     {
@@ -1154,7 +1155,7 @@ namespace NorvaVel.Reports.API.Controllers
             catch (Exception ex)
             {
 
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorAddingReportAssignment}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorAddingReportAssignment}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return ex.Message;
             }
 
@@ -1193,7 +1194,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             catch (Exception ex)
             {
-                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorUpdatingReportAssignments}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorUpdatingReportAssignments}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return ex.Message;
             }
         }
@@ -1221,7 +1222,7 @@ namespace NorvaVel.Reports.API.Controllers
                         var viewRoles = dbContext.AspNetViewRoles.AsQueryable().Where(d => d.ViewId == report.ViewId).ToList();
                         if (viewRoles.Any())
                             dbContext.AspNetViewRoles.RemoveRange(viewRoles);
-                        var key = Models.CacheKeyName.PARAMETERS + report.Name;
+                        var key = Services.WebReportsKeys.Cache.PARAMTERS + report.Name;
                         if (cache.Get(key) is List<Parameter> existParameters)
                             cache.Remove(key);
 
@@ -1232,7 +1233,7 @@ namespace NorvaVel.Reports.API.Controllers
                 }
                 catch (Exception ex)
                 {
-                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingReports}" + ex.Message, Models.ApplicationNames.WEBREPORTS, Models.ErrorTypeTemplates.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingReports}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 }
             }
             return "Success";

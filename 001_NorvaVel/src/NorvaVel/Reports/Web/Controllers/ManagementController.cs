@@ -445,7 +445,7 @@ public class ManagementController : BaseController
             {
                 var profile  = GetProfile();
                 profile.message = "Your email has been updated";
-                logger.LogApplication("ManagementController | Profile Updated:" + model.Name, LogEnums.LOG_APPLICATION_BACKGROUND);
+                logger.LogApplication("ManagementController | Profile Updated:" + model.Name, LogApplicationType.Background);
 
                 return View("Profile", profile);
             }
@@ -489,7 +489,7 @@ public class ManagementController : BaseController
             {
                 managementService.AssignUsersToRole(roleId, usersids).GetAwaiter().GetResult();
                 logger.LogApplication($"ManagementController | Assigned users ({selectedUsersIds ?? string.Empty}) to the role:{roleId}",
-                    LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    LogApplicationType.WebReports);
             }
             return Ok();
         }
@@ -497,8 +497,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (AssignUsersToRole): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error
             });
             return BadRequest(e.Message);
         }
@@ -589,8 +589,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (AssignDomainUsers): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error
             });
             return BadRequest(e.Message);
         }
@@ -643,11 +643,11 @@ public class ManagementController : BaseController
         var result = await managementService.CreateRoleAsync(model.Value);
         if (result.Succeeded)
         {
-            logger.LogApplication("ManagementController | Added New Role: " + model.Value, LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication("ManagementController | Added New Role: " + model.Value, LogApplicationType.WebReports);
             return Ok();
         }
 
-        logger.LogApplication("ManagementController | Error Adding Role: " + result.Message, LogEnums.LOG_APPLICATION_WEB_REPORTS, LogEnums.LOG_ERROR_TYPE_ERROR);
+        logger.LogApplication("ManagementController | Error Adding Role: " + result.Message, LogApplicationType.WebReports, LogErrorType.Error);
         return BadRequest(result.Message);
     }
 
@@ -665,10 +665,10 @@ public class ManagementController : BaseController
         var result = await managementService.DeleteRoleAsync(key);
         if (result.Succeeded)
         {
-            logger.LogApplication("ManagementController | Deleted Role: " + role.Name, LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication("ManagementController | Deleted Role: " + role.Name, LogApplicationType.WebReports);
             return Ok();
         }
-        logger.LogApplication("ManagementController | Error Deleting Role: " + result.Message, LogEnums.LOG_APPLICATION_WEB_REPORTS, LogEnums.LOG_ERROR_TYPE_ERROR);
+        logger.LogApplication("ManagementController | Error Deleting Role: " + result.Message, LogApplicationType.WebReports, LogErrorType.Error);
         return BadRequest(result.Message);
     }
 
@@ -784,7 +784,7 @@ public class ManagementController : BaseController
                 var sqlInjection = item.Value.ClearSQLInjection();
                 if (sqlInjection.found)
                 {
-                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {sqlInjection.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {sqlInjection.Message}", LogApplicationType.WebReports);
                 }
 
                 item.Value = sqlInjection.value;
@@ -798,7 +798,7 @@ public class ManagementController : BaseController
         {
             ModelState.AddModelError("Email", "User email domain is not valid, check tenants license validation.");
             Response.StatusCode = 422;
-            logger.LogApplication($"{LoggerNames.ManagementController} | Error updating user: {user.Email}, User email domain is not valid, check tenants license validation.", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | Error updating user: {user.Email}, User email domain is not valid, check tenants license validation.", LogApplicationType.WebReports);
             return PartialView("Partials/_UserUpdate", model);
         }
         else
@@ -808,12 +808,12 @@ public class ManagementController : BaseController
             {
                 ModelState.AddErrorsMessages(result);
                 Response.StatusCode = 422;
-                logger.LogApplication($"{LoggerNames.ManagementController} | Error updating user: {userInfo.UserName}, {result.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | Error updating user: {userInfo.UserName}, {result.Message}", LogApplicationType.WebReports);
                 return PartialView("Partials/_UserUpdate", model);
             }
         }
 
-        logger.LogApplication($"{LoggerNames.ManagementController} | Updated user: {userInfo.UserName}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+        logger.LogApplication($"{LoggerNames.ManagementController} | Updated user: {userInfo.UserName}", LogApplicationType.WebReports);
         // The user is reloaded after the update so the returned row reflects stored roles and
         // confirmation state.
         var updatedUserInfo = await userManager.FindByIdAsync(user.CurrentId);
@@ -854,7 +854,7 @@ public class ManagementController : BaseController
             IdentityUser? user = await userManager.FindByIdAsync(userId);
             if (user is not null)
             {
-                logger.LogApplication("ManagementController | Reset MFA: " + user.UserName, LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication("ManagementController | Reset MFA: " + user.UserName, LogApplicationType.WebReports);
                 // Two-factor is turned off and the authenticator key removed, so the user must set
                 // up a new authenticator next time.
                 await userManager.SetTwoFactorEnabledAsync(user, false);
@@ -926,7 +926,7 @@ public class ManagementController : BaseController
 
         logger.LogApplication(
             $"{LoggerNames.ManagementController} | Admin unlocked user: {user.UserName}",
-            LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            LogApplicationType.WebReports);
 
         return Ok();
     }
@@ -982,12 +982,12 @@ public class ManagementController : BaseController
             else
             {
                 var newUser = userManager.FindByIdAsync(newUserId).GetAwaiter().GetResult();
-                logger.LogApplication($@"{LoggerNames.ManagementController} | Re-assigning schedules to new user before deleting user: {currentUser.UserName}. Newly assigned user:{newUser.UserName}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($@"{LoggerNames.ManagementController} | Re-assigning schedules to new user before deleting user: {currentUser.UserName}. Newly assigned user:{newUser.UserName}", LogApplicationType.WebReports);
                 reportSchedulesService.ReassignScheduledReports(userId, newUserId);
             }
         }
 
-        logger.LogApplication($"{LoggerNames.ManagementController} | Deleting User: {currentUser.UserName}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+        logger.LogApplication($"{LoggerNames.ManagementController} | Deleting User: {currentUser.UserName}", LogApplicationType.WebReports);
 
         Result result = managementService.DeleteUserAsync(userId).GetAwaiter().GetResult();
         return Ok();
@@ -1022,7 +1022,7 @@ public class ManagementController : BaseController
         var result = validator.Validate(model);
         result.AddToModelState(ModelState, null);
 
-        logger.LogApplication($"SettingsController | User Password Updated", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+        logger.LogApplication($"SettingsController | User Password Updated", LogApplicationType.WebReports);
 
         if (!ModelState.IsValid)
         {
@@ -1081,7 +1081,7 @@ public class ManagementController : BaseController
                 var sqlInjection = item.Value.ClearSQLInjection();
                 if (sqlInjection.found)
                 {
-                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {sqlInjection.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {sqlInjection.Message}", LogApplicationType.WebReports);
                 }
 
                 item.Value = sqlInjection.value;
@@ -1093,7 +1093,7 @@ public class ManagementController : BaseController
         var isEmailDomainValid = registrationTenantsService.CheckIfEmailDomainIsValid(email);
         if (!isEmailDomainValid)
         {
-            logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {model.Name}, User email domain is not valid, check tenants license validation.", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {model.Name}, User email domain is not valid, check tenants license validation.", LogApplicationType.WebReports);
             return BadRequest("User email domain is not valid, check tenants license validation.");
         }
         else
@@ -1102,12 +1102,12 @@ public class ManagementController : BaseController
             var result = await managementService.CreateUserAsync(model);
             if (result.Succeeded)
             {
-                logger.LogApplication($"{LoggerNames.ManagementController} | Created user: {model.Name}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | Created user: {model.Name}", LogApplicationType.WebReports);
                 return Ok();
             }
 
             logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {model.Name}, {result.Message}",
-                LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                LogApplicationType.WebReports);
 
             return BadRequest(result.Message);
         }
@@ -1139,7 +1139,7 @@ public class ManagementController : BaseController
         var isEmailDomainValid = registrationTenantsService.CheckIfEmailDomainIsValid(email);
         if (!isEmailDomainValid)
         {
-            logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {model.Name}, User email domain is not valid, check tenants license validation.", LogEnums.LOG_APPLICATION_WEB_REPORTS, LogEnums.LOG_ERROR_TYPE_ERROR);
+            logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {model.Name}, User email domain is not valid, check tenants license validation.", LogApplicationType.WebReports, LogErrorType.Error);
             return BadRequest("User email domain is not valid, check tenants license validation.");
         }
         else
@@ -1237,7 +1237,7 @@ public class ManagementController : BaseController
                     var emailDomainValid = registrationTenantsService.CheckIfEmailDomainIsValid(item.Value);
                     if (!emailDomainValid)
                     {
-                        logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {item.Value}, User email domain is not valid, check tenants license validation.", LogEnums.LOG_APPLICATION_WEB_REPORTS, LogEnums.LOG_ERROR_TYPE_ERROR);
+                        logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {item.Value}, User email domain is not valid, check tenants license validation.", LogApplicationType.WebReports, LogErrorType.Error);
                         ModelState.AddModelError("Emails", "User email domain is not valid, check tenants license validation.");
 
                         // Only the first invalid domain is reported; the loop stops after adding
@@ -1254,7 +1254,7 @@ public class ManagementController : BaseController
 
                     if (existingIdentityUser is not null)
                     {
-                        logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {inviteEmail.Value}, User email is already assigned to existing profile.", LogEnums.LOG_APPLICATION_WEB_REPORTS, LogEnums.LOG_ERROR_TYPE_ERROR);
+                        logger.LogApplication($"{LoggerNames.ManagementController} | Error creating user: {inviteEmail.Value}, User email is already assigned to existing profile.", LogApplicationType.WebReports, LogErrorType.Error);
                         ModelState.AddModelError("Emails", "User email (" + inviteEmail.Value + ") is already assigned to existing profile. Please remove it from invitation list.");
                         // Only the first already-registered email is reported, so the admin may
                         // need to resubmit several times when more than one address clashes.
@@ -1298,7 +1298,7 @@ public class ManagementController : BaseController
                     {
                         logger.LogApplication(
                             $"{LoggerNames.ManagementController} | Invite email queued for user: {invitedEmail}, roles: {selectedRoles}, connections: {selectedConnections}",
-                            LogEnums.LOG_APPLICATION_BACKGROUND,
+                            LogApplicationType.Background,
                             userId: inviterUserId);
 
                         // Sending runs on the background queue with its own service scope; the
@@ -1342,15 +1342,15 @@ public class ManagementController : BaseController
                                     {
                                         logger.LogApplication(
                                             $"{LoggerNames.ManagementController} | Invite email sent to user: {u.Email}",
-                                            LogEnums.LOG_APPLICATION_BACKGROUND,
+                                            LogApplicationType.Background,
                                             userId: inviterUserId);
                                     }
                                     else
                                     {
                                         logger.LogApplication(
                                             $"{LoggerNames.ManagementController} | Invite email failed for user: {invitedEmail}",
-                                            LogEnums.LOG_APPLICATION_BACKGROUND,
-                                            LogEnums.LOG_ERROR_TYPE_ERROR,
+                                            LogApplicationType.Background,
+                                            LogErrorType.Error,
                                             userId: inviterUserId);
                                     }
                                 }
@@ -1358,8 +1358,8 @@ public class ManagementController : BaseController
                                 {
                                     logger.LogApplication(
                                         $"{LoggerNames.ManagementController} | Invite email failed for user: {invitedEmail}. Error: {ex.Message}",
-                                        LogEnums.LOG_APPLICATION_BACKGROUND,
-                                        LogEnums.LOG_ERROR_TYPE_ERROR,
+                                        LogApplicationType.Background,
+                                        LogErrorType.Error,
                                         userId: inviterUserId);
                                 }
                             }
@@ -1395,8 +1395,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (InviteUsers): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error
             });
             ModelState.AddModelError("Error", e.Message);
             Response.StatusCode = 422;
@@ -1477,8 +1477,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(
                 $"{LoggerNames.ManagementController} | Error adding Report Assignment: {reportNamesForLog}",
-                LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                LogEnums.LOG_ERROR_TYPE_ERROR);
+                LogApplicationType.WebReports,
+                LogErrorType.Error);
 
             ModelState.AddErrorsMessages(result);
             Response.StatusCode = 422;
@@ -1488,7 +1488,7 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(
                 $"{LoggerNames.ManagementController} | Added New Report Assignment: {reportNamesForLog}",
-                LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                LogApplicationType.WebReports);
         }
 
         return Ok();
@@ -1807,7 +1807,7 @@ public class ManagementController : BaseController
                 var reportItem = availableReports.GetReportAssignments(id);
                 logger.LogApplication(
                     $"{LoggerNames.ManagementController} | Deleting report assignment: ID:{id}, Name: {reportItem.Name}, Role: {reportItem.Role}, Connection: {reportItem.ConnectionName}.",
-                    LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    LogApplicationType.WebReports);
             }
 
             var result = availableReports.DeleteReportsAssignments(items).GetAwaiter().GetResult();
@@ -1857,7 +1857,7 @@ public class ManagementController : BaseController
         if (!string.IsNullOrEmpty(key))
         {
             var report = availableReports.GetReportInfo(key);
-            logger.LogApplication($"{LoggerNames.ManagementController} | Deleting report: " + report + ".", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | Deleting report: " + report + ".", LogApplicationType.WebReports);
             // Schedules for the report are removed first, and only when the caller asks.
             if (deleteSchedules)
             {
@@ -1885,13 +1885,13 @@ public class ManagementController : BaseController
         {
             var report = availableReports.GetReportInfo(key);
             logger.LogApplication($"{LoggerNames.ManagementController} | Updating report: {report}.",
-                LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                LogApplicationType.WebReports);
             // The route key wins over any view id in the posted values.
             newValue.ViewId = key;
             availableReports.UpdateReportsManagement(newValue);
             report = availableReports.GetReportInfo(key);
             logger.LogApplication($"{LoggerNames.ManagementController} | Updated report to: {report}.",
-                LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                LogApplicationType.WebReports);
         }
 
         return Ok();
@@ -1919,8 +1919,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (Maintenance): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error
             });
             return BadRequest(e.Message);
         }
@@ -1945,7 +1945,7 @@ public class ManagementController : BaseController
                 showDatabaseStats = false;
             viewModel = (databaseStats, tr, databaseMaintenance.MaintenanceOptions.NotificationThreshold, statusMessage, showDatabaseStats);
 
-            logger.LogApplication($"{LoggerNames.ManagementController} | DB shrink competed", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | DB shrink competed", LogApplicationType.WebReports);
 
             return View("Maintenance", viewModel);
         }
@@ -1953,8 +1953,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (MaintenanceShrink): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error
             });
             ModelState.AddModelError("Error", e.Message);
             return View("Maintenance", viewModel);
@@ -1976,8 +1976,8 @@ public class ManagementController : BaseController
         {
             logger.LogApplication(e, $"Error (StartWebReportsImport): {LoggerNames.ManagementController} | {e.Message}", new LogAction
             {
-                ApplicationType = LogEnums.LOG_APPLICATION_WEB_REPORTS,
-                ErrorType = LogEnums.LOG_ERROR_TYPE_ERROR,
+                ApplicationType = LogApplicationType.WebReports,
+                ErrorType = LogErrorType.Error,
                 ErrorId = 434,
                 UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier)
             });
@@ -2037,7 +2037,7 @@ public class ManagementController : BaseController
                 var name = newValue.Name.ClearSQLInjection();
                 if (name.found)
                 {
-                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {name.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {name.Message}", LogApplicationType.WebReports);
                 }
 
                 newValue.Name = name.value;
@@ -2045,7 +2045,7 @@ public class ManagementController : BaseController
                 var queryIdentifier = newValue.QueryIdentifier.ClearSQLInjection();
                 if (queryIdentifier.found)
                 {
-                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {queryIdentifier.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {queryIdentifier.Message}", LogApplicationType.WebReports);
                 }
 
                 // Question marks are also removed from the query identifier after cleaning.
@@ -2054,13 +2054,13 @@ public class ManagementController : BaseController
                 var description = newValue.Description.ClearSQLInjection();
                 if (description.found)
                 {
-                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected.  {description.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                    logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected.  {description.Message}", LogApplicationType.WebReports);
                 }
 
                 newValue.Description = description.value;
 
                 definedFieldService.AddDefineField(newValue.Name, newValue.QueryIdentifier, newValue.Description);
-                logger.LogApplication($"{LoggerNames.ManagementController} | Added defined field: " + newValue.Name, LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | Added defined field: " + newValue.Name, LogApplicationType.WebReports);
             }
 
             return Ok();
@@ -2092,7 +2092,7 @@ public class ManagementController : BaseController
         if (key > 0)
         {
             definedFieldService.Delete(key);
-            logger.LogApplication($"{LoggerNames.ManagementController} | deleted defined field: {key}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | deleted defined field: {key}", LogApplicationType.WebReports);
         }
     }
 
@@ -2116,7 +2116,7 @@ public class ManagementController : BaseController
             var name = newValue.Name.ClearSQLInjection();
             if (name.found)
             {
-                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {name.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {name.Message}", LogApplicationType.WebReports);
             }
 
             newValue.Name = name.value;
@@ -2124,7 +2124,7 @@ public class ManagementController : BaseController
             var queryIdentifier = newValue.QueryIdentifier.ClearSQLInjection();
             if (queryIdentifier.found)
             {
-                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {queryIdentifier.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {queryIdentifier.Message}", LogApplicationType.WebReports);
             }
 
             newValue.QueryIdentifier = queryIdentifier.value.Replace("?", string.Empty);
@@ -2132,13 +2132,13 @@ public class ManagementController : BaseController
             var description = newValue.Description.ClearSQLInjection();
             if (description.found)
             {
-                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {description.Message}", LogEnums.LOG_APPLICATION_WEB_REPORTS);
+                logger.LogApplication($"{LoggerNames.ManagementController} | SQL Injection detected. {description.Message}", LogApplicationType.WebReports);
             }
 
             newValue.Description = description.value;
 
             definedFieldService.UpdateDefineField(newValue.Id, newValue.Name, newValue.QueryIdentifier, newValue.Description);
-            logger.LogApplication($"{LoggerNames.ManagementController} | Updated defined field: " + newValue.Name, LogEnums.LOG_APPLICATION_WEB_REPORTS);
+            logger.LogApplication($"{LoggerNames.ManagementController} | Updated defined field: " + newValue.Name, LogApplicationType.WebReports);
 
             return Ok();
         }

@@ -369,9 +369,9 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     logger.LogApplication("ParametersController | Executing Queued Report: " + report.Name, "Executions",
                         errorType: null,
-                        UserId: userId,
-                        ConnectionProfileId: 0,
-                        ViewId: report.Name,
+                        userId: userId,
+                        connID: 0,
+                        viewId: report.Name,
                         errorId: (int)ErrorCodes.EInLogger.QueuedReportExecuted);
 
                     if (isAdminOrRoleAdmin && !string.IsNullOrEmpty(report.RoleId))
@@ -383,8 +383,8 @@ namespace NorvaVel.Reports.Web.Controllers
                             "Executions",
                             "Info",
                             userId,
-                            ConnectionProfileId: 0,
-                            ViewId: null,
+                            connID: 0,
+                            viewId: null,
                             errorId: (int)ErrorCodes.EInLogger.QueueRoleInitiated);
                         queueMetadata.SetResultDataBytes(dataStoragesService.Save(report.Name, report.Id, parametersValues, userId, report.RoleId));
                     }
@@ -494,8 +494,8 @@ namespace NorvaVel.Reports.Web.Controllers
                                 "WebReports",
                                 null,
                                 User?.FindFirstValue(ClaimTypes.NameIdentifier),
-                                ConnectionProfileId: 0,
-                                ViewId: null,
+                                connID: 0,
+                                viewId: null,
                                 errorId: (int)ErrorCodes.EInLogger.ReportSQLInjectionDetected);
                             return true;
                         }
@@ -511,8 +511,8 @@ namespace NorvaVel.Reports.Web.Controllers
                             "WebReports",
                             null,
                             User?.FindFirstValue(ClaimTypes.NameIdentifier),
-                            ConnectionProfileId: 0,
-                            ViewId: null,
+                            connID: 0,
+                            viewId: null,
                             errorId: (int)ErrorCodes.EInLogger.ParameterSQLInjectionDetected);
                         return true;
                     }
@@ -580,9 +580,9 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     logger.LogApplication("ParametersController | Executing View For Download: " + Path.GetFileNameWithoutExtension(report.Name), "Executions",
                         errorType: null,
-                        UserId: userId,
-                        ConnectionProfileId: 0,
-                        ViewId: report.Id,
+                        userId: userId,
+                        connID: 0,
+                        viewId: report.Id,
                         errorId: (int)ErrorCodes.EInLogger.AllActions);
                     if (isAdminOrRoleAdmin && !String.IsNullOrEmpty(report.RoleId))
                     {
@@ -593,8 +593,8 @@ namespace NorvaVel.Reports.Web.Controllers
                             "Executions",
                             "Info",
                             userId,
-                            ConnectionProfileId: 0,
-                            ViewId: null,
+                            connID: 0,
+                            viewId: null,
                             errorId: (int)ErrorCodes.EInLogger.DownloadUserRoleInitiated);
                         queueMetadata.SetResultDataBytes(dataStoragesService.SaveForDownload(report.Name, report.Id, parametersValues, downloadType, userId, report.RoleId));
 
@@ -696,9 +696,9 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     logger.LogApplication("ParametersController | Executing View For Download: " + Path.GetFileNameWithoutExtension(reportLocal.Name), "Executions",
                         errorType: null,
-                        UserId: userIdLocal,
-                        ConnectionProfileId: 0,
-                        ViewId: reportLocal.Id,
+                        userId: userIdLocal,
+                        connID: 0,
+                        viewId: reportLocal.Id,
                         errorId: (int)ErrorCodes.EInLogger.AllActions);
 
                     queueMetadata.SetResultDataBytes(dataStoragesService.SaveForDownload(reportLocal.Name, reportLocal.Id, parametersValuesLocal, downloadTypeLocal, userIdLocal));
@@ -856,9 +856,9 @@ namespace NorvaVel.Reports.Web.Controllers
                 parametersValues = parametersService.UpdateParametersDefaultQueryValues(parametersValues);
                 logger.LogApplication("ParametersController | Executing View in memory: " + report.Name, "Executions",
                  errorType: null,
-                 UserId: userId,
-                 ConnectionProfileId: Convert.ToInt32(reportQuery.ConnectionId),
-                 ViewId: report.ViewId,
+                 userId: userId,
+                 connID: Convert.ToInt32(reportQuery.ConnectionId),
+                 viewId: report.ViewId,
                  errorId: (int)ErrorCodes.EInLogger.ReportExecutedInMemory);
 
                 var saveId = dataStoragesService.SaveToMemory(report.Name, report.Id, parametersValues, userId);
@@ -909,9 +909,9 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     logger.LogApplication("Variable Filter Check Name: " + cleanedName, "Executions",
                         errorType: null,
-                        UserId: null,
-                        ConnectionProfileId: 0,
-                        ViewId: null,
+                        userId: null,
+                        connID: 0,
+                        viewId: null,
                         errorId: (int)ErrorCodes.EInLogger.VariableFilterCheck);
                     if (connectedParameters.Any())
                     {
@@ -990,9 +990,9 @@ namespace NorvaVel.Reports.Web.Controllers
 
                 logger.LogApplication("ParametersController | ByParameterCheck Name: " + currentTriggerParamter.Name, "Executions",
                     errorType: null,
-                    UserId: null,
-                    ConnectionProfileId: 0,
-                    ViewId: null,
+                    userId: null,
+                    connID: 0,
+                    viewId: null,
                     errorId: (int)ErrorCodes.EInLogger.ByParameterCheck);
 
                 List<ParameterViewModel> enabledParameter = new List<ParameterViewModel>();
@@ -1109,9 +1109,9 @@ namespace NorvaVel.Reports.Web.Controllers
             {
                 logger.LogApplication("ParametersController | Error with dynamic query: " + ex.Message, "Executions",
                     errorType: null,
-                    UserId: User?.FindFirstValue(ClaimTypes.NameIdentifier),
-                    ConnectionProfileId: 0,
-                    ViewId: null,
+                    userId: User?.FindFirstValue(ClaimTypes.NameIdentifier),
+                    connID: 0,
+                    viewId: null,
                     errorId: (int)ErrorCodes.EInLogger.DynamicQueryError);
                 return StatusCode(500, ex.Message);
             }
@@ -1162,9 +1162,9 @@ namespace NorvaVel.Reports.Web.Controllers
             {
                 logger.LogApplication("ParametersController | Error with dynamic query: " + ex.Message, "Executions",
                     errorType: null,
-                    UserId: User?.FindFirstValue(ClaimTypes.NameIdentifier),
-                    ConnectionProfileId: 0,
-                    ViewId: null,
+                    userId: User?.FindFirstValue(ClaimTypes.NameIdentifier),
+                    connID: 0,
+                    viewId: null,
                     errorId: (int)ErrorCodes.EInLogger.DynamicQueryError);
                 return StatusCode(500, ex.Message);
             }

@@ -153,13 +153,13 @@ namespace NorvaVel.Reports.Web.Controllers
             DateTime endDate = Convert.ToDateTime(sEndDate);//convert
             if (httpContext.IsAdmin())
             {
-                var list = dataStoragesService.GetDataStorages(startDate, endDate).Where(a => a.ReportType != ReportTypes.InMemory.ToString()).ToList();
+                var list = dataStoragesService.GetDataStorages(startDate, endDate).Where(a => a.ReportType != NorvaVel.Reports.Services.WebReportsKeys.ReportType.IN_MEMORY.ToString()).ToList();
                 list = EncodedOutput(list, true);
                 return DataSourceLoader.Load(list, loadOptions);
             }
             else
             {
-                var list = (await dataStoragesService.GetDataStoragesAsync(id, startDate, endDate)).Where(a => a.ReportType != ReportTypes.InMemory.ToString()).ToList(); //get the completed storages
+                var list = (await dataStoragesService.GetDataStoragesAsync(id, startDate, endDate)).Where(a => a.ReportType != NorvaVel.Reports.Services.WebReportsKeys.ReportType.IN_MEMORY.ToString()).ToList(); //get the completed storages
                 list = EncodedOutput(list, false);
                 return DataSourceLoader.Load(list, loadOptions);//return to the dxgrid
             }

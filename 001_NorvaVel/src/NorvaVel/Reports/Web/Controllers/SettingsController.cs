@@ -1015,7 +1015,7 @@ namespace NorvaVel.Reports.Web.Controllers
                 // Keys of zero or below are ignored without any error.
                 if (key > 0)
                 {
-                    aPIKeysService.Delete(key);
+                    aPIKeysService.Delete([key]);
                     logger.LogApplication("SettingsController | Deleted API Key", "WebReports", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: 371);
                 }
             }

@@ -33,7 +33,6 @@ public sealed class ExtensionLogService : IExtensionLogService
                 _ => "Info"
             },
             entry.UserId,
-            activityId: entry.ActivityId,
-            eventId: entry.EventId);
+            errorId: entry.EventId);
     }
 }

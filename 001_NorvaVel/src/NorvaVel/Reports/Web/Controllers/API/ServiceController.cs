@@ -104,7 +104,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             }
 
             var user = userManager.FindByNameAsync(serviceCompleted.UserName);
-            LoggingExtension.LogApplication(logger, $"API Controller | Retrieving completed reports", "Background", userid: user.Result.Id);
+            LoggingExtension.LogApplication(logger, $"API Controller | Retrieving completed reports", "Background", userId: user.Result.Id);
             var storages = dataStoragesService.GetDataStoragesAsync(user.Result.Id).GetAwaiter().GetResult().Where(a => a.ReportType != "InMemory");
             foreach (var report in storages) {
                 if (report.ExportFileType == null) {
@@ -130,11 +130,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 var currentUser = userManager.FindByIdAsync(userID).GetAwaiter().GetResult();
                 var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
                 if (!hasRole) {
-                    LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: userID);
+                    LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: userID);
                     return "Missing role: API";
                 }
 
-                LoggingExtension.LogApplication(logger, "API Controller | Publishing Report:" + view.viewName, "Background", userid: userID);
+                LoggingExtension.LogApplication(logger, "API Controller | Publishing Report:" + view.viewName, "Background", userId: userID);
 
                 var reportExists = dbContext.Reports.AsQueryable().Where(a => a.Name == view.viewName).FirstOrDefault();
                 if (reportExists == null) {
@@ -206,10 +206,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     var result = availableReports.AddReportAssignment(report).GetAwaiter().GetResult();
 
                     if (result.Succeeded) {
-                        LoggingExtension.LogApplication(logger, "ServiceController | Added New Report Assignment: " + report.Name, "Background", userid: userID);
+                        LoggingExtension.LogApplication(logger, "ServiceController | Added New Report Assignment: " + report.Name, "Background", userId: userID);
                         return "Success";
                     } else {
-                        LoggingExtension.LogApplication(logger, "ServiceController | Error adding Report Assignment: " + result.Message, "Background", level: "Error", userid: userID);
+                        LoggingExtension.LogApplication(logger, "ServiceController | Error adding Report Assignment: " + result.Message, "Background", errorType: "Error", userId: userID);
                         return "Error adding Report Assignment: " + result.Message;
                     }
                 }
@@ -306,9 +306,9 @@ namespace NorvaVel.Reports.Web.Controllers.API
                         find.QueryIdentifier = udf.QueryIdentifier;
                         find.Description = udf.Desc;
                         dbContext.SaveChanges();
-                        LoggingExtension.LogApplication(logger, $"ServiceController | Updated defined field: {udf.Name} ", "WebReports", userid: currentUserId);
+                        LoggingExtension.LogApplication(logger, $"ServiceController | Updated defined field: {udf.Name} ", "WebReports", userId: currentUserId);
                     } else {
-                        LoggingExtension.LogApplication(logger, "ServiceController | Could not find defined field:" + udf.Name, "WebReports", userid: currentUserId);
+                        LoggingExtension.LogApplication(logger, "ServiceController | Could not find defined field:" + udf.Name, "WebReports", userId: currentUserId);
                     }                    
                 } catch (Exception e) {
                     LoggingExtension.LogApplication(logger, $"{Variables.SERVICE_CONTROLLER} | Error updating defined field: {udf.Name}: {e.Message}", "WebReports", "Error", currentUserId);
@@ -752,7 +752,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Missing role: API";
             }
 
@@ -775,7 +775,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return new List<ReportAssignment>();
             }
 
@@ -795,7 +795,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                         ViewId = item.ViewId });
                 }
 
-                LoggingExtension.LogApplication(logger, $"API Service | Returning Report assignments", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Returning Report assignments", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return response;
             } catch (Exception ex) {
                 return new List<ReportAssignment>();
@@ -808,13 +808,13 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Missing role: API";
             }
 
             try {
                 var result = availableReports.DeleteReportsAssignments(ReportAssignmentIDs.ToArray());
-                LoggingExtension.LogApplication(logger, $"API Service | Deleted Report assignments", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Deleted Report assignments", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Success";
             } catch (Exception ex) {
                 return "Success";
@@ -827,7 +827,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                LoggingExtension.LogApplication(logger, $"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Missing role: API";
             }
 
@@ -861,7 +861,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     if (!result.Succeeded) {
                         logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Error adding New Report Assignment: " + report.Name, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     } else {
-                        logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Added New Report Assignment: " + report.Name, "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Added New Report Assignment: " + report.Name, "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     }
                 }
                 return "Success";
@@ -876,7 +876,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                logger.LogApplication($"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                logger.LogApplication($"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Missing role: API";
             }
 
@@ -891,7 +891,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                             dbContext.SaveChanges();
                         }
 
-                        logger.LogApplication(Variables.SERVICE_CONTROLLER + " | Updated report: " + reportAssignment.Name, "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        logger.LogApplication(Variables.SERVICE_CONTROLLER + " | Updated report: " + reportAssignment.Name, "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     } catch (Exception e) {
                         logger.LogError(e, "Error: |ServiceController| : " + e.Message);
                     }
@@ -908,7 +908,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var currentUser = userManager.FindByIdAsync(currentUserId).GetAwaiter().GetResult();
             var hasRole = userManager.IsInRoleAsync(currentUser, "API").GetAwaiter().GetResult();
             if (!hasRole) {
-                logger.LogApplication($"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userid: User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                logger.LogApplication($"API Service | Username:{currentUser.UserName}, Missing role: API", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Missing role: API";
             }
 
