@@ -1,0 +1,129 @@
+using System.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using MySql.Data.MySqlClient;
+using Microsoft.EntityFrameworkCore;
+using NorvaVel.Reports.Core.Interfaces;
+using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Core.Models.Options;
+using NorvaVel.Reports.Core.Models.Views;
+using NorvaVel.Reports.Database;
+using NorvaVel.Reports.Services;
+using SolriLor;
+using Xunit;
+
+namespace NorvaVel.Reports.Tests;
+
+public class ServicesTests
+{
+    [Fact]
+    public void DataProtectedUnderOnePurposeReadsBackOnlyUnderThatPurpose()
+    {
+        var service = new AtRestEncryptionService(new EncryptionService(null, null, null), new ConfigurationBuilder().Build());
+        var stored = service.Encrypt("monthly totals", "C1K9", EncryptionPurpose.ReportData, "storage-1");
+
+        Assert.Equal("monthly totals", service.Decrypt(stored, "C1K9", EncryptionPurpose.ReportData, "storage-1").Plaintext);
+        Assert.False(service.Decrypt(stored, "C1K9", EncryptionPurpose.ReportParameters, "storage-1").Succeeded);
+    }
+
+    [Fact]
+    public void GroupServiceGroupsAndSumsByTheViewsColumns()
+    {
+        var table = new DataTable("Details");
+        table.Columns.Add("Region", typeof(string));
+        table.Columns.Add("Amount", typeof(decimal));
+        table.Rows.Add("North", 10m);
+        table.Rows.Add("South", 5m);
+        table.Rows.Add("North", 2.5m);
+        var view = new ViewInfo
+        {
+            VDMCSGroupedFieldsName = [new VGroup { Value = "Orders.Region" }],
+            VDMCSSummaryFieldsName =
+            [
+                new VSummary { Value = "Orders.Amount", SelectedFunction = "Sum", ColumnName = "SUM(Orders.Amount)" },
+                new VSummary { Value = "*", SelectedFunction = "Count", ColumnName = "Orders" }
+            ]
+        };
+
+        var summary = new GroupService().GroupBy(table, view);
+
+        Assert.Equal([("North", 12.5m, 2), ("South", 5m, 1)],
+            summary.Rows.Cast<DataRow>().Select(r => ((string)r["Region"], (decimal)r["SUM(Orders.Amount)"], (int)r["Orders"])));
+    }
+
+    /// <summary>
+    /// Registrations are stored by RegistrationService on a fresh MariaDB database (see
+    /// MySqlDatabaseTests); the licensing address is a closed local port, so no call leaves the
+    /// machine, and no offline key is made.
+    /// </summary>
+    [Fact]
+    public async Task RegistrationCacheIsActiveOnlyForAStoredActiveRegistration()
+    {
+        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
+            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
+        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["DatabaseType"] = "MYSQL",
+            ["ConnectionStrings:DefaultConnection"] = connection.ConnectionString,
+            ["Registration:CompanyID"] = "1001",
+            ["Registration:LicenseKey"] = "TEST-KEY"
+        }).Build();
+        var services = new ServiceCollection();
+        new Startup(configuration).ConfigureServices(services);
+        services.AddLogging().AddHttpContextAccessor().AddSingleton(configuration);
+        services.Configure<RegistrationOptions>(configuration.GetSection("Registration"));
+        services.AddScoped<IEncryptionService, EncryptionService>();
+        services.AddScoped<IAtRestEncryptionService, AtRestEncryptionService>();
+        services.AddSingleton<IRegistrationAuthorizationCache, RegistrationAuthorizationCache>();
+        using var provider = services.BuildServiceProvider();
+        var cache = provider.GetRequiredService<IRegistrationAuthorizationCache>();
+        void Register(bool offline, Action<RegistrationService, RegistrationViewModel> update)
+        {
+            using var scope = provider.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<WebReportsDatabaseContext>();
+            db.Registrations.RemoveRange(db.Registrations);
+            db.SaveChanges();
+            var registrationService = new RegistrationService(db, scope.ServiceProvider.GetRequiredService<IEncryptionService>(),
+                scope.ServiceProvider.GetRequiredService<IAtRestEncryptionService>(), configuration,
+                scope.ServiceProvider.GetRequiredService<IOptions<RegistrationOptions>>(), Options.Create(new ActiveDirectoryOptions { Domain = "corp.test" }),
+                Options.Create(new AuthenticationOptions { Method = "Windows" }), Options.Create(new LicensingServiceOptions { BaseUrl = "http://127.0.0.1:9/Registration" }),
+                null, cache, NullLogger<RegistrationService>.Instance);
+            update(registrationService, new RegistrationViewModel { CompanyId = 1001, Key = "TEST-KEY", FirstName = "Ada", LastName = "Admin", Email = "ada@example.test", Password = "pw", IsOffline = offline });
+        }
+
+        try
+        {
+            using (var scope = provider.CreateScope())
+            {
+                scope.ServiceProvider.GetRequiredService<WebReportsDatabaseContext>().Database.Migrate();
+            }
+
+            await cache.RefreshAsync();
+            Assert.True(cache.IsInitialized);
+            Assert.False(cache.IsActive);
+            Assert.False(cache.TryGetCompletedReportIdentity(out _, out _));
+
+            // Stored Inactive; the offline check that follows finds no offline key and keeps it so.
+            Register(true, (registrationService, model) => registrationService.UpdateRegistration(model, "admin", "unique-1", true));
+            await cache.RefreshAsync();
+            Assert.False(cache.IsActive);
+            Assert.True(cache.TryGetCompletedReportIdentity(out var companyId, out var uniqueId));
+            Assert.Equal((1001, "unique-1"), (companyId, uniqueId));
+
+            // Stored Active; the migration step adds a tenant for the admin's and the domain's mail hosts.
+            Register(false, (registrationService, model) => registrationService.UpdateRegistration(model, "admin", "unique-2"));
+            await cache.RefreshAsync();
+            Assert.True(cache.IsActive);
+            Assert.True(cache.IsEmailDomainValid("bob@example.test"));
+            Assert.False(cache.IsEmailDomainValid("eve@elsewhere.test"));
+        }
+        finally
+        {
+            using var scope = provider.CreateScope();
+            scope.ServiceProvider.GetRequiredService<WebReportsDatabaseContext>().Database.EnsureDeleted();
+        }
+    }
+}
