@@ -1,0 +1,114 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using MimeKit;
+using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Services;
+using Xunit;
+
+namespace NorvaVel.Reports.Tests;
+
+/// <summary>
+/// The settings page's test mail (SettingsController.TestEmailProfile: EmailSender.TestSend with its
+/// subject and the posted profile) sent to stubs/MailSink, run as a child process on free loopback
+/// ports with a temporary folder and a self-signed certificate for its https token endpoint.
+/// </summary>
+public sealed class EmailTests : IDisposable
+{
+    private const string Subject = "WebReports - Test Email";
+    private readonly string folder = Directory.CreateTempSubdirectory("norvavel-mail-").FullName;
+    private readonly int smtpPort = FreePort(), httpPort = FreePort(), httpsPort = FreePort();
+    private readonly Process sink;
+
+    public EmailTests()
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Path.Combine(folder, "sink.crt"), certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(folder, "sink.key"), key.ExportPkcs8PrivateKeyPem());
+        var sinkDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "MailSink")), "MailSink.dll");
+        sink = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { sinkDll, "--urls", $"http://127.0.0.1:{httpPort};https://127.0.0.1:{httpsPort}", "--SmtpPort", smtpPort.ToString(),
+                "--MailFolder", Path.Combine(folder, "mail"), "--Kestrel:Certificates:Default:Path", Path.Combine(folder, "sink.crt"),
+                "--Kestrel:Certificates:Default:KeyPath", Path.Combine(folder, "sink.key"), "--Logging:LogLevel:Default", "Warning" }
+        });
+        foreach (var port in new[] { smtpPort, httpsPort })
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) when (DateTime.UtcNow < deadline && !sink.HasExited) { }
+            }
+    }
+
+    public void Dispose()
+    {
+        sink.Kill(true);
+        sink.WaitForExit();
+        Directory.Delete(folder, true);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+
+    private EmailSender Sender()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["Email:GraphAuthority"] = $"https://127.0.0.1:{httpsPort}",
+            ["Email:GraphBaseUrl"] = $"http://127.0.0.1:{httpPort}",
+            ["Email:GraphTrustedCertificate"] = Path.Combine(folder, "sink.crt")
+        }).Build();
+        return new EmailSender(null, NullLogger<EmailSender>.Instance, new GraphEmailDelivery(new GraphEmailTokenProvider(configuration), configuration));
+    }
+
+    private MimeMessage Received() => MimeMessage.Load(Assert.Single(Directory.GetFiles(Path.Combine(folder, "mail"), "*.eml")));
+
+    [Fact]
+    public void TestMailThroughSmtpArrivesWithTheProfilesSenderAndSubject()
+    {
+        var profile = new EmailProfileViewModel { SmtpServer = "127.0.0.1", Port = smtpPort.ToString(), SmtpLogin = "mailer", SmtpPassword = "secret", FromEmail = "reports@norvavel.test" };
+
+        Assert.True(Sender().TestSend("admin@norvavel.test", Subject, Subject, profile));
+
+        var message = Received();
+        Assert.Equal("reports@norvavel.test", message.From.Mailboxes.Single().Address);
+        Assert.Equal("admin@norvavel.test", message.To.Mailboxes.Single().Address);
+        Assert.Equal(Subject, message.Subject);
+    }
+
+    [Fact]
+    public void TestMailThroughMicrosoftGraphArrivesWithTheProfilesSenderAndSubject()
+    {
+        var profile = new EmailProfileViewModel { Transport = EmailTransport.MicrosoftGraph, GraphTenantId = "contoso-tenant", GraphClientId = "client-1", GraphClientSecret = "secret", FromEmail = "reports@norvavel.test" };
+
+        Assert.True(Sender().TestSend("admin@norvavel.test", Subject, Subject, profile));
+
+        var message = Received();
+        Assert.Equal("reports@norvavel.test", message.From.Mailboxes.Single().Address);
+        Assert.Equal("admin@norvavel.test", message.To.Mailboxes.Single().Address);
+        Assert.Equal(Subject, message.Subject);
+        Assert.Equal(Subject, message.HtmlBody.Trim());
+    }
+
+    [Fact]
+    public void TestMailWithoutAServerGivesTheSettingsPagesError()
+    {
+        var profile = new EmailProfileViewModel { FromEmail = "reports@norvavel.test" };
+
+        var error = Assert.Throws<EmailDeliveryException>(() => Sender().TestSend("admin@norvavel.test", Subject, Subject, profile));
+
+        Assert.Equal("Email configuration is invalid. Check sender, recipient, and SMTP endpoint.", error.Message);
+        Assert.Empty(Directory.GetFiles(Path.Combine(folder, "mail")));
+    }
+}
