@@ -7,6 +7,7 @@ namespace SolriLor.Models.Parameters
     using System.Linq;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Mvc;
+    using NorvaVel.Reports.Web;
 #nullable restore
 #line 1 "/Views/Parameters/ParametersInitializer.cshtml"
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -63,27 +63,22 @@ namespace SolriLor.Models.Logs.Partials
     #line default
     #line hidden
     #line 14 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExpress.DataAccess.Native.Json;
 
     #line default
     #line hidden
     #line 15 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExpress.DataAccess.Sql;
 
     #line default
     #line hidden
     #line 16 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExpress.DataAccess.Wizard.Services;
 
     #line default
     #line hidden
     #line 17 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExpress.DataProcessing;
 
     #line default
     #line hidden
     #line 18 "/Views/Logs/Partials/_Logs.cshtml"
-    using DevExpress.JSIntellisense.AspNetCore;
 
     #line default
     #line hidden
@@ -123,7 +118,6 @@ namespace SolriLor.Models.Logs.Partials
     #line default
     #line hidden
     #line 27 "/Views/Logs/Partials/_Logs.cshtml"
-    using Microsoft.AspNetCore.Http.Internal;
 
     #line default
     #line hidden

@@ -62,27 +62,22 @@ namespace SolriLor.Models.Logs.Partials
     #line default
     #line hidden
     #line 14 "/Views/Logs/Partials/_Menu.cshtml"
-    using DevExpress.DataAccess.Native.Json;
 
     #line default
     #line hidden
     #line 15 "/Views/Logs/Partials/_Menu.cshtml"
-    using DevExpress.DataAccess.Sql;
 
     #line default
     #line hidden
     #line 16 "/Views/Logs/Partials/_Menu.cshtml"
-    using DevExpress.DataAccess.Wizard.Services;
 
     #line default
     #line hidden
     #line 17 "/Views/Logs/Partials/_Menu.cshtml"
-    using DevExpress.DataProcessing;
 
     #line default
     #line hidden
     #line 18 "/Views/Logs/Partials/_Menu.cshtml"
-    using DevExpress.JSIntellisense.AspNetCore;
 
     #line default
     #line hidden
@@ -122,7 +117,6 @@ namespace SolriLor.Models.Logs.Partials
     #line default
     #line hidden
     #line 27 "/Views/Logs/Partials/_Menu.cshtml"
-    using Microsoft.AspNetCore.Http.Internal;
 
     #line default
     #line hidden

@@ -20,7 +20,6 @@ using DevExtreme.AspNet.Mvc;
 #line default
 #line hidden
 #line 3 "D:\DevPlatform\NorvaVel.Reports.Web\Views\Management\Partials\_Roles.cshtml"
-using SolriLor.Filters;
 
 #line default
 #line hidden

@@ -32,7 +32,6 @@ using NorvaVel.Reports.Core.Models.Options;
 #nullable disable
 #nullable restore
 #line 12 "/Views/Management/Partials/_UserUpdate.cshtml"
-using NorvaVel.Reports.Web.Models.Management;
 
 #line default
 #line hidden

@@ -6,6 +6,7 @@ namespace SolriLor.Models.Parameters.Partials
     using System.Linq;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Mvc;
+    using NorvaVel.Reports.Web;
 #nullable restore
 #line 1 "/Views/Parameters/Partials/_Combobox.cshtml"
 using Microsoft.AspNetCore.Mvc.Rendering;

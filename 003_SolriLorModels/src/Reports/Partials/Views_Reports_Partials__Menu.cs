@@ -8,35 +8,30 @@ namespace SolriLor.Models.Reports.Partials
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
 #nullable restore
 #line 1 "/Views/Reports/Partials/_Menu.cshtml"
-using NorvaVel.Reports.Core.Common;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 2 "/Views/Reports/Partials/_Menu.cshtml"
-using NorvaVel.Reports.Web.Objects;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 3 "/Views/Reports/Partials/_Menu.cshtml"
-using NorvaVel.Reports.Web.Objects.Core;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 4 "/Views/Reports/Partials/_Menu.cshtml"
-using NorvaVel.Reports.Web.Objects.Handlers;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 5 "/Views/Reports/Partials/_Menu.cshtml"
-using NorvaVel.Reports.Web.Objects.Handlers.Reports;
 
 #line default
 #line hidden
@@ -50,7 +45,6 @@ using NorvaVel.Reports.Core.Models;
 #nullable disable
 #nullable restore
 #line 7 "/Views/Reports/Partials/_Menu.cshtml"
-using DevExpress.XtraReports.Native.ExtensionsProviding;
 
 #line default
 #line hidden

@@ -12,7 +12,6 @@ namespace SolriLor.Models.Logs
     using NorvaVel.Reports.Web;
     using NorvaVel.Reports.Web.Extensions;
     using NorvaVel.Reports.Core.Models;
-    using NorvaVel.Reports.Core.Models.Security;
     #nullable restore
     #line 1 "D:\NorvaVel.ReportFramework\1.0.0\NorvaVel.Reports.Web\Views\Logs\Index.cshtml"
 using Microsoft.AspNetCore.Http;

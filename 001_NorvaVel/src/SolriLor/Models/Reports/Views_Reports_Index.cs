@@ -12,7 +12,6 @@ namespace SolriLor.Models.Reports
     using NorvaVel.Reports.Web.Extensions;
     using NorvaVel.Reports.Core.Models;
     using DevExtreme.AspNet.Mvc;
-    using NorvaVel.Reports.Web.Models.Queue;
     using NorvaVel.Reports.Web.Models;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"8f9a9c63d7c4725fc183abc8cd60122ff2df6ad6eefc9e8bc6243eeaaab80c56", @"/Views/Reports/Index.cshtml")]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"03d14f9e9940cb3c115e0f2e7e911c62de4fbb38d248c6037bc1de18554d02c9", @"/Views/_ViewImports.cshtml")]

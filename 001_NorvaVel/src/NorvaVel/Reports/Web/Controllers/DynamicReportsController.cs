@@ -1,6 +1,5 @@
 using AutoMapper;
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Core.Services.Base;
 using NorvaVel.Reports.Database.Entities;
 using NorvaVel.Reports.Web.Controllers.Base;
 using DevExpress.AspNetCore.Reporting;

@@ -466,7 +466,7 @@ namespace NorvaVel.Reports.Web.Controllers
             string message,
             string conversationId)
         {
-            BridgeitSettings settings = viewInfo.VizViewerBeltalorSettings ?? new BridgeitSettings(BeltalorChatType.VisualizeViewer);
+            BridgeitSettings settings = viewInfo.VizViewerBeltalorSettings ?? new BridgeitSettings(BeltalorChatType.VizViewer);
             bool isInitialMessage = string.IsNullOrWhiteSpace(conversationId);
             string baseFileName = CreateSafeFileBase(reportName);
             string layoutFileName = baseFileName + ".xml";

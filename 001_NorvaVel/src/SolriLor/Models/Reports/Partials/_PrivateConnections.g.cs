@@ -14,7 +14,6 @@ namespace SolriLor.Models.Reports.Partials
     using global::Microsoft.AspNetCore.Mvc.Rendering;
     using global::Microsoft.AspNetCore.Mvc.ViewFeatures;
     using global::DevExtreme.AspNet.Mvc;
-    using global::NorvaVel.Reports.Core.Interfaces.Repositories;
 
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"6340ec6b3e2f78b793f83fd69071c8de10076c46bc52332cccdad62df82f0adb", @"/Views/Reports/Partials/_PrivateConnections.cshtml")]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"Sha256", @"03d14f9e9940cb3c115e0f2e7e911c62de4fbb38d248c6037bc1de18554d02c9", @"/Views/_ViewImports.cshtml")]
