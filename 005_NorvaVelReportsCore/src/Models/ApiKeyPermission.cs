@@ -8,6 +8,8 @@ namespace NorvaVel.Reports.Core.Models
     public enum ApiKeyPermission
     {
         None = 0,
+        // The mask a new key starts with in the settings form: no permission until one is granted.
+        Public = None,
         ReportsQueue = 1 << 0,
         ReportsPublish = 1 << 1,
         ReportsManage = 1 << 2,

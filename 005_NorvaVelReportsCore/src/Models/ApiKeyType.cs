@@ -6,6 +6,8 @@ namespace NorvaVel.Reports.Core.Models
     public enum ApiKeyType
     {
         ReportDesigner = 1,
-        Management = 2
+        Management = 2,
+        // The type a new key starts with in the settings form: a key that acts as its one assigned user.
+        UserSpecific = ReportDesigner
     }
 }

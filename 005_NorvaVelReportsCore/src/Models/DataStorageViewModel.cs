@@ -13,6 +13,7 @@ public class DataStorageViewModel
     public DateTime? ExpirationDate { get; set; }
     public string ReportViewId { get; set; }
     public string ReportName { get; set; }
+    public string ShortURL { get; set; }
     public string UserId { get; set; }
     public string UserName { get; set; }
     public string RoleId { get; set; }

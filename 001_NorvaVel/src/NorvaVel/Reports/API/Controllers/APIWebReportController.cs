@@ -83,7 +83,7 @@ namespace NorvaVel.Reports.API.Controllers
 
         #region Log Information
         [Route("GetLogs")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_LOGS)]
+        [RequireApiKeyPermission(ApiKeyPermission.LogsRead)]
         public object GetLogs(LogParameter logParameter)
         {
             var data = this.logService.GetLogsDetailsAsync(null, logParameter.startDate, logParameter.endDate).GetAwaiter().GetResult();
@@ -100,7 +100,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="aPIQueue">A valid parameter for the reports information required.</param>
         /// <returns>Returns a string 'Success' or a failure message</returns>
         [Route("QueueReport")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_VIEWS)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsQueue)]
         public string QueueReport([FromServices] IServiceScopeFactory serviceScopeFactory, [FromBody] APIQueue aPIQueue)
         {
             //get asp user and check report is assigned.
@@ -275,7 +275,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="serviceCompletedparam">The username</param>
         /// <returns></returns>
         [Route("CompletedReports")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_MONITOR)]
+        [RequireApiKeyPermission(ApiKeyPermission.CompletedReportsRead)]
         public List<ServiceCompleted> CompletedReports([FromBody] ServiceCompletedParameter serviceCompletedparam)
         {
 
@@ -321,7 +321,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="view">The publish parameter</param>
         /// <returns>Success or error caught.</returns>
         [Route("PublishReport")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADD_UPDATE_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsPublish)]
         public string PublishReport(PublishParameter view)
         {
             try
@@ -422,7 +422,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="udfs">Defined User Fields.</param>
         /// <returns>Success or a failure message</returns>
         [Route("AddDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public string AddDefinedFields(List<UDF> udfs)
         {
             foreach (var udf in udfs)
@@ -475,7 +475,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="udfs">Defined User Fields.</param>
         /// <returns>Success or a failure message</returns>
         [Route("DelDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public string DelDefinedFields(List<UDF> udfs)
         {
             foreach (var udf in udfs)
@@ -509,7 +509,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="udfs">Defined User Fields.</param>
         /// <returns>Success or a failure message</returns>
         [Route("UpdateDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public string UpdateDefinedFields(List<UDF> udfs)
         {
             foreach (var udf in udfs)
@@ -545,7 +545,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="usersUDFs">UDFs for each user</param>
         /// <returns>Success or a failure message</returns>
         [Route("SetUsersDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public string SetUsersDefinedFields(List<UsersUDFs> usersUDFs)
         {
             bool error = false;
@@ -626,7 +626,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="usersUDFs">List of user and define user fields to removeds</param>
         /// <returns>Success or a failure message</returns>
         [Route("RemoveUsersDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public string RemoveUsersDefinedFields(List<UsersUDFs> usersUDFs)
         {
             bool error = false;
@@ -688,7 +688,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// </summary>
         /// <returns>List of defined user fields</returns>
         [Route("UserDefinedFields")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_UDF)]
+        [RequireApiKeyPermission(ApiKeyPermission.DefinedFieldsManage)]
         public DefinedFieldResult UserDefinedFields()
         {
             var result = new DefinedFieldResult
@@ -721,7 +721,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// </summary>
         /// <returns>List of connection names</returns>
         [Route("Connections")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_CONNECTIONS)]
+        [RequireApiKeyPermission(ApiKeyPermission.ConnectionsRead)]
         public List<string> Connections()
         {
             try
@@ -747,7 +747,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// </summary>
         /// <returns>List of roles and their names</returns>
         [Route("Roles")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public List<string> Roles()
         {
             try
@@ -773,7 +773,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// </summary>
         /// <returns></returns>
         [Route("GetUsersList")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public IList<string> GetUsersList(bool syncFromOkta = false)
         {
             var userList = new List<string>();
@@ -788,7 +788,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="roles">A list of the roles to add</param>
         /// <returns>Success or a failure message</returns>
         [Route("AddRoles")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string AddRoles(List<string> roles)
         {
             foreach (var role in roles)
@@ -813,7 +813,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="roles">The roles to delete</param>  
         /// <returns>Success or a failure message</returns> 
         [Route("DeleteRoles")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string DeleteRoles(List<string> roles)
         {
             foreach (var role in roles)
@@ -838,7 +838,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="usersRoles">List user and their roles</param>
         /// <returns>Success or a failure message</returns>
         [Route("AssignRolesToUsers")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string AssignRolesToUsers(List<UsersRoles> usersRoles)
         {
             try
@@ -888,7 +888,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="usersRoles">List user and their roles</param>  
         /// <returns>Success or a failure message</returns>
         [Route("RemoveRolesFromUsers")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string RemoveRolesFromUsers(List<UsersRoles> usersRoles)
         {
             try
@@ -932,7 +932,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="inviteUsers">The requested invitation information</param>
         /// <returns>Success or a failure message</returns>
         [Route("InviteUsers")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string InviteUsers(List<InviteUsers> inviteUsers)
         {
             bool error = false;
@@ -1022,7 +1022,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="users">List of users to be removed</param>
         /// <returns>Success or a failure message</returns>
         [Route("DeleteUsers")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ADMIN)]
+        [RequireApiKeyPermission(ApiKeyPermission.UsersRolesManage)]
         public string DeleteUsers(List<string> users)
         {
             try
@@ -1048,7 +1048,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// </summary> 
         /// <returns>A list of report assignments</returns>
         [Route("GetReportAssignments")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ASSIGN_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsManage)]
         public List<ReportAssignment> GetReportAssignments()
         {
             try
@@ -1085,7 +1085,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="ReportAssignmentIDs">List of report assignment IDs</param>
         /// <returns>Success or a failure message</returns>
         [Route("DeleteReportAssignments")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ASSIGN_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsManage)]
         public string DeleteReportAssignments(List<int> ReportAssignmentIDs)
         {
             try
@@ -1107,7 +1107,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="newReportAssignments">List of report assignment IDs to add</param>
         /// <returns>Success or a failure message</returns>
         [Route("AddReportAssignments")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ASSIGN_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsManage)]
         public string AddReportAssignments(List<NewReportAssignment> newReportAssignments)
         {
             try
@@ -1167,7 +1167,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="updateReportAssignments">List of updated report assignments</param>
         /// <returns>Success or a failure message</returns>
         [Route("UpdateReportAssignment")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ASSIGN_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsManage)]
         public string UpdateReportAssignment(List<UpdateReportAssignment> updateReportAssignments)
         {
             try
@@ -1205,7 +1205,7 @@ namespace NorvaVel.Reports.API.Controllers
         /// <param name="reports">List of reports to remove</param>
         /// <returns>Success or a failure message</returns>
         [Route("DeleteReports")]
-        [RequireApiKeyPermission(ApiKeyPermission.API_ASSIGN_REPORT)]
+        [RequireApiKeyPermission(ApiKeyPermission.ReportsManage)]
         public string DeleteReports(List<string> reports)
         {
             foreach (var delReport in reports)

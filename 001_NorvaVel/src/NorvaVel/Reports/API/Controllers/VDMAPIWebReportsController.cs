@@ -13,7 +13,6 @@ using Microsoft.Extensions.Configuration;
 using System.Data;
 using System.Security.Claims;
 using Microsoft.Extensions.Caching.Memory;
-using NorvaVel.Reports.Core.Models.Query;
 using Microsoft.EntityFrameworkCore;
 
 namespace NorvaVel.Reports.API.Controllers

@@ -1,15 +1,11 @@
-using NorvaVel.Reports.Core.Exceptions;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.API;
-using NorvaVel.Reports.Core.Models.Cache;
 using NorvaVel.Reports.Core.Models.DataService;
-using NorvaVel.Reports.Core.Models.Exceptions;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using NorvaVel.Reports.Services;
-using NorvaVel.Reports.Services.Services;
 using NorvaVel.Reports.Web;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Models;

@@ -19,6 +19,7 @@ using NorvaVel.Reports.Web.Models;
 using Microsoft.Extensions.Options;
 using NorvaVel.Reports.Core.Models.Options;
 using SignInResult = Microsoft.AspNetCore.Identity.SignInResult;
+using AuthenticationOptions = NorvaVel.Reports.Core.Models.Options.AuthenticationOptions;
 
 namespace NorvaVel.Reports.Web.Controllers.API
 {
@@ -91,7 +92,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
         /// <returns>Returns token for user, if error will return 400.</returns>
         [HttpPost]
         [Route("[action]")]
-
+        [AllowAnonymous]
         public IActionResult Login([FromBody] LoginViewModel model)
         {
               if (model == null || !ModelState.IsValid)

@@ -1,5 +1,4 @@
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Core.Interfaces.Logging;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Models;
@@ -16,7 +15,7 @@ using Okta.Sdk.Abstractions.Configuration;
 using System.Net.Http.Headers;
 
 using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
-using LoggerExtension = NorvaVel.Reports.Web.Extensions.LoggingExtension;
+using AuthenticationOptions = NorvaVel.Reports.Core.Models.Options.AuthenticationOptions;
 
 namespace NorvaVel.Reports.Web.Controllers.API
 {

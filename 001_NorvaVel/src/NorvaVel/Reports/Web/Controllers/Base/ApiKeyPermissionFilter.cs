@@ -102,14 +102,14 @@ namespace NorvaVel.Reports.Web.Controllers.Base
             // Unlisted permissions fall back to the enum member name.
             return permission switch
             {
-                ApiKeyPermission.Queue => "Queue Reports",
-                ApiKeyPermission.Publish => "Publish reports",
-                ApiKeyPermission.ManageData => "Manage reports and assignments",
-                ApiKeyPermission.ManageUdfs => "Manage UDF's",
-                ApiKeyPermission.ManageUsers => "Manage users and roles",
-                ApiKeyPermission.ViewLogs => "View Logs",
-                ApiKeyPermission.ViewCompletedReports => "View Completed Reports",
-                ApiKeyPermission.ViewConnections => "View Connections",
+                ApiKeyPermission.ReportsQueue => "Queue Reports",
+                ApiKeyPermission.ReportsPublish => "Publish reports",
+                ApiKeyPermission.ReportsManage => "Manage reports and assignments",
+                ApiKeyPermission.DefinedFieldsManage => "Manage UDF's",
+                ApiKeyPermission.UsersRolesManage => "Manage users and roles",
+                ApiKeyPermission.LogsRead => "View Logs",
+                ApiKeyPermission.CompletedReportsRead => "View Completed Reports",
+                ApiKeyPermission.ConnectionsRead => "View Connections",
                 _ => permission.ToString()
             };
         }
