@@ -80,10 +80,10 @@ public sealed class ExtensionConnectionQueryService : IExtensionConnectionQueryS
         var table = queryService.SendQuery(
             profileName,
             renderedSql,
-            preview: true,
-            itemIdentifier: null,
-            analysisLogLabel: $"Extension {request.ModuleId} ({request.ConnectionName}) | ",
-            isAnalysisQuery: true);
+            redactQuery: true,
+            userID: null,
+            optionalMessage: $"Extension {request.ModuleId} ({request.ConnectionName}) | ",
+            throwOnError: true);
 
         // Cancellation is only checked again after the query returns, because SendQuery takes no
         // token and cannot be interrupted.

@@ -34,7 +34,7 @@ public sealed class ExtensionDatabaseService : IExtensionDatabaseService
         ArgumentNullException.ThrowIfNull(query);
         string tablePrefix = GetTablePrefix(query.ModuleId);
         // The read-only check and the prefix check run before any connection is opened.
-        ExtensionSqlSafety.ValidateModuleDatabaseSql(query.Sql, tablePrefix, allowMutation: false);
+        ExtensionSqlSafety.ValidateModuleDatabaseSql(query.Sql, tablePrefix, allowWrites: false);
 
         int effectiveMaximum = Math.Max(1, options.QueryMaximumRows);
         if (query.MaxRows < 1 || query.MaxRows > effectiveMaximum)
@@ -100,7 +100,7 @@ public sealed class ExtensionDatabaseService : IExtensionDatabaseService
     {
         ArgumentNullException.ThrowIfNull(commandRequest);
         string tablePrefix = GetTablePrefix(commandRequest.ModuleId);
-        ExtensionSqlSafety.ValidateModuleDatabaseSql(commandRequest.Sql, tablePrefix, allowMutation: true);
+        ExtensionSqlSafety.ValidateModuleDatabaseSql(commandRequest.Sql, tablePrefix, allowWrites: true);
 
         DbConnection connection = dbContext.Database.GetDbConnection();
         bool closeConnection = connection.State != ConnectionState.Open;

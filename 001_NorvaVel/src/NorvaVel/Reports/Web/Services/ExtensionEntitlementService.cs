@@ -152,7 +152,7 @@ public sealed class ExtensionEntitlementService
 		}
 	}
 
-	public async Task<ExtensionEntitlementSnapshot> RefreshAsync(bool force, bool throwOnFailure, CancellationToken cancellationToken = default)
+	public async Task<ExtensionEntitlementSnapshot> RefreshAsync(bool force = false, bool throwOnFailure = false, CancellationToken cancellationToken = default)
 	{
 		var current = await InitializeAsync(cancellationToken).ConfigureAwait(false);
 		var now = timeProvider.GetUtcNow();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NorvaVel.Reports.Database.Models.Entities;
 using NorvaVel.Reports.Extensibility;
 using Microsoft.EntityFrameworkCore;
 

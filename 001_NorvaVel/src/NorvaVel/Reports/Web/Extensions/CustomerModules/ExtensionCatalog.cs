@@ -158,15 +158,23 @@ public sealed class ExtensionCatalog
     }
 
     /// <summary>
-    /// Lists modules still waiting for schema activation; Disabled is included so modules
-    /// re-enabled by entitlements are picked up again.
+    /// Lists loaded modules still waiting for schema activation; Disabled is included so modules
+    /// re-enabled by entitlements are picked up again. A module disabled in configuration was never
+    /// loaded (no entry point) and is left out.
     /// </summary>
     internal IEnumerable<ExtensionDescriptor> ConfiguredDescriptors =>
-        descriptors.Where(item =>
+        LoadedDescriptors.Where(item =>
         {
             var status = item.Snapshot().Status;
             return status is ExtensionLoadStatus.Configured or ExtensionLoadStatus.Disabled;
         });
+
+    /// <summary>
+    /// Loaded modules that have not failed, whatever their activation state: those that can be or
+    /// become Active.
+    /// </summary>
+    internal IEnumerable<ExtensionDescriptor> LoadedDescriptors =>
+        descriptors.Where(item => item.EntryPoint != null && item.Snapshot().Status != ExtensionLoadStatus.Failed);
 
     internal void SetStatus(string moduleId, ExtensionLoadStatus status, string detail)
     {

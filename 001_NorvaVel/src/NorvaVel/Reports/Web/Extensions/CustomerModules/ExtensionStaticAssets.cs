@@ -11,8 +11,10 @@ using Microsoft.Extensions.FileProviders;
 public static class ExtensionStaticAssets
 {
     /// <summary>
-    /// Maps <c>/extensions/{id}/assets/**</c> to each configured extension's package
-    /// <c>assets/</c> folder when present.
+    /// Maps <c>/extensions/{id}/assets/**</c> to each loaded extension's package
+    /// <c>assets/</c> folder when present. Startup runs this after schema activation, so Active
+    /// modules are included; UseWebReportsExtensionAuthorization, placed before it, answers 404
+    /// for modules that are not Active.
     /// </summary>
     /// <param name="app">The application pipeline.</param>
     public static void UseWebReportsExtensionAssets(this IApplicationBuilder app)
@@ -20,7 +22,7 @@ public static class ExtensionStaticAssets
         var catalog = app.ApplicationServices.GetRequiredService<ExtensionCatalog>();
         // Only modules that have an assets folder get a mapping; each one is its own middleware,
         // scoped under the module id.
-        foreach (var descriptor in catalog.ConfiguredDescriptors)
+        foreach (var descriptor in catalog.LoadedDescriptors)
         {
             var assetsPath = Path.Combine(descriptor.PackageRoot, "assets");
             if (!Directory.Exists(assetsPath))

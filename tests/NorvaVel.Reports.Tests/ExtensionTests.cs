@@ -1,0 +1,179 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using MySql.Data.MySqlClient;
+using NorvaVel.Reports.Core.Interfaces;
+using NorvaVel.Reports.Database;
+using NorvaVel.Reports.Extensibility;
+using NorvaVel.Reports.Web.Extensions.CustomerModules;
+using NorvaVel.Reports.Web.Services;
+using Xunit;
+
+namespace NorvaVel.Reports.Tests;
+
+/// <summary>
+/// A signed package folder (this test assembly as its entry DLL, one migration) checked by the
+/// bootstrapper. The signer is trusted through Extensions:TrustedSignerThumbprints, which the
+/// bootstrapper honours only in Development, so the host environment here is Development.
+/// </summary>
+public sealed class ExtensionTests : IDisposable
+{
+    private const string Prefix = "WRX_ACME_KIT_";
+    private readonly string contentRoot = Directory.CreateTempSubdirectory("webreports-extensions-").FullName;
+    private readonly X509Certificate2 signer = CreateSigner("CN=Trusted package signer");
+
+    public void Dispose()
+    {
+        signer.Dispose();
+        Directory.Delete(contentRoot, recursive: true);
+    }
+
+    [Theory]
+    [InlineData("tampered file", "Package file 'migrations/001.sql' did not match its SHA-256 hash.")]
+    [InlineData("edited manifest", "The document signature is invalid.")]
+    [InlineData("untrusted signer", "The signing certificate is not in the configured NorvaVel trust list.")]
+    public void PackageFailingItsChecksEndsFailedWithTheReason(string fault, string reason)
+    {
+        using var untrusted = CreateSigner("CN=Untrusted package signer");
+        var package = WritePackage(fault == "untrusted signer" ? untrusted : signer);
+        var manifest = Path.Combine(package, "extension.json");
+        if (fault == "tampered file")
+            File.AppendAllText(Path.Combine(package, "migrations", "001.sql"), " ");
+        if (fault == "edited manifest")
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("Acme kit", "Acme kit!"));
+
+        var module = Assert.Single(Bootstrap(new ServiceCollection()).Catalog.GetAll());
+
+        Assert.Equal(ExtensionLoadStatus.Failed, module.Status);
+        Assert.Equal(reason, module.StatusDetail);
+    }
+
+    [Fact]
+    public async Task WithTheRegistrationInactiveEveryModuleIsDisabledAndNoSqlRuns()
+    {
+        WritePackage(signer);
+        var services = new ServiceCollection();
+        var catalog = Bootstrap(services).Catalog;
+        Assert.Equal(ExtensionLoadStatus.Configured, Assert.Single(catalog.GetAll()).Status);
+        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
+            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports");
+        using var database = new WebReportsDatabaseContext(new DbContextOptionsBuilder<WebReportsDatabaseContext>()
+            .UseMySQL(connection.ConnectionString).Options);
+        var opened = 0;
+        database.Database.GetDbConnection().StateChange += (_, change) => opened += change.CurrentState == System.Data.ConnectionState.Open ? 1 : 0;
+        using var provider = services.BuildServiceProvider();
+
+        await new ExtensionSchemaManager(database, catalog, Configuration(), new InactiveRegistration(),
+                provider.GetRequiredService<ExtensionEntitlementSnapshotAccessor>(),
+                provider.GetRequiredService<IOptions<ExtensionHostOptions>>(),
+                NullLogger<ExtensionSchemaManager>.Instance)
+            .ApplyAsync();
+
+        var module = Assert.Single(catalog.GetAll());
+        Assert.Equal(ExtensionLoadStatus.Disabled, module.Status);
+        Assert.Equal("WebReports registration is not active.", module.StatusDetail);
+        Assert.Equal(0, opened);
+    }
+
+    [Fact]
+    public void SqlSafetyRefusesTablesOutsideTheModulePrefix()
+    {
+        ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)", Prefix);
+        ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
+
+        Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateMigrationBatch("DROP TABLE AspNetUsers", Prefix)).Message);
+        Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT * FROM AspNetUsers", Prefix, allowWrites: false)).Message);
+        Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("DELETE FROM WRX_ACME_KIT_Items WHERE Id IN (SELECT Id FROM AspNetUsers)", Prefix, allowWrites: true)).Message);
+    }
+
+    private ExtensionBootstrapResult Bootstrap(IServiceCollection services)
+        => WebReportsExtensionBootstrapper.Configure(services, Configuration(), new DevelopmentEnvironment(contentRoot), new Version(1, 0));
+
+    private IConfiguration Configuration() => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+    {
+        ["DatabaseType"] = "MYSQL",
+        ["Extensions:TrustedSignerThumbprints:0"] = signer.Thumbprint
+    }).Build();
+
+    private string WritePackage(X509Certificate2 signingCertificate)
+    {
+        var package = Directory.CreateDirectory(Path.Combine(contentRoot, "CustomerExtensions", "acme.kit")).FullName;
+        File.Copy(typeof(ExtensionTests).Assembly.Location, Path.Combine(package, "acme.kit.dll"));
+        Directory.CreateDirectory(Path.Combine(package, "migrations"));
+        File.WriteAllText(Path.Combine(package, "migrations", "001.sql"), "CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)");
+        var manifest = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            schemaVersion = 1,
+            id = "acme.kit",
+            version = "1.0.0",
+            displayName = "Acme kit",
+            minimumHostVersion = "1.0",
+            supportedDatabaseProviders = new[] { "MySQL" },
+            entryAssembly = "acme.kit.dll",
+            entryType = typeof(TestModule).FullName,
+            allowAdministrators = true,
+            settingsSchemaVersion = 1,
+            schema = new { tablePrefix = Prefix, migrations = new[] { new { id = "001", provider = "MySQL", path = "migrations/001.sql" } } },
+            files = new[] { "acme.kit.dll", "migrations/001.sql" }.ToDictionary(
+                file => file, file => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(package, file)))))
+        });
+        File.WriteAllBytes(Path.Combine(package, "extension.json"), manifest);
+        using var key = signingCertificate.GetRSAPrivateKey()!;
+        File.WriteAllText(Path.Combine(package, "extension.signature.json"), JsonSerializer.Serialize(new
+        {
+            certificate = Convert.ToBase64String(signingCertificate.Export(X509ContentType.Cert)),
+            signature = Convert.ToBase64String(key.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+        }));
+        return package;
+    }
+
+    private static X509Certificate2 CreateSigner(string subject)
+    {
+        using var key = RSA.Create(2048);
+        return new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+    }
+
+    public sealed class TestModule : IWebReportsExtension
+    {
+        public void ConfigureServices(IServiceCollection services, WebReportsExtensionContext context)
+        {
+        }
+    }
+
+    private sealed class DevelopmentEnvironment(string contentRoot) : IWebHostEnvironment
+    {
+        public string EnvironmentName { get; set; } = "Development";
+        public string ApplicationName { get; set; } = "NorvaVel.Reports.Tests";
+        public string ContentRootPath { get; set; } = contentRoot;
+        public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
+        public string WebRootPath { get; set; } = contentRoot;
+        public IFileProvider WebRootFileProvider { get; set; } = new NullFileProvider();
+    }
+
+    private sealed class InactiveRegistration : IRegistrationAuthorizationCache
+    {
+        public bool IsInitialized => true;
+        public bool IsActive => false;
+        public bool IsEmailDomainValid(string emailAddress) => false;
+
+        public bool TryGetCompletedReportIdentity(out int companyId, out string uniqueId)
+        {
+            companyId = 0;
+            uniqueId = null;
+            return false;
+        }
+
+        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+}
