@@ -235,7 +235,7 @@ public class HomeController : BaseController
     
         if (HttpContext.User?.Identity?.IsAuthenticated != true)
         {
-            return LocalRedirect("/PermissionDenied");
+            return LocalRedirect("/Home/PermissionDenied");
         }
         else
         {
@@ -779,7 +779,7 @@ public class HomeController : BaseController
 
                 if (user == null) {
                     ModelState.AddModelError("", "Can't activate account. Please contact Administration Team.");
-                    return View("PasswordReset", model);
+                    return View("Activation", model);
                 }
 
                 var result = userManager.ConfirmEmailAsync(user,model.Token).GetAwaiter().GetResult();

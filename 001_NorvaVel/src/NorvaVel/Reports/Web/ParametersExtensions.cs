@@ -137,7 +137,7 @@ public static class ParametersExtensions
         return false;
     }
 
-    public static List<Parameter>? UpdateParametersValues(IParametersService parametersService, string reportName, ParameterViewModel[] viewParameters)
+    public static List<Parameter>? UpdateParametersValues(this IParametersService parametersService, string reportName, ParameterViewModel[] viewParameters)
     {
         var paramtersValues = parametersService.GetParameters(reportName, "").GetAwaiter().GetResult().ToList().OrderBy(p => p.Order).ToList();
         bool isAPIURL = viewParameters != null && viewParameters.All(item => item.IsAPIURL);
@@ -165,7 +165,7 @@ public static class ParametersExtensions
         return paramtersValues;
     }
 
-    public static string? GetDynamicValues(Parameter param)
+    public static string? GetDynamicValues(this Parameter param)
     {
         if (string.IsNullOrEmpty(param.Value))
         {

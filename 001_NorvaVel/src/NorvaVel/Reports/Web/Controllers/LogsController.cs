@@ -1,4 +1,3 @@
-using NorvaVel.Reports.Core.Exceptions;
 using NorvaVel.Reports.Core.Extensions;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Database.Entities;

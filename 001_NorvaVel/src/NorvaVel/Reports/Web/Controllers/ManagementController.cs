@@ -37,7 +37,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
 using NorvaVel.Reports.Web.Controllers.Base;
-using NorvaVel.Reports.Web.Exceptions;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Hubs;
 using NorvaVel.Reports.Web.Models;
@@ -46,8 +45,6 @@ using NorvaVel.Reports.Web.Validators;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using NorvaVel.Reports.Core.Models.Connections;
-using NorvaVel.Reports.Database.AppDbContext.AppDbContext;
-using NorvaVel.Reports.Database.Repositories.Interfaces;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using NorvaVel.Reports.Core.Helpers;

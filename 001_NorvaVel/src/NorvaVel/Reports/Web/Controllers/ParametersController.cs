@@ -4,12 +4,10 @@ using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Core.System;
-using NorvaVel.Reports.Database.Models;
 using NorvaVel.Reports.Web.Attributes;
 using NorvaVel.Reports.Web.Controllers.Base;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Models;
-using NorvaVel.Reports.Web.Models.Components;
 using NorvaVel.Reports.Web.Validators;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
@@ -853,7 +851,7 @@ namespace NorvaVel.Reports.Web.Controllers
                 }
                 var parametersValues = parametersService.UpdateParametersValues(report.Name, viewParameters);
 
-                parametersValues = parametersService.UpdateParametersDefaultQueryValues(parametersValues);
+                ParametersExtensions.UpdateParametersDefaultQueryValues(parametersValues);
                 logger.LogApplication("ParametersController | Executing View in memory: " + report.Name, "Executions",
                  errorType: null,
                  userId: userId,

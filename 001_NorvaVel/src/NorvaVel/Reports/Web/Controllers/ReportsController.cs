@@ -224,7 +224,7 @@ namespace NorvaVel.Reports.Web.Controllers
             var file = dataStoragesService.GetFileForDownload(storageIdClean);
             var fileNameUse = Path.GetFileNameWithoutExtension(file.ReportName) + "-" + DateTime.Now.ToString("MMddyyy") + file.Extension.ToLower();
             
-            return File(file.Output, MimeTypeMap.GetMimeType(file.Extension.ToLower()), fileNameUse);
+            return File(file.Output, SolriLor.MimeTypes.GetMimeType(file.Extension.ToLower()), fileNameUse);
         }
 
         [HttpGet]

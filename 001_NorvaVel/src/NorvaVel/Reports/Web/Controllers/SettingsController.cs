@@ -729,7 +729,7 @@ namespace NorvaVel.Reports.Web.Controllers
                     //Several checks done below to see if Tenant information can be used with current valid Parent license otherwise error is generated
                     if (registration.IsOffline)
                     {
-                        var modelR = registrationService.GetRegistration(ignoreDateCheck: true);
+                        var modelR = registrationService.GetRegistration(RawStatus: true);
                         registrationTenantsService.UpdateTenantRegistration(viewModel, UserId, modelR.ViewMessage);
                         logger.LogApplication("RegistrationService | Tenant Registration updated", "Background", errorId: 265);
                         return Ok();
@@ -893,11 +893,11 @@ namespace NorvaVel.Reports.Web.Controllers
         [ValidateAntiForgeryToken]
         public IActionResult AddAPIKey()
         {
-            // New keys start as user-specific with public permissions.
+            // New keys start as user-specific (Report Designer) keys with no permissions.
             var model = new APIKeysViewModel()
             {
-                PermissionMask = ApiKeyPermission.Public,
-                KeyType = ApiKeyType.UserSpecific,
+                PermissionMask = ApiKeyPermission.None,
+                KeyType = ApiKeyType.ReportDesigner,
             };
             model.Key = aPIKeysService.GetDefaultKey();
             return PartialView("Partials/_APIKeysForm", model);

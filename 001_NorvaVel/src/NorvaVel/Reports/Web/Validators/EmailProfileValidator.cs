@@ -29,7 +29,7 @@ namespace NorvaVel.Reports.Web.Validators
 
             // When the transport is Graph, tenant, client id, secret and From must all be
             // non-empty. From is also checked by the unconditional rule above.
-            When(x => x.Transport == EmailTransport.Graph, () =>
+            When(x => x.Transport == EmailTransport.MicrosoftGraph, () =>
             {
                 RuleFor(x => x.GraphTenantId)
                     .NotEmpty()

@@ -1,6 +1,5 @@
-using NorvaVel.Reports.Core.Exceptions;
 using NorvaVel.Reports.Core.Interfaces;
-using NorvaVel.Reports.Database.Models;
+using NorvaVel.Reports.Web.Attributes;
 using global::NorvaVel.Reports.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 using System;

@@ -84,7 +84,7 @@ namespace NorvaVel.Reports.Web.Extensions.Dashboards
                     // not in memory, they are replaced by the stored values for its source.
                     var pars = dataStoragesService.GetParametersValuesFromMemory(ident.ShortUrl);
                     if (!ident.InMemory)
-                        pars = dataStoragesService.GetParametersValues(ident.SourceId);
+                        pars = dataStoragesService.GetParametersValues(ident.SourceId, null);
 
                     if (ReportIdentifier.IsReportIdentifier(dashboardID))
                     {
