@@ -893,11 +893,11 @@ namespace NorvaVel.Reports.Web.Controllers
         [ValidateAntiForgeryToken]
         public IActionResult AddAPIKey()
         {
-            // New keys start as user-specific (Report Designer) keys with no permissions.
+            // New keys start as user-specific with public permissions.
             var model = new APIKeysViewModel()
             {
-                PermissionMask = ApiKeyPermission.None,
-                KeyType = ApiKeyType.ReportDesigner,
+                PermissionMask = ApiKeyPermission.Public,
+                KeyType = ApiKeyType.UserSpecific,
             };
             model.Key = aPIKeysService.GetDefaultKey();
             return PartialView("Partials/_APIKeysForm", model);
