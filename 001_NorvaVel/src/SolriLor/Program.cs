@@ -63,6 +63,9 @@ namespace SolriLor
                     // logged only after registration and extension activation have finished.
                     NorvaVel.Reports.Core.Models.Result result = RunStartupPhase(bootstrapLogger, startupPhase, () =>
                     {
+                        // Nothing else stores the default settings (reports, branding, email
+                        // templates) that the database-backed options and the mails read.
+                        serviceScope.ServiceProvider.GetRequiredService<IConfigurationService>().SetDefaultConfiguration();
                         ISeedData seeder = serviceScope.ServiceProvider.GetRequiredService<ISeedData>();
                         return seeder.InitAsync().GetAwaiter().GetResult();
                     });

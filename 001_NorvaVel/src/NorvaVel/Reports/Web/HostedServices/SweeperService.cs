@@ -244,7 +244,7 @@ namespace NorvaVel.Reports.Web.HostedServices
                     // only when the refresh produced a different snapshot.
                     var previousIssuedAt = snapshotAccessor.Current.IssuedAtUtc;
                     scope.ServiceProvider.GetRequiredService<ExtensionEntitlementService>()
-                        .RefreshAsync(forceRefreshLicense: false, validateNow: false)
+                        .RefreshAsync(false, false)
                         .GetAwaiter().GetResult();
                     if (snapshotAccessor.Current.IssuedAtUtc != previousIssuedAt)
                     {
@@ -255,7 +255,13 @@ namespace NorvaVel.Reports.Web.HostedServices
             }
             catch (Exception ex) 
             {
-                throw;
+                logger.LogApplication(ex, "Error (Registration Sweeper Service): SweeperService | " + ex.Message,
+                    new LogAction()
+                    {
+                        ApplicationType = "Background",
+                        ErrorType = "Error",
+                        ErrorId = (int)LoggingErrorId.SweeperService
+                    });
             }
         }
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Options;
-using NorvaVel.Reports.Core.ScheduleReport.Models;
 using DevExpress.XtraReports.UI;
 using NorvaVel.Reports.Web.Services;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Starts the program on http://127.0.0.1:5000 with everything it needs on this machine: MariaDB
+# (scripts/mariadb.sh start) and, in the background, the stand-in servers of stubs/: licensing
+# (http://127.0.0.1:5101), mail sink (SMTP 127.0.0.1:2525, Graph http://127.0.0.1:5102, messages
+# written to .run/mail) and OpenAI (http://127.0.0.1:5103); their output goes to .run/*.log. The
+# stand-ins are stopped when the program stops (Ctrl+C).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+bash scripts/mariadb.sh start
+mkdir -p .run/mail
+for stub in LicensingServer MailSink AiServer; do
+    dotnet build "stubs/$stub/$stub.csproj" -v q -nologo
+done
+
+pids=()
+trap 'for pid in "${pids[@]}"; do kill -- "-$pid" 2>/dev/null || true; done' EXIT
+# Each stand-in runs in a process group of its own, so stopping it also stops the server that
+# `dotnet run` started.
+background() {
+    local name="$1"
+    shift
+    setsid dotnet run --no-build --project "stubs/$name" -- "$@" >".run/$name.log" 2>&1 &
+    pids+=("$!")
+}
+background LicensingServer --urls http://127.0.0.1:5101
+background MailSink --urls http://127.0.0.1:5102 --SmtpPort 2525 --MailFolder "$PWD/.run/mail"
+background AiServer --urls http://127.0.0.1:5103
+
+cd 001_NorvaVel
+dotnet run -- --urls http://127.0.0.1:5000
