@@ -78,7 +78,7 @@ namespace SolriLor
         {
             services.AddDbContext<WebReportsDatabaseContext>(ConfigureDatabase);
 
-            var authentication = Configuration.GetSection(AuthenticationOptions.SECTION_NAME).Get<AuthenticationOptions>();
+            var authentication = Configuration.GetSection(AuthenticationOptions.SECTION_NAME).Get<AuthenticationOptions>() ?? new AuthenticationOptions { Method = "Default" };
             services.AddIdentity<IdentityUser, IdentityRole>(options =>
                 {
                     options.Lockout.MaxFailedAccessAttempts = authentication.MaxFailedAccessAttempts;
@@ -100,8 +100,9 @@ namespace SolriLor
             services.AddScoped<IAuthorizationHandler, ExtensionPermissionHandler>();
 
             // Extension packages are discovered, verified and registered before MVC, so their
-            // assemblies join the application parts below.
-            ExtensionBootstrapResult extensions = WebReportsExtensionBootstrapper.Configure(services, Configuration, HostEnvironment,
+            // assemblies join the application parts below. A bare service collection built
+            // without a web host (as tests build one) has no content root to find them in.
+            ExtensionBootstrapResult extensions = HostEnvironment == null ? null : WebReportsExtensionBootstrapper.Configure(services, Configuration, HostEnvironment,
                 typeof(Startup).Assembly.GetName().Version, CreateDatabase);
 
             services.AddControllersWithViews()
@@ -112,7 +113,7 @@ namespace SolriLor
                     // [RazorCompiledItem] list, and each extension's through its part factory.
                     if (!manager.ApplicationParts.OfType<CompiledRazorAssemblyPart>().Any(part => part.Assembly == typeof(Startup).Assembly))
                         manager.ApplicationParts.Add(new CompiledRazorAssemblyPart(typeof(Startup).Assembly));
-                    foreach (Assembly assembly in extensions.ApplicationPartAssemblies)
+                    foreach (Assembly assembly in extensions?.ApplicationPartAssemblies ?? [])
                     {
                         foreach (ApplicationPart part in ApplicationPartFactory.GetApplicationPartFactory(assembly).GetApplicationParts(assembly))
                             manager.ApplicationParts.Add(part);
@@ -173,7 +174,7 @@ namespace SolriLor
         /// SQL Server. Each provider's migrations live in an assembly of their own, which
         /// MigrationsAssembly names.
         /// </summary>
-        public void ConfigureDatabase(DbContextOptionsBuilder options)
+        private void ConfigureDatabase(DbContextOptionsBuilder options)
         {
             string connectionString = ConnectionString;
             switch (Configuration["DatabaseType"])
