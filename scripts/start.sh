@@ -26,5 +26,19 @@ background LicensingServer --urls http://127.0.0.1:5101
 background MailSink --urls http://127.0.0.1:5102 --SmtpPort 2525 --MailFolder "$PWD/.run/mail"
 background AiServer --urls http://127.0.0.1:5103
 
+# The pages' client libraries (001_NorvaVel/package.json) come from npm into wwwroot/lib, when
+# that folder is missing or older than the lock file.
 cd 001_NorvaVel
+if [ ! -d wwwroot/lib ] || [ package-lock.json -nt wwwroot/lib ]; then
+    npm ci --no-audit --no-fund
+    rm -rf wwwroot/lib
+    mkdir -p wwwroot/lib/devextreme/css wwwroot/lib/devextreme-aspnet-data wwwroot/lib/microsoft
+    cp -r node_modules/jquery/dist wwwroot/lib/jquery
+    cp -r node_modules/bootstrap/dist wwwroot/lib/bootstrap
+    cp -r node_modules/devextreme-dist/js wwwroot/lib/devextreme/js
+    cp -r node_modules/devextreme-dist/css/dx.light.css node_modules/devextreme-dist/css/icons node_modules/devextreme-dist/css/fonts wwwroot/lib/devextreme/css
+    cp node_modules/devextreme-aspnet-data/js/dx.aspnet.data.js wwwroot/lib/devextreme-aspnet-data
+    cp -r node_modules/@microsoft/signalr/dist/browser wwwroot/lib/microsoft/signalr
+    cp -r node_modules/qrcode-generator/dist wwwroot/lib/qrcode-generator
+fi
 dotnet run -- --urls http://127.0.0.1:5000

@@ -236,6 +236,8 @@ namespace SolriLor
                     options.ResponseType = "code";
                     options.Scope.Add("email");
                     options.GetClaimsFromUserInfoEndpoint = true;
+                    // OktaClaimsTransformation reads the ID token's claims by their own names (sub, email, name).
+                    options.MapInboundClaims = false;
                     options.SaveTokens = true;
                     options.Events.OnUserInformationReceived = context =>
                     {

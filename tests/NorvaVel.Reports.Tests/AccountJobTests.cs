@@ -1,0 +1,650 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Negotiate;
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
+using Microsoft.AspNetCore.Connections;
+using Microsoft.AspNetCore.Connections.Features;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Protocols.OpenIdConnect;
+using Microsoft.IdentityModel.Tokens;
+using MimeKit;
+using NorvaVel.Reports.Core.Interfaces;
+using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Web.Extensions;
+using Xunit;
+
+namespace NorvaVel.Reports.Tests;
+
+/// <summary>
+/// The sign-in and account jobs (JOBS.md A1-A12) through the program's host, as a browser goes
+/// through them: each page is read for its form (action, hidden fields, the antiforgery token among
+/// them) and posted back. Mails come from stubs/MailSink, which the email profile points at as the
+/// settings page stores it. A job that needs another sign-in method or an unregistered installation
+/// starts a host of its own.
+/// </summary>
+public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJobTests.MailSink mail)
+    : IClassFixture<AccountJobTests.DefaultHost>, IClassFixture<AccountJobTests.MailSink>
+{
+    private const string Password = "Secret@Pass01";
+
+    [Fact]
+    public async Task A1_SignInWithUserNameAndPasswordLocksOutAfterTheConfiguredFailures()
+    {
+        await host.CreateUserAsync("a1.anna", Password);
+        await host.CreateUserAsync("a1.ben", Password);
+        var client = host.Client();
+
+        // Empty fields: the page comes back and nobody is signed in.
+        var response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "", ["Password"] = "" });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Reports/Index")).StatusCode);
+
+        // The configured 3 failures lock the account for the configured 20 minutes, the right
+        // password included.
+        foreach (var (password, message) in new[] { ("wrong-1", "Login failed."), ("wrong-2", "Login failed."),
+            ("wrong-3", "Please wait 20 minutes"), (Password, "Please wait 20 minutes") })
+        {
+            response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a1.anna", ["Password"] = password });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains(message, await response.Content.ReadAsStringAsync());
+        }
+
+        // Another user signs in to the page the return URL names, then to the catalogue.
+        var ben = host.Client();
+        response = await SubmitAsync(ben, "/Login?returnUrl=%2FLogs%2FIndex", new() { ["UserName"] = "a1.ben", ["Password"] = Password });
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("/Logs/Index", response.Headers.Location.OriginalString);
+        var page = await PageAsync(ben, "/Reports/Index");
+        Assert.Contains("id=\"mainContent\"", page);
+        Assert.Contains("a1.ben", page);
+    }
+
+    [Fact]
+    public async Task A2_TwoFactorEnrolmentThenTheCodeAtEverySignIn()
+    {
+        await WithHostAsync(new() { ["Authentication:MFAEnabled"] = "true", ["Authentication:MFAAddress"] = "NorvaVel Reports" }, async mfa =>
+        {
+            await mfa.CreateUserAsync("a2.mia", Password);
+            var client = mfa.Client();
+
+            // The first sign-in shows the QR code of the authenticator URI and its shared key.
+            var response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a2.mia", ["Password"] = Password });
+            Assert.StartsWith("/Home/LoginMFA", response.Headers.Location.OriginalString);
+            var page = await PageAsync(client, response.Headers.Location.OriginalString);
+            Assert.Contains("id=\"authenticatorQr\"", page);
+            var uri = new Uri(Fields(page)["AuthenticatorUri"]);
+            Assert.StartsWith("otpauth://totp/NorvaVel%20Reports", uri.OriginalString);
+            var secret = QueryHelpers.ParseQuery(uri.Query)["secret"].ToString();
+
+            // A wrong code is refused on the page; the code of the shared key enables two-factor.
+            response = await SubmitAsync(client, page, "/Home/LoginMFA", new() { ["Code"] = "000000" });
+            Assert.Contains("Invalid authentication code", await response.Content.ReadAsStringAsync());
+            response = await SubmitAsync(client, await response.Content.ReadAsStringAsync(), "/Home/LoginMFA", new() { ["Code"] = Totp(secret, DateTimeOffset.UtcNow) });
+            Assert.Equal("/Logout", response.Headers.Location.OriginalString);
+            Assert.Equal("/Login", (await client.GetAsync("/Logout")).Headers.Location.OriginalString);
+            Assert.Contains("Authentication code has ben enabled successfully", await PageAsync(client, "/Login"));
+
+            // From now on the password leads to the code, which signs in.
+            response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a2.mia", ["Password"] = Password });
+            page = await PageAsync(client, response.Headers.Location.OriginalString);
+            Assert.DoesNotContain("authenticatorQr", page);
+            response = await SubmitAsync(client, page, "/Home/LoginMFA", new() { ["Code"] = Totp(secret, DateTimeOffset.UtcNow.AddSeconds(30)) });
+            Assert.Equal("/Reports", response.Headers.Location.OriginalString);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Reports/Index")).StatusCode);
+        });
+    }
+
+    [Fact]
+    public async Task A3_OktaSignInThroughTheDirectoryOfTheOktaStandIn()
+    {
+        using var provider = new Provider();
+        var folder = Directory.CreateTempSubdirectory("norvavel-okta-");
+        var directory = Path.Combine(folder.FullName, "directory.json");
+        File.WriteAllText(directory, """
+            { "users": [
+                { "id": "00u1", "login": "olga@example.com", "email": "olga@example.com", "firstName": "Olga", "lastName": "Admin", "status": "ACTIVE", "groups": [ "WR Admins" ] },
+                { "id": "00u2", "login": "carl@example.com", "email": "carl@example.com", "firstName": "Carl", "lastName": "Outside", "status": "ACTIVE", "groups": [ "Contractors" ] } ],
+              "applications": [ { "name": "NorvaVel Reports", "groups": [ "WR Admins", "WR Users" ] } ] }
+            """);
+        await WithHostAsync(new()
+        {
+            ["Authentication:Method"] = "Okta",
+            ["Okta:OktaDomain"] = directory,
+            ["Okta:ClientId"] = "wr-client",
+            ["Okta:ClientSecret"] = "wr-secret",
+            ["Okta:OktaApp"] = "NorvaVel Reports",
+            ["Okta:Admin"] = "WR Admins",
+            ["Okta:User"] = "WR Users"
+        }, async okta =>
+        {
+            // Okta's discovery document, which the handler would read from the Okta domain, names
+            // the provider's endpoints and signing key.
+            var key = new RsaSecurityKey(RSA.Create(2048)) { KeyId = "okta-key" };
+            var services = okta.Host.Services;
+            var options = new OpenIdConnectOptions();
+            foreach (var configure in services.GetServices<IConfigureOptions<OpenIdConnectOptions>>())
+                (configure as IConfigureNamedOptions<OpenIdConnectOptions>)?.Configure("OpenIdConnect", options);
+            options.Configuration = new OpenIdConnectConfiguration
+            {
+                Issuer = provider.Url,
+                AuthorizationEndpoint = provider.Url + "authorize",
+                TokenEndpoint = provider.Url + "token",
+                UserInfoEndpoint = provider.Url + "userinfo",
+                EndSessionEndpoint = provider.Url + "logout"
+            };
+            options.Configuration.SigningKeys.Add(key);
+            foreach (var postConfigure in services.GetServices<IPostConfigureOptions<OpenIdConnectOptions>>())
+                postConfigure.PostConfigure("OpenIdConnect", options);
+            services.GetRequiredService<IOptionsMonitorCache<OpenIdConnectOptions>>().TryAdd("OpenIdConnect", options);
+
+            foreach (var (sub, email, signedIn) in new[] { ("00u1", "olga@example.com", true), ("00u2", "carl@example.com", false) })
+            {
+                var client = okta.Client();
+                var challenge = await client.GetAsync("https://localhost/Login");
+                var authorize = challenge.Headers.Location;
+                Assert.StartsWith(provider.Url + "authorize?", authorize.OriginalString);
+                var query = QueryHelpers.ParseQuery(authorize.Query);
+                Assert.Equal("wr-client", query["client_id"]);
+                Assert.Equal("https://localhost/signin-oidc", query["redirect_uri"]);
+                Assert.Equal("code", query["response_type"]);
+                Assert.Contains("email", query["scope"].ToString().Split(' '));
+
+                // Okta signs the user in and posts the code back; the handler redeems it and reads
+                // the user information from the provider's back channel.
+                provider.Tokens = () => Tokens(key, provider.Url, "wr-client", sub, email, query["nonce"]);
+                provider.UserInformation = $$"""{ "sub": "{{sub}}", "email": "{{email}}", "name": "{{sub}}" }""";
+                var callback = await client.PostAsync("https://localhost/signin-oidc", new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["code"] = "okta-code",
+                    ["state"] = query["state"]
+                }));
+                Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
+                if (signedIn)
+                {
+                    Assert.Equal("/OktaCallback", callback.Headers.Location.OriginalString);
+                    Assert.Equal("/", (await client.GetAsync("https://localhost/OktaCallback")).Headers.Location.OriginalString);
+                    Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("https://localhost/Reports/Index")).StatusCode);
+                    using var scope = services.CreateScope();
+                    var users = scope.ServiceProvider.GetRequiredService<UserManager<IdentityUser>>();
+                    Assert.Equal(new[] { "Admin" }, await users.GetRolesAsync(await users.FindByEmailAsync(email)));
+                }
+                else
+                {
+                    Assert.Equal("/OKTAPermissionDenied", callback.Headers.Location.OriginalString);
+                    Assert.Contains("Your Okta account has no access", await PageAsync(client, "https://localhost/OKTAPermissionDenied"));
+                    Assert.Equal("/OKTAPermissionDenied", (await client.GetAsync("https://localhost/OktaCallback")).Headers.Location.OriginalString);
+                }
+            }
+        });
+        folder.Delete(true);
+    }
+
+    [Fact]
+    public async Task A4_CaiaAndOidcSignInThroughTheConfiguredProvider()
+    {
+        using var provider = new Provider();
+        foreach (var method in new[] { "CAIA", "OIDC" })
+        {
+            await WithHostAsync(new()
+            {
+                ["Authentication:Method"] = method,
+                [method + ":AuthorizationEndpoint"] = provider.Url + "authorize",
+                [method + ":TokenEndpoint"] = provider.Url + "token",
+                [method + ":UserInformationEndpoint"] = provider.Url + "userinfo",
+                [method + ":LogoutEndpoint"] = provider.Url + "logout",
+                [method + ":Callback"] = "/signin-provider",
+                [method + ":ClientId"] = "wr-" + method,
+                [method + ":ClientSecret"] = "secret",
+                [method + ":Admin"] = "boss@example.com",
+                ["OIDC:RoleMapping"] = "true",
+                ["OIDC:RoleClaimPath"] = "realm.roles",
+                ["OIDC:RoleTokenLocation"] = "IDToken"
+            }, async oauth =>
+            {
+                // The ID token's realm.roles hold Scheduler and a role the program doesn't know.
+                var idToken = "e30." + Base64UrlEncoder.Encode("""{ "realm": { "roles": [ "Scheduler", "Auditor" ] } }""") + ".";
+                foreach (var (email, roles) in new[] { ("boss@example.com", method == "OIDC" ? new[] { "Admin", "Scheduler" } : ["Admin", "User"]),
+                    ("mo@example.com", method == "OIDC" ? ["Scheduler"] : ["User"]), (null, null) })
+                {
+                    var client = oauth.Client();
+                    var authorize = (await client.GetAsync("https://localhost/Login")).Headers.Location;
+                    Assert.StartsWith(provider.Url + "authorize?", authorize.OriginalString);
+                    var query = QueryHelpers.ParseQuery(authorize.Query);
+                    Assert.Equal("wr-" + method, query["client_id"]);
+                    Assert.Equal("https://localhost/signin-provider", query["redirect_uri"]);
+                    Assert.Equal(method == "OIDC", query["scope"].ToString().Split(' ').Contains("openid"));
+
+                    provider.Tokens = () => $$"""{ "access_token": "provider-access", "token_type": "Bearer", "id_token": "{{idToken}}" }""";
+                    provider.UserInformation = email == null ? "{}" : $$"""{ "email": "{{email}}" }""";
+                    var callback = await client.GetAsync($"https://localhost/signin-provider?code=provider-code&state={Uri.EscapeDataString(query["state"])}");
+                    if (email == null)
+                    {
+                        // A provider that names no email is refused.
+                        Assert.Equal("/Home/PermissionDenied", callback.Headers.Location.OriginalString);
+                        continue;
+                    }
+                    Assert.Equal("/Home/IDmeCallback", callback.Headers.Location.OriginalString);
+                    Assert.Equal("/Reports", (await client.GetAsync("https://localhost/Home/IDmeCallback")).Headers.Location.OriginalString);
+                    using (var scope = oauth.Host.Services.CreateScope())
+                    {
+                        var users = scope.ServiceProvider.GetRequiredService<UserManager<IdentityUser>>();
+                        Assert.Equal(roles.Order(), (await users.GetRolesAsync(await users.FindByEmailAsync(email))).Order());
+                    }
+                    var logout = await client.GetAsync("https://localhost/Logout");
+                    Assert.Equal(method == "OIDC" ? provider.Url + "logout" : "/Login", logout.Headers.Location.OriginalString);
+                }
+
+                // Without a signed-in user the callback goes to the access-denied page.
+                Assert.Equal("/Home/PermissionDenied", (await oauth.Client().GetAsync("/Home/IDmeCallback")).Headers.Location.OriginalString);
+            });
+        }
+    }
+
+    [Fact]
+    public async Task A5_WindowsSignInNegotiatesWithTheBrowser()
+    {
+        await WithHostAsync(new() { ["Authentication:Method"] = "Windows" }, async windows =>
+        {
+            // Every page asks the browser for Negotiate; the sign-in page has nothing to show. Negotiate
+            // keeps its state on the connection, which TestServer leaves to the request.
+            var server = windows.Host.GetTestServer();
+            async Task<HttpContext> SendAsync(string url) => await server.SendAsync(context =>
+            {
+                context.Request.Path = url;
+                context.Features.Set<IConnectionItemsFeature>(new ConnectionItemsFeature());
+            });
+            foreach (var url in new[] { "/Reports/Index", "/Logs/Index" })
+            {
+                var response = (await SendAsync(url)).Response;
+                Assert.Equal(StatusCodes.Status401Unauthorized, response.StatusCode);
+                Assert.Equal("Negotiate", response.Headers.WWWAuthenticate);
+            }
+            Assert.Equal("/Home/PermissionDenied", (await SendAsync("/Login")).Response.Headers.Location);
+            Assert.Equal(StatusCodes.Status200OK, (await SendAsync("/Home/PermissionDenied")).Response.StatusCode);
+
+            // A Windows identity becomes the local account of its name through the claims transformation.
+            var schemes = windows.Host.Services.GetRequiredService<IAuthenticationSchemeProvider>();
+            Assert.Equal(typeof(NegotiateHandler), (await schemes.GetSchemeAsync(NegotiateDefaults.AuthenticationScheme)).HandlerType);
+            using var scope = windows.Host.Services.CreateScope();
+            Assert.IsType<WindowsAuthenticationClaimsTransformation>(scope.ServiceProvider.GetRequiredService<IClaimsTransformation>());
+        });
+    }
+
+    [Fact]
+    public async Task A6_HeaderSignInByTheUserNameAReverseProxySets()
+    {
+        await WithHostAsync(new() { ["CustomSSO"] = "true", ["CustomSSOHeader"] = "X-Remote-User" }, async sso =>
+        {
+            await sso.CreateUserAsync("a6.sam", Password);
+            foreach (var (user, location) in new[] { ("a6.sam", "/Reports"), ("a6.nobody", "/Home/PermissionDenied") })
+            {
+                var client = sso.Client();
+                client.DefaultRequestHeaders.Add("X-Remote-User", user);
+                Assert.Equal(location, (await client.GetAsync("/Login")).Headers.Location.OriginalString);
+                Assert.Equal(user == "a6.sam" ? HttpStatusCode.OK : HttpStatusCode.Redirect, (await client.GetAsync("/Reports/Index")).StatusCode);
+            }
+
+            // Without the header the sign-in page is shown.
+            Assert.Contains("\"name\":\"UserName\"", await PageAsync(sso.Client(), "/Login"));
+        });
+    }
+
+    [Fact]
+    public async Task A7_SignOutEndsTheSession()
+    {
+        await host.CreateUserAsync("a7.sue", Password);
+        foreach (var persistent in new[] { "false", "true" })
+        {
+            var client = host.Client();
+            await SubmitAsync(client, "/Login", new() { ["UserName"] = "a7.sue", ["Password"] = Password, ["Persistent"] = persistent });
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Reports/Index")).StatusCode);
+
+            Assert.Equal("/Login", (await client.GetAsync("/Logout")).Headers.Location.OriginalString);
+            Assert.Equal("/Login", (await client.GetAsync("/Reports/Index")).Headers.Location.AbsolutePath);
+        }
+
+        // Signing out when not signed in leads to the sign-in page as well.
+        Assert.Equal("/Login", (await host.Client().GetAsync("/Logout")).Headers.Location.OriginalString);
+    }
+
+    [Fact]
+    public async Task A8_PasswordResetMailHoldsTheResetLink()
+    {
+        ConfigureMail();
+        await host.CreateUserAsync("a8.rita", Password);
+        var client = host.Client();
+
+        var response = await SubmitAsync(client, "/Home/PasswordRestore", new() { ["Email"] = "" });
+        Assert.Contains("Enter E-mail used for user account", await response.Content.ReadAsStringAsync());
+
+        foreach (var email in new[] { "nobody@example.com", "a8.rita@example.com" })
+        {
+            response = await SubmitAsync(client, "/Home/PasswordRestore", new() { ["Email"] = email });
+            Assert.Contains("a mail with a link to reset its password is on its way", await response.Content.ReadAsStringAsync());
+        }
+        var message = await mail.ReceivedAsync("a8.rita@example.com");
+        Assert.Equal("WebReports - Password reset request", message.Subject);
+        Assert.StartsWith("http://localhost/Home/PasswordReset/?t=", Link(message));
+        Assert.Null(await mail.ReceivedAsync("nobody@example.com", TimeSpan.FromSeconds(2)));
+    }
+
+    [Fact]
+    public async Task A9_ResetThePasswordFromTheMailedLink()
+    {
+        ConfigureMail();
+        await host.CreateUserAsync("a9.tom", Password);
+        var client = host.Client();
+        await SubmitAsync(client, "/Home/PasswordRestore", new() { ["Email"] = "a9.tom@example.com" });
+        var link = new Uri(Link(await mail.ReceivedAsync("a9.tom@example.com"))).PathAndQuery;
+
+        var response = await SubmitAsync(client, link, new() { ["Password"] = "New@Pass0001", ["RePassword"] = "New@Pass0002" });
+        Assert.Contains("Passwords should match", await response.Content.ReadAsStringAsync());
+        response = await SubmitAsync(client, link, new() { ["Password"] = "New@Pass0001", ["RePassword"] = "New@Pass0001" });
+        Assert.Contains("Your password has been changed.", await response.Content.ReadAsStringAsync());
+        // The link serves once.
+        response = await SubmitAsync(client, link, new() { ["Password"] = "New@Pass0003", ["RePassword"] = "New@Pass0003" });
+        Assert.Contains("Invalid token.", await response.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.OK, (await SubmitAsync(client, "/Login", new() { ["UserName"] = "a9.tom", ["Password"] = Password })).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await SubmitAsync(client, "/Login", new() { ["UserName"] = "a9.tom", ["Password"] = "New@Pass0001" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A10_ActivateAnInvitedAccount()
+    {
+        // The account and the link as Management/InviteUsersSubmit makes them for its mail (which
+        // waits for a tenant registration of the address's domain).
+        string link;
+        using (var scope = host.Host.Services.CreateScope())
+        {
+            var services = scope.ServiceProvider;
+            var users = services.GetRequiredService<UserManager<IdentityUser>>();
+            var role = await services.GetRequiredService<RoleManager<IdentityRole>>().FindByNameAsync("User");
+            await services.GetRequiredService<IManagementService>().CreateUserInvitationAccountAsync(new UserViewModel { Email = "a10.carla@example.com", Role = [role.Id] });
+            var user = await users.FindByEmailAsync("a10.carla@example.com");
+            var protector = services.GetRequiredService<IDataProtectionProvider>().CreateProtector(services.GetRequiredService<IKeyVaultService>().Default);
+            link = $"/Home/Activation/?e={WebUtility.UrlEncode(await users.GenerateEmailConfirmationTokenAsync(user))}" +
+                $"&t={WebUtility.UrlEncode(await users.GeneratePasswordResetTokenAsync(user))}&i={protector.Protect(user.Id)}";
+        }
+
+        var client = host.Client();
+        var response = await SubmitAsync(client, link, new() { ["Password"] = "short", ["RePassword"] = "short" });
+        Assert.Contains("at least 8 characters", await response.Content.ReadAsStringAsync());
+        response = await SubmitAsync(client, link, new() { ["Password"] = Password, ["RePassword"] = Password });
+        Assert.Contains("Your account is active", await response.Content.ReadAsStringAsync());
+
+        response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a10.carla@example.com", ["Password"] = Password });
+        Assert.Equal("/Reports", response.Headers.Location.OriginalString);
+        // A link without its tokens leads to the sign-in page.
+        Assert.Equal("/Login", (await client.GetAsync("/Home/Activation")).Headers.Location.OriginalString);
+    }
+
+    [Fact]
+    public async Task A11_ForgotUserNameMailsIt()
+    {
+        ConfigureMail();
+        await host.CreateUserAsync("a11.uma", Password);
+        var client = host.Client();
+
+        foreach (var email in new[] { "nobody11@example.com", "a11.uma@example.com" })
+        {
+            var response = await SubmitAsync(client, "/Home/ForgotUsername", new() { ["Email"] = email });
+            Assert.Contains("a mail with its user name is on its way", await response.Content.ReadAsStringAsync());
+        }
+        var message = await mail.ReceivedAsync("a11.uma@example.com");
+        Assert.Equal("WebReports - Forgot Username", message.Subject);
+        Assert.Contains("<strong>a11.uma</strong>", message.HtmlBody);
+        Assert.Null(await mail.ReceivedAsync("nobody11@example.com", TimeSpan.FromSeconds(2)));
+    }
+
+    [Fact]
+    public async Task A12_AccessDeniedAndRegistrationInvalidPages()
+    {
+        await host.CreateUserAsync("a12.val", Password, "User");
+        var client = await host.SignedInClientAsync("a12.val", Password);
+        foreach (var url in new[] { "/Settings/Configuration", "/Management/Maintenance" })
+        {
+            var response = await client.GetAsync(url);
+            Assert.Equal("/Home/PermissionDenied", response.Headers.Location.AbsolutePath);
+            Assert.Contains("You have no permission to open this page.", await PageAsync(client, response.Headers.Location.OriginalString));
+        }
+
+        // Unregistered: a page behind the check goes to the registration-invalid page, while the
+        // sign-in and account pages stay open.
+        await WithHostAsync(new(), async unregistered =>
+        {
+            var admin = unregistered.Client();
+            var response = await SubmitAsync(admin, "/Login", new() { ["UserName"] = ProgramHost.AdminName, ["Password"] = ProgramHost.AdminPassword });
+            Assert.Equal("/Reports", response.Headers.Location.OriginalString);
+            foreach (var url in new[] { "/Reports/Index", "/Logs/Index" })
+                Assert.Equal("/Settings/RegistrationInvalid", (await admin.GetAsync(url)).Headers.Location.OriginalString);
+            Assert.Contains("not registered", await PageAsync(admin, "/Settings/RegistrationInvalid"));
+            Assert.Contains("Forgot password", await PageAsync(unregistered.Client(), "/Home/PasswordRestore"));
+        }, registered: false);
+    }
+
+    /// <summary>The settings page's email profile: SMTP to the sink.</summary>
+    private void ConfigureMail()
+    {
+        using var scope = host.Host.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IEmailProfileService>().UpdateEmailProfile(new EmailProfileViewModel
+        {
+            SmtpServer = "127.0.0.1",
+            Port = mail.SmtpPort.ToString(),
+            SmtpLogin = "mailer",
+            SmtpPassword = "secret",
+            FromEmail = "reports@norvavel.test"
+        });
+    }
+
+    private static string Link(MimeMessage message) => WebUtility.HtmlDecode(Regex.Match(message.HtmlBody, "href='([^']+)'").Groups[1].Value);
+
+    private static async Task<string> PageAsync(HttpClient client, string url)
+    {
+        var response = await client.GetAsync(url);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    /// <summary>Opens the page and submits its form with the given fields.</summary>
+    private static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string url, Dictionary<string, string> fields) =>
+        await SubmitAsync(client, await PageAsync(client, url), null, fields);
+
+    /// <summary>
+    /// Posts the page's form as a browser does: its hidden fields (the antiforgery token among
+    /// them) and the given ones, to its action (or the given one).
+    /// </summary>
+    private static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string page, string action, Dictionary<string, string> fields)
+    {
+        var form = Fields(page);
+        Assert.Contains("__RequestVerificationToken", form.Keys);
+        foreach (var field in fields)
+            form[field.Key] = field.Value;
+        action ??= WebUtility.HtmlDecode(Regex.Match(page, "<form[^>]*action=\"([^\"]*)\"").Groups[1].Value);
+        return await client.PostAsync(action, new FormUrlEncodedContent(form));
+    }
+
+    /// <summary>The hidden fields of a page, the first of each name.</summary>
+    private static Dictionary<string, string> Fields(string page)
+    {
+        var fields = new Dictionary<string, string>();
+        foreach (Match input in Regex.Matches(page, "<input[^>]*type=\"hidden\"[^>]*>"))
+        {
+            var name = Regex.Match(input.Value, "name=\"([^\"]*)\"").Groups[1].Value;
+            fields.TryAdd(name, WebUtility.HtmlDecode(Regex.Match(input.Value, "value=\"([^\"]*)\"").Groups[1].Value));
+        }
+        return fields;
+    }
+
+    /// <summary>The RFC 6238 code an authenticator app shows for a base32 key at a time.</summary>
+    private static string Totp(string base32Key, DateTimeOffset time)
+    {
+        var bits = string.Concat(base32Key.ToUpperInvariant().Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
+        var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
+        var counter = new byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(counter, time.ToUnixTimeSeconds() / 30);
+        var hash = HMACSHA1.HashData(key, counter);
+        var code = (BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0x0f)) & 0x7fffffff) % 1_000_000;
+        return code.ToString("D6");
+    }
+
+    /// <summary>An OpenID Connect token response: a signed ID token for the nonce, with the hash of its access token.</summary>
+    private static string Tokens(SecurityKey key, string issuer, string clientId, string sub, string email, string nonce)
+    {
+        const string accessToken = "okta-access";
+        var idToken = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        {
+            Issuer = issuer,
+            Audience = clientId,
+            Expires = DateTime.UtcNow.AddMinutes(5),
+            Claims = new Dictionary<string, object>
+            {
+                ["sub"] = sub,
+                ["email"] = email,
+                ["name"] = sub,
+                ["nonce"] = nonce,
+                ["at_hash"] = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(accessToken))[..16])
+            },
+            SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256)
+        });
+        return $$"""{ "access_token": "{{accessToken}}", "token_type": "Bearer", "id_token": "{{idToken}}" }""";
+    }
+
+    private static async Task WithHostAsync(Dictionary<string, string> settings, Func<ProgramHost, Task> job, bool registered = true)
+    {
+        var host = new SettingsHost(settings, registered);
+        await host.InitializeAsync();
+        try
+        {
+            await job(host);
+        }
+        finally
+        {
+            await host.DisposeAsync();
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+
+    /// <summary>The host of the default sign-in, with 3 failures locking an account for 20 minutes.</summary>
+    public sealed class DefaultHost : ProgramHost
+    {
+        protected override IDictionary<string, string> Settings => new Dictionary<string, string>
+        {
+            ["Authentication:MaxFailedAccessAttempts"] = "3",
+            ["Authentication:LockoutTime"] = "20"
+        };
+    }
+
+    private sealed class ConnectionItemsFeature : IConnectionItemsFeature
+    {
+        public IDictionary<object, object> Items { get; set; } = new ConnectionItems();
+    }
+
+    private sealed class SettingsHost(Dictionary<string, string> settings, bool registered) : ProgramHost
+    {
+        protected override IDictionary<string, string> Settings => settings;
+
+        protected override bool Registered => registered;
+    }
+
+    /// <summary>stubs/MailSink as a child process on free loopback ports, writing into a temporary folder.</summary>
+    public sealed class MailSink : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("norvavel-mail-").FullName;
+        private readonly Process sink;
+
+        public MailSink()
+        {
+            var sinkDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "MailSink")), "MailSink.dll");
+            sink = Process.Start(new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { sinkDll, "--urls", $"http://127.0.0.1:{FreePort()}", "--SmtpPort", SmtpPort.ToString(),
+                    "--MailFolder", folder, "--Logging:LogLevel:Default", "Warning" }
+            });
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
+            {
+                try { using var probe = new TcpClient("127.0.0.1", SmtpPort); break; }
+                catch (SocketException) when (DateTime.UtcNow < deadline && !sink.HasExited) { }
+            }
+        }
+
+        public int SmtpPort { get; } = FreePort();
+
+        /// <summary>The first mail to the address, waiting for it up to the timeout (30 seconds); null when none came.</summary>
+        public async Task<MimeMessage> ReceivedAsync(string to, TimeSpan? timeout = null)
+        {
+            for (var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30)); DateTime.UtcNow < deadline; await Task.Delay(200))
+            {
+                foreach (var file in Directory.GetFiles(folder, "*.eml"))
+                {
+                    var message = MimeMessage.Load(file);
+                    if (message.To.Mailboxes.Any(m => m.Address == to))
+                        return message;
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            sink.Kill(true);
+            sink.WaitForExit();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
+    /// The sign-in provider's back channel, as the OAuth and OpenID Connect handlers call it: the
+    /// token endpoint answers Tokens, the user information endpoint UserInformation.
+    /// </summary>
+    private sealed class Provider : IDisposable
+    {
+        private readonly HttpListener listener = new();
+
+        public Provider()
+        {
+            Url = $"http://127.0.0.1:{FreePort()}/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/token" ? Tokens() : UserInformation);
+                    context.Response.ContentType = "application/json";
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public string Url { get; }
+
+        public Func<string> Tokens { get; set; }
+
+        public string UserInformation { get; set; }
+
+        public void Dispose() => listener.Close();
+    }
+}
