@@ -201,7 +201,7 @@ namespace NorvaVel.Reports.API.Controllers
                     catch (Exception ex)
                     {
                         queueMetadata.MarkExecutionFailed();
-                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = LogErrorType.Error });
+                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = user, ErrorType = LogErrorType.Error });
                     }
                     return new ValueTask();
                 }, queueMetadata).GetAwaiter().GetResult();
@@ -238,7 +238,7 @@ namespace NorvaVel.Reports.API.Controllers
                     catch (Exception ex)
                     {
                         queueMetadata.MarkExecutionFailed();
-                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = LogErrorType.Error });
+                        this.logger.LogApplication(ex, $"{Models.LoggingTemplates.ErrorAPIWEBREPORTCONTROLLER} | {ex.Message}", new LogAction() { ApplicationType = Models.ApplicationNames.WEBREPORTS, UserId = user, ErrorType = LogErrorType.Error });
                     }
                     return new ValueTask();
                 }, queueMetadata).GetAwaiter().GetResult();

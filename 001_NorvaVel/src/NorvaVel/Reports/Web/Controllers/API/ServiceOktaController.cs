@@ -443,7 +443,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
         [Route("UserDefinedFields")]
         public DefinedFieldResult UserDefinedFields()
         {
-            DefinedFieldResult result = new DefinedFieldResult();
+            DefinedFieldResult result = new DefinedFieldResult() { DefinedFields = new List<UDF>() };
             try
             {
                 var identityUserId = User?.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
