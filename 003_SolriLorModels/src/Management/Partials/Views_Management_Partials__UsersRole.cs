@@ -51,7 +51,7 @@ Write(Html.Hidden("RoleName", Model.Item2));
 // Rows are keyed by CurrentId, so multiple selection relies on it being unique per user. With
 // RemoteOperations, filtering, sorting and paging are done by GetUsersInRole, and each request
 // first passes through AddToken.
-Write(Html.DevExtreme().DataGrid<UserViewModel>().ID("roleUsersGridDx").ElementAttr(new { @class = "dx-card wide-card" }).DataSource(ds => ds.Mvc().Controller("Management").LoadAction("GetUsersInRole").LoadMethod("POST").Key("CurrentId").OnBeforeSend("function(s,e) {AddToken(s,e);}").OnLoaded("function(s,e) {View.RoleUsersGridLoaded(s,e);}").LoadParams(new { jsFunction = new JS("function() {return  $('#RoleId').val();}") })).ShowBorders(false).FilterRow(f => f.Visible(true)).FocusedRowEnabled(false).Selection(s => s.Mode(SelectionMode.Multiple)).Width("100%").ColumnAutoWidth(true).ColumnHidingEnabled(false).Columns(columns =>
+Write(Html.DevExtreme().DataGrid<UserViewModel>().ID("roleUsersGridDx").ElementAttr(new { @class = "dx-card wide-card" }).DataSource(ds => ds.Mvc().Controller("Management").LoadAction("GetUsersInRole").LoadMethod("POST").Key("CurrentId").OnBeforeSend("function(s,e) {AddToken(s,e);}").OnLoaded("function(s,e) {View.RoleUsersGridLoaded(s,e);}").LoadParams(new { roleId = new JS("function() {return  $('#RoleId').val();}") })).ShowBorders(false).FilterRow(f => f.Visible(true)).FocusedRowEnabled(false).Selection(s => s.Mode(SelectionMode.Multiple)).Width("100%").ColumnAutoWidth(true).ColumnHidingEnabled(false).Columns(columns =>
 		{
 			// These columns are hidden but declared, so the key and membership flag stay in the
 			// grid's column set.

@@ -1993,6 +1993,7 @@ public class ManagementController : BaseController
     /// <summary>
     /// Defined fields view.
     /// </summary>
+    [Authorize(Roles = "Admin")]
     public IActionResult DefinedFields()
     {
         return View();

@@ -43,7 +43,7 @@ Write(Html.DevExtreme().DataGrid<NorvaVel.Reports.Core.Models.UserViewModel>()
             .Key("CurrentId")
             .InsertAction("AddUser")
             .InsertMethod("POST")
-            .UpdateMethod("UpdateUser")
+            .UpdateAction("UpdateUser")
             .UpdateMethod("POST")
             .OnBeforeSend("function(s,e) {AddToken(s,e); if(s === 'insert') {e.data.newDefineFieldsIds = View.GetNewUserDefinedFields();e.data.selectedConnectionProfiles = View.GetNewUserPublisherRoleConnectionProfiles('publisherConnProfilesGridDx1a'); }}"))
         .Editing(editing =>

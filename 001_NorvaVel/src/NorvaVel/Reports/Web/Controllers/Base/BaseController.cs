@@ -33,7 +33,7 @@ namespace NorvaVel.Reports.Web.Controllers.Base
 				{
 					value = this.Request.Query[name].ToString();
 				}
-				else if (this.Request.Method != "GET" && this.Request.Form != null && this.Request.Form.Keys.Contains(name))
+				else if (this.Request.Method != "GET" && this.Request.HasFormContentType && this.Request.Form.Keys.Contains(name))
 				{
 					value = this.Request.Form[name].ToString();
 				}
