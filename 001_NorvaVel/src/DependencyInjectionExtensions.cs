@@ -195,6 +195,7 @@ public static class DependencyInjectionExtensions
         services.TryAddScoped<IQueryService, QueryService>();
         services.TryAddScoped<IAPIKeysService, APIKeysService>();
         services.TryAddScoped<IViewerChatService, ViewerChatService>();
+        OpenAiModelCatalog.BaseUrl = configuration["OpenAI:BaseUrl"] ?? OpenAiModelCatalog.BaseUrl;
         services.TryAddScoped<IStatisticsHistoryService, StatisticsHistoryService>();
         services.TryAddScoped<NorvaVel.Reports.Extensibility.IExtensionConnectionQueryService, ExtensionConnectionQueryService>();
         services.TryAddScoped<NorvaVel.Reports.Extensibility.IExtensionDatabaseService, ExtensionDatabaseService>();

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models.AI;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -20,12 +21,18 @@ namespace NorvaVel.Reports.Services
     /// </summary>
     public class ViewerChatService : IViewerChatService
     {
-        private const string FilesEndpoint = "https://api.openai.com/v1/files";
-        private const string ResponsesEndpoint = "https://api.openai.com/v1/responses";
+        private readonly string FilesEndpoint;
+        private readonly string ResponsesEndpoint;
         private readonly ILogger<ViewerChatService> logger;
-        public ViewerChatService(ILogger<ViewerChatService> logger)
+        /// <summary>
+        /// OpenAI:BaseUrl names the API host (default https://api.openai.com).
+        /// </summary>
+        public ViewerChatService(ILogger<ViewerChatService> logger, IConfiguration configuration)
         {
             this.logger = logger;
+            string baseUrl = (configuration["OpenAI:BaseUrl"] ?? "https://api.openai.com").TrimEnd('/');
+            FilesEndpoint = baseUrl + "/v1/files";
+            ResponsesEndpoint = baseUrl + "/v1/responses";
         }
 
         public async Task<ViewerChatResult> SendMessageAsync(ViewerChatContext context, CancellationToken cancellationToken = default)

@@ -76,11 +76,11 @@ using DevExtreme.AspNet.Mvc;
 			.LoadParams(new { 
 					__RequestVerificationToken = new JS("function() {" +
 							"return  $('input[name=\"__RequestVerificationToken\"]').val();}"),
-					parameters = new JS("function() { return JSON.stringify(View.Parameters.GetWizardParameters());}"),
+					viewParameters = new JS("function() { return JSON.stringify(View.Parameters.GetWizardParameters());}"),
 					reportName = new JS("function() { return View.Parameters.GetCurrentReportName();}"),
-					paramName = new JS($"function() {{ return '{Model.Name}';}}"),
-					checkSkip = new JS($"function() {{ return $('#skipFirstCallFor{Model.CleanName()}').val(); }}"),
-					connectionProfile = new JS("function() { return View.Parameters.GetCurrentConnectionProfile();}")
+					currentParamName = new JS($"function() {{ return '{Model.Name}';}}"),
+					skipFirstCall = new JS($"function() {{ return $('#skipFirstCallFor{Model.CleanName()}').val(); }}"),
+					connectionId = new JS("function() { return View.Parameters.GetCurrentConnectionProfile();}")
 		}))
 		.Key("Value");	
 

@@ -285,8 +285,8 @@ Write(Html.DevExtreme().DataGrid<NorvaVel.Reports.Core.Models.DataStorageViewMod
                 .LoadAction("GetCompletedItems")
 	            .LoadMethod("POST")
                 .Key("Id")
-	            .LoadParams(new { start= new DevExtreme.AspNet.Mvc.JS("function() {return  $('#startDate').dxDateBox('instance').option('value').toJSON();}"), 
-	                              end = new DevExtreme.AspNet.Mvc.JS("function() {return  $('#endDate').dxDateBox('instance').option('value').toJSON();}")})
+	            .LoadParams(new { startDate= new DevExtreme.AspNet.Mvc.JS("function() {return  $('#startDate').dxDateBox('instance').option('value').toJSON();}"), 
+	                              endDate = new DevExtreme.AspNet.Mvc.JS("function() {return  $('#endDate').dxDateBox('instance').option('value').toJSON();}")})
 		        .OnBeforeSend("function(s,e) {AddToken(s,e);}")
                 )
  .Editing(editing => {editing.AllowDeleting(false);editing.AllowUpdating(false);editing.AllowAdding(false);})

@@ -348,7 +348,7 @@ namespace SolriLor.Models.Reports
                     .LoadAction("GetReportItems")
                     .LoadMethod("POST")
                     .Key("ViewId", "ConnectionId", "RoleId")
-                    .LoadParams(new { IncludeRoles = new JS("function() { if($('#rolesOnDx').dxSwitch('instance')) { return $('#rolesOnDx').dxSwitch('instance').option('value');} else { return null;}}") })
+                    .LoadParams(new { showRoles = new JS("function() { if($('#rolesOnDx').dxSwitch('instance')) { return $('#rolesOnDx').dxSwitch('instance').option('value');} else { return null;}}") })
                     .OnBeforeSend("function(s,e) {AddToken(s,e);}")
                 )
                 .ShowBorders(false)

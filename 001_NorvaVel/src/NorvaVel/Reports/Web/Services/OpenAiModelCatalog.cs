@@ -15,6 +15,9 @@ public static class OpenAiModelCatalog
   private static DateTime cachedAtUtc = DateTime.MinValue;
   private static IReadOnlyList<string>? cachedApiModels;
 
+  /// <summary>The API host, from OpenAI:BaseUrl when the services are registered.</summary>
+  public static string BaseUrl { get; set; } = "https://api.openai.com";
+
   public static IReadOnlyList<string> GetAvailable(APISettingsOptions settings, ILogger logger)
   {
     // The ordinal ignore-case set drops names that differ only in case and returns them sorted.
@@ -49,7 +52,7 @@ public static class OpenAiModelCatalog
     try
     {
       using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-      using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.openai.com/v1/models");
+      using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl.TrimEnd('/') + "/v1/models");
       request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
 
       // This is a synchronous send because GetAvailable is synchronous; it blocks the calling
