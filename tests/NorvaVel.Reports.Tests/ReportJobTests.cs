@@ -1,8 +1,17 @@
 using System.Data;
+using System.Diagnostics;
+using System.Globalization;
 using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySql.Data.MySqlClient;
@@ -10,57 +19,68 @@ using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Database;
+using NorvaVel.Reports.Database.Entities;
 using Xunit;
 
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The program's host with a Sales table in its database, reached through a Standard ODBC profile
-/// (a DSN in a system odbc.ini of its own, named by ODBCSYSINI, beside a copy of the installed
-/// driver list), the report "Sales" (an advanced query with a required Region parameter, and a
-/// finished report layout in the DevExpress stand-in's form) assigned to the role User on that
-/// profile for all four output types, and the users reporter (User, Queue, Beltalor Analysis) and
-/// outsider (Publisher, no assignment).
+/// The program's host with a Sales table in its database, reached through two Standard ODBC
+/// profiles (a DSN in a system odbc.ini of its own, named by ODBCSYSINI beside a copy of the
+/// installed driver list): Warehouse with the database credentials and Personal, private, where
+/// each user gives their own. The report "Sales" (an advanced query with a required Region, a
+/// dynamic list and a parameter shown only for North; a finished report layout in the DevExpress
+/// stand-in's form; a dashboard over Details) is assigned to the role User on both for all four
+/// output types. Users: reporter (User, Queue, Beltalor Analysis), outsider (Publisher only).
+/// stubs/AiServer runs as a child process for the viewer chat.
 /// </summary>
 public class ReportJobHost : ProgramHost, IAsyncLifetime
 {
-    public const string Report = "Sales";
-    public const string Password = "Reports@0001";
+    public const string Report = "Sales", Password = "Reports@0001";
     public string ViewId { get; } = Guid.NewGuid().ToString();
-    public int ProfileId { get; private set; }
+    public int Warehouse { get; private set; }
+    public int Personal { get; private set; }
+    public MySqlConnectionStringBuilder Database { get; private set; }
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
     private readonly string odbcDir = Directory.CreateTempSubdirectory("norvavel-odbc-").FullName;
+    private readonly int aiPort = FreePort();
+    private Process aiServer;
+
+    protected override IDictionary<string, string> Settings => new Dictionary<string, string> { ["OpenAI:BaseUrl"] = $"http://127.0.0.1:{aiPort}" };
 
     public new async Task InitializeAsync()
     {
+        var aiDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "AiServer")), "AiServer.dll");
+        aiServer = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { aiDll, "--urls", $"http://127.0.0.1:{aiPort}", "--Logging:LogLevel:Default", "Warning" } });
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
-        var connection = new MySqlConnectionStringBuilder(Service<IConfiguration>(scope).GetConnectionString("DefaultConnection"));
-        using (var mysql = new MySqlConnection(connection.ConnectionString))
+        Database = new MySqlConnectionStringBuilder(Service<IConfiguration>(scope).GetConnectionString("DefaultConnection"));
+        using (var mysql = new MySqlConnection(Database.ConnectionString))
         {
             mysql.Open();
             new MySqlCommand("CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
                 + "INSERT INTO Sales VALUES (1, 'North', 10), (2, 'South', 20), (3, 'North', 30);", mysql).ExecuteNonQuery();
         }
         File.Copy("/etc/odbcinst.ini", Path.Combine(odbcDir, "odbcinst.ini"));
-        File.WriteAllText(Path.Combine(odbcDir, "odbc.ini"), $"[WebReportsJobs]\nDriver = MariaDB Unicode\nServer = {connection.Server}\nPort = {connection.Port}\nDatabase = {connection.Database}\n");
+        File.WriteAllText(Path.Combine(odbcDir, "odbc.ini"), $"[WebReportsJobs]\nDriver = MariaDB Unicode\nServer = {Database.Server}\nPort = {Database.Port}\nDatabase = {Database.Database}\n");
         setenv("ODBCSYSINI", odbcDir, 1);
 
         var profiles = Service<IConnectionProfileService>(scope);
-        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = connection.UserID, Password = connection.Password });
+        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = Database.UserID, Password = Database.Password });
+        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Personal", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", IsPrivate = true });
         var db = Service<WebReportsDatabaseContext>(scope);
-        ProfileId = db.ConnectionProfiles.Single(p => p.ProfileName == "Warehouse").ConnectionProfileId;
-        db.Reports.Add(new NorvaVel.Reports.Database.Entities.Report { ViewId = ViewId, Name = Report, Category = "Sales", Description = "Sales by region", Definition = Encoding.UTF8.GetBytes(Definition) });
+        Warehouse = db.ConnectionProfiles.Single(p => p.ProfileName == "Warehouse").ConnectionProfileId;
+        Personal = db.ConnectionProfiles.Single(p => p.ProfileName == "Personal").ConnectionProfileId;
+        db.Reports.Add(new Report { ViewId = ViewId, Name = Report, Category = "Sales", Description = "Sales by region", Definition = Encoding.UTF8.GetBytes(Definition) });
         db.SaveChanges();
-        var roles = Service<RoleManager<IdentityRole>>(scope);
         var assigned = await Service<IAvailableReports>(scope).AddReportAssignment(new ReportItem
         {
             Name = Report,
-            Connections = [ProfileId.ToString()],
-            Roles = [(await roles.FindByNameAsync("User")).Id],
+            Connections = [Warehouse.ToString(), Personal.ToString()],
+            Roles = [(await Service<RoleManager<IdentityRole>>(scope).FindByNameAsync("User")).Id],
             Types = ["Detail Grid", "Summary Grid", "Finished Report", "Visualize"]
         });
         Assert.True(assigned.Succeeded, assigned.Message);
@@ -70,46 +90,235 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 
     public new async Task DisposeAsync()
     {
+        aiServer.Kill(true);
+        aiServer.WaitForExit();
         await base.DisposeAsync();
         Directory.Delete(odbcDir, true);
     }
 
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+
     /// <summary>
-    /// The view definition: "!!Key!!value" lines as ViewService reads them. The Parameter line's
-    /// parts: name, type, dynamic, default, value list, dynamic query, data type, identifier,
-    /// description, prompt page, order, enabled, variable filter, suppress SQL, SQL statement,
-    /// suppress value, required.
+    /// "!!Key!!value" lines as ViewService reads them. A Parameter line's parts: name, type,
+    /// dynamic, default, value list, dynamic query, data type, identifier, description, prompt page,
+    /// order, enabled, variable filter, suppress SQL, SQL statement, suppress value, required, shown
+    /// by parameter, shown for value.
     /// </summary>
     private const string Definition = """
         !!Version!!10.0.0.0
         !!UseAdvancedQuery!!True
-        !!AdvancedDetails!!SELECT Id, Region, Amount FROM Sales WHERE Region = ?Region ORDER BY Id
-        !!Parameter!!?Region!!Value!!False!!!!!!!!String!!'!!Region!!1!!1!!True!!False!!False!!!!!!True
+        !!AdvancedDetails!!SELECT Id, Region, Amount FROM Sales WHERE Region = ?Region? ORDER BY Id
+        !!Parameter!!?Region?!!Value!!False!!!!!!!!String!!'!!Region!!1!!1!!True!!False!!False!!!!!!True
+        !!Parameter!!?Areas?!!IN!!True!!!!!!SELECT DISTINCT Region FROM Sales ORDER BY Region!!String!!'!!Areas!!1!!2!!True!!False!!False!!!!!!False
+        !!Parameter!!?Minimum?!!Value!!False!!!!!!!!Number!!!!Minimum!!2!!3!!True!!False!!False!!!!!!False!!Region!!North
         !!StartFinishedReport!!
         <Report Name="Sales" DataMember="Details"><Bands><DetailBand /></Bands></Report>
         !!EndFinishedReport!!
+        !!StartVisualizeData!!
+        <Dashboard><Title Text="Sales" /><DataSources><ObjectDataSource Name="Details" ComponentName="Details" /></DataSources></Dashboard>
+        !!EndVisualizeData!!
         """;
 }
 
 public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
 {
-    private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields)
-        => new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
+    private static async Task<HttpResponseMessage> Post(HttpClient client, string url, params (string Key, string Value)[] fields)
+        => await client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value))));
 
-    private (string, string)[] Run(string region, string type) =>
+    private (string, string)[] Run(string region, string type = "Detail Grid", int? profile = null) =>
     [
-        ("reportQuery.Name", ReportJobHost.Report), ("reportQuery.ViewId", host.ViewId), ("reportQuery.ConnectionId", host.ProfileId.ToString()),
+        ("reportQuery.Name", ReportJobHost.Report), ("reportQuery.ViewId", host.ViewId), ("reportQuery.ConnectionId", (profile ?? host.Warehouse).ToString()),
         ("reportQuery.Type", type), ("viewParameters[0].ClientId", "Region_Value_1"), ("viewParameters[0].Value", region)
     ];
 
-    [Fact]
-    public async Task B15_RunNowAndView()
+    private Task<ProgramHost.TestClient> Reporter() => host.SignedInClientAsync("reporter", ReportJobHost.Password);
+
+    /// <summary>Runs the report in memory and returns the viewer address Execute answers.</summary>
+    private async Task<string> Execute(HttpClient client, string region, string type = "Detail Grid", int? profile = null)
     {
-        var client = await host.SignedInClientAsync("reporter", ReportJobHost.Password);
-        var response = await client.PostAsync("/Parameters/Execute", Form(Run("North", "Detail Grid")));
+        var response = await Post(client, "/Parameters/Execute", Run(region, type, profile));
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, body);
-        var page = await client.GetAsync(body.Trim('"'));
-        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        return body;
+    }
+
+    /// <summary>The user's completed results of the last day, as the completed grid loads them.</summary>
+    private static async Task<JsonElement[]> Completed(HttpClient client)
+    {
+        var response = await Post(client, "/Reports/GetCompletedItems", ("startDate", DateTime.Now.AddDays(-1).ToString("s")), ("endDate", DateTime.Now.AddDays(1).ToString("s")));
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").EnumerateArray().ToArray();
+    }
+
+    /// <summary>
+    /// Waits for a result that was not in the list before (told apart by short URL) and whose
+    /// output is stored (the row is listed before its output is written).
+    /// </summary>
+    private async Task<JsonElement> WaitForNew(HttpClient client, JsonElement[] before)
+    {
+        var known = before.Select(i => i.GetProperty("ShortURL").GetString()).ToHashSet();
+        for (var deadline = DateTime.UtcNow.AddSeconds(100); DateTime.UtcNow < deadline; await Task.Delay(500))
+            foreach (var item in await Completed(client))
+            {
+                var shortUrl = item.GetProperty("ShortURL").GetString();
+                using var scope = host.Host.Services.CreateScope();
+                if (!known.Contains(shortUrl) && host.Service<WebReportsDatabaseContext>(scope).DataStorages.Any(s => s.ShortURL == shortUrl && s.Data.Output != null))
+                    return item;
+            }
+        throw new TimeoutException("No completed result came.");
+    }
+
+    private static string Ids(JsonElement item) => "storageId=" + Uri.EscapeDataString(item.GetProperty("Id").GetString()) + "&roleId=";
+
+    [Fact]
+    public async Task B13_CatalogueListsAssignedReportsAndRefusesOthers()
+    {
+        var client = await Reporter();
+        Assert.Contains("reportsGridDx", await client.GetStringAsync("/Reports/Index"));
+        var items = (await (await Post(client, "/Reports/GetReportItems", ("showRoles", "false"))).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").EnumerateArray().ToArray();
+        Assert.Equal(["Personal", "Warehouse"], items.Select(i => i.GetProperty("ConnectionName").GetString()).Order());
+        Assert.All(items, i => Assert.Equal(["Detail Grid", "Finished Report", "Summary Grid", "Visualize"], i.GetProperty("Types").EnumerateArray().Select(t => t.GetString())));
+        var launch = Run("North").Take(4).Append(("launchAction", "Execute")).ToArray();
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Parameters/CheckLaunchPermission", launch)).StatusCode);
+
+        // Rule: a report with no rights for the user's role is refused.
+        var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
+        Assert.Empty((await (await Post(outsider, "/Reports/GetReportItems")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").EnumerateArray());
+        var refused = await Post(outsider, "/Parameters/CheckLaunchPermission", launch);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("ReportPermissionDenied", await refused.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(outsider, "/Parameters/Execute", Run("North"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task B14_ParameterWizardWithRequiredDependentAndDynamicLists()
+    {
+        var client = await Reporter();
+        var report = new[] { ("reportName", ReportJobHost.Report), ("conID", host.Warehouse.ToString()) };
+        Assert.Equal("true", await (await Post(client, "/Parameters/HasParameters", report)).Content.ReadAsStringAsync());
+        var form = await (await Post(client, "/Parameters/GetParameters", report)).Content.ReadAsStringAsync();
+        Assert.Contains("id=\"page1\"", form);
+        Assert.Contains("id=\"page2\"", form);
+        Assert.Contains("dxTagBox", form);
+        // Rule: a required parameter left empty is refused with its message (the page's validator).
+        Assert.Matches(new Regex(@"#Region_Value_1'\)\.dxValidator\(\{ validationGroup: '1', validationRules: \[\{ type: 'required', message: 'Value is required' \}\]"), form);
+        Assert.DoesNotMatch(new Regex(@"#Minimum_Value_3'\)\.dxValidator"), form);
+        Assert.Contains("downloadTypeDx", await (await Post(client, "/Parameters/GetParametersForDownloads", report)).Content.ReadAsStringAsync());
+
+        // The dependent parameter is shown for North only.
+        foreach (var (region, shown) in new[] { ("North", true), ("South", false) })
+        {
+            var dependants = await (await Post(client, "/Parameters/ByParameterCheck", ("parameterValue.ClientId", "Region_Value_1"), ("parameterValue.Value", region),
+                ("reportName", ReportJobHost.Report), ("conID", host.Warehouse.ToString()))).Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Equal(shown, dependants.EnumerateArray().Single(p => p.GetProperty("ClientId").GetString() == "Minimum_Value_3").GetProperty("EnabledByParameter").GetBoolean());
+        }
+
+        // The dynamic list runs its query on the profile.
+        var list = await (await Post(client, "/Parameters/GetDynamicParametersData", ("currentParamName", "?Areas?"), ("reportName", ReportJobHost.Report),
+            ("connectionId", host.Warehouse.ToString()), ("viewParameters", "[{\"ClientId\":\"Region_Value_1\",\"Value\":\"North\"}]"))).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(["North", "South"], list.GetProperty("data").EnumerateArray().Select(v => v.GetProperty("Value").GetString()));
+        Assert.Equal(HttpStatusCode.InternalServerError, (await Post(client, "/Parameters/GetDynamicParametersData", ("currentParamName", "?Nothing?"),
+            ("reportName", ReportJobHost.Report), ("connectionId", host.Warehouse.ToString()), ("viewParameters", "[]"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task B15_RunNowAndViewInEachViewer()
+    {
+        var client = await Reporter();
+        var grid = await client.GetStringAsync(await Execute(client, "North"));
+        Assert.Contains("viewerGridDx", grid);
+        Assert.Contains("\"Amount\":30", grid);
+        Assert.DoesNotContain("South", grid);
+        Assert.Contains("viewerGridDx", await client.GetStringAsync(await Execute(client, "South", "Summary Grid")));
+
+        var finished = await client.GetStringAsync(await Execute(client, "North", "Finished Report"));
+        var pdf = await client.GetAsync(Regex.Match(finished, "src=\"(/WRv10WebDocumentViewer/Invoke\\?reportId=\\w+)\"").Groups[1].Value);
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);
+        Assert.Contains("viewerChatConfigDx", finished);
+
+        var dashboard = await client.GetStringAsync(await Execute(client, "North", "Visualize"));
+        var data = await client.GetFromJsonAsync<JsonElement>(WebUtility.HtmlDecode(Regex.Match(dashboard, "data-url=\"([^\"]+)\"").Groups[1].Value));
+        Assert.Equal([1, 3], data.GetProperty("Details").EnumerateArray().Select(r => r.GetProperty("Id").GetInt32()));
+
+        var url = await Execute(client, "North");
+        var refreshed = await client.GetAsync(url.Replace("MemoryReport", "MemoryRefresh"));
+        Assert.StartsWith("/Visualize/MemoryReport/", refreshed.Headers.Location.OriginalString);
+        Assert.Contains("Permission denied", await (await host.SignedInClientAsync("outsider", ReportJobHost.Password)).GetStringAsync(url));
+        var injected = await Post(client, "/Parameters/Execute", Run("North'; DROP TABLE Sales; --"));
+        Assert.Equal(HttpStatusCode.BadRequest, injected.StatusCode);
+    }
+
+    [Fact]
+    public async Task B16_B18_QueuedReportIsStoredAndAnnouncedOverSignalR()
+    {
+        var client = await Reporter();
+        var messages = new List<string>();
+        await using var hub = new HubConnectionBuilder().WithUrl("http://localhost/hubs/reportCompleted", options =>
+        {
+            // Over WebSockets, as a browser connects: the hub reads the user from the request.
+            options.Transports = HttpTransportType.WebSockets;
+            options.SkipNegotiation = true;
+            options.WebSocketFactory = (context, token) =>
+            {
+                var sockets = host.Host.GetTestServer().CreateWebSocketClient();
+                sockets.ConfigureRequest = request => request.Headers.Cookie = client.Cookies.GetCookieHeader(client.BaseAddress);
+                return new ValueTask<System.Net.WebSockets.WebSocket>(sockets.ConnectAsync(context.Uri, token));
+            };
+        }).Build();
+        hub.On<string>("CompletedAsync", message => { lock (messages) messages.Add(message); });
+        await hub.StartAsync();
+
+        var before = await Completed(client);
+        Assert.Equal(HttpStatusCode.Accepted, (await Post(client, "/Parameters/Submit", Run("South"))).StatusCode);
+        var stored = await WaitForNew(client, before);
+        Assert.Contains("\"Region\":\"South\"", await client.GetStringAsync("/Visualize/Report?" + Ids(stored) + "&type=Detail%20Grid"));
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); messages.Count == 0 && DateTime.UtcNow < deadline; await Task.Delay(100)) { }
+        Assert.Contains(messages, m => m.StartsWith("Report : Sales finished executing."));
+
+        // Queueing needs the Queue role.
+        var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
+        Assert.Equal(HttpStatusCode.Redirect, (await Post(outsider, "/Parameters/Submit", Run("South"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task B17_B21_ExportFilesHoldTheQueriedRowsAndDownload()
+    {
+        var client = await Reporter();
+        var magic = new Dictionary<string, string> { [".PDF"] = "%PDF", [".XLSX"] = "PK", [".DOCX"] = "PK", [".PRNX"] = "<", [".CSV(comma)"] = "Id," };
+        foreach (var (type, start) in magic)
+        {
+            var before = await Completed(client);
+            Assert.Equal(HttpStatusCode.Accepted, (await Post(client, "/Parameters/Download", [.. Run("North"), ("downloadType", type)])).StatusCode);
+            var item = await WaitForNew(client, before);
+            var file = await client.GetAsync("/Reports/DownloadReport?" + Ids(item));
+            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+            Assert.EndsWith(type.Split('(')[0].ToLowerInvariant(), file.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            var bytes = await file.Content.ReadAsByteArrayAsync();
+            Assert.StartsWith(start, Encoding.UTF8.GetString(bytes));
+            // Rule: an export's file holds the rows the query returned.
+            if (type == ".CSV(comma)")
+                Assert.Equal(["Id,Region,Amount", "1,North,10", "3,North,30"], Encoding.UTF8.GetString(bytes).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        }
+        var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
+        var exported = (await Completed(client)).First(i => i.GetProperty("ExportFileType").ValueKind == JsonValueKind.String);
+        Assert.Equal("/Visualize/PermissionDenied", (await outsider.GetAsync("/Reports/DownloadReport?" + Ids(exported))).Headers.Location.OriginalString);
+    }
+
+    [Fact]
+    public async Task B19_CompletedResultsShowParametersAndDelete()
+    {
+        var client = await Reporter();
+        Assert.Contains("completedGridDx", await client.GetStringAsync("/Reports/Completed"));
+        var before = await Completed(client);
+        await Post(client, "/Parameters/Submit", Run("North"));
+        var item = await WaitForNew(client, before);
+        Assert.Contains("North", await (await Post(client, "/Reports/ShowParameters", ("storageId", item.GetProperty("Id").GetString()), ("roleId", ""))).Content.ReadAsStringAsync());
+        await Post(client, "/Reports/DeleteCompleted", ("keys", item.GetProperty("Id").GetString()));
+        Assert.DoesNotContain(await Completed(client), i => i.GetProperty("ShortURL").GetString() == item.GetProperty("ShortURL").GetString());
     }
 }

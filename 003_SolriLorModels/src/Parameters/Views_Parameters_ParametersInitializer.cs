@@ -156,7 +156,7 @@ WriteAttributeValue(" ", 659, Html.Raw(group.Page > 1 ? "display:none;" : ""), 6
 			// not appear when parameters exist.
 			if (isDownloadExecution && group.Page == 1)
 			{
-				await Html.RenderPartialAsync("Partials/_Download.cshtml");
+				await Html.RenderPartialAsync("Partials/_Download");
 			}
 			WriteLiteral("\r\n");
 			foreach (var param in group.Parameters)
@@ -239,7 +239,7 @@ WriteAttributeValue(" ", 659, Html.Raw(group.Page > 1 ? "display:none;" : ""), 6
 #nullable disable
 #nullable restore
 #line 66 "/Views/Parameters/ParametersInitializer.cshtml"
-       await Html.RenderPartialAsync("Partials/_Download.cshtml");
+       await Html.RenderPartialAsync("Partials/_Download");
 
 #line default
 #line hidden
