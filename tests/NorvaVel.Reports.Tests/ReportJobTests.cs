@@ -321,4 +321,183 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         await Post(client, "/Reports/DeleteCompleted", ("keys", item.GetProperty("Id").GetString()));
         Assert.DoesNotContain(await Completed(client), i => i.GetProperty("ShortURL").GetString() == item.GetProperty("ShortURL").GetString());
     }
+
+    [Fact]
+    public async Task B20_StoredResultOpensRefreshesAndPreviewsPrnx()
+    {
+        var client = await Reporter();
+        var before = await Completed(client);
+        await Post(client, "/Parameters/Submit", Run("North"));
+        var stored = await WaitForNew(client, before);
+        var viewer = "/Visualize/Report?" + Ids(stored) + "&type=Finished%20Report";
+        Assert.Contains("/WRv10WebDocumentViewer/Invoke?reportId=", await client.GetStringAsync(viewer));
+        var refresh = await client.GetAsync(viewer.Replace("/Report?", "/ReportRefresh?"));
+        Assert.Equal(HttpStatusCode.MovedPermanently, refresh.StatusCode);
+        Assert.Contains("\"Amount\":30", await client.GetStringAsync(refresh.Headers.Location.OriginalString.Replace("Finished%20Report", "Detail%20Grid").Replace("Finished Report", "Detail%20Grid")));
+        Assert.Contains("Permission denied", await (await host.SignedInClientAsync("outsider", ReportJobHost.Password)).GetStringAsync(viewer));
+
+        before = await Completed(client);
+        await Post(client, "/Parameters/Download", [.. Run("North"), ("downloadType", ".PRNX")]);
+        var prnx = await WaitForNew(client, before);
+        var preview = await client.GetStringAsync("/Reports/PreviewReport?" + Ids(prnx));
+        Assert.Contains("/VisualizeExternal/PreviewReport/" + prnx.GetProperty("ShortURL").GetString(), WebUtility.HtmlDecode(preview));
+        var pdf = await client.GetAsync(Regex.Match(preview, "src=\"(/WRv10WebDocumentViewer/Invoke\\?reportId=\\w+)\"").Groups[1].Value);
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/VisualizeExternal/PreviewReport/" + prnx.GetProperty("ShortURL").GetString())).StatusCode);
+    }
+
+    [Fact]
+    public async Task B22_StoredReportRunsAgain()
+    {
+        var client = await Reporter();
+        var before = await Completed(client);
+        await Post(client, "/Parameters/Submit", Run("North"));
+        var stored = await WaitForNew(client, before);
+        var rerun = await client.GetAsync("/Reports/ReportReExecute?" + Ids(stored));
+        Assert.Equal("/Reports/Completed", rerun.Headers.Location.OriginalString);
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(300))
+        {
+            var now = (await Completed(client)).Single(i => i.GetProperty("ShortURL").GetString() == stored.GetProperty("ShortURL").GetString());
+            if (now.GetProperty("CreationDate").GetDateTime() > stored.GetProperty("CreationDate").GetDateTime())
+                break;
+            Assert.True(DateTime.UtcNow < deadline, "The result was not run again.");
+        }
+        // Re-running needs the Queue role.
+        var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
+        Assert.Equal(HttpStatusCode.Redirect, (await outsider.GetAsync("/Reports/ReportReExecute?" + Ids(stored))).StatusCode);
+        Assert.StartsWith("/Home/PermissionDenied", (await outsider.GetAsync("/Reports/ReportReExecute?" + Ids(stored))).Headers.Location.AbsolutePath);
+    }
+
+    [Fact]
+    public async Task B23_ViewerChatAnswersThroughTheAiService()
+    {
+        var client = await Reporter();
+        var url = await Execute(client, "North", "Finished Report");
+        var id = url.Split('/')[3];
+        var question = new { Id = id, InMemory = true, Type = "Finished Report", ViewerType = "Finished Report", MessageCount = 0, Message = "Which region sells most?" };
+        Assert.Contains("Viewer chat is not configured", await client.GetStringAsync(url));
+        var refused = await client.PostAsJsonAsync("/Visualize/ViewerChat", question);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal("Viewer chat is not configured. Add a Beltalor API key in Configuration > Settings.", await refused.Content.ReadAsStringAsync());
+
+        using (var scope = host.Host.Services.CreateScope())
+        {
+            host.Service<IConfigurationService>(scope).UpdateConfiguration("APISettings", new Dictionary<string, string>
+            {
+                ["Beltalor_APIKey"] = "local-key", ["Beltalor_model"] = "local-stand-in-gpt", ["Beltalor_ChatModel"] = "local-stand-in-gpt", ["Beltalor_AnalysisModel"] = "local-stand-in-gpt"
+            });
+        }
+        var answer = await client.PostAsJsonAsync("/Visualize/ViewerChat", question);
+        var body = await answer.Content.ReadAsStringAsync();
+        Assert.True(answer.IsSuccessStatusCode, body);
+        Assert.Contains("local stand-in for the AI service", JsonDocument.Parse(body).RootElement.GetProperty("Message").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/Visualize/ViewerChat", question with { Message = "" })).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await (await host.SignedInClientAsync("outsider", ReportJobHost.Password)).PostAsJsonAsync("/Visualize/ViewerChat", question)).StatusCode);
+    }
+
+    [Fact]
+    public async Task B24_LaunchFromAnExternalUrl()
+    {
+        var client = await Reporter();
+        var launch = await client.GetAsync("/api/Visualize?Report=Sales&Connection=Warehouse&Type=Detail%20Grid&Parameters=" + Uri.EscapeDataString("Parameter?Region?=North"));
+        Assert.Equal("/Parameters/ExecuteUrlAPI", launch.Headers.Location.OriginalString);
+        var executed = await client.GetAsync("/Parameters/ExecuteUrlAPI");
+        Assert.StartsWith("/VisualizeExternal/MemoryReport/", executed.Headers.Location.OriginalString);
+        var page = await client.GetStringAsync(executed.Headers.Location.OriginalString);
+        Assert.Contains("\"Amount\":30", page);
+        Assert.DoesNotContain("South", page);
+        Assert.Equal("/Visualize/PermissionDenied", (await client.GetAsync("/WebReports/api/Visualize?Report=Sales&Connection=Nowhere&Type=Detail%20Grid")).Headers.Location.OriginalString);
+    }
+
+    [Fact]
+    public async Task B25_PrivateCredentialsAreSetTestedAndCleared()
+    {
+        var client = await Reporter();
+        Assert.Contains("connectionPrivateGridDx", await client.GetStringAsync("/Reports/PrivateConnections"));
+        async Task<JsonElement> Personal() => (await (await Post(client, "/Reports/GetPrivateConnections")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").EnumerateArray().Single();
+        var row = await Personal();
+        Assert.False(row.GetProperty("Exists").GetBoolean());
+        var values = (string user, string password) => JsonSerializer.Serialize(new { ConnectionProfileId = host.Personal, ConnectionName = "Personal", UserName = user, Password = password });
+        var empty = await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(host.Database.UserID, "")));
+        Assert.Equal("User Name and Password are required!", await empty.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", Run("North", profile: host.Personal))).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(host.Database.UserID, host.Database.Password)))).StatusCode);
+        row = await Personal();
+        Assert.True(row.GetProperty("Exists").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/TestConnectionPrivate", ("ConnectionName", "Personal"))).StatusCode);
+        Assert.Contains("\"Amount\":30", await client.GetStringAsync(await Execute(client, "North", profile: host.Personal)));
+
+        await Post(client, "/Reports/DeleteConnectionPrivate", ("key", row.GetProperty("Id").ToString()));
+        Assert.False((await Personal()).GetProperty("Exists").GetBoolean());
+    }
+
+    [Fact]
+    public async Task B26_ScheduledReportRunsWhenDue()
+    {
+        await host.CreateUserAsync("planner", ReportJobHost.Password, "User", "Scheduler");
+        var client = await host.SignedInClientAsync("planner", ReportJobHost.Password);
+        Assert.Contains("schedulerDx", await client.GetStringAsync("/Reports/Scheduler"));
+        var assignment = (await client.GetFromJsonAsync<JsonElement>("/Reports/GetReportsForSchedule")).EnumerateArray()
+            .First(r => r.GetProperty("ConnectionName").GetString() == "Warehouse" && r.GetProperty("Type").GetString() == "Detail Grid").GetProperty("Id").GetString();
+        Assert.Contains("Queue", await client.GetStringAsync("/Reports/GetReportActionType?key=" + assignment));
+        string Schedule(string assignmentId) => JsonSerializer.Serialize(new
+        {
+            Text = "Hourly sales", StartDate = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+            EndDate = DateTime.Now.AddMinutes(30).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+            AssignmentId = assignmentId, ActionType = "Queue", ParametersJSON = "[{\"ClientId\":\"Region_Value_1\",\"Value\":\"North\"}]"
+        });
+        Assert.Contains("Invalid scheduled task assignment report", await (await Post(client, "/Reports/AddReportSchedule", ("values", Schedule("none")))).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/AddReportSchedule", ("values", Schedule(assignment)))).StatusCode);
+        Assert.Contains("Hourly sales", await (await Post(client, "/Reports/GetScheduledReports")).Content.ReadAsStringAsync());
+
+        var run = await WaitForNew(client, []);
+        Assert.Equal("Hourly sales", run.GetProperty("ScheduleSubject").GetString());
+        Assert.Contains("\"Amount\":30", await client.GetStringAsync("/Visualize/Report?" + Ids(run) + "&type=Detail%20Grid"));
+    }
+
+    [Fact]
+    public async Task B27_LogsShowMineAndAdminsSeeAll()
+    {
+        using (var scope = host.Host.Services.CreateScope())
+        {
+            var db = host.Service<WebReportsDatabaseContext>(scope);
+            var reporter = await host.Service<UserManager<IdentityUser>>(scope).FindByNameAsync("reporter");
+            db.Logs.AddRange(
+                new Log { TimeStamp = DateTime.Now, ApplicationType = "Executions", ErrorType = "Info", UserId = reporter.Id, Message = "Reporter ran Sales" },
+                new Log { TimeStamp = DateTime.Now, ApplicationType = "WebReports", ErrorType = "Error", Message = "Unhandled failure", Exception = "System.InvalidOperationException: boom" });
+            db.SaveChanges();
+        }
+        var range = "?startDate=" + DateTime.Now.AddHours(-1).ToString("s") + "&endDate=" + DateTime.Now.AddHours(1).ToString("s");
+        var client = await Reporter();
+        Assert.Contains("LogsGridDx4", await client.GetStringAsync("/Logs/Index"));
+        var mine = await client.GetStringAsync("/Logs/GetCurrentUserLogs" + range);
+        Assert.Contains("Reporter ran Sales", mine);
+        Assert.DoesNotContain("Unhandled failure", mine);
+        Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Logs/GetLogs" + range)).StatusCode);
+
+        var admin = await host.SignedInClientAsync();
+        Assert.Contains("ExceptionLogsGridDx", await admin.GetStringAsync("/Logs/Index"));
+        Assert.Contains("Reporter ran Sales", await admin.GetStringAsync("/Logs/GetLogsForApplication" + range));
+        var exceptions = await admin.GetStringAsync("/Logs/GetUnhandledExceptions" + range);
+        Assert.Contains("boom", exceptions);
+        Assert.DoesNotContain("Reporter ran Sales", exceptions);
+    }
+
+    [Fact]
+    public async Task B28_ProfileChangesEmailAndPassword()
+    {
+        var user = await host.CreateUserAsync("profiler", ReportJobHost.Password, "User");
+        var client = await host.SignedInClientAsync("profiler", ReportJobHost.Password);
+        Assert.Contains("profiler@example.com", await client.GetStringAsync("/Management/Profile"));
+        Assert.DoesNotContain("profileMessage", await (await Post(client, "/Management/ProfileUserUpdate", ("UserId", user.Id), ("Email", "not-an-email"))).Content.ReadAsStringAsync());
+        Assert.Contains("Your email has been updated", await (await Post(client, "/Management/ProfileUserUpdate", ("UserId", user.Id), ("Email", "new.profiler@example.com"))).Content.ReadAsStringAsync());
+        Assert.Contains("new.profiler@example.com", await client.GetStringAsync("/Management/Profile"));
+
+        var wrong = await (await Post(client, "/Management/ProfilePasswordReset", ("CurrentPassword", "Wrong@0001"), ("Password", "Changed@0002"), ("RePassword", "Changed@0002"))).Content.ReadAsStringAsync();
+        Assert.DoesNotContain("Password has been changed successfully", wrong);
+        Assert.Contains("Password has been changed successfully", await (await Post(client, "/Management/ProfilePasswordReset",
+            ("CurrentPassword", ReportJobHost.Password), ("Password", "Changed@0002"), ("RePassword", "Changed@0002"))).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Redirect, (await host.SignInAsync(host.Client(), "profiler", "Changed@0002")).StatusCode);
+    }
 }
