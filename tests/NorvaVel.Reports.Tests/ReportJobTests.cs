@@ -1,4 +1,3 @@
-using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
@@ -12,7 +11,6 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
@@ -25,9 +23,33 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The program's host with a Sales table in its database, reached through two Standard ODBC
-/// profiles (a DSN in a system odbc.ini of its own, named by ODBCSYSINI beside a copy of the
-/// installed driver list): Warehouse with the database credentials and Personal, private, where
+/// The DSN WebReportsJobs, in a system odbc.ini of its own beside a copy of the installed driver
+/// list. unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads,
+/// before any test connects; the DSN names a database of its own (a user DSN in the file ODBCINI
+/// names, as QueryServiceTests use, is left alone). Names follow the process id, so an assembly
+/// loaded twice in the process writes the same DSN.
+/// </summary>
+internal static class JobsDsn
+{
+    public static readonly MySqlConnectionStringBuilder Database = new(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
+        ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports") { Database = "webreports_jobs_" + Environment.ProcessId };
+    public static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvavel-odbc-" + Environment.ProcessId)).FullName;
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Write()
+    {
+        File.Copy("/etc/odbcinst.ini", Path.Combine(Folder, "odbcinst.ini"), true);
+        File.WriteAllText(Path.Combine(Folder, "odbc.ini"), $"[WebReportsJobs]\nDriver = MariaDB Unicode\nServer = {JobsDsn.Database.Server}\nPort = {JobsDsn.Database.Port}\nDatabase = {JobsDsn.Database.Database}\n");
+        setenv("ODBCSYSINI", Folder, 1);
+    }
+}
+
+/// <summary>
+/// The program's host with a Sales table in the JobsDsn database, reached through two Standard
+/// ODBC profiles on that DSN: Warehouse with the database credentials and Personal, private, where
 /// each user gives their own. The report "Sales" (an advanced query with a required Region, a
 /// dynamic list and a parameter shown only for North; a finished report layout in the DevExpress
 /// stand-in's form; a dashboard over Details) is assigned to the role User on both for all four
@@ -40,12 +62,6 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
     public string ViewId { get; } = Guid.NewGuid().ToString();
     public int Warehouse { get; private set; }
     public int Personal { get; private set; }
-    public MySqlConnectionStringBuilder Database { get; private set; }
-
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
-    private readonly string odbcDir = Directory.CreateTempSubdirectory("norvavel-odbc-").FullName;
     private readonly int aiPort = FreePort();
     private Process aiServer;
 
@@ -57,19 +73,11 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         aiServer = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { aiDll, "--urls", $"http://127.0.0.1:{aiPort}", "--Logging:LogLevel:Default", "Warning" } });
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
-        Database = new MySqlConnectionStringBuilder(Service<IConfiguration>(scope).GetConnectionString("DefaultConnection"));
-        using (var mysql = new MySqlConnection(Database.ConnectionString))
-        {
-            mysql.Open();
-            new MySqlCommand("CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
-                + "INSERT INTO Sales VALUES (1, 'North', 10), (2, 'South', 20), (3, 'North', 30);", mysql).ExecuteNonQuery();
-        }
-        File.Copy("/etc/odbcinst.ini", Path.Combine(odbcDir, "odbcinst.ini"));
-        File.WriteAllText(Path.Combine(odbcDir, "odbc.ini"), $"[WebReportsJobs]\nDriver = MariaDB Unicode\nServer = {Database.Server}\nPort = {Database.Port}\nDatabase = {Database.Database}\n");
-        setenv("ODBCSYSINI", odbcDir, 1);
+        Sql($"DROP DATABASE IF EXISTS {JobsDsn.Database.Database}; CREATE DATABASE {JobsDsn.Database.Database}; USE {JobsDsn.Database.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
+            + "INSERT INTO Sales VALUES (1, 'North', 10), (2, 'South', 20), (3, 'North', 30);");
 
         var profiles = Service<IConnectionProfileService>(scope);
-        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = Database.UserID, Password = Database.Password });
+        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = JobsDsn.Database.UserID, Password = JobsDsn.Database.Password });
         profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Personal", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", IsPrivate = true });
         var db = Service<WebReportsDatabaseContext>(scope);
         Warehouse = db.ConnectionProfiles.Single(p => p.ProfileName == "Warehouse").ConnectionProfileId;
@@ -93,7 +101,15 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         aiServer.Kill(true);
         aiServer.WaitForExit();
         await base.DisposeAsync();
-        Directory.Delete(odbcDir, true);
+        Sql($"DROP DATABASE {JobsDsn.Database.Database}");
+        Directory.Delete(JobsDsn.Folder, true);
+    }
+
+    private static void Sql(string commands)
+    {
+        using var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(JobsDsn.Database.ConnectionString) { Database = "" }.ConnectionString);
+        mysql.Open();
+        new MySqlCommand(commands, mysql).ExecuteNonQuery();
     }
 
     private static int FreePort()
@@ -418,11 +434,11 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         var row = await Personal();
         Assert.False(row.GetProperty("Exists").GetBoolean());
         var values = (string user, string password) => JsonSerializer.Serialize(new { ConnectionProfileId = host.Personal, ConnectionName = "Personal", UserName = user, Password = password });
-        var empty = await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(host.Database.UserID, "")));
+        var empty = await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(JobsDsn.Database.UserID, "")));
         Assert.Equal("User Name and Password are required!", await empty.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", Run("North", profile: host.Personal))).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(host.Database.UserID, host.Database.Password)))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(JobsDsn.Database.UserID, JobsDsn.Database.Password)))).StatusCode);
         row = await Personal();
         Assert.True(row.GetProperty("Exists").GetBoolean());
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/TestConnectionPrivate", ("ConnectionName", "Personal"))).StatusCode);

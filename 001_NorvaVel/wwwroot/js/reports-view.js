@@ -81,7 +81,7 @@ window.View = window.View || {};
         // Every editor but the combobox (which calls it itself) tells its dependants of a change.
         $('input[name="parameterClientId"]').each(function () {
             var id = this.value, e = editor(id);
-            if (e && e.NAME !== 'dxSelectBox') e.on('valueChanged', function (args) { View.Parameters.CallVariableFilter(args, id, false); });
+            if (e && !(e instanceof DevExpress.ui.dxSelectBox)) e.on('valueChanged', function (args) { View.Parameters.CallVariableFilter(args, id, false); });
         });
         if (pages().length) showPage(0);
     }
@@ -316,6 +316,8 @@ window.View = window.View || {};
             cellDuration: 60,
             onAppointmentFormOpening: function (e) {
                 var form = e.form;
+                // The form is kept between openings: its report fields are added once.
+                if (form.option('items').some(function (item) { return item.dataField === 'AssignmentId'; })) return;
                 var assignment = function () { return reports.filter(function (r) { return String(r.Id) === String(form.option('formData').AssignmentId); })[0]; };
                 form.option('items', form.option('items').concat([
                     { dataField: 'AssignmentId', label: { text: 'Report' }, isRequired: true, editorType: 'dxSelectBox',
