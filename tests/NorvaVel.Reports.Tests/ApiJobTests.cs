@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
@@ -21,10 +20,8 @@ namespace NorvaVel.Reports.Tests;
 /// credentials encrypted under WRXValue, the management API after its sign-in, and /extapi with an
 /// API key as HTTP Basic "name:key" from a given caller address. Okta mode runs on a directory file
 /// of the Okta stand-in. Reports run on the MariaDB of scripts/mariadb.sh through a Standard ODBC
-/// profile (scripts/odbc.sh): the DSN names the host's own database and lives in a temporary odbc.ini
-/// that ODBCINI names; the class runs apart from the others, as other tests set ODBCINI too.
+/// profile on the test DSN WebReportsApi (scripts/odbc.sh, OdbcDsn).
 /// </summary>
-[Collection(nameof(ApiJobTests))]
 public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<ApiJobTests.OktaApiHost>
 {
     private const string WRXValue = "wrx-test-value", CompanyId = "1001", Password = "Passw0rd!x", OktaPassword = "Okta-Pass1";
@@ -225,22 +222,19 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         return client;
     }
 
-    /// <summary>An Orders table in the host's database and the Standard ODBC profile "Warehouse" on it.</summary>
+    /// <summary>An Orders table in the database of the DSN WebReportsApi and the Standard ODBC profile "Warehouse" on it.</summary>
     private void SetUpWarehouse()
     {
-        var connection = new MySqlConnectionStringBuilder(host.Host.Services.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"));
-        var dsn = connection.Database[^24..];
-        File.WriteAllText(Path.Combine(host.Folder, "odbc.ini"), $"[{dsn}]\nDriver = MariaDB Unicode\nServer = {connection.Server}\nPort = {connection.Port}\nDatabase = {connection.Database}\n");
-        ApiHost.setenv("ODBCINI", Path.Combine(host.Folder, "odbc.ini"), 1);
-        using (var mysql = new MySqlConnection(connection.ConnectionString))
+        var database = OdbcDsn.Database("WebReportsApi");
+        using (var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(database.ConnectionString) { Database = "" }.ConnectionString))
         {
             mysql.Open();
-            new MySqlCommand("CREATE TABLE Orders (Id int, Region varchar(20)); INSERT INTO Orders VALUES (1, 'North'), (2, 'South');", mysql).ExecuteNonQuery();
+            new MySqlCommand($"DROP DATABASE IF EXISTS {database.Database}; CREATE DATABASE {database.Database}; USE {database.Database}; CREATE TABLE Orders (Id int, Region varchar(20)); INSERT INTO Orders VALUES (1, 'North'), (2, 'South');", mysql).ExecuteNonQuery();
         }
         using var scope = host.Host.Services.CreateScope();
         host.Service<IConnectionProfileService>(scope).AddConnectionProfiles(new ConnectionProfileViewModel
         {
-            ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = dsn, UserName = connection.UserID, Password = connection.Password
+            ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsApi", UserName = database.UserID, Password = database.Password
         });
     }
 
@@ -255,15 +249,8 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
             ["WRXCompanyIDs"] = CompanyId
         };
 
-        [DllImport("libc")]
-        internal static extern int setenv(string name, string value, int overwrite);
-
-        [DllImport("libc")]
-        private static extern int unsetenv(string name);
-
         public void Dispose()
         {
-            unsetenv("ODBCINI");
             Directory.Delete(Folder, true);
         }
     }
@@ -292,9 +279,4 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
             ["Okta:Publisher"] = "WR Publishers"
         };
     }
-}
-
-[CollectionDefinition(nameof(ApiJobTests), DisableParallelization = true)]
-public class ApiJobTestsCollection
-{
 }

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Runtime.InteropServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,23 +15,17 @@ namespace NorvaVel.Reports.Tests;
 
 /// <summary>
 /// Needs the MariaDB of scripts/mariadb.sh and unixODBC with the MariaDB driver (scripts/odbc.sh).
-/// The test's DSN names its own fresh database and lives in a temporary odbc.ini that unixODBC
-/// reads through ODBCINI (set in the native environment, where the driver manager looks).
+/// Its profiles name the test DSN WebReportsTest (OdbcDsn), whose database it makes.
 /// </summary>
 public class QueryServiceTests
 {
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
     [Fact]
     public void StandardOdbcProfileRunsQueriesListsTablesAndChecksItsConnection()
     {
         var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
             ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
         { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
-        var odbcIni = Path.Combine(Path.GetTempPath(), connection.Database + ".odbc.ini");
-        File.WriteAllText(odbcIni, $"[WebReportsTest]\nDriver = MariaDB Unicode\nServer = {connection.Server}\nPort = {connection.Port}\nDatabase = {connection.Database}\n");
-        setenv("ODBCINI", odbcIni, 1);
+        var data = OdbcDsn.Database("WebReportsTest");
         IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             ["DatabaseType"] = "MYSQL",
@@ -52,7 +45,7 @@ public class QueryServiceTests
             using (var mysql = new MySqlConnection(connection.ConnectionString))
             {
                 mysql.Open();
-                new MySqlCommand("CREATE TABLE Orders (Id int, Region varchar(20)); INSERT INTO Orders VALUES (1, 'North'), (2, 'South');", mysql).ExecuteNonQuery();
+                new MySqlCommand($"DROP DATABASE IF EXISTS {data.Database}; CREATE DATABASE {data.Database}; USE {data.Database}; CREATE TABLE Orders (Id int, Region varchar(20)); INSERT INTO Orders VALUES (1, 'North'), (2, 'South');", mysql).ExecuteNonQuery();
             }
             var encryption = new EncryptionService(db, NullLogger<EncryptionService>.Instance, null);
             var profiles = new ConnectionProfileService(db, AutoMapperConfiguration.Create(NullLoggerFactory.Instance), encryption,
@@ -75,7 +68,6 @@ public class QueryServiceTests
         finally
         {
             db.Database.EnsureDeleted();
-            File.Delete(odbcIni);
         }
     }
 }

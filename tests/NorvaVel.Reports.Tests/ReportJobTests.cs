@@ -23,17 +23,20 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The DSN WebReportsJobs, in a system odbc.ini of its own beside a copy of the installed driver
-/// list. unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads,
-/// before any test connects; the DSN names a database of its own (a user DSN in the file ODBCINI
-/// names, as QueryServiceTests use, is left alone). Names follow the process id, so an assembly
-/// loaded twice in the process writes the same DSN.
+/// The test DSNs, one per test class that runs reports through Standard ODBC (WebReportsTest,
+/// WebReportsApi, WebReportsJobs), in a system odbc.ini of their own beside a copy of the installed
+/// driver list. unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads,
+/// before any test connects. Each DSN names a database of its own; names follow the process id, so
+/// an assembly loaded twice in the process writes the same DSNs.
 /// </summary>
-internal static class JobsDsn
+internal static class OdbcDsn
 {
-    public static readonly MySqlConnectionStringBuilder Database = new(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-        ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports") { Database = "webreports_jobs_" + Environment.ProcessId };
+    private static readonly string[] Names = ["WebReportsTest", "WebReportsApi", "WebReportsJobs"];
     public static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvavel-odbc-" + Environment.ProcessId)).FullName;
+
+    /// <summary>The database the DSN names, on the test server.</summary>
+    public static MySqlConnectionStringBuilder Database(string dsn) => new(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
+        ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports") { Database = $"webreports_odbc_{Environment.ProcessId}_{dsn.ToLowerInvariant()}" };
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
@@ -42,13 +45,14 @@ internal static class JobsDsn
     internal static void Write()
     {
         File.Copy("/etc/odbcinst.ini", Path.Combine(Folder, "odbcinst.ini"), true);
-        File.WriteAllText(Path.Combine(Folder, "odbc.ini"), $"[WebReportsJobs]\nDriver = MariaDB Unicode\nServer = {JobsDsn.Database.Server}\nPort = {JobsDsn.Database.Port}\nDatabase = {JobsDsn.Database.Database}\n");
+        File.WriteAllText(Path.Combine(Folder, "odbc.ini"), string.Concat(Names.Select(name => Database(name) is var db
+            ? $"[{name}]\nDriver = MariaDB Unicode\nServer = {db.Server}\nPort = {db.Port}\nDatabase = {db.Database}\n" : "")));
         setenv("ODBCSYSINI", Folder, 1);
     }
 }
 
 /// <summary>
-/// The program's host with a Sales table in the JobsDsn database, reached through two Standard
+/// The program's host with a Sales table in the database of the DSN WebReportsJobs, reached through two Standard
 /// ODBC profiles on that DSN: Warehouse with the database credentials and Personal, private, where
 /// each user gives their own. The report "Sales" (an advanced query with a required Region, a
 /// dynamic list and a parameter shown only for North; a finished report layout in the DevExpress
@@ -58,6 +62,7 @@ internal static class JobsDsn
 /// </summary>
 public class ReportJobHost : ProgramHost, IAsyncLifetime
 {
+    internal static readonly MySqlConnectionStringBuilder JobsDatabase = OdbcDsn.Database("WebReportsJobs");
     public const string Report = "Sales", Password = "Reports@0001";
     public string ViewId { get; } = Guid.NewGuid().ToString();
     public int Warehouse { get; private set; }
@@ -73,11 +78,11 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         aiServer = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { aiDll, "--urls", $"http://127.0.0.1:{aiPort}", "--Logging:LogLevel:Default", "Warning" } });
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
-        Sql($"DROP DATABASE IF EXISTS {JobsDsn.Database.Database}; CREATE DATABASE {JobsDsn.Database.Database}; USE {JobsDsn.Database.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
+        Sql($"DROP DATABASE IF EXISTS {JobsDatabase.Database}; CREATE DATABASE {JobsDatabase.Database}; USE {JobsDatabase.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
             + "INSERT INTO Sales VALUES (1, 'North', 10), (2, 'South', 20), (3, 'North', 30);");
 
         var profiles = Service<IConnectionProfileService>(scope);
-        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = JobsDsn.Database.UserID, Password = JobsDsn.Database.Password });
+        profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", UserName = JobsDatabase.UserID, Password = JobsDatabase.Password });
         profiles.AddConnectionProfiles(new ConnectionProfileViewModel { ProfileName = "Personal", ConnectionType = "Standard ODBC", DSN = "WebReportsJobs", IsPrivate = true });
         var db = Service<WebReportsDatabaseContext>(scope);
         Warehouse = db.ConnectionProfiles.Single(p => p.ProfileName == "Warehouse").ConnectionProfileId;
@@ -101,13 +106,12 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         aiServer.Kill(true);
         aiServer.WaitForExit();
         await base.DisposeAsync();
-        Sql($"DROP DATABASE {JobsDsn.Database.Database}");
-        Directory.Delete(JobsDsn.Folder, true);
+        Sql($"DROP DATABASE {JobsDatabase.Database}");
     }
 
     private static void Sql(string commands)
     {
-        using var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(JobsDsn.Database.ConnectionString) { Database = "" }.ConnectionString);
+        using var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(JobsDatabase.ConnectionString) { Database = "" }.ConnectionString);
         mysql.Open();
         new MySqlCommand(commands, mysql).ExecuteNonQuery();
     }
@@ -434,11 +438,11 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         var row = await Personal();
         Assert.False(row.GetProperty("Exists").GetBoolean());
         var values = (string user, string password) => JsonSerializer.Serialize(new { ConnectionProfileId = host.Personal, ConnectionName = "Personal", UserName = user, Password = password });
-        var empty = await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(JobsDsn.Database.UserID, "")));
+        var empty = await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(ReportJobHost.JobsDatabase.UserID, "")));
         Assert.Equal("User Name and Password are required!", await empty.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", Run("North", profile: host.Personal))).StatusCode);
 
-        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(JobsDsn.Database.UserID, JobsDsn.Database.Password)))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/UpdateConnectionPrivate", ("key", row.GetProperty("Id").ToString()), ("values", values(ReportJobHost.JobsDatabase.UserID, ReportJobHost.JobsDatabase.Password)))).StatusCode);
         row = await Personal();
         Assert.True(row.GetProperty("Exists").GetBoolean());
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/TestConnectionPrivate", ("ConnectionName", "Personal"))).StatusCode);
