@@ -23,7 +23,15 @@ background() {
     pids+=("$!")
 }
 background LicensingServer --urls http://127.0.0.1:5101
-background MailSink --urls http://127.0.0.1:5102 --SmtpPort 2525 --MailFolder "$PWD/.run/mail"
+# MSAL takes only https token authorities: the mail sink also serves https on 5104 with a
+# self-signed loopback certificate, which the program trusts through Email:GraphTrustedCertificate.
+if [ ! -f .run/sink.crt ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout .run/sink.key -out .run/sink.crt -days 365 \
+        -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 2>/dev/null
+fi
+export Email__GraphTrustedCertificate="$PWD/.run/sink.crt"
+background MailSink --urls "http://127.0.0.1:5102;https://127.0.0.1:5104" --SmtpPort 2525 --MailFolder "$PWD/.run/mail" \
+    --Kestrel:Certificates:Default:Path="$PWD/.run/sink.crt" --Kestrel:Certificates:Default:KeyPath="$PWD/.run/sink.key"
 background AiServer --urls http://127.0.0.1:5103
 
 # The pages' client libraries (001_NorvaVel/package.json) come from npm into wwwroot/lib, when
