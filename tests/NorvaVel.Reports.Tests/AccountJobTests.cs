@@ -1,7 +1,4 @@
-using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -35,8 +32,8 @@ namespace NorvaVel.Reports.Tests;
 /// settings page stores it. A job that needs another sign-in method or an unregistered installation
 /// starts a host of its own.
 /// </summary>
-public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJobTests.MailSink mail)
-    : IClassFixture<AccountJobTests.DefaultHost>, IClassFixture<AccountJobTests.MailSink>
+public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink mail)
+    : IClassFixture<AccountJobTests.DefaultHost>, IClassFixture<MailSink>
 {
     private const string Password = "Secret@Pass01";
 
@@ -92,7 +89,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
             // A wrong code is refused on the page; the code of the shared key enables two-factor.
             response = await SubmitAsync(client, page, "/Home/LoginMFA", new() { ["Code"] = "000000" });
             Assert.Contains("Invalid authentication code", await response.Content.ReadAsStringAsync());
-            response = await SubmitAsync(client, await response.Content.ReadAsStringAsync(), "/Home/LoginMFA", new() { ["Code"] = Totp(secret, DateTimeOffset.UtcNow) });
+            response = await SubmitAsync(client, await response.Content.ReadAsStringAsync(), "/Home/LoginMFA", new() { ["Code"] = ProgramHost.AuthenticatorCode(secret, DateTimeOffset.UtcNow) });
             Assert.Equal("/Logout", response.Headers.Location.OriginalString);
             Assert.Equal("/Login", (await client.GetAsync("/Logout")).Headers.Location.OriginalString);
             Assert.Contains("Authentication code has ben enabled successfully", await PageAsync(client, "/Login"));
@@ -101,7 +98,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
             response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a2.mia", ["Password"] = Password });
             page = await PageAsync(client, response.Headers.Location.OriginalString);
             Assert.DoesNotContain("authenticatorQr", page);
-            response = await SubmitAsync(client, page, "/Home/LoginMFA", new() { ["Code"] = Totp(secret, DateTimeOffset.UtcNow.AddSeconds(30)) });
+            response = await SubmitAsync(client, page, "/Home/LoginMFA", new() { ["Code"] = ProgramHost.AuthenticatorCode(secret, DateTimeOffset.UtcNow.AddSeconds(30)) });
             Assert.Equal("/Reports", response.Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Reports/Index")).StatusCode);
         });
@@ -489,18 +486,6 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
         return fields;
     }
 
-    /// <summary>The RFC 6238 code an authenticator app shows for a base32 key at a time.</summary>
-    private static string Totp(string base32Key, DateTimeOffset time)
-    {
-        var bits = string.Concat(base32Key.ToUpperInvariant().Select(c => Convert.ToString("ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c), 2).PadLeft(5, '0')));
-        var key = Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
-        var counter = new byte[8];
-        BinaryPrimitives.WriteInt64BigEndian(counter, time.ToUnixTimeSeconds() / 30);
-        var hash = HMACSHA1.HashData(key, counter);
-        var code = (BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0x0f)) & 0x7fffffff) % 1_000_000;
-        return code.ToString("D6");
-    }
-
     /// <summary>An OpenID Connect token response: a signed ID token for the nonce, with the hash of its access token.</summary>
     private static string Tokens(SecurityKey key, string issuer, string clientId, string sub, string email, string nonce)
     {
@@ -537,14 +522,6 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
         }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        finally { listener.Stop(); }
-    }
-
     /// <summary>The host of the default sign-in, with 3 failures locking an account for 20 minutes.</summary>
     public sealed class DefaultHost : ProgramHost
     {
@@ -567,52 +544,6 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
         protected override bool Registered => registered;
     }
 
-    /// <summary>stubs/MailSink as a child process on free loopback ports, writing into a temporary folder.</summary>
-    public sealed class MailSink : IDisposable
-    {
-        private readonly string folder = Directory.CreateTempSubdirectory("norvavel-mail-").FullName;
-        private readonly Process sink;
-
-        public MailSink()
-        {
-            var sinkDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "MailSink")), "MailSink.dll");
-            sink = Process.Start(new ProcessStartInfo("dotnet")
-            {
-                ArgumentList = { sinkDll, "--urls", $"http://127.0.0.1:{FreePort()}", "--SmtpPort", SmtpPort.ToString(),
-                    "--MailFolder", folder, "--Logging:LogLevel:Default", "Warning" }
-            });
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
-            {
-                try { using var probe = new TcpClient("127.0.0.1", SmtpPort); break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !sink.HasExited) { }
-            }
-        }
-
-        public int SmtpPort { get; } = FreePort();
-
-        /// <summary>The first mail to the address, waiting for it up to the timeout (30 seconds); null when none came.</summary>
-        public async Task<MimeMessage> ReceivedAsync(string to, TimeSpan? timeout = null)
-        {
-            for (var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(30)); DateTime.UtcNow < deadline; await Task.Delay(200))
-            {
-                foreach (var file in Directory.GetFiles(folder, "*.eml"))
-                {
-                    var message = MimeMessage.Load(file);
-                    if (message.To.Mailboxes.Any(m => m.Address == to))
-                        return message;
-                }
-            }
-            return null;
-        }
-
-        public void Dispose()
-        {
-            sink.Kill(true);
-            sink.WaitForExit();
-            Directory.Delete(folder, true);
-        }
-    }
-
     /// <summary>
     /// The sign-in provider's back channel, as the OAuth and OpenID Connect handlers call it: the
     /// token endpoint answers Tokens, the user information endpoint UserInformation.
@@ -623,7 +554,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, AccountJob
 
         public Provider()
         {
-            Url = $"http://127.0.0.1:{FreePort()}/";
+            Url = $"http://127.0.0.1:{StandIn.FreePort()}/";
             listener.Prefixes.Add(Url);
             listener.Start();
             _ = Task.Run(async () =>

@@ -2,7 +2,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Xml.Linq;
 using DevExpress.DashboardWeb;
@@ -30,14 +29,14 @@ public sealed class AdminSettingsHost : ProgramHost, IAsyncLifetime
 {
     public const string InstallationId = "installation-1";
     public readonly string Folder = Directory.CreateTempSubdirectory("norvavel-admin-").FullName;
-    public readonly int SmtpPort = FreePort();
-    private readonly int licensingPort = FreePort();
+    public readonly int SmtpPort = StandIn.FreePort();
+    private readonly int licensingPort = StandIn.FreePort();
     private readonly List<Process> standIns = [];
 
     public AdminSettingsHost()
     {
-        standIns.Add(StartStandIn("LicensingServer", licensingPort, "--urls", $"http://127.0.0.1:{licensingPort}"));
-        standIns.Add(StartStandIn("MailSink", SmtpPort, "--urls", $"http://127.0.0.1:{FreePort()}", "--SmtpPort", SmtpPort.ToString(), "--MailFolder", MailFolder));
+        standIns.Add(StandIn.Start("LicensingServer", [licensingPort], "--urls", $"http://127.0.0.1:{licensingPort}"));
+        standIns.Add(StandIn.Start("MailSink", [SmtpPort], "--urls", $"http://127.0.0.1:{StandIn.FreePort()}", "--SmtpPort", SmtpPort.ToString(), "--MailFolder", MailFolder));
         var package = Directory.CreateDirectory(Path.Combine(Folder, "extensions", "acme.kit")).FullName;
         File.WriteAllText(Path.Combine(package, "extension.json"), """{ "schemaVersion": 1, "id": "acme.kit", "version": "1.0.0", "displayName": "Acme kit" }""");
     }
@@ -70,33 +69,8 @@ public sealed class AdminSettingsHost : ProgramHost, IAsyncLifetime
     {
         await base.DisposeAsync();
         foreach (var standIn in standIns)
-        {
-            standIn.Kill(true);
-            standIn.WaitForExit();
-        }
+            StandIn.Stop(standIn);
         Directory.Delete(Folder, true);
-    }
-
-    private static Process StartStandIn(string name, int port, params string[] arguments)
-    {
-        var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", name)), name + ".dll");
-        var info = new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--Logging:LogLevel:Default", "Warning" } };
-        foreach (var argument in arguments)
-            info.ArgumentList.Add(argument);
-        var process = Process.Start(info);
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return process; }
-            catch (SocketException) when (DateTime.UtcNow < deadline && !process.HasExited) { }
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        finally { listener.Stop(); }
     }
 }
 

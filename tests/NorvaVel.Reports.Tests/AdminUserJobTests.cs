@@ -1,15 +1,10 @@
-using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using MimeKit;
 using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
@@ -549,73 +544,11 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         response = await client.PostAsync("/Home/LoginMFA", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["UserName"] = ProgramHost.AdminName,
-            ["Code"] = AuthenticatorCode(key),
+            ["Code"] = ProgramHost.AuthenticatorCode(key, DateTimeOffset.UtcNow),
             ["__RequestVerificationToken"] = await on.AntiforgeryTokenAsync(client, null)
         }));
         Assert.Equal("/Reports", response.Headers.Location?.OriginalString);
         client.DefaultRequestHeaders.Add("RequestVerificationToken", await on.AntiforgeryTokenAsync(client, ProgramHost.AdminName));
         return client;
-    }
-
-    /// <summary>The time-based code (RFC 6238: HMAC-SHA1, 30 seconds, 6 digits) of a base32 key.</summary>
-    private static string AuthenticatorCode(string key)
-    {
-        var secret = new List<byte>();
-        int buffer = 0, bits = 0;
-        foreach (var c in key.TrimEnd('=').ToUpperInvariant())
-        {
-            buffer = (buffer << 5 | "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c)) & 0xFFFF;
-            if ((bits += 5) >= 8)
-                secret.Add((byte)(buffer >> (bits -= 8)));
-        }
-        var counter = new byte[8];
-        BinaryPrimitives.WriteInt64BigEndian(counter, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
-        var hash = HMACSHA1.HashData(secret.ToArray(), counter);
-        return ((BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0xF)) & 0x7FFFFFFF) % 1000000).ToString("D6");
-    }
-
-    /// <summary>stubs/MailSink as a child process on free loopback ports, writing into a temporary folder.</summary>
-    private sealed class MailSink : IDisposable
-    {
-        private readonly string folder = Directory.CreateTempSubdirectory("norvavel-invite-").FullName;
-        private readonly Process process;
-
-        public MailSink()
-        {
-            var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "MailSink")), "MailSink.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet")
-            {
-                ArgumentList = { dll, "--urls", $"http://127.0.0.1:{FreePort()}", "--SmtpPort", SmtpPort.ToString(), "--MailFolder", folder, "--Logging:LogLevel:Default", "Warning" }
-            });
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
-            {
-                try { using var probe = new TcpClient("127.0.0.1", SmtpPort); break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !process.HasExited) { }
-            }
-        }
-
-        public int SmtpPort { get; } = FreePort();
-
-        public async Task<List<MimeMessage>> WaitForAsync(int count)
-        {
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); Directory.GetFiles(folder, "*.eml").Length < count && DateTime.UtcNow < deadline;)
-                await Task.Delay(200);
-            return Directory.GetFiles(folder, "*.eml").Select(file => MimeMessage.Load(file)).ToList();
-        }
-
-        public void Dispose()
-        {
-            process.Kill(true);
-            process.WaitForExit();
-            Directory.Delete(folder, true);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-            finally { listener.Stop(); }
-        }
     }
 }

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using MySql.Data.MySqlClient;
 using NorvaVel.Reports.API.Controllers;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Database;
@@ -28,9 +27,7 @@ public class ApiKeyPermissionFilterTests
     [Fact]
     public void AKeyReachesOnlyTheActionsItsPermissionsCover()
     {
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
-        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        var connection = TestDatabase.Fresh();
         IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             ["DatabaseType"] = "MYSQL",

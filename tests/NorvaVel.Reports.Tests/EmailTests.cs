@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Configuration;
@@ -21,7 +19,7 @@ public sealed class EmailTests : IDisposable
 {
     private const string Subject = "WebReports - Test Email";
     private readonly string folder = Directory.CreateTempSubdirectory("norvavel-mail-").FullName;
-    private readonly int smtpPort = FreePort(), httpPort = FreePort(), httpsPort = FreePort();
+    private readonly int smtpPort = StandIn.FreePort(), httpPort = StandIn.FreePort(), httpsPort = StandIn.FreePort();
     private readonly Process sink;
 
     public EmailTests()
@@ -31,34 +29,15 @@ public sealed class EmailTests : IDisposable
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
         File.WriteAllText(Path.Combine(folder, "sink.crt"), certificate.ExportCertificatePem());
         File.WriteAllText(Path.Combine(folder, "sink.key"), key.ExportPkcs8PrivateKeyPem());
-        var sinkDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "MailSink")), "MailSink.dll");
-        sink = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { sinkDll, "--urls", $"http://127.0.0.1:{httpPort};https://127.0.0.1:{httpsPort}", "--SmtpPort", smtpPort.ToString(),
-                "--MailFolder", Path.Combine(folder, "mail"), "--Kestrel:Certificates:Default:Path", Path.Combine(folder, "sink.crt"),
-                "--Kestrel:Certificates:Default:KeyPath", Path.Combine(folder, "sink.key"), "--Logging:LogLevel:Default", "Warning" }
-        });
-        foreach (var port in new[] { smtpPort, httpsPort })
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) when (DateTime.UtcNow < deadline && !sink.HasExited) { }
-            }
+        sink = StandIn.Start("MailSink", [smtpPort, httpsPort], "--urls", $"http://127.0.0.1:{httpPort};https://127.0.0.1:{httpsPort}", "--SmtpPort", smtpPort.ToString(),
+            "--MailFolder", Path.Combine(folder, "mail"), "--Kestrel:Certificates:Default:Path", Path.Combine(folder, "sink.crt"),
+            "--Kestrel:Certificates:Default:KeyPath", Path.Combine(folder, "sink.key"));
     }
 
     public void Dispose()
     {
-        sink.Kill(true);
-        sink.WaitForExit();
+        StandIn.Stop(sink);
         Directory.Delete(folder, true);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        finally { listener.Stop(); }
     }
 
     private EmailSender Sender()

@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Extensibility;
@@ -62,8 +61,7 @@ public sealed class ExtensionTests : IDisposable
         var services = new ServiceCollection();
         var catalog = Bootstrap(services).Catalog;
         Assert.Equal(ExtensionLoadStatus.Configured, Assert.Single(catalog.GetAll()).Status);
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports");
+        var connection = TestDatabase.Server();
         using var database = new WebReportsDatabaseContext(new DbContextOptionsBuilder<WebReportsDatabaseContext>()
             .UseMySQL(connection.ConnectionString).Options);
         var opened = 0;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using SolriLor;
@@ -18,9 +17,7 @@ public class MySqlDatabaseTests
     [Fact]
     public void MigrateAppliesTheMySqlSetAndTheContextSavesAndReads()
     {
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
-        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        var connection = TestDatabase.Fresh();
         IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             ["DatabaseType"] = "MYSQL",

@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Net;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -10,7 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Web.Services;
@@ -39,9 +40,7 @@ public class ProgramHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
-        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        var connection = TestDatabase.Fresh();
         var settings = new Dictionary<string, string>
         {
             ["DatabaseType"] = "MYSQL",
@@ -146,6 +145,23 @@ public class ProgramHost : IAsyncLifetime
         if (existing == null)
             cookies.Add(client.BaseAddress, new Cookie(cookieName, tokens.CookieToken));
         return tokens.RequestToken;
+    }
+
+    /// <summary>The time-based code (RFC 6238: HMAC-SHA1, 30 seconds, 6 digits) of a base32 key at a time.</summary>
+    public static string AuthenticatorCode(string key, DateTimeOffset time)
+    {
+        var secret = new List<byte>();
+        int buffer = 0, bits = 0;
+        foreach (var c in key.TrimEnd('=').ToUpperInvariant())
+        {
+            buffer = (buffer << 5 | "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c)) & 0xFFFF;
+            if ((bits += 5) >= 8)
+                secret.Add((byte)(buffer >> (bits -= 8)));
+        }
+        var counter = new byte[8];
+        BinaryPrimitives.WriteInt64BigEndian(counter, time.ToUnixTimeSeconds() / 30);
+        var hash = HMACSHA1.HashData(secret.ToArray(), counter);
+        return ((BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0xF)) & 0x7FFFFFFF) % 1000000).ToString("D6");
     }
 
     private sealed class ActiveRegistration : IRegistrationAuthorizationCache

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Services;
@@ -26,9 +25,7 @@ public class ProgramHostTests
     [Fact]
     public async Task TheHostStartsAfterMainsPhasesSeedsAndServes()
     {
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
-        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        var connection = TestDatabase.Fresh();
         using IHost host = Program.CreateHostBuilder([])
             .ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string>
             {

@@ -22,9 +22,7 @@ public class QueryServiceTests
     [Fact]
     public void StandardOdbcProfileRunsQueriesListsTablesAndChecksItsConnection()
     {
-        var connection = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-            ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports")
-        { Database = "webreports_test_" + Guid.NewGuid().ToString("N") };
+        var connection = TestDatabase.Fresh();
         var data = OdbcDsn.Database("WebReportsTest");
         IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -23,35 +21,6 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The test DSNs, one per test class that runs reports through Standard ODBC (WebReportsTest,
-/// WebReportsApi, WebReportsJobs), in a system odbc.ini of their own beside a copy of the installed
-/// driver list. unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads,
-/// before any test connects. Each DSN names a database of its own; names follow the process id, so
-/// an assembly loaded twice in the process writes the same DSNs.
-/// </summary>
-internal static class OdbcDsn
-{
-    private static readonly string[] Names = ["WebReportsTest", "WebReportsApi", "WebReportsJobs"];
-    public static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvavel-odbc-" + Environment.ProcessId)).FullName;
-
-    /// <summary>The database the DSN names, on the test server.</summary>
-    public static MySqlConnectionStringBuilder Database(string dsn) => new(Environment.GetEnvironmentVariable("WEBREPORTS_TEST_MYSQL")
-        ?? "server=127.0.0.1;port=3306;user=webreports;password=webreports") { Database = $"webreports_odbc_{Environment.ProcessId}_{dsn.ToLowerInvariant()}" };
-
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Write()
-    {
-        File.Copy("/etc/odbcinst.ini", Path.Combine(Folder, "odbcinst.ini"), true);
-        File.WriteAllText(Path.Combine(Folder, "odbc.ini"), string.Concat(Names.Select(name => Database(name) is var db
-            ? $"[{name}]\nDriver = MariaDB Unicode\nServer = {db.Server}\nPort = {db.Port}\nDatabase = {db.Database}\n" : "")));
-        setenv("ODBCSYSINI", Folder, 1);
-    }
-}
-
-/// <summary>
 /// The program's host with a Sales table in the database of the DSN WebReportsJobs, reached through two Standard
 /// ODBC profiles on that DSN: Warehouse with the database credentials and Personal, private, where
 /// each user gives their own. The report "Sales" (an advanced query with a required Region, a
@@ -67,15 +36,14 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
     public string ViewId { get; } = Guid.NewGuid().ToString();
     public int Warehouse { get; private set; }
     public int Personal { get; private set; }
-    private readonly int aiPort = FreePort();
+    private readonly int aiPort = StandIn.FreePort();
     private Process aiServer;
 
     protected override IDictionary<string, string> Settings => new Dictionary<string, string> { ["OpenAI:BaseUrl"] = $"http://127.0.0.1:{aiPort}" };
 
     public new async Task InitializeAsync()
     {
-        var aiDll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "NorvaVel.Reports.Tests"), Path.Combine("stubs", "AiServer")), "AiServer.dll");
-        aiServer = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { aiDll, "--urls", $"http://127.0.0.1:{aiPort}", "--Logging:LogLevel:Default", "Warning" } });
+        aiServer = StandIn.Start("AiServer", [], "--urls", $"http://127.0.0.1:{aiPort}");
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
         Sql($"DROP DATABASE IF EXISTS {JobsDatabase.Database}; CREATE DATABASE {JobsDatabase.Database}; USE {JobsDatabase.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
@@ -103,8 +71,7 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 
     public new async Task DisposeAsync()
     {
-        aiServer.Kill(true);
-        aiServer.WaitForExit();
+        StandIn.Stop(aiServer);
         await base.DisposeAsync();
         Sql($"DROP DATABASE {JobsDatabase.Database}");
     }
@@ -114,14 +81,6 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         using var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(JobsDatabase.ConnectionString) { Database = "" }.ConnectionString);
         mysql.Open();
         new MySqlCommand(commands, mysql).ExecuteNonQuery();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        finally { listener.Stop(); }
     }
 
     /// <summary>
