@@ -15,8 +15,6 @@ public class DataSourceLoadOptionsBase
     public GroupingInfo[] Group { get; set; }
     /// <summary>The filter array as sent: [field, op, value], criteria joined by "and"/"or", or ["!", criterion].</summary>
     public JsonElement? Filter { get; set; }
-    public SummaryInfo[] TotalSummary { get; set; }
-    public SummaryInfo[] GroupSummary { get; set; }
 }
 
 public class SortingInfo
@@ -30,10 +28,4 @@ public class GroupingInfo : SortingInfo
     /// <summary>A number, or a date part: year, quarter, month, day, dayOfWeek, hour, minute, second.</summary>
     public JsonElement? GroupInterval { get; set; }
     public bool? IsExpanded { get; set; }
-}
-
-public class SummaryInfo
-{
-    public string Selector { get; set; }
-    public string SummaryType { get; set; }
 }

@@ -1,5 +1,5 @@
 // Stand-in for DevExtreme.AspNet.Data (no registry serves it): applies a client store's load options to an
-// in-memory sequence (filter, counts and summaries, sort, grouping, skip/take) and returns what the client reads.
+// in-memory sequence (filter, counts, sort, grouping, skip/take) and returns what the client reads.
 // Fields are properties (dotted paths for nested ones) or, for dynamic rows, dictionary keys.
 using System.Collections;
 using System.Collections.Concurrent;
@@ -27,8 +27,6 @@ public static class DataSourceLoader
             result.TotalCount = list.Count;
         if (options.IsCountQuery)
             return result;
-        if (options.TotalSummary != null)
-            result.Summary = Summaries(list, options.TotalSummary);
 
         // Rows are ordered by their group keys first, then by the sort the client asked for.
         var groups = options.Group ?? [];
@@ -43,7 +41,7 @@ public static class DataSourceLoader
 
         if (groups.Length > 0)
         {
-            var top = Groups(data, groups, 0, options.GroupSummary);
+            var top = Groups(data, groups, 0);
             if (options.RequireGroupCount)
                 result.GroupCount = top.Count;
             data = top;
@@ -56,18 +54,18 @@ public static class DataSourceLoader
         return result;
     }
 
-    static List<object> Groups(IEnumerable<object> rows, GroupingInfo[] infos, int level, SummaryInfo[] summary)
+    static List<object> Groups(IEnumerable<object> rows, GroupingInfo[] infos, int level)
     {
         var info = infos[level];
         return rows.GroupBy(r => GroupKey(r, info)).Select(g =>
         {
             var items = g.ToList();
-            var group = new Group { Key = g.Key, Summary = summary == null ? null : Summaries(items, summary) };
+            var group = new Group { Key = g.Key };
             // A collapsed group is sent with its row count instead of its rows.
             if (info.IsExpanded == false)
                 group.Count = items.Count;
             else
-                group.Items = level + 1 < infos.Length ? Groups(items, infos, level + 1, summary) : items;
+                group.Items = level + 1 < infos.Length ? Groups(items, infos, level + 1) : items;
             return (object)group;
         }).ToList();
     }
@@ -96,21 +94,6 @@ public static class DataSourceLoader
             _ => value
         };
     }
-
-    static object[] Summaries(List<object> rows, SummaryInfo[] infos) => infos.Select(info =>
-    {
-        if (info.SummaryType == "count")
-            return rows.Count;
-        var values = rows.Select(r => Field(r, info.Selector)).Where(v => v != null).ToList();
-        return info.SummaryType switch
-        {
-            "min" => values.Min(Order),
-            "max" => values.Max(Order),
-            "sum" => values.Sum(v => Convert.ToDecimal(v, CultureInfo.InvariantCulture)),
-            "avg" => values.Count == 0 ? null : values.Average(v => Convert.ToDecimal(v, CultureInfo.InvariantCulture)),
-            _ => null
-        };
-    }).ToArray();
 
     static Func<object, bool> Predicate(JsonElement filter)
     {
@@ -216,7 +199,7 @@ public static class DataSourceLoader
     }
 }
 
-/// <summary>The load response: rows or groups, and the counts and summaries asked for.</summary>
+/// <summary>The load response: rows or groups, and the counts asked for.</summary>
 public class LoadResult
 {
     [JsonPropertyName("data"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -227,9 +210,6 @@ public class LoadResult
 
     [JsonPropertyName("groupCount"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? GroupCount { get; set; }
-
-    [JsonPropertyName("summary"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public object[] Summary { get; set; }
 }
 
 public class Group
@@ -243,7 +223,4 @@ public class Group
 
     [JsonPropertyName("count"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? Count { get; set; }
-
-    [JsonPropertyName("summary"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public object[] Summary { get; set; }
 }

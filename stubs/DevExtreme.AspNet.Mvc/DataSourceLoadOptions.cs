@@ -30,9 +30,7 @@ internal sealed class DataSourceLoadOptionsBinder : IModelBinder
             IsCountQuery = Parse<bool>("isCountQuery"),
             Sort = Parse<SortingInfo[]>("sort"),
             Group = Parse<GroupingInfo[]>("group"),
-            Filter = Parse<JsonElement?>("filter"),
-            TotalSummary = Parse<SummaryInfo[]>("totalSummary"),
-            GroupSummary = Parse<SummaryInfo[]>("groupSummary")
+            Filter = Parse<JsonElement?>("filter")
         });
         return Task.CompletedTask;
     }

@@ -26,10 +26,11 @@ public class DashboardInfo
 
 public class DataSourceInMemoryStorage
 {
-    readonly Dictionary<string, XElement> dataSources = new Dictionary<string, XElement>();
-
+    /// <summary>
+    /// Kept by the real designer's data source list; the stand-in has no designer and takes its
+    /// data only from DataLoading, so the data source is not kept.
+    /// </summary>
     public void RegisterDataSource(string dataSourceName, XElement dataSource)
     {
-        dataSources[dataSourceName] = dataSource;
     }
 }
