@@ -15,7 +15,7 @@ namespace NorvaVel.Reports.Services
     /// app-only token of the profile (GraphEmailTokenProvider). The base URL defaults to
     /// https://graph.microsoft.com.
     /// </summary>
-    public partial class GraphEmailDelivery : IGraphEmailDelivery
+    public class GraphEmailDelivery : IGraphEmailDelivery
     {
         private readonly HttpClient client = new HttpClient();
         private readonly GraphEmailTokenProvider tokenProvider;

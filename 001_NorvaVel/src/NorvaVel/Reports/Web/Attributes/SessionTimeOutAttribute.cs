@@ -57,7 +57,7 @@ namespace NorvaVel.Reports.Web.Attributes
                     new CookieOptions { HttpOnly = true, Secure = httpContext.Request.IsHttps, SameSite = SameSiteMode.Lax });
             }
 
-            if (httpContext.User.HasClaim("NorvaVel.ForcePasswordChange", bool.TrueString)
+            if (httpContext.User.HasClaim(NorvaVel.Reports.Services.WebReportsKeys.Claims.FORCE_PASSWORD_CHANGE, bool.TrueString)
                 && context.ActionDescriptor is not ControllerActionDescriptor { ControllerName: "Management", ActionName: "Profile" or "ProfilePasswordReset" })
                 context.Result = new RedirectToActionResult("Profile", "Management", null);
         }
