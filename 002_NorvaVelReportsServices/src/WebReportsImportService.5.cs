@@ -12,9 +12,10 @@ namespace NorvaVel.Reports.Services;
 /// <summary>
 /// Starts an import as a background job and reports its status. The job opens the source database,
 /// then runs the import steps of the selected areas in one transaction on this installation's
-/// database. Only the steps of the other pieces of this class exist: user logins and tokens of
-/// users both databases share, API keys, user-defined fields, schedules, completed reports and
-/// logs; other selected areas are named in the job's details as not imported.
+/// database, in the order their ids are needed: roles and users before the rows that name them,
+/// reports, roles and connection profiles before the assignments, and assignments before the
+/// schedules and completed reports filed under them. Tenants are not imported (see the job's
+/// details).
 /// </summary>
 public partial class WebReportsImportService : IWebReportsImportService
 {
@@ -76,23 +77,25 @@ public partial class WebReportsImportService : IWebReportsImportService
             var maps = new ImportMaps();
             var steps = new (bool Selected, string Name, Func<Task> Run)[]
             {
+                (request.ImportRoles, "Roles", () => ImportRolesAsync(sourceContext, targetContext, maps, jobId)),
+                (request.ImportUsers, "Users", () => ImportUsersAsync(sourceContext, targetContext, maps, jobId)),
                 (request.ImportUsers, "User logins", () => ImportUserLoginsAsync(sourceContext, targetContext, maps)),
                 (request.ImportUsers, "User tokens", () => ImportUserTokensAsync(sourceContext, targetContext, maps)),
+                (request.ImportConnectionProfiles, "Connection profiles", () => ImportConnectionProfilesAsync(sourceContext, targetContext, maps, importState, atRestEncryptionService, jobId)),
+                (request.ImportConfigurationSettings, "Configuration settings", () => ImportConfigurationSettingsAsync(sourceContext, targetContext, importState, atRestEncryptionService, jobId)),
+                (request.ImportEmail, "Email", () => ImportEmailAsync(sourceContext, targetContext, importState, atRestEncryptionService, jobId)),
                 (request.ImportApiKeys, "API keys", () => ImportApiKeysAsync(sourceContext, targetContext, maps, jobId)),
                 (request.ImportUdfs, "UDFs", () => ImportUdfsAsync(sourceContext, targetContext, maps, importState, atRestEncryptionService, jobId)),
+                (request.ImportReports, "Reports", () => ImportReportsAsync(sourceContext, targetContext, maps, jobId)),
+                (request.ImportReportAssignments, "Report assignments", () => ImportReportAssignmentsAsync(sourceContext, targetContext, maps, jobId)),
                 (request.ImportSchedules, "Schedules", () => ImportSchedulesAsync(sourceContext, targetContext, maps, importState, jobId)),
                 (request.ImportCompletedReports, "Completed reports", () => ImportCompletedReportsAsync(sourceContext, targetContext, maps, importState, jobId, userId)),
-                (request.ImportLogs, "Logs", () => ImportLogsAsync(sourceContext, targetContext, maps, jobId))
+                (request.ImportLogs, "Logs", () => ImportLogsAsync(sourceContext, targetContext, maps, jobId)),
+                (request.ImportStatistics, "Statistics", () => ImportStatisticsAsync(sourceContext, targetContext, maps, jobId))
             };
-            var notImported = new (bool Selected, string Name)[]
+            if (request.ImportTenants)
             {
-                (request.ImportConnectionProfiles, "connection profiles"), (request.ImportConfigurationSettings, "configuration settings"),
-                (request.ImportTenants, "tenants"), (request.ImportEmail, "email"), (request.ImportRoles, "roles"), (request.ImportUsers, "users"),
-                (request.ImportReports, "reports"), (request.ImportReportAssignments, "report assignments"), (request.ImportStatistics, "statistics")
-            }.Where(a => a.Selected).Select(a => a.Name).ToList();
-            if (notImported.Count > 0)
-            {
-                AddDetail(jobId, "Not imported, this version has no import step for: " + string.Join(", ", notImported) + ".");
+                AddDetail(jobId, "Tenants | Not imported: tenants are registered through this installation's licensing server, whose registration check stays in force; register them on the Settings page.");
             }
 
             await using var transaction = await targetContext.Database.BeginTransactionAsync().ConfigureAwait(false);
