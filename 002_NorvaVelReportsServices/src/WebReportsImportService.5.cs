@@ -142,20 +142,27 @@ public partial class WebReportsImportService : IWebReportsImportService
     /// <summary>
     /// Both installations belong to the same company and licence (Registration settings); they
     /// differ in their unique id, which the completed-report passwords of PasswordService include.
+    /// The company id and unique id are taken as PasswordService takes them: the registration
+    /// cache's identity first, then the stored registration.
     /// </summary>
     private ImportRegistrationState BuildImportRegistrationState(WebReportsImportRequest request, IServiceProvider services)
     {
-        var registration = services.GetRequiredService<IRegistrationService>().GetRegistration()
-            ?? throw new InvalidOperationException("This installation must be registered before it imports.");
+        if (!services.GetRequiredService<IRegistrationAuthorizationCache>().TryGetCompletedReportIdentity(out var companyId, out var uniqueId))
+        {
+            var registration = services.GetRequiredService<IRegistrationService>().GetRegistration()
+                ?? throw new InvalidOperationException("This installation must be registered before it imports.");
+            (companyId, uniqueId) = (registration.CompanyId ?? 0, registration.UniqueID);
+        }
+
         var passwordService = services.GetRequiredService<IPasswordService>();
         var key = configuration["Registration:CompanyID"] + configuration["Registration:LicenseKey"];
-        var sourcePassword = registration.CompanyId + request.SourceUniqueId + key;
+        var sourcePassword = companyId + request.SourceUniqueId + key;
         return new ImportRegistrationState
         {
-            SourceCompanyId = registration.CompanyId.ToString(),
+            SourceCompanyId = companyId.ToString(),
             SourceUniqueId = request.SourceUniqueId,
-            TargetCompanyId = registration.CompanyId.ToString(),
-            TargetUniqueId = registration.UniqueID,
+            TargetCompanyId = companyId.ToString(),
+            TargetUniqueId = uniqueId,
             SourceUdfRegistrationKey = key,
             TargetUdfRegistrationKey = key,
             SourceCompletedReportsPassword = sourcePassword,
