@@ -14,7 +14,9 @@ using Microsoft.Extensions.Options;
 using MimeKit;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Core.Models.Options;
+using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using Xunit;
 
@@ -99,12 +101,14 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     };
 
     [Fact]
-    public async Task C39_MaintenanceShowsTheSizeShrinksAndImportsApiKeysFromAnotherDatabaseOfTheProgram()
+    public async Task C39_MaintenanceShowsTheSizeShrinksAndImportsAnotherDatabaseOfTheProgramOnce()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("notification threshold 8 GB", await PageAsync(client, "/Management/Maintenance"));
         Assert.Contains("Shrink has been executed over database successfully", await BodyAsync(await client.PostAsync("/Management/MaintenanceShrink", Form())));
 
+        // The source: an API key, a user with a role of its own, a connection profile, a report assigned to that role on
+        // the profile, and a schedule of the assignment.
         var source = new ProgramHost();
         await source.InitializeAsync();
         try
@@ -112,6 +116,29 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
             var sourceAdmin = await source.SignedInClientAsync();
             Assert.Equal(HttpStatusCode.OK, (await sourceAdmin.PostAsync("/Settings/AddAPIKeysSubmit", Form(("Name", "imported-key"),
                 ("Key", new string('k', 30)), ("KeyType", "Management"), ("PermissionMask", "32")))).StatusCode);
+            using (var scope = source.Host.Services.CreateScope())
+            {
+                await source.Service<RoleManager<IdentityRole>>(scope).CreateAsync(new IdentityRole("Auditors39"));
+                source.Service<IConnectionProfileService>(scope).AddConnectionProfiles(new ConnectionProfileViewModel
+                {
+                    ProfileName = "Profile39", ConnectionType = "MySQL", Server = "127.0.0.1:3306", Database = "webreports", UserName = "webreports", Password = "secret39"
+                });
+            }
+            var dora = await source.CreateUserAsync("dora39", "Dora@0039", "Auditors39");
+            using (var scope = source.Host.Services.CreateScope())
+            {
+                var db = source.Service<WebReportsDatabaseContext>(scope);
+                var assignment = new AspNetViewRoles
+                {
+                    ViewId = "v39", RoleId = db.Roles.Single(r => r.Name == "Auditors39").Id, ReportType = "Report",
+                    ConnectionProfileId = db.ConnectionProfiles.Single(p => p.ProfileName == "Profile39").ConnectionProfileId
+                };
+                db.Reports.Add(new Report { ViewId = "v39", Name = "Report39", Definition = [1] });
+                db.AspNetViewRoles.Add(assignment);
+                db.SaveChanges();
+                db.ReportsSchedules.Add(new ReportSchedule { Text = "Weekly 39", StartDate = "2026-01-05T08:00:00", EndDate = "2026-01-05T09:00:00", AssignmentId = assignment.Id.ToString(), UserId = dora.Id });
+                db.SaveChanges();
+            }
             var sourceDatabase = source.Host.Services.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection");
             (string, string)[] request = [("SourceUniqueId", "installation-2"), ("SourceDatabaseType", "MYSQL"), ("SourceConnectionString", sourceDatabase)];
 
@@ -119,16 +146,48 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("Select at least one WebReports data area to import.", await refused.Content.ReadAsStringAsync());
 
-            var status = await JsonAsync(await client.PostAsync("/Management/StartWebReportsImport", Form([.. request, ("ImportApiKeys", "true"), ("ImportRoles", "true")])));
-            var jobId = status.GetProperty("JobId").GetString();
-            for (var deadline = DateTime.UtcNow.AddSeconds(60); !status.GetProperty("IsComplete").GetBoolean(); await Task.Delay(250))
+            // Every area, as an admin ticks every box of the page.
+            async Task<JsonElement> ImportAsync()
             {
-                Assert.True(DateTime.UtcNow < deadline, "The import did not finish.");
-                status = await JsonAsync(await client.GetAsync("/Management/GetWebReportsImportStatus?jobId=" + jobId));
+                var status = await JsonAsync(await client.PostAsync("/Management/StartWebReportsImport", Form([.. request,
+                    .. typeof(WebReportsImportRequest).GetProperties().Where(p => p.PropertyType == typeof(bool)).Select(p => (p.Name, "true"))])));
+                for (var deadline = DateTime.UtcNow.AddSeconds(60); !status.GetProperty("IsComplete").GetBoolean(); await Task.Delay(250))
+                {
+                    Assert.True(DateTime.UtcNow < deadline, "The import did not finish.");
+                    status = await JsonAsync(await client.GetAsync("/Management/GetWebReportsImportStatus?jobId=" + status.GetProperty("JobId").GetString()));
+                }
+                Assert.True(status.GetProperty("Succeeded").GetBoolean(), status.ToString());
+                return status;
             }
-            Assert.True(status.GetProperty("Succeeded").GetBoolean(), status.ToString());
-            Assert.Contains(status.GetProperty("Details").EnumerateArray(), detail => detail.GetString().Contains("no import step for: roles"));
+            int[] Counts()
+            {
+                using var scope = host.Host.Services.CreateScope();
+                var db = host.Service<WebReportsDatabaseContext>(scope);
+                return [db.Users.Count(), db.Roles.Count(), db.UserRoles.Count(), db.ConnectionProfiles.Count(), db.Reports.Count(),
+                    db.AspNetViewRoles.Count(), db.ReportsSchedules.Count(), db.APIKeys.Count(), db.Configurations.Count()];
+            }
+
+            var imported = await ImportAsync();
+            Assert.Contains(imported.GetProperty("Details").EnumerateArray(), detail => detail.GetString().StartsWith("Tenants | Not imported"));
             Assert.Contains(await LoadAsync(client, "/Settings/GetAPIKeys"), key => key.GetProperty("Name").GetString() == "imported-key");
+            await host.SignedInClientAsync("dora39", "Dora@0039");
+            using (var scope = host.Host.Services.CreateScope())
+            {
+                var db = host.Service<WebReportsDatabaseContext>(scope);
+                var profile = host.Service<IConnectionProfileService>(scope).GetConnectionProfile("Profile39");
+                Assert.Equal("secret39", profile.Password);
+                var role = db.Roles.Single(r => r.Name == "Auditors39").Id;
+                var doraId = db.Users.Single(u => u.UserName == "dora39").Id;
+                Assert.True(db.UserRoles.Any(ur => ur.UserId == doraId && ur.RoleId == role));
+                var assignment = db.AspNetViewRoles.Single(a => a.ViewId == "v39" && a.RoleId == role && a.ConnectionProfileId == profile.ConnectionProfileId);
+                Assert.Equal("Report39", db.Reports.Single(r => r.ViewId == "v39").Name);
+                var schedule = db.ReportsSchedules.Single(s => s.Text == "Weekly 39");
+                Assert.Equal((assignment.Id.ToString(), doraId), (schedule.AssignmentId, schedule.UserId));
+            }
+
+            var counts = Counts();
+            await ImportAsync();
+            Assert.Equal(counts, Counts());
         }
         finally
         {
