@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaVel.Reports.Core.Models;
@@ -29,14 +27,7 @@ namespace NorvaVel.Reports.Services
         {
             authority = (configuration["Email:GraphAuthority"] ?? DefaultAuthority).TrimEnd('/');
             scope = GraphEmailDelivery.BaseUrl(configuration) + "/.default";
-            var handler = new HttpClientHandler();
-            var trusted = configuration["Email:GraphTrustedCertificate"];
-            if (!string.IsNullOrEmpty(trusted))
-            {
-                var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(trusted));
-                handler.ServerCertificateCustomValidationCallback = (_, presented, _, errors) => errors == SslPolicyErrors.None || presented?.RawData.AsSpan().SequenceEqual(certificate.RawData) == true;
-            }
-            httpClientFactory = new HttpClientFactory(new HttpClient(handler));
+            httpClientFactory = new HttpClientFactory(new HttpClient(TrustedCertificateHandler.Create(configuration["Email:GraphTrustedCertificate"])));
         }
 
         public async Task<string> GetTokenAsync(EmailProfileViewModel profile, CancellationToken cancellationToken)

@@ -1,5 +1,6 @@
-// Stand-in for Okta.Auth.Sdk (no registry serves it): primary authentication against the local directory file that OktaDomain names.
-using System.Net;
+// Stand-in for Okta.Auth.Sdk (no registry serves it): primary authentication at the Okta domain that OktaDomain names.
+using System.Net.Http.Json;
+using System.Text.Json;
 using Okta.Sdk;
 using Okta.Sdk.Abstractions;
 using Okta.Sdk.Abstractions.Configuration;
@@ -19,17 +20,15 @@ public class AuthenticationClient
     /// An unknown login or a wrong password fails as Okta's 401 does, with an exception; a matching
     /// user gets SUCCESS when ACTIVE and otherwise their status (e.g. LOCKED_OUT) as the answer.
     /// </summary>
-    public Task<AuthenticationResponse> AuthenticateAsync(AuthenticateOptions options)
+    public async Task<AuthenticationResponse> AuthenticateAsync(AuthenticateOptions options)
     {
-        var user = OktaDirectory.Load(oktaDomain).Users.FirstOrDefault(u =>
-            string.Equals(u.Login, options.Username, StringComparison.OrdinalIgnoreCase) && u.Password == options.Password)
-            ?? throw new HttpRequestException("Authentication failed", null, HttpStatusCode.Unauthorized);
-
-        return Task.FromResult(new AuthenticationResponse
+        var response = (await OktaApi.PostAsync(oktaDomain, "/api/v1/authn", new { username = options.Username, password = options.Password })).EnsureSuccessStatusCode();
+        var answer = await response.Content.ReadFromJsonAsync<JsonElement>();
+        return new AuthenticationResponse
         {
-            AuthenticationStatus = new AuthenticationStatus(user.Status == "ACTIVE" ? "SUCCESS" : user.Status),
-            Embedded = new BaseResource { ["user"] = new Dictionary<string, object> { ["id"] = user.Id } },
-        });
+            AuthenticationStatus = new AuthenticationStatus(answer.GetProperty("status").GetString()),
+            Embedded = new BaseResource { ["user"] = new Dictionary<string, object> { ["id"] = answer.GetProperty("_embedded").GetProperty("user").GetProperty("id").GetString() } },
+        };
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for Okta.Sdk (no registry serves it): the users and applications clients, answering from the local directory file.
+// Stand-in for Okta.Sdk (no registry serves it): the users and applications clients, asking the Okta domain.
 namespace Okta.Sdk;
 
 public class OktaClient
@@ -28,16 +28,17 @@ public class UsersClient
     /// </summary>
     public IAsyncEnumerable<User> ListUsers(string q, string after, int limit)
     {
-        return OktaDirectory.Load(oktaDomain).Users
-            .Where(u => OktaDirectory.Matches(q, u.FirstName, u.LastName, u.Email))
-            .Select(u => new User(u)).ToAsyncEnumerable();
+        return OktaApi.List<User>(oktaDomain, "/api/v1/users", q);
     }
 
-    public Task<User> GetUserAsync(string id)
+    /// <summary>
+    /// The user of the id; an unknown id fails with the domain's 404.
+    /// </summary>
+    public async Task<User> GetUserAsync(string id)
     {
-        var user = OktaDirectory.Load(oktaDomain).Users.FirstOrDefault(u => u.Id == id)
-            ?? throw new KeyNotFoundException($"Okta user '{id}' not found.");
-        return Task.FromResult(new User(user));
+        var user = await OktaApi.GetAsync<User>(oktaDomain, "/api/v1/users/" + Uri.EscapeDataString(id));
+        user.OktaDomain = oktaDomain;
+        return user;
     }
 }
 
@@ -55,9 +56,6 @@ public class ApplicationsClient
     /// </summary>
     public IAsyncEnumerable<Application> ListApplications(string q, string after, int limit)
     {
-        var directory = OktaDirectory.Load(oktaDomain);
-        return directory.Applications
-            .Where(a => OktaDirectory.Matches(q, a.Name))
-            .Select(a => new Application(directory, a)).ToAsyncEnumerable();
+        return OktaApi.List<Application>(oktaDomain, "/api/v1/apps", q);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Okta.Sdk (no registry serves it): the client settings; OktaDomain names the local directory file.
+// Stand-in for Okta.Sdk (no registry serves it): the client settings; OktaDomain is the web address of the Okta domain (stubs/SignInServer).
 namespace Okta.Sdk.Configuration;
 
 public class OktaClientConfiguration

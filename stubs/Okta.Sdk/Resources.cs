@@ -1,4 +1,4 @@
-// Stand-in for Okta.Sdk (no registry serves it): the user, group and application resources the callers read.
+// Stand-in for Okta.Sdk (no registry serves it): the user, group and application resources the callers read, as the Okta domain sends them.
 namespace Okta.Sdk;
 
 public interface IGroup
@@ -13,14 +13,11 @@ public class GroupProfile
     public string Name { get; init; }
 }
 
-/// <summary>
-/// A group's id is its name in the directory file.
-/// </summary>
-internal sealed record Group(string Id, GroupProfile Profile) : IGroup
+internal sealed class Group : IGroup
 {
-    public Group(string name) : this(name, new GroupProfile { Name = name })
-    {
-    }
+    public string Id { get; init; }
+
+    public GroupProfile Profile { get; init; }
 }
 
 public class UserProfile
@@ -30,46 +27,40 @@ public class UserProfile
 
 public class User
 {
-    internal User(DirectoryUser user)
-    {
-        Id = user.Id;
-        Status = user.Status;
-        Profile = new UserProfile { Email = user.Email };
-        Groups = user.Groups.Select(g => (IGroup)new Group(g)).ToAsyncEnumerable();
-    }
-
-    public string Id { get; }
+    public string Id { get; init; }
 
     /// <summary>
-    /// ACTIVE, SUSPENDED and so on, as the directory file gives it.
+    /// ACTIVE, SUSPENDED and so on, as the directory gives it.
     /// </summary>
-    public string Status { get; }
+    public string Status { get; init; }
 
-    public UserProfile Profile { get; }
+    public UserProfile Profile { get; init; }
 
-    public IAsyncEnumerable<IGroup> Groups { get; }
+    /// <summary>
+    /// The user's groups, asked for when enumerated.
+    /// </summary>
+    public IAsyncEnumerable<IGroup> Groups => OktaApi.List<Group>(OktaDomain, $"/api/v1/users/{Uri.EscapeDataString(Id)}/groups");
+
+    internal string OktaDomain { get; set; }
 }
 
 public record ApplicationGroupAssignment(string Id);
 
 public class Application
 {
-    private readonly OktaDirectory directory;
-    private readonly DirectoryApplication application;
+    /// <summary>
+    /// The application's id; the sign-in stand-in gives its name.
+    /// </summary>
+    public string Id { get; init; }
 
-    internal Application(OktaDirectory directory, DirectoryApplication application)
-    {
-        this.directory = directory;
-        this.application = application;
-    }
+    internal string OktaDomain { get; set; }
 
     /// <summary>
     /// The groups assigned to the application whose name starts with q; each assignment's Id is the group's id.
     /// </summary>
     public IAsyncEnumerable<ApplicationGroupAssignment> ListGroupAssignments(string q, string after, int limit)
     {
-        return application.Groups.Where(g => OktaDirectory.Matches(q, g))
-            .Select(g => new ApplicationGroupAssignment(g)).ToAsyncEnumerable();
+        return OktaApi.List<ApplicationGroupAssignment>(OktaDomain, $"/api/v1/apps/{Uri.EscapeDataString(Id)}/groups", q);
     }
 
     /// <summary>
@@ -77,8 +68,6 @@ public class Application
     /// </summary>
     public IAsyncEnumerable<User> ListApplicationUsers(string q, string queryScope, string after, int limit)
     {
-        return directory.Users
-            .Where(u => u.Groups.Intersect(application.Groups).Any() && OktaDirectory.Matches(q, u.FirstName, u.LastName, u.Email))
-            .Select(u => new User(u)).ToAsyncEnumerable();
+        return OktaApi.List<User>(OktaDomain, $"/api/v1/apps/{Uri.EscapeDataString(Id)}/users", q);
     }
 }

@@ -258,9 +258,7 @@ namespace SolriLor
                     using IServiceScope scope = scopeFactory.CreateScope();
                     OktaOptions okta = scope.ServiceProvider.GetRequiredService<IDecryptOktaOptionsService>().Decrypt().Value;
                     options.Authority = okta.OktaDomain?.TrimEnd('/') + "/oauth2/default";
-                    // A domain that is a local directory file (the Okta stand-in) has no metadata
-                    // to fetch over https; a web domain must still serve it over https.
-                    options.RequireHttpsMetadata = Uri.TryCreate(okta.OktaDomain, UriKind.Absolute, out Uri domain) && domain.Scheme.StartsWith("http");
+                    options.BackchannelHttpHandler = TrustedCertificateHandler.Create(okta.TrustedCertificate);
                     options.ClientId = okta.ClientId;
                     options.ClientSecret = okta.ClientSecret;
                 });

@@ -20,6 +20,10 @@ namespace NorvaVel.Reports.Core.Models.Options
         public string API { get; set; }
         public string APIToken { get; set; }
         public string OktaApp { get; set; }
+        /// <summary>
+        /// A PEM certificate accepted as the Okta domain's own (a local stand-in's self-signed one).
+        /// </summary>
+        public string TrustedCertificate { get; set; }
         public bool Encrypted { get; set; }
         /// <summary>
         /// No default is set here, so an absent key leaves this at zero.

@@ -1,6 +1,7 @@
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Web.Extensions;
+using NorvaVel.Reports.Services;
 using NorvaVel.Reports.Web.Models;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
@@ -235,7 +236,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             string clientId = oktaOptions.Value.ClientId;
             string clientSecret = oktaOptions.Value.ClientSecret;
 
-            var client = new HttpClient();
+            var client = new HttpClient(TrustedCertificateHandler.Create(oktaOptions.Value.TrustedCertificate));
 
             var authHeaderValue = System.Text.Encoding.UTF8.GetBytes(clientId + ":" + clientSecret);
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authHeaderValue));
