@@ -8,6 +8,7 @@ using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Services;
 using NorvaVel.Reports.Services.Profiles;
+using NorvaVel.Reports.Web.Controllers.Base;
 using NorvaVel.Reports.Web.Extensions;
 using NorvaVel.Reports.Web.Extensions.CustomerModules;
 using NorvaVel.Reports.Web.Hubs;
@@ -41,7 +42,8 @@ namespace SolriLor
     public class Startup
     {
         /// <summary>
-        /// Picks the scheme per request: /extapi is authenticated by API key, everything else by
+        /// Picks the scheme per request: /extapi is authenticated by API key, a request with a
+        /// UserToken header to an action that binds the API user by that token, everything else by
         /// the Identity cookie, or by Negotiate when Authentication:Method is Windows.
         /// </summary>
         private const string RequestScheme = "WebReports";
@@ -216,9 +218,11 @@ namespace SolriLor
                 })
                 .AddPolicyScheme(RequestScheme, RequestScheme, options => options.ForwardDefaultSelector = context =>
                     context.Request.Path.StartsWithSegments("/extapi") ? ApiKeyAuthenticationHandler.SchemeName
+                    : context.Request.Headers.ContainsKey("UserToken") && context.GetEndpoint()?.Metadata.GetMetadata<BindApiUserClaimsFilterAttribute>() != null ? BindApiUserClaimsFilterAttribute.SchemeName
                     : authentication.IsLDAP ? NegotiateDefaults.AuthenticationScheme
                     : IdentityConstants.ApplicationScheme)
                 .AddScheme<AuthenticationSchemeOptions, ApiKeyAuthenticationHandler>(ApiKeyAuthenticationHandler.SchemeName, null)
+                .AddScheme<AuthenticationSchemeOptions, BindApiUserClaimsFilterAttribute.Handler>(BindApiUserClaimsFilterAttribute.SchemeName, null)
                 // "Cookies" is signed out on every logout and is the Okta sign-in scheme.
                 .AddCookie();
 
