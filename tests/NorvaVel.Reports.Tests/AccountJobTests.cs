@@ -1,10 +1,7 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Negotiate;
-using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Connections.Features;
 using Microsoft.AspNetCore.DataProtection;
@@ -13,10 +10,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.JsonWebTokens;
-using Microsoft.IdentityModel.Protocols.OpenIdConnect;
-using Microsoft.IdentityModel.Tokens;
 using MimeKit;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
@@ -30,7 +23,7 @@ namespace NorvaVel.Reports.Tests;
 /// through them: each page is read for its form (action, hidden fields, the antiforgery token among
 /// them) and posted back. Mails come from stubs/MailSink, which the email profile points at as the
 /// settings page stores it. A job that needs another sign-in method or an unregistered installation
-/// starts a host of its own.
+/// starts a host of its own; Okta, CAIA and OIDC sign in on the form of stubs/SignInServer.
 /// </summary>
 public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink mail)
     : IClassFixture<AccountJobTests.DefaultHost>, IClassFixture<MailSink>
@@ -105,76 +98,45 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A3_OktaSignInThroughTheDirectoryOfTheOktaStandIn()
+    public async Task A3_OktaSignInThroughTheSignInStandIn()
     {
-        using var provider = new Provider();
-        var folder = Directory.CreateTempSubdirectory("norvavel-okta-");
-        var directory = Path.Combine(folder.FullName, "directory.json");
-        File.WriteAllText(directory, """
+        using var signIn = new SignInServer("""
             { "users": [
-                { "id": "00u1", "login": "olga@example.com", "email": "olga@example.com", "firstName": "Olga", "lastName": "Admin", "status": "ACTIVE", "groups": [ "WR Admins" ] },
-                { "id": "00u2", "login": "carl@example.com", "email": "carl@example.com", "firstName": "Carl", "lastName": "Outside", "status": "ACTIVE", "groups": [ "Contractors" ] } ],
+                { "id": "00u1", "login": "olga@example.com", "email": "olga@example.com", "firstName": "Olga", "lastName": "Admin", "status": "ACTIVE", "password": "Okta-Pass1", "groups": [ "WR Admins" ] },
+                { "id": "00u2", "login": "carl@example.com", "email": "carl@example.com", "firstName": "Carl", "lastName": "Outside", "status": "ACTIVE", "password": "Okta-Pass1", "groups": [ "Contractors" ] } ],
               "applications": [ { "name": "NorvaVel Reports", "groups": [ "WR Admins", "WR Users" ] } ] }
             """);
         await WithHostAsync(new()
         {
             ["Authentication:Method"] = "Okta",
-            ["Okta:OktaDomain"] = directory,
+            ["Okta:OktaDomain"] = signIn.HttpsUrl,
             ["Okta:ClientId"] = "wr-client",
-            ["Okta:ClientSecret"] = "wr-secret",
             ["Okta:OktaApp"] = "NorvaVel Reports",
             ["Okta:Admin"] = "WR Admins",
             ["Okta:User"] = "WR Users"
         }, async okta =>
         {
-            // Okta's discovery document, which the handler would read from the Okta domain, names
-            // the provider's endpoints and signing key.
-            var key = new RsaSecurityKey(RSA.Create(2048)) { KeyId = "okta-key" };
-            var services = okta.Host.Services;
-            var options = new OpenIdConnectOptions();
-            foreach (var configure in services.GetServices<IConfigureOptions<OpenIdConnectOptions>>())
-                (configure as IConfigureNamedOptions<OpenIdConnectOptions>)?.Configure("OpenIdConnect", options);
-            options.Configuration = new OpenIdConnectConfiguration
+            foreach (var (email, signedIn) in new[] { ("olga@example.com", true), ("carl@example.com", false) })
             {
-                Issuer = provider.Url,
-                AuthorizationEndpoint = provider.Url + "authorize",
-                TokenEndpoint = provider.Url + "token",
-                UserInfoEndpoint = provider.Url + "userinfo",
-                EndSessionEndpoint = provider.Url + "logout"
-            };
-            options.Configuration.SigningKeys.Add(key);
-            foreach (var postConfigure in services.GetServices<IPostConfigureOptions<OpenIdConnectOptions>>())
-                postConfigure.PostConfigure("OpenIdConnect", options);
-            services.GetRequiredService<IOptionsMonitorCache<OpenIdConnectOptions>>().TryAdd("OpenIdConnect", options);
-
-            foreach (var (sub, email, signedIn) in new[] { ("00u1", "olga@example.com", true), ("00u2", "carl@example.com", false) })
-            {
+                // The handler reads the sign-in form's address from Okta's discovery document.
                 var client = okta.Client();
                 var challenge = await client.GetAsync("https://localhost/Login");
-                var authorize = challenge.Headers.Location;
-                Assert.StartsWith(provider.Url + "authorize?", authorize.OriginalString);
-                var query = QueryHelpers.ParseQuery(authorize.Query);
+                Assert.StartsWith(signIn.HttpUrl + "/oauth2/default/v1/authorize?", challenge.Headers.Location.OriginalString);
+                var query = QueryHelpers.ParseQuery(challenge.Headers.Location.Query);
                 Assert.Equal("wr-client", query["client_id"]);
                 Assert.Equal("https://localhost/signin-oidc", query["redirect_uri"]);
-                Assert.Equal("code", query["response_type"]);
                 Assert.Contains("email", query["scope"].ToString().Split(' '));
 
-                // Okta signs the user in and posts the code back; the handler redeems it and reads
-                // the user information from the provider's back channel.
-                provider.Tokens = () => Tokens(key, provider.Url, "wr-client", sub, email, query["nonce"]);
-                provider.UserInformation = $$"""{ "sub": "{{sub}}", "email": "{{email}}", "name": "{{sub}}" }""";
-                var callback = await client.PostAsync("https://localhost/signin-oidc", new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["code"] = "okta-code",
-                    ["state"] = query["state"]
-                }));
+                // Okta signs the user in and posts the code back; the handler redeems it, checks the
+                // signed ID token and reads the user information, and the directory's groups decide.
+                var callback = await SignInServer.SignInAsync(client, challenge, email, "Okta-Pass1");
                 Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
                 if (signedIn)
                 {
                     Assert.Equal("/OktaCallback", callback.Headers.Location.OriginalString);
                     Assert.Equal("/", (await client.GetAsync("https://localhost/OktaCallback")).Headers.Location.OriginalString);
                     Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("https://localhost/Reports/Index")).StatusCode);
-                    using var scope = services.CreateScope();
+                    using var scope = okta.Host.Services.CreateScope();
                     var users = scope.ServiceProvider.GetRequiredService<UserManager<IdentityUser>>();
                     Assert.Equal(new[] { "Admin" }, await users.GetRolesAsync(await users.FindByEmailAsync(email)));
                 }
@@ -186,47 +148,49 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
                 }
             }
         });
-        folder.Delete(true);
     }
 
     [Fact]
     public async Task A4_CaiaAndOidcSignInThroughTheConfiguredProvider()
     {
-        using var provider = new Provider();
+        // Both users' groups hold Scheduler and a role the program doesn't know; one user has no email.
+        using var signIn = new SignInServer("""
+            { "users": [
+                { "id": "u1", "login": "boss", "email": "boss@example.com", "status": "ACTIVE", "password": "Pass-0001", "groups": [ "Scheduler", "Auditor" ] },
+                { "id": "u2", "login": "mo", "email": "mo@example.com", "status": "ACTIVE", "password": "Pass-0001", "groups": [ "Scheduler", "Auditor" ] },
+                { "id": "u3", "login": "nomail", "status": "ACTIVE", "password": "Pass-0001" } ] }
+            """);
+        var endpoints = signIn.HttpUrl + "/oauth2/default/v1/";
         foreach (var method in new[] { "CAIA", "OIDC" })
         {
             await WithHostAsync(new()
             {
                 ["Authentication:Method"] = method,
-                [method + ":AuthorizationEndpoint"] = provider.Url + "authorize",
-                [method + ":TokenEndpoint"] = provider.Url + "token",
-                [method + ":UserInformationEndpoint"] = provider.Url + "userinfo",
-                [method + ":LogoutEndpoint"] = provider.Url + "logout",
+                [method + ":AuthorizationEndpoint"] = endpoints + "authorize",
+                [method + ":TokenEndpoint"] = endpoints + "token",
+                [method + ":UserInformationEndpoint"] = endpoints + "userinfo",
+                [method + ":LogoutEndpoint"] = endpoints + "logout",
                 [method + ":Callback"] = "/signin-provider",
                 [method + ":ClientId"] = "wr-" + method,
                 [method + ":ClientSecret"] = "secret",
                 [method + ":Admin"] = "boss@example.com",
                 ["OIDC:RoleMapping"] = "true",
-                ["OIDC:RoleClaimPath"] = "realm.roles",
+                ["OIDC:RoleClaimPath"] = "groups",
                 ["OIDC:RoleTokenLocation"] = "IDToken"
             }, async oauth =>
             {
-                // The ID token's realm.roles hold Scheduler and a role the program doesn't know.
-                var idToken = "e30." + Base64UrlEncoder.Encode("""{ "realm": { "roles": [ "Scheduler", "Auditor" ] } }""") + ".";
-                foreach (var (email, roles) in new[] { ("boss@example.com", method == "OIDC" ? new[] { "Admin", "Scheduler" } : ["Admin", "User"]),
-                    ("mo@example.com", method == "OIDC" ? ["Scheduler"] : ["User"]), (null, null) })
+                foreach (var (login, email, roles) in new[] { ("boss", "boss@example.com", method == "OIDC" ? new[] { "Admin", "Scheduler" } : ["Admin", "User"]),
+                    ("mo", "mo@example.com", method == "OIDC" ? ["Scheduler"] : ["User"]), ("nomail", null, null) })
                 {
                     var client = oauth.Client();
-                    var authorize = (await client.GetAsync("https://localhost/Login")).Headers.Location;
-                    Assert.StartsWith(provider.Url + "authorize?", authorize.OriginalString);
-                    var query = QueryHelpers.ParseQuery(authorize.Query);
+                    var challenge = await client.GetAsync("https://localhost/Login");
+                    Assert.StartsWith(endpoints + "authorize?", challenge.Headers.Location.OriginalString);
+                    var query = QueryHelpers.ParseQuery(challenge.Headers.Location.Query);
                     Assert.Equal("wr-" + method, query["client_id"]);
                     Assert.Equal("https://localhost/signin-provider", query["redirect_uri"]);
                     Assert.Equal(method == "OIDC", query["scope"].ToString().Split(' ').Contains("openid"));
 
-                    provider.Tokens = () => $$"""{ "access_token": "provider-access", "token_type": "Bearer", "id_token": "{{idToken}}" }""";
-                    provider.UserInformation = email == null ? "{}" : $$"""{ "email": "{{email}}" }""";
-                    var callback = await client.GetAsync($"https://localhost/signin-provider?code=provider-code&state={Uri.EscapeDataString(query["state"])}");
+                    var callback = await SignInServer.SignInAsync(client, challenge, login, "Pass-0001");
                     if (email == null)
                     {
                         // A provider that names no email is refused.
@@ -241,7 +205,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
                         Assert.Equal(roles.Order(), (await users.GetRolesAsync(await users.FindByEmailAsync(email))).Order());
                     }
                     var logout = await client.GetAsync("https://localhost/Logout");
-                    Assert.Equal(method == "OIDC" ? provider.Url + "logout" : "/Login", logout.Headers.Location.OriginalString);
+                    Assert.Equal(method == "OIDC" ? endpoints + "logout" : "/Login", logout.Headers.Location.OriginalString);
                 }
 
                 // Without a signed-in user the callback goes to the access-denied page.
@@ -486,28 +450,6 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
         return fields;
     }
 
-    /// <summary>An OpenID Connect token response: a signed ID token for the nonce, with the hash of its access token.</summary>
-    private static string Tokens(SecurityKey key, string issuer, string clientId, string sub, string email, string nonce)
-    {
-        const string accessToken = "okta-access";
-        var idToken = new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
-        {
-            Issuer = issuer,
-            Audience = clientId,
-            Expires = DateTime.UtcNow.AddMinutes(5),
-            Claims = new Dictionary<string, object>
-            {
-                ["sub"] = sub,
-                ["email"] = email,
-                ["name"] = sub,
-                ["nonce"] = nonce,
-                ["at_hash"] = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(accessToken))[..16])
-            },
-            SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256)
-        });
-        return $$"""{ "access_token": "{{accessToken}}", "token_type": "Bearer", "id_token": "{{idToken}}" }""";
-    }
-
     private static async Task WithHostAsync(Dictionary<string, string> settings, Func<ProgramHost, Task> job, bool registered = true)
     {
         var host = new SettingsHost(settings, registered);
@@ -542,40 +484,5 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
         protected override IDictionary<string, string> Settings => settings;
 
         protected override bool Registered => registered;
-    }
-
-    /// <summary>
-    /// The sign-in provider's back channel, as the OAuth and OpenID Connect handlers call it: the
-    /// token endpoint answers Tokens, the user information endpoint UserInformation.
-    /// </summary>
-    private sealed class Provider : IDisposable
-    {
-        private readonly HttpListener listener = new();
-
-        public Provider()
-        {
-            Url = $"http://127.0.0.1:{StandIn.FreePort()}/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    var body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/token" ? Tokens() : UserInformation);
-                    context.Response.ContentType = "application/json";
-                    await context.Response.OutputStream.WriteAsync(body);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-
-        public Func<string> Tokens { get; set; }
-
-        public string UserInformation { get; set; }
-
-        public void Dispose() => listener.Close();
     }
 }

@@ -39,26 +39,26 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         this.mfa = mfa;
     }
 
-    /// <summary>
-    /// The program with Okta sign-in; Okta:OktaDomain names a directory file the test writes. The OIDC
-    /// handler takes its authority from that setting and, being a file, it is not https: the handler
-    /// (initialised on every request) is told to accept that through its configuration section.
-    /// </summary>
-    public sealed class OktaHost : ProgramHost
+    /// <summary>The program with Okta sign-in, against the sign-in stand-in, whose directory the test writes.</summary>
+    public sealed class OktaHost : ProgramHost, IDisposable
     {
-        public string Directory { get; } = Path.Combine(Path.GetTempPath(), "okta-" + Guid.NewGuid().ToString("N") + ".json");
+        public SignInServer SignIn { get; } = new("{}");
 
         protected override IDictionary<string, string> Settings => new Dictionary<string, string>
         {
             ["Authentication:Method"] = "Okta",
-            ["Okta:OktaDomain"] = Directory,
+            ["Okta:OktaDomain"] = SignIn.HttpsUrl,
             ["Okta:OktaApp"] = "NorvaVel Reports",
             ["Okta:ClientId"] = "norvavel-reports",
             ["Okta:Admin"] = "WR Admins",
             ["Okta:User"] = "WR Users",
-            ["Okta:SyncUsersTimer"] = "60",
-            ["Authentication:Schemes:OpenIdConnect:RequireHttpsMetadata"] = "false"
+            ["Okta:SyncUsersTimer"] = "60"
         };
+
+        public void Dispose()
+        {
+            SignIn.Dispose();
+        }
     }
 
     /// <summary>The program with two-factor sign-in.</summary>
@@ -268,7 +268,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         // The Okta directory: the signed-in admin, a new user of an application group, and no "gone33".
         await okta.CreateUserAsync("okta.admin33", "Okta@0033", "Admin");
         await okta.CreateUserAsync("gone33", "Gone@0033", "User");
-        File.WriteAllText(okta.Directory, JsonSerializer.Serialize(new
+        File.WriteAllText(okta.SignIn.DirectoryFile, JsonSerializer.Serialize(new
         {
             users = new[]
             {
@@ -277,23 +277,16 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
             },
             applications = new[] { new { name = "NorvaVel Reports", groups = new[] { "WR Admins", "WR Users" } } }
         }));
-        try
-        {
-            var admin = await okta.SignedInClientAsync("okta.admin33", "Okta@0033");
-            await Ok(admin, "/Management/SyncUsers");
+        var admin = await okta.SignedInClientAsync("okta.admin33", "Okta@0033");
+        await Ok(admin, "/Management/SyncUsers");
 
-            await UseAsync<UserManager<IdentityUser>>(okta, async users =>
-            {
-                var added = await users.FindByEmailAsync("new33@example.com");
-                Assert.Equal(["User"], await users.GetRolesAsync(added));
-                Assert.Equal(["Admin"], await users.GetRolesAsync(await users.FindByNameAsync("okta.admin33")));
-                Assert.Null(await users.FindByNameAsync("gone33"));
-            });
-        }
-        finally
+        await UseAsync<UserManager<IdentityUser>>(okta, async users =>
         {
-            File.Delete(okta.Directory);
-        }
+            var added = await users.FindByEmailAsync("new33@example.com");
+            Assert.Equal(["User"], await users.GetRolesAsync(added));
+            Assert.Equal(["Admin"], await users.GetRolesAsync(await users.FindByNameAsync("okta.admin33")));
+            Assert.Null(await users.FindByNameAsync("gone33"));
+        });
     }
 
     [Fact]

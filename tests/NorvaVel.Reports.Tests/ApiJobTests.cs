@@ -18,8 +18,8 @@ namespace NorvaVel.Reports.Tests;
 /// <summary>
 /// The machine APIs (JOBS.md D52-D56) called as a calling program calls them: the designer with
 /// credentials encrypted under WRXValue, the management API after its sign-in, and /extapi with an
-/// API key as HTTP Basic "name:key" from a given caller address. Okta mode runs on a directory file
-/// of the Okta stand-in. Reports run on the MariaDB of scripts/mariadb.sh through a Standard ODBC
+/// API key as HTTP Basic "name:key" from a given caller address. Okta mode runs against
+/// stubs/SignInServer. Reports run on the MariaDB of scripts/mariadb.sh through a Standard ODBC
 /// profile on the test DSN WebReportsApi (scripts/odbc.sh, OdbcDsn).
 /// </summary>
 public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<ApiJobTests.OktaApiHost>
@@ -39,9 +39,8 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
     }
 
     /// <summary>
-    /// D52: the designer's sign-in. Okta mode checks the password against the directory, then asks
-    /// Okta's token endpoint (OktaDomain + /oauth2/default/v1/token) for a token, which a directory
-    /// file cannot answer.
+    /// D52: the designer's sign-in. Okta mode checks the password at Okta, then hands on a token from
+    /// Okta's token endpoint (OktaDomain + /oauth2/default/v1/token).
     /// </summary>
     [Fact]
     public async Task TheDesignerSignsInWithEncryptedCredentials()
@@ -60,7 +59,9 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
 
         await OktaUserAsync("pat.pub@example.com");
         Assert.Equal("Missing role: Publisher", await DesignerLoginAsync(okta.Client(), okta, await OktaUserAsync("ann.api@example.com"), OktaPassword));
-        Assert.Equal("Incorrect Key", await DesignerLoginAsync(okta.Client(), okta, "pat.pub@example.com", OktaPassword));
+        var token = JsonDocument.Parse(await DesignerLoginAsync(okta.Client(), okta, "pat.pub@example.com", OktaPassword)).RootElement;
+        Assert.Equal(("Okta", "Bearer"), (token.GetProperty("LoginMethod").GetString(), token.GetProperty("TokenType").GetString()));
+        Assert.NotEmpty(token.GetProperty("AccessToken").GetString());
     }
 
     /// <summary>D53: the designer back end on the sign-in's session lists reports and saves a definition.</summary>
@@ -81,11 +82,10 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
 
     /// <summary>
     /// D54: the management API for users in the API role, after its sign-in. Default mode: the
-    /// sign-in's cookie. Okta mode: the directory checks the password and the groups, and the
-    /// UserToken returned is bound to the caller's bearer token; the code checks no bearer token
-    /// itself (nor can the stand-in issue one), so the session there comes from a local sign-in.
-    /// Adding by invitation needs a tenant licence for the address's domain, which the licensing
-    /// stand-in never grants; the Okta sync adds users.
+    /// sign-in's cookie. Okta mode: Okta checks the password and the groups, and the UserToken
+    /// returned is bound to the caller's bearer token (one from Okta's token endpoint); the requests
+    /// carry both. Adding by invitation needs a tenant licence for the address's domain, which the
+    /// licensing stand-in never grants; the Okta sync adds users.
     /// </summary>
     [Fact]
     public async Task TheManagementApiAddsAUserWithTheApiRole()
@@ -105,27 +105,21 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
 
         var ann = await OktaUserAsync("ann.api@example.com");
         var caller = okta.Client();
-        caller.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "caller-access-token-0123456789");
+        var issued = await new HttpClient().PostAsync(okta.SignIn.HttpUrl + "/oauth2/default/v1/token", new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "client_credentials", ["client_id"] = "caller" }));
+        caller.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await issued.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("access_token").GetString());
         Assert.Equal("Incorrect Key", await ServiceLoginAsync(caller, ann, "wrong"));
         var token = JsonDocument.Parse(await ServiceLoginAsync(caller, ann, OktaPassword)).RootElement;
         Assert.Equal("Okta", token.GetProperty("LoginMethod").GetString());
-        using (var scope = okta.Host.Services.CreateScope())
-        {
-            var users = okta.Service<UserManager<IdentityUser>>(scope);
-            await users.AddPasswordAsync(await users.FindByNameAsync(ann), Password);
-        }
-        var session = await okta.SignedInClientAsync(ann, Password);
-        session.DefaultRequestHeaders.Authorization = caller.DefaultRequestHeaders.Authorization;
-        session.DefaultRequestHeaders.Add("UserToken", token.GetProperty("UserToken").GetString());
-        File.WriteAllText(okta.DirectoryFile, File.ReadAllText(okta.DirectoryFile).Replace("\"users\": [", "\"users\": [ " + OktaApiHost.User("carl.api@example.com", "WR API") + ","));
-        Assert.Contains("carl.api@example.com", await (await session.PostAsJsonAsync("/api/ServiceOkta/GetUsersList", new { UpdateUsers = true })).Content.ReadFromJsonAsync<string[]>());
+        caller.DefaultRequestHeaders.Add("UserToken", token.GetProperty("UserToken").GetString());
+        File.WriteAllText(okta.SignIn.DirectoryFile, File.ReadAllText(okta.SignIn.DirectoryFile).Replace("\"users\": [", "\"users\": [ " + OktaApiHost.User("carl.api@example.com", "WR API") + ","));
+        Assert.Contains("carl.api@example.com", await (await caller.PostAsJsonAsync("/api/ServiceOkta/GetUsersList", new { UpdateUsers = true })).Content.ReadFromJsonAsync<string[]>());
         using (var scope = okta.Host.Services.CreateScope())
         {
             var users = okta.Service<UserManager<IdentityUser>>(scope);
             Assert.Equal(["API"], await users.GetRolesAsync(await users.FindByNameAsync("carl.api@example.com")));
         }
-        session.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "another-access-token-0123456789");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await session.GetAsync("/api/ServiceOkta/Roles")).StatusCode);
+        caller.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "another-access-token-0123456789");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await caller.GetAsync("/api/ServiceOkta/Roles")).StatusCode);
     }
 
     /// <summary>D55: an API key queues a report and fetches its result; permissions and allowed hosts refuse.</summary>
@@ -238,33 +232,21 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         });
     }
 
-    /// <summary>The program's host with the designer's encryption value and company allow-list, and a temporary folder.</summary>
-    public class ApiHost : ProgramHost, IDisposable
+    /// <summary>The program's host with the designer's encryption value and company allow-list.</summary>
+    public class ApiHost : ProgramHost
     {
-        public string Folder { get; } = Directory.CreateTempSubdirectory("norvavel-api-").FullName;
-
         protected override IDictionary<string, string> Settings => new Dictionary<string, string>
         {
             ["WRXValue"] = WRXValue,
             ["WRXCompanyIDs"] = CompanyId
         };
-
-        public void Dispose()
-        {
-            Directory.Delete(Folder, true);
-        }
     }
 
-    /// <summary>The same in Okta mode, on a directory file of the Okta stand-in: ann in the API group, pat in the Publisher group.</summary>
-    public class OktaApiHost : ApiHost
+    /// <summary>The same in Okta mode, against the sign-in stand-in: ann in the API group, pat in the Publisher group.</summary>
+    public class OktaApiHost : ApiHost, IDisposable
     {
-        public OktaApiHost()
-        {
-            File.WriteAllText(DirectoryFile, "{ \"users\": [ " + User("ann.api@example.com", "WR API") + ", " + User("pat.pub@example.com", "WR Publishers")
-                + " ], \"applications\": [ { \"name\": \"NorvaVel Reports\", \"groups\": [ \"WR API\", \"WR Publishers\" ] } ] }");
-        }
-
-        public string DirectoryFile => Path.Combine(Folder, "okta-directory.json");
+        public SignInServer SignIn { get; } = new("{ \"users\": [ " + User("ann.api@example.com", "WR API") + ", " + User("pat.pub@example.com", "WR Publishers")
+            + " ], \"applications\": [ { \"name\": \"NorvaVel Reports\", \"groups\": [ \"WR API\", \"WR Publishers\" ] } ] }");
 
         public static string User(string login, string group) =>
             $"{{ \"id\": \"{login}\", \"login\": \"{login}\", \"email\": \"{login}\", \"status\": \"ACTIVE\", \"password\": \"{OktaPassword}\", \"groups\": [ \"{group}\" ] }}";
@@ -272,11 +254,16 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         protected override IDictionary<string, string> Settings => new Dictionary<string, string>(base.Settings)
         {
             ["Authentication:Method"] = "Okta",
-            ["Okta:OktaDomain"] = DirectoryFile,
+            ["Okta:OktaDomain"] = SignIn.HttpsUrl,
             ["Okta:OktaApp"] = "NorvaVel Reports",
             ["Okta:ClientId"] = "test-client",
             ["Okta:API"] = "WR API",
             ["Okta:Publisher"] = "WR Publishers"
         };
+
+        public void Dispose()
+        {
+            SignIn.Dispose();
+        }
     }
 }

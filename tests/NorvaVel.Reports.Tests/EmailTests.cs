@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using MimeKit;
@@ -24,14 +22,8 @@ public sealed class EmailTests : IDisposable
 
     public EmailTests()
     {
-        using var key = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(folder, "sink.crt"), certificate.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(folder, "sink.key"), key.ExportPkcs8PrivateKeyPem());
-        sink = StandIn.Start("MailSink", [smtpPort, httpsPort], "--urls", $"http://127.0.0.1:{httpPort};https://127.0.0.1:{httpsPort}", "--SmtpPort", smtpPort.ToString(),
-            "--MailFolder", Path.Combine(folder, "mail"), "--Kestrel:Certificates:Default:Path", Path.Combine(folder, "sink.crt"),
-            "--Kestrel:Certificates:Default:KeyPath", Path.Combine(folder, "sink.key"));
+        sink = StandIn.Start("MailSink", [smtpPort, httpsPort], ["--urls", $"http://127.0.0.1:{httpPort};https://127.0.0.1:{httpsPort}", "--SmtpPort", smtpPort.ToString(),
+            "--MailFolder", Path.Combine(folder, "mail"), .. StandIn.LoopbackCertificate(folder)]);
     }
 
     public void Dispose()
@@ -46,7 +38,7 @@ public sealed class EmailTests : IDisposable
         {
             ["Email:GraphAuthority"] = $"https://127.0.0.1:{httpsPort}",
             ["Email:GraphBaseUrl"] = $"http://127.0.0.1:{httpPort}",
-            ["Email:GraphTrustedCertificate"] = Path.Combine(folder, "sink.crt")
+            ["Email:GraphTrustedCertificate"] = Path.Combine(folder, "loopback.crt")
         }).Build();
         return new EmailSender(null, NullLogger<EmailSender>.Instance, new GraphEmailDelivery(new GraphEmailTokenProvider(configuration), configuration));
     }

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using MimeKit;
 
 namespace NorvaVel.Reports.Tests;
@@ -40,6 +43,76 @@ internal static class StandIn
     {
         process.Kill(true);
         process.WaitForExit();
+    }
+
+    /// <summary>
+    /// A self-signed certificate for 127.0.0.1 written into the folder as loopback.crt and loopback.key
+    /// (PEM), as the start script makes one; the Kestrel arguments that serve https with it.
+    /// </summary>
+    public static string[] LoopbackCertificate(string folder)
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Path.Combine(folder, "loopback.crt"), certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(folder, "loopback.key"), key.ExportPkcs8PrivateKeyPem());
+        return ["--Kestrel:Certificates:Default:Path", Path.Combine(folder, "loopback.crt"), "--Kestrel:Certificates:Default:KeyPath", Path.Combine(folder, "loopback.key")];
+    }
+}
+
+/// <summary>
+/// stubs/SignInServer as a child process on free loopback ports, http and https, answering from a
+/// directory file of its own. Its https certificate is one for the whole test run: the hosts and the
+/// Okta SDK stand-ins trust it through the environment's Okta__TrustedCertificate, set before the
+/// first server starts.
+/// </summary>
+public sealed class SignInServer : IDisposable
+{
+    private static readonly Lazy<string[]> Certificate = new(() =>
+    {
+        var folder = Directory.CreateTempSubdirectory("norvavel-signin-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(folder, true);
+        var kestrel = StandIn.LoopbackCertificate(folder);
+        Environment.SetEnvironmentVariable("Okta__TrustedCertificate", kestrel[1]);
+        return kestrel;
+    });
+    private readonly Process server;
+
+    public SignInServer(string directory)
+    {
+        File.WriteAllText(DirectoryFile, directory);
+        int http = StandIn.FreePort(), https = StandIn.FreePort();
+        HttpUrl = $"http://127.0.0.1:{http}";
+        HttpsUrl = $"https://127.0.0.1:{https}";
+        server = StandIn.Start("SignInServer", [http, https], ["--urls", $"{HttpUrl};{HttpsUrl}", "--Directory", DirectoryFile, .. Certificate.Value]);
+    }
+
+    public string DirectoryFile { get; } = Path.GetTempFileName();
+
+    public string HttpUrl { get; }
+
+    public string HttpsUrl { get; }
+
+    /// <summary>
+    /// Signs the user in on the sign-in form that the program's challenge redirected to, and hands the
+    /// answer back to the program as a browser does: follows its redirect, or posts its form (form_post).
+    /// The program's response.
+    /// </summary>
+    public static async Task<HttpResponseMessage> SignInAsync(HttpClient program, HttpResponseMessage challenge, string user, string password)
+    {
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var answer = await browser.PostAsync(challenge.Headers.Location, new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = user, ["Password"] = password }));
+        if (answer.Headers.Location != null)
+            return await program.GetAsync(answer.Headers.Location);
+        var page = await answer.Content.ReadAsStringAsync();
+        var fields = Regex.Matches(page, "name=\"([^\"]*)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+        return await program.PostAsync(WebUtility.HtmlDecode(Regex.Match(page, "action=\"([^\"]*)\"").Groups[1].Value), new FormUrlEncodedContent(fields));
+    }
+
+    public void Dispose()
+    {
+        StandIn.Stop(server);
+        File.Delete(DirectoryFile);
     }
 }
 
