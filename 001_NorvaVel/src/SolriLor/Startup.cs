@@ -300,7 +300,7 @@ namespace SolriLor
 
         /// <summary>
         /// The database sink follows DatabaseType as LoggingConfiguration and
-        /// LoggingConfigurationOracle describe it; the code has none for MySQL. It takes the
+        /// LoggingConfigurationOracle describe it; MySQL writes the Oracle columns. It takes the
         /// application events, which are written at Warning.
         /// </summary>
         private Serilog.Core.Logger CreateLogger()
@@ -311,6 +311,8 @@ namespace SolriLor
             switch (Configuration["DatabaseType"])
             {
                 case "MYSQL":
+                    logger = logger.WriteTo.Sink(new MySqlSink(ConnectionString, "Logs", new LoggingConfigurationOracle().GetOracleSinkColumnOptions()),
+                        new BatchingOptions(), LogEventLevel.Warning);
                     break;
                 case "ORACLE":
                     logger = logger.WriteTo.Sink(new OracleSink(ConnectionString, "Logs", new LoggingConfigurationOracle().GetOracleSinkColumnOptions()),
