@@ -57,7 +57,7 @@ public class AvailableReportsService : IAvailableReports
         // differ only by role are merged, so the match below ignores role and succeeds if any of
         // the user's roles grants the combination.
         var reports = await GetReportsAssignmentsAsync(reportQuery.UserId, !string.IsNullOrEmpty(reportQuery.RoleId));
-        // The user is looked up only to put a user name in the log message; it may be null.
+        // The user is looked up only for the log entry (its name and id); it may be null.
         var user = userManager.FindByIdAsync(reportQuery.UserId).GetAwaiter().GetResult();
         ReportItem report = null;
         if (string.IsNullOrEmpty(reportQuery.RoleId))
@@ -73,7 +73,7 @@ public class AvailableReportsService : IAvailableReports
 
             logger.LogApplication($"User: {user?.UserName} does not have permission to execute the report {reportQuery.Name}, connection {reportQuery.ConnectionId}, role {reportQuery.Role}.",
                 appType: "Background",
-                userId:user?.UserName);
+                userId:user?.Id);
             // A missing assignment is reported by throwing rather than by returning null, so
             // callers must catch this to deny access.
             throw new ArgumentNullException("You do not have rights to execute report");

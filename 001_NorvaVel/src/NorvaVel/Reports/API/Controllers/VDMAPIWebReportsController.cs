@@ -215,7 +215,7 @@ namespace NorvaVel.Reports.API.Controllers
             }
             result.Message = "Success";
             result.Result = Newtonsoft.Json.JsonConvert.SerializeObject(report, Newtonsoft.Json.Formatting.Indented);
-            LoggingExtension.LogApplication(logger, "Developer API Controller | Retrieving reports", "Background", null, user.UserName, 0, null, 229, null);
+            LoggingExtension.LogApplication(logger, "Developer API Controller | Retrieving reports", "Background", null, user.Id, 0, null, 229, null);
             return result;
         }
 
