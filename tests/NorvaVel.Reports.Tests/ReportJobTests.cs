@@ -105,6 +105,14 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
         """;
 }
 
+/// <summary>
+/// B27 reads the log rows its host writes. The program's loggers write through the process-wide
+/// Log.Logger, which every Startup replaces, so this class runs alone, after the others.
+/// </summary>
+[CollectionDefinition(nameof(ReportJobTests), DisableParallelization = true)]
+public class ReportJobCollection;
+
+[Collection(nameof(ReportJobTests))]
 public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
 {
     private static async Task<HttpResponseMessage> Post(HttpClient client, string url, params (string Key, string Value)[] fields)
@@ -438,29 +446,33 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     [Fact]
     public async Task B27_LogsShowMineAndAdminsSeeAll()
     {
-        using (var scope = host.Host.Services.CreateScope())
-        {
-            var db = host.Service<WebReportsDatabaseContext>(scope);
-            var reporter = await host.Service<UserManager<IdentityUser>>(scope).FindByNameAsync("reporter");
-            db.Logs.AddRange(
-                new Log { TimeStamp = DateTime.Now, ApplicationType = "Executions", ErrorType = "Info", UserId = reporter.Id, Message = "Reporter ran Sales" },
-                new Log { TimeStamp = DateTime.Now, ApplicationType = "WebReports", ErrorType = "Error", Message = "Unhandled failure", Exception = "System.InvalidOperationException: boom" });
-            db.SaveChanges();
-        }
-        var range = "?startDate=" + DateTime.Now.AddHours(-1).ToString("s") + "&endDate=" + DateTime.Now.AddHours(1).ToString("s");
+        // A run and a failed run (the private profile with a wrong password), logged by the program.
         var client = await Reporter();
+        await client.GetStringAsync(await Execute(client, "West"));
+        async Task<string> Personal() => (await (await Post(client, "/Reports/GetPrivateConnections")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data")[0].GetProperty("Id").ToString();
+        var wrong = JsonSerializer.Serialize(new { ConnectionProfileId = host.Personal, ConnectionName = "Personal", UserName = "nobody", Password = "wrong" });
+        await Post(client, "/Reports/UpdateConnectionPrivate", ("key", await Personal()), ("values", wrong));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", Run("West", profile: host.Personal))).StatusCode);
+        await Post(client, "/Reports/DeleteConnectionPrivate", ("key", await Personal()));
+
+        // The log sink writes in batches, a moment behind.
+        var range = "?startDate=" + DateTime.Now.AddHours(-1).ToString("s") + "&endDate=" + DateTime.Now.AddHours(1).ToString("s");
+        var mine = "";
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !mine.Contains("Query failed on Personal") && DateTime.UtcNow < deadline; await Task.Delay(500))
+            mine = await client.GetStringAsync("/Logs/GetCurrentUserLogs" + range);
+        Assert.Contains("Sending query to Warehouse: SELECT Id, Region, Amount FROM Sales WHERE Region = 'West'", mine);
+        Assert.Contains("Query failed on Personal", mine);
+        Assert.DoesNotContain("User logged in", mine);
         Assert.Contains("LogsGridDx4", await client.GetStringAsync("/Logs/Index"));
-        var mine = await client.GetStringAsync("/Logs/GetCurrentUserLogs" + range);
-        Assert.Contains("Reporter ran Sales", mine);
-        Assert.DoesNotContain("Unhandled failure", mine);
         Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Logs/GetLogs" + range)).StatusCode);
 
         var admin = await host.SignedInClientAsync();
         Assert.Contains("ExceptionLogsGridDx", await admin.GetStringAsync("/Logs/Index"));
-        Assert.Contains("Reporter ran Sales", await admin.GetStringAsync("/Logs/GetLogsForApplication" + range));
+        Assert.Contains("Sending query to Warehouse", await admin.GetStringAsync("/Logs/GetLogsForApplication" + range));
+        Assert.Contains("Query failed on Personal", await admin.GetStringAsync("/Logs/GetLogs" + range));
         var exceptions = await admin.GetStringAsync("/Logs/GetUnhandledExceptions" + range);
-        Assert.Contains("boom", exceptions);
-        Assert.DoesNotContain("Reporter ran Sales", exceptions);
+        Assert.Contains("Query failed on Personal", exceptions);
+        Assert.DoesNotContain("Sending query to Warehouse", exceptions);
     }
 
     [Fact]
