@@ -50,8 +50,7 @@ window.View = View;
 		return $('#' + id).dxDataGrid('instance');
 	}
 
-	// Widgets in markup inserted with jQuery are created by its scripts' ready callbacks, which run
-	// asynchronously; a callback queued after the insertion runs once they exist.
+	// Runs the callback once the current work is done, such as a grid drawing the rows it loaded.
 	function later(callback) {
 		setTimeout(callback, 0);
 	}

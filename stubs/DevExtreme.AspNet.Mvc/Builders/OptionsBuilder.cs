@@ -89,8 +89,9 @@ public abstract class WidgetBuilder<TSelf> : OptionsBuilder<TSelf>, IHtmlContent
     public TSelf Visible(bool value) => Set(value);
 
     /// <summary>
-    /// Writes the element and a script creating the widget once the page is ready. Inside a template the widget
-    /// is created by the template function instead, on the element in the markup it returns.
+    /// Writes the element and a script creating the widget right after it (the layout loads the client libraries
+    /// first), so the view's own scripts that follow find it. Inside a template the widget is created by the
+    /// template function instead, on the element in the markup it returns.
     /// </summary>
     public void WriteTo(TextWriter writer, HtmlEncoder encoder)
     {
@@ -104,7 +105,7 @@ public abstract class WidgetBuilder<TSelf> : OptionsBuilder<TSelf>, IHtmlContent
         if (scope != null)
             scope.Init.Append("$t.find(\"*\").addBack().filter(function(){return this.id===" + Script.String(id) + "})" + create);
         else
-            writer.Write("<script>$(function(){$(document.getElementById(" + Script.String(id) + "))" + create + "});</script>");
+            writer.Write("<script>$(document.getElementById(" + Script.String(id) + "))" + create + "</script>");
     }
 
     private protected virtual void WriteContent(TextWriter writer, HtmlEncoder encoder)
