@@ -33,8 +33,14 @@ window.View = window.View || {};
         return $.extend(form, extra);
     }
 
+    // The wizard's popup; the scheduler's page has none of its own, so one is made there.
+    function wizardPopup() {
+        if (!$('#reportsParamtersPopup').length) $('<div id="reportsParamtersPopup">').appendTo('body').dxPopup({ title: 'Parameters', width: 1000, height: 'auto', showCloseButton: true });
+        return $('#reportsParamtersPopup').dxPopup('instance');
+    }
+
     function run() {
-        var popup = $('#reportsParamtersPopup').dxPopup('instance');
+        var popup = wizardPopup();
         if (wizard.action === 'Schedule') {
             popup.hide();
             wizard.done(View.Parameters.GetWizardParameters());
@@ -133,7 +139,7 @@ window.View = window.View || {};
             $.post('/Parameters/HasParameters', data).done(function (has) {
                 if (!has && action !== 'Download') { run(); return; }
                 $.post(action === 'Download' ? '/Parameters/GetParametersForDownloads' : '/Parameters/GetParameters', data).done(function (html) {
-                    var popup = $('#reportsParamtersPopup').dxPopup('instance');
+                    var popup = wizardPopup();
                     popup.show();
                     $(popup.content()).html(html);
                     wire();
@@ -215,7 +221,7 @@ window.View = window.View || {};
     }
 
     function loadCatalogue() {
-        $('#reportsGridDx').dxDataGrid('instance').getDataSource().store().load().done(function (result) {
+        $('#reportsGridDx').dxDataGrid('instance').option('dataSource').load().done(function (result) {
             catalogue.items = result.data || result;
             filterOptions();
             render();
@@ -281,6 +287,8 @@ window.View = window.View || {};
             $('#' + $(this).attr('aria-controls')).prop('hidden', !open);
         });
         $('#wrIncludeRolesToggle').on('change', function () {
+            // The grid's load reads the Roles switch, which its toolbar draws only in an opened menu.
+            if (!$('#rolesOnDx').length) $('<div id="rolesOnDx" hidden>').appendTo('.wr-action-command-source').dxSwitch();
             $('#rolesOnDx').dxSwitch('instance').option('value', this.checked);
             grid.refresh();
             loadCatalogue();
@@ -314,6 +322,9 @@ window.View = window.View || {};
         $.getJSON('/Reports/GetReportsForSchedule', function (items) { reports = items; });
         scheduler().option({
             cellDuration: 60,
+            // The stored schedules carry the ReportSchedule fields by their own names.
+            textExpr: 'Text', descriptionExpr: 'Description', startDateExpr: 'StartDate', endDateExpr: 'EndDate', allDayExpr: 'AllDay',
+            recurrenceRuleExpr: 'RecurrenceRule', recurrenceExceptionExpr: 'RecurrenceException',
             onAppointmentFormOpening: function (e) {
                 var form = e.form;
                 // The form is kept between openings: its report fields are added once.
