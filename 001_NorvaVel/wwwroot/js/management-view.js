@@ -143,6 +143,14 @@ window.View = View;
 		$(container).append(cell);
 	};
 
+	// A user's presence changed (the layout's hub connection): their row shows it without a reload.
+	$(document).on('presenceChanged', function (e, presence) {
+		var users = widget('userGridDx'), row = users && users.getVisibleRows()[users.getRowIndexByKey(presence.UserId)];
+		if (!row) return;
+		$.extend(row.data, { IsOnline: presence.IsOnline, LastActivityUtc: presence.LastActivityUtc, PresenceStatus: presence.IsOnline ? 'Online' : 'Offline' });
+		users.repaintRows([row.rowIndex]);
+	});
+
 	// The create form's defined fields: the selected fields with the values typed beside them.
 	View.GetNewUserDefinedFields = function () {
 		var fields = widget('userDefinedFieldsGridDx1a');
