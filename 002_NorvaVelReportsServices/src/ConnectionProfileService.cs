@@ -199,6 +199,7 @@ namespace NorvaVel.Reports.Services
                 newConnectionProfile.Data = null;
                 dbContext.ConnectionProfiles.Add(newConnectionProfile);
                 dbContext.SaveChanges();
+                connectionProfile.ConnectionProfileId = newConnectionProfile.ConnectionProfileId;
 
                 var context = newConnectionProfile.ConnectionProfileId.ToString();
                 newConnectionProfile.Data = atRestEncryptionService

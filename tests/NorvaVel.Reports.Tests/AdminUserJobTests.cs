@@ -429,6 +429,8 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.Contains("Profile Name and Connection Type are required!", await nameless.Content.ReadAsStringAsync());
         var local = await SaveProfileAsync(admin, "Local38", null);
         var wrong = await SaveProfileAsync(admin, "Wrong38", "not-the-password");
+        // The page saves again with the id the first Save answered: the same profile, not a second one.
+        Assert.Equal(wrong, await SaveProfileAsync(admin, "Wrong38", "not-the-password", wrong));
 
         var details = await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", local.ToString()));
         Assert.Contains("serverDx", details);
@@ -520,12 +522,13 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     });
 
     /// <summary>A MySQL profile on the test database (its own password unless another is given); returns its id.</summary>
-    private async Task<int> SaveProfileAsync(HttpClient admin, string name, string password)
+    private async Task<int> SaveProfileAsync(HttpClient admin, string name, string password, int id = 0)
     {
         var database = new MySqlConnectionStringBuilder(Use<IConfiguration, string>(host, c => c.GetConnectionString("DefaultConnection")));
-        await Ok(admin, "/ConnectionProfiles/SaveConnectionProfile", ("ProfileName", name), ("ConnectionType", "MySQL"), ("Server", database.Server + ":" + database.Port),
-            ("Database", database.Database), ("UserName", database.UserID), ("Password", password ?? database.Password));
-        return (await Data(admin, "/ConnectionProfiles/GetConnectionProfiles")).Single(p => p.GetProperty("ProfileName").GetString() == name).GetProperty("ConnectionProfileId").GetInt32();
+        var saved = await Post(admin, "/ConnectionProfiles/SaveConnectionProfile", ("ConnectionProfileId", id.ToString()), ("ProfileName", name), ("ConnectionType", "MySQL"),
+            ("Server", database.Server + ":" + database.Port), ("Database", database.Database), ("UserName", database.UserID), ("Password", password ?? database.Password));
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        return int.Parse(await saved.Content.ReadAsStringAsync());
     }
 
     /// <summary>Signs the admin in with password and authenticator code (Home/LoginMFA), as a person with the app would.</summary>

@@ -523,7 +523,9 @@ window.View = View;
 			ClientId: value('customerIdDx'),
 			Parameters: value('parametersCDx'),
 			Organization: value('orgNameDx')
-		}).done(function () {
+		}).done(function (id) {
+			// A new profile's id comes back: a second Save updates it.
+			$('#connectionProfileId').val(id);
 			grid('connectionProfilesGridDx').refresh();
 			notify('Connection profile saved');
 		}).fail(failed);

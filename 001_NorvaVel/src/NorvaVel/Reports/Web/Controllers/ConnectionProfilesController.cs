@@ -63,7 +63,7 @@ namespace NorvaVel.Reports.Web.Controllers
         }
 
         /// <summary>
-        /// Adds the profile when ConnectionProfileId is 0, else updates it.
+        /// Adds the profile when ConnectionProfileId is 0, else updates it; answers the profile's id.
         /// </summary>
         [HttpPost, ValidateAntiForgeryToken]
         public IActionResult SaveConnectionProfile(ConnectionProfileViewModel model)
@@ -85,7 +85,7 @@ namespace NorvaVel.Reports.Web.Controllers
                 }
 
                 logger.LogApplication($"{nameof(ConnectionProfilesController)} | Saved connection profile: {model.ProfileName}", "WebReports", null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
-                return Ok();
+                return Ok(model.ConnectionProfileId);
             }
             catch (Exception ex)
             {
