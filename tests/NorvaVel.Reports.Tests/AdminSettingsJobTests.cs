@@ -443,7 +443,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
         Assert.Equal(5, (await LoadAsync(client, "/Reports/GetExpressionData", HttpMethod.Get)).Count);
         Assert.Contains("ExpressionGrid", await BodyAsync(await client.PostAsync("/Reports/ReloadExpressionGrid", Form())), StringComparison.OrdinalIgnoreCase);
 
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Reports/AddExpressionToGrid", Form(("ColumnName", "Total"), ("DataType", "System.Decimal"),
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Reports/AddExpressionToGrid", Form(("ColumnName", "Total"), ("DataType", "Number"),
             ("ExpressionString", "[Quantity] * [UnitPrice]"), ("DetailExpression", "true")))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Reports/AddExpressionToGrid", Form(("ColumnName", "Broken"), ("DataType", "System.Decimal"),
             ("ExpressionString", "[Quantity] *"), ("DetailExpression", "true")))).StatusCode);
