@@ -50,8 +50,7 @@ window.View = View;
 		return $('#' + id).dxDataGrid('instance');
 	}
 
-	// Widgets in markup inserted with jQuery are created by its scripts' ready callbacks, which run
-	// asynchronously; a callback queued after the insertion runs once they exist.
+	// Runs the callback once the current work is done, such as a grid drawing the rows it loaded.
 	function later(callback) {
 		setTimeout(callback, 0);
 	}
@@ -143,6 +142,14 @@ window.View = View;
 		}
 		$(container).append(cell);
 	};
+
+	// A user's presence changed (the layout's hub connection): their row shows it without a reload.
+	$(document).on('presenceChanged', function (e, presence) {
+		var users = widget('userGridDx'), row = users && users.getVisibleRows()[users.getRowIndexByKey(presence.UserId)];
+		if (!row) return;
+		$.extend(row.data, { IsOnline: presence.IsOnline, LastActivityUtc: presence.LastActivityUtc, PresenceStatus: presence.IsOnline ? 'Online' : 'Offline' });
+		users.repaintRows([row.rowIndex]);
+	});
 
 	// The create form's defined fields: the selected fields with the values typed beside them.
 	View.GetNewUserDefinedFields = function () {
@@ -516,7 +523,9 @@ window.View = View;
 			ClientId: value('customerIdDx'),
 			Parameters: value('parametersCDx'),
 			Organization: value('orgNameDx')
-		}).done(function () {
+		}).done(function (id) {
+			// A new profile's id comes back: a second Save updates it.
+			$('#connectionProfileId').val(id);
 			grid('connectionProfilesGridDx').refresh();
 			notify('Connection profile saved');
 		}).fail(failed);
