@@ -429,6 +429,8 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
             foreach (var url in new[] { "/Reports/Index", "/Logs/Index" })
                 Assert.Equal("/Settings/RegistrationInvalid", (await admin.GetAsync(url)).Headers.Location.OriginalString);
             Assert.Contains("not registered", await PageAsync(admin, "/Settings/RegistrationInvalid"));
+            // The page it registers on opens with appsettings.json's registration settings.
+            Assert.Contains("registrationForm", await PageAsync(admin, "/Settings/Registration"));
             Assert.Contains("Forgot password", await PageAsync(unregistered.Client(), "/Home/PasswordRestore"));
         }, registered: false);
     }

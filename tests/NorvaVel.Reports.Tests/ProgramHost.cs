@@ -45,10 +45,12 @@ public class ProgramHost : IAsyncLifetime
         {
             ["DatabaseType"] = "MYSQL",
             ["ConnectionStrings:DefaultConnection"] = connection.ConnectionString,
-            ["Authentication:Method"] = "Default",
-            ["Registration:CompanyID"] = "1",
-            ["Registration:LicenseKey"] = "test-host"
+            ["Authentication:Method"] = "Default"
         };
+        // A registered installation has the registration values the vendor issues; an unregistered
+        // one keeps appsettings.json's.
+        if (Registered)
+            (settings["Registration:CompanyID"], settings["Registration:LicenseKey"]) = ("1", "test-host");
         foreach (var setting in Settings)
             settings[setting.Key] = setting.Value;
         Host = Program.CreateHostBuilder([])
