@@ -3,7 +3,8 @@
 // keeps the name and size of each uploaded file in memory, and answers a chat turn with a fixed text saying
 // it is a local stand-in, echoing what it was given (number of input messages, the first words of the last
 // user message, the names and sizes of the attached files). Every request needs an Authorization bearer with
-// a non-empty key, else 401 with an OpenAI-style error. Listens on --urls, else http://127.0.0.1:5103.
+// a non-empty key (with --ApiKey given, that key), else 401 with an OpenAI-style error. Listens on --urls,
+// else http://127.0.0.1:5103.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -15,7 +16,7 @@ var files = new ConcurrentDictionary<string, (string Name, long Size)>();
 app.Use((context, next) =>
 {
     var auth = context.Request.Headers.Authorization.ToString();
-    if (auth.StartsWith("Bearer ") && !string.IsNullOrWhiteSpace(auth[7..]))
+    if (auth.StartsWith("Bearer ") && !string.IsNullOrWhiteSpace(auth[7..]) && (app.Configuration["ApiKey"] ?? auth[7..]) == auth[7..])
         return next(context);
     context.Response.StatusCode = 401;
     return context.Response.WriteAsJsonAsync(new { error = new { message = "An API key is required (Authorization: Bearer <key>).", type = "invalid_request_error", code = "invalid_api_key" } });

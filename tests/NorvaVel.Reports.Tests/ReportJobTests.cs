@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
@@ -16,6 +17,7 @@ using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
+using NorvaVel.Reports.Web.Utilities;
 using Xunit;
 
 namespace NorvaVel.Reports.Tests;
@@ -43,7 +45,7 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 
     public new async Task InitializeAsync()
     {
-        aiServer = StandIn.Start("AiServer", [], "--urls", $"http://127.0.0.1:{aiPort}");
+        aiServer = StandIn.Start("AiServer", [], "--urls", $"http://127.0.0.1:{aiPort}", "--ApiKey", "local-key");
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
         Sql($"DROP DATABASE IF EXISTS {JobsDatabase.Database}; CREATE DATABASE {JobsDatabase.Database}; USE {JobsDatabase.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
@@ -361,9 +363,10 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
 
         using (var scope = host.Host.Services.CreateScope())
         {
+            // Stored encrypted, as the Configuration page stores it; the AI stand-in takes only the key as typed.
             host.Service<IConfigurationService>(scope).UpdateConfiguration("APISettings", new Dictionary<string, string>
             {
-                ["Beltalor_APIKey"] = "local-key", ["Beltalor_model"] = "local-stand-in-gpt", ["Beltalor_ChatModel"] = "local-stand-in-gpt", ["Beltalor_AnalysisModel"] = "local-stand-in-gpt"
+                ["Beltalor_APIKey"] = ApiSettingsSecretProtector.Protect("local-key", host.Service<IConfiguration>(scope), host.Service<IAtRestEncryptionService>(scope)), ["Beltalor_model"] = "local-stand-in-gpt", ["Beltalor_ChatModel"] = "local-stand-in-gpt", ["Beltalor_AnalysisModel"] = "local-stand-in-gpt"
             });
         }
         var answer = await client.PostAsJsonAsync("/Visualize/ViewerChat", question);

@@ -1,6 +1,7 @@
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Database;
+using NorvaVel.Reports.Web.Utilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -66,6 +67,8 @@ public sealed class EncryptionMigrationHostedService : BackgroundService
                     connection.Data = Rewrite(connection.Data, dataKey, EncryptionPurpose.ConnectionPrivate, $"{connection.ConnectionProfileId}|{connection.UserId}");
                 foreach (var emailProfile in dbContext.EmailProfiles)
                     emailProfile.Data = Rewrite(emailProfile.Data, dataKey, EncryptionPurpose.EmailProfile, emailProfile.Id.ToString());
+                foreach (var setting in dbContext.Configurations.Where(c => c.Section == "APISettings" && c.Name == "Beltalor_APIKey"))
+                    setting.Value = Rewrite(setting.Value, dataKey, EncryptionPurpose.ConfigurationSecret, ApiSettingsSecretProtector.Context);
                 // User defined field values are encrypted only while EncryptUDFs is on
                 // (DefinedFieldService); otherwise they are plain text.
                 if (configuration.GetValue<bool>("EncryptUDFs"))

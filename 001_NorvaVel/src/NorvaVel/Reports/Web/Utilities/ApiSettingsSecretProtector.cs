@@ -8,10 +8,12 @@ namespace NorvaVel.Reports.Web.Utilities
     /// Encrypts the Beltalor API key before APISettings are stored, in the form the WebReports
     /// import writes it: key Registration:CompanyID + Registration:LicenseKey, purpose
     /// ConfigurationSecret, context "APISettings|Beltalor_APIKey"; a value not in the version 2
-    /// format gets the "wrenc:" prefix.
+    /// format gets the "wrenc:" prefix. Unprotect gives the key back as it was typed.
     /// </summary>
     public static class ApiSettingsSecretProtector
     {
+        public const string Context = "APISettings|Beltalor_APIKey";
+
         /// <summary>
         /// A blank secret is returned as it is; null when the registration settings give no key.
         /// </summary>
@@ -24,8 +26,15 @@ namespace NorvaVel.Reports.Web.Utilities
             if (string.IsNullOrEmpty(key))
                 return null;
 
-            var encrypted = atRestEncryptionService.Encrypt(secret, key, EncryptionPurpose.ConfigurationSecret, "APISettings|Beltalor_APIKey");
+            var encrypted = atRestEncryptionService.Encrypt(secret, key, EncryptionPurpose.ConfigurationSecret, Context);
             return atRestEncryptionService.IsVersion2(encrypted) ? encrypted : "wrenc:" + encrypted;
+        }
+
+        /// <summary>The key that Protect stored, decrypted; a value that does not decrypt is returned as it is.</summary>
+        public static string Unprotect(string stored, IConfiguration configuration, IAtRestEncryptionService atRestEncryptionService)
+        {
+            var secret = atRestEncryptionService.Decrypt(stored, configuration["Registration:CompanyID"] + configuration["Registration:LicenseKey"], EncryptionPurpose.ConfigurationSecret, Context);
+            return secret.Succeeded ? secret.Plaintext : stored;
         }
     }
 }

@@ -29,5 +29,11 @@ public abstract class DatabaseOptionsConfiguration<TOptions> : IConfigureOptions
         IDictionary<string, string> values = scope.ServiceProvider.GetRequiredService<IConfigurationService>().GetConfiguration(sectionName);
         if (values != null)
             new ConfigurationBuilder().AddInMemoryCollection(values).Build().Bind(options);
+        Configured(options, scope.ServiceProvider);
+    }
+
+    /// <summary>After binding, in the same scope: for values stored in another form than the options hold.</summary>
+    protected virtual void Configured(TOptions options, IServiceProvider services)
+    {
     }
 }
