@@ -44,9 +44,10 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
         await host.CreateUserAsync("a1.ben", Password);
         var client = host.Client();
 
-        // Empty fields: the page comes back and nobody is signed in.
+        // Empty fields: the page comes back saying what is missing, and nobody is signed in.
         var response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "", ["Password"] = "" });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Enter user name", await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Reports/Index")).StatusCode);
 
         // The configured 3 failures lock the account for the configured 20 minutes, the right

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace NorvaVel.Reports.Web.Models;
 
 /// <summary>
@@ -5,6 +7,7 @@ namespace NorvaVel.Reports.Web.Models;
 /// </summary>
 public class ForgotUsernameViewModel
 {
+    [Required(ErrorMessage = "Enter E-mail used for user account")]
     public string Email { get; set; }
     public bool IsReseted { get; set; }
 }

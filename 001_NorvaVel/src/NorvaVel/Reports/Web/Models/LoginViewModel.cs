@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace NorvaVel.Reports.Web.Models;
 
 /// <summary>
@@ -5,7 +7,9 @@ namespace NorvaVel.Reports.Web.Models;
 /// </summary>
 public class LoginViewModel
 {
+    [Required(ErrorMessage = "Enter user name")]
     public string UserName { get; set; }
+    [Required(ErrorMessage = "Enter password")]
     public string Password { get; set; }
     public bool Persistent { get; set; }
     public string ReturnUrl { get; set; }
