@@ -611,6 +611,7 @@ public class HomeController : BaseController
             if (user != null)
             {
                 var passwordResetURL =  $"{this.Request.Scheme}://{this.Request.Host}/Home/PasswordReset";
+                var requestedBy = User?.FindFirstValue(ClaimTypes.NameIdentifier);
 
                 await this.backgroundTaskQueue.QueueAsync(async (tokne, scope) =>
                 {
@@ -635,7 +636,7 @@ public class HomeController : BaseController
                         var finalEmailText = emailText.Replace("[@PasswordResetLink]", resetLink);
 
                         emailSender.Send(user.Email, "WebReports - Password reset request ", finalEmailText);
-                        logger.LogApplication("HomeController | Password reset requested:" + model.Email, "WebReports",userId: User?.FindFirstValue(ClaimTypes.NameIdentifier), errorId: (int)EventIDEnum.PasswordResetRequested);
+                        logger.LogApplication("HomeController | Password reset requested:" + user.Email, "WebReports",userId: requestedBy, errorId: (int)EventIDEnum.PasswordResetRequested);
 
                     }
                 }).ConfigureAwait(false);

@@ -321,7 +321,7 @@ namespace NorvaVel.Reports.Web.Controllers
                 }
                 catch (Exception ex)
                 {
-                    logger.LogApplication(ex, $"Error : ParametersController | {ex.Message}", new LogAction { ApplicationType = "WebReports", UserId = User?.FindFirstValue(ClaimTypes.NameIdentifier), ErrorType = "Error" });
+                    logger.LogApplication(ex, $"Error : ParametersController | {ex.Message}", new LogAction { ApplicationType = "WebReports", UserId = userId, ErrorType = "Error" });
                 }
             });
 
