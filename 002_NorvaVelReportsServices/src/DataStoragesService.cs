@@ -842,6 +842,8 @@ namespace NorvaVel.Reports.Services
                 case ".XLS":
                     report.ExportToXls(fileStream);
                     break;
+                // A stored export keeps ".CSV" without its separator (SaveForDownload); it runs again with commas.
+                case ".CSV":
                 case ".CSV(comma)":
                     CsvExportOptions exportComma = new CsvExportOptions();
                     exportComma.Separator = ",";

@@ -331,17 +331,22 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     public async Task B22_StoredReportRunsAgain()
     {
         var client = await Reporter();
-        var before = await Completed(client);
-        await Post(client, "/Parameters/Submit", Run("North"));
-        var stored = await WaitForNew(client, before);
-        var rerun = await client.GetAsync("/Reports/ReportReExecute?" + Ids(stored));
-        Assert.Equal("/Reports/Completed", rerun.Headers.Location.OriginalString);
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(300))
+        JsonElement stored = default;
+        // A queued result, and an export stored as ".CSV" whose file is written again.
+        foreach (var (url, fields) in new[] { ("/Parameters/Submit", Run("North")), ("/Parameters/Download", [.. Run("North"), ("downloadType", ".CSV(comma)")]) })
         {
-            var now = (await Completed(client)).Single(i => i.GetProperty("ShortURL").GetString() == stored.GetProperty("ShortURL").GetString());
-            if (now.GetProperty("CreationDate").GetDateTime() > stored.GetProperty("CreationDate").GetDateTime())
-                break;
-            Assert.True(DateTime.UtcNow < deadline, "The result was not run again.");
+            var before = await Completed(client);
+            await Post(client, url, fields);
+            stored = await WaitForNew(client, before);
+            var rerun = await client.GetAsync("/Reports/ReportReExecute?" + Ids(stored));
+            Assert.Equal("/Reports/Completed", rerun.Headers.Location.OriginalString);
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(300))
+            {
+                var now = (await Completed(client)).Single(i => i.GetProperty("ShortURL").GetString() == stored.GetProperty("ShortURL").GetString());
+                if (now.GetProperty("CreationDate").GetDateTime() > stored.GetProperty("CreationDate").GetDateTime())
+                    break;
+                Assert.True(DateTime.UtcNow < deadline, "The result was not run again.");
+            }
         }
         // Re-running needs the Queue role.
         var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
