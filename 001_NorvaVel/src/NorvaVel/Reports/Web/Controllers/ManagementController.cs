@@ -1371,17 +1371,11 @@ public class ManagementController : BaseController
                 }
             }
 
-            // For Active Directory the role ids are replaced by role names before the accounts are
-            // created from the Windows accounts.
             if (authOptions.Value.IsLDAP)
             {
                 //for Active Directory
                 var appUrl = $"{HttpContext.Request.Scheme}://{HttpContext.Request.Host}";
                 var emailText = EmailTemplates.InvitationWindows().Replace("[@InvitationLink]", appUrl);
-
-                roles = roleManager.Roles.WhereEqualsAny(roles, r => r.Id).ToList()
-                    .Select(r => r.Name)
-                    .ToArray();
 
                 await windowsAuthenticationService.CreateUsersFromWindowsAccountAsync(model, roles, emailText);
             }
