@@ -25,7 +25,7 @@ $(function () {
         var row = e.selectedRowsData[0];
         enable(row, {});
         if (!row) return;
-        $.post('/Reports/CheckReportExecutionRights', { __RequestVerificationToken: token(), reportId: row.ReportViewId, storageId: row.RoleId || '' })
+        $.post('/Reports/CheckReportExecutionRights', { __RequestVerificationToken: token(), reportId: row.ReportViewId, storageId: row.Id })
             .done(function (rights) { if (selected() === row) enable(row, rights); });
     });
 
