@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
@@ -16,6 +17,7 @@ using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
+using NorvaVel.Reports.Web.Utilities;
 using Xunit;
 
 namespace NorvaVel.Reports.Tests;
@@ -43,7 +45,7 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 
     public new async Task InitializeAsync()
     {
-        aiServer = StandIn.Start("AiServer", [], "--urls", $"http://127.0.0.1:{aiPort}");
+        aiServer = StandIn.Start("AiServer", [], "--urls", $"http://127.0.0.1:{aiPort}", "--ApiKey", "local-key");
         await base.InitializeAsync();
         using var scope = Host.Services.CreateScope();
         Sql($"DROP DATABASE IF EXISTS {JobsDatabase.Database}; CREATE DATABASE {JobsDatabase.Database}; USE {JobsDatabase.Database}; CREATE TABLE Sales (Id int, Region varchar(20), Amount int);"
@@ -337,17 +339,22 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     public async Task B22_StoredReportRunsAgain()
     {
         var client = await Reporter();
-        var before = await Completed(client);
-        await Post(client, "/Parameters/Submit", Run("North"));
-        var stored = await WaitForNew(client, before);
-        var rerun = await client.GetAsync("/Reports/ReportReExecute?" + Ids(stored));
-        Assert.Equal("/Reports/Completed", rerun.Headers.Location.OriginalString);
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(300))
+        JsonElement stored = default;
+        // A queued result, and an export stored as ".CSV" whose file is written again.
+        foreach (var (url, fields) in new[] { ("/Parameters/Submit", Run("North")), ("/Parameters/Download", [.. Run("North"), ("downloadType", ".CSV(comma)")]) })
         {
-            var now = (await Completed(client)).Single(i => i.GetProperty("ShortURL").GetString() == stored.GetProperty("ShortURL").GetString());
-            if (now.GetProperty("CreationDate").GetDateTime() > stored.GetProperty("CreationDate").GetDateTime())
-                break;
-            Assert.True(DateTime.UtcNow < deadline, "The result was not run again.");
+            var before = await Completed(client);
+            await Post(client, url, fields);
+            stored = await WaitForNew(client, before);
+            var rerun = await client.GetAsync("/Reports/ReportReExecute?" + Ids(stored));
+            Assert.Equal("/Reports/Completed", rerun.Headers.Location.OriginalString);
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(300))
+            {
+                var now = (await Completed(client)).Single(i => i.GetProperty("ShortURL").GetString() == stored.GetProperty("ShortURL").GetString());
+                if (now.GetProperty("CreationDate").GetDateTime() > stored.GetProperty("CreationDate").GetDateTime())
+                    break;
+                Assert.True(DateTime.UtcNow < deadline, "The result was not run again.");
+            }
         }
         // Re-running needs the Queue role.
         var outsider = await host.SignedInClientAsync("outsider", ReportJobHost.Password);
@@ -369,9 +376,10 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
 
         using (var scope = host.Host.Services.CreateScope())
         {
+            // Stored encrypted, as the Configuration page stores it; the AI stand-in takes only the key as typed.
             host.Service<IConfigurationService>(scope).UpdateConfiguration("APISettings", new Dictionary<string, string>
             {
-                ["Beltalor_APIKey"] = "local-key", ["Beltalor_model"] = "local-stand-in-gpt", ["Beltalor_ChatModel"] = "local-stand-in-gpt", ["Beltalor_AnalysisModel"] = "local-stand-in-gpt"
+                ["Beltalor_APIKey"] = ApiSettingsSecretProtector.Protect("local-key", host.Service<IConfiguration>(scope), host.Service<IAtRestEncryptionService>(scope)), ["Beltalor_model"] = "local-stand-in-gpt", ["Beltalor_ChatModel"] = "local-stand-in-gpt", ["Beltalor_AnalysisModel"] = "local-stand-in-gpt"
             });
         }
         var answer = await client.PostAsJsonAsync("/Visualize/ViewerChat", question);
