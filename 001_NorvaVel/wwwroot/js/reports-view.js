@@ -177,7 +177,7 @@ window.View = window.View || {};
         var types = item ? item.Types || [] : [];
         var available = {
             detail: types.indexOf('Detail Grid') >= 0, summary: types.indexOf('Summary Grid') >= 0, finished: types.indexOf('Finished Report') >= 0,
-            visualize: types.indexOf('Visualize') >= 0, download: types.indexOf('Finished Report') >= 0, queue: $('#queueCmdDx').length > 0 && types.length > 0
+            visualize: types.indexOf('Visualize') >= 0, download: types.indexOf('Finished Report') >= 0, queue: catalogue.canQueue && types.length > 0
         };
         $('#wrSelectedRunMenu [data-report-command]').each(function () { $(this).prop('hidden', !available[$(this).data('report-command')]); });
         $('#wrSelectedRunMenu .wr-run-menu-empty').prop('hidden', Object.keys(available).some(function (c) { return available[c]; }));
@@ -243,6 +243,9 @@ window.View = window.View || {};
     $(function () {
         if (!$('#reportsGridDx').length) return;
         var grid = $('#reportsGridDx').dxDataGrid('instance');
+        // The page writes the Queue button only for users who may queue, into a toolbar menu drawn when opened.
+        catalogue.canQueue = $('.wr-action-command-source .dx-toolbar').dxToolbar('instance').option('items')
+            .some(function (item) { return /queueCmdDx/.test(String(item.template)); });
         catalogue.favorites = JSON.parse(localStorage.getItem($('.wr-report-browser').data('favorites-storage-key')) || '[]');
         grid.columnOption('Favorite', 'cellTemplate', function (cell, info) {
             var on = catalogue.favorites.indexOf(key(info.data)) >= 0;
