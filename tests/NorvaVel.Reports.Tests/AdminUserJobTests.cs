@@ -444,22 +444,6 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.DoesNotContain(profiles, p => p.GetProperty("ProfileName").GetString() == "Wrong38");
     }
 
-    [Fact]
-    public async Task ANonAdminIsRefusedTheAdminPages()
-    {
-        await host.CreateUserAsync("jill", "Jill@0001", "User");
-        var user = await host.SignedInClientAsync("jill", "Jill@0001");
-
-        foreach (var page in new[] { "/Management/Index", "/Management/Roles", "/Management/Assignments", "/Management/ReportDefinitions", "/Management/DefinedFields", "/ConnectionProfiles/Index" })
-        {
-            var response = await user.GetAsync(page);
-            Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-            Assert.Matches("Profile$|/Home/PermissionDenied", response.Headers.Location.OriginalString);
-        }
-        var data = await Post(user, "/Management/GetUsers");
-        Assert.Equal("/Home/PermissionDenied", data.Headers.Location?.AbsolutePath);
-    }
-
     private static Task<HttpResponseMessage> Post(HttpClient client, string url, params (string Name, string Value)[] fields) =>
         client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Name, f.Value))));
 

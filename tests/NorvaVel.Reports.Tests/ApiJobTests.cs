@@ -11,6 +11,8 @@ using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
+using NorvaVel.Reports.Database;
+using NorvaVel.Reports.Database.Entities;
 using Xunit;
 
 namespace NorvaVel.Reports.Tests;
@@ -64,11 +66,14 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         Assert.NotEmpty(token.GetProperty("AccessToken").GetString());
     }
 
-    /// <summary>D53: the designer back end on the sign-in's session lists reports and saves a definition.</summary>
+    /// <summary>
+    /// D53: the designer back end on the sign-in's session lists reports, saves a definition and lists
+    /// the tables of a profile given to the user.
+    /// </summary>
     [Fact]
     public async Task TheDesignerBackEndListsReportsAndSavesADefinition()
     {
-        await host.CreateUserAsync("backend", Password, "Publisher");
+        var backend = await host.CreateUserAsync("backend", Password, "Publisher");
         var client = host.Client();
         await DesignerLoginAsync(client, host, "backend", Password);
 
@@ -78,6 +83,16 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         var opened = await (await client.PostAsJsonAsync("/api/VDM/OpenReport", new { viewName = "Designed" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(("Success", Definition), (opened.GetProperty("Message").GetString(), opened.GetProperty("Result").GetString()));
         Assert.Equal("Could not Locate view.", (await (await client.PostAsJsonAsync("/api/VDM/OpenReport", new { viewName = "Missing" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Message").GetString());
+
+        var warehouse = SetUpWarehouse();
+        using (var scope = host.Host.Services.CreateScope())
+        {
+            var db = host.Service<WebReportsDatabaseContext>(scope);
+            db.ConnectionProfilesRoles.Add(new ConnectionProfileRole { ConnectionProfileId = warehouse, UserId = backend.Id });
+            db.SaveChanges();
+        }
+        var schema = await (await client.PostAsJsonAsync("/api/VDM/GetSchema", new { ConnectionName = "Warehouse", TableType = "Tables" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Contains("\"Orders\"", schema.GetProperty("Result").GetString());
     }
 
     /// <summary>
@@ -216,20 +231,27 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         return client;
     }
 
-    /// <summary>An Orders table in the database of the DSN WebReportsApi and the Standard ODBC profile "Warehouse" on it.</summary>
-    private void SetUpWarehouse()
+    /// <summary>
+    /// An Orders table in the database of the DSN WebReportsApi and the Standard ODBC profile "Warehouse"
+    /// on it, made once per host; the profile's id.
+    /// </summary>
+    private int SetUpWarehouse()
     {
+        using var scope = host.Host.Services.CreateScope();
+        var profiles = host.Service<WebReportsDatabaseContext>(scope).ConnectionProfiles;
+        if (profiles.FirstOrDefault(p => p.ProfileName == "Warehouse") is { } made)
+            return made.ConnectionProfileId;
         var database = OdbcDsn.Database("WebReportsApi");
         using (var mysql = new MySqlConnection(new MySqlConnectionStringBuilder(database.ConnectionString) { Database = "" }.ConnectionString))
         {
             mysql.Open();
             new MySqlCommand($"DROP DATABASE IF EXISTS {database.Database}; CREATE DATABASE {database.Database}; USE {database.Database}; CREATE TABLE Orders (Id int, Region varchar(20)); INSERT INTO Orders VALUES (1, 'North'), (2, 'South');", mysql).ExecuteNonQuery();
         }
-        using var scope = host.Host.Services.CreateScope();
         host.Service<IConnectionProfileService>(scope).AddConnectionProfiles(new ConnectionProfileViewModel
         {
             ProfileName = "Warehouse", ConnectionType = "Standard ODBC", DSN = "WebReportsApi", UserName = database.UserID, Password = database.Password
         });
+        return profiles.Single(p => p.ProfileName == "Warehouse").ConnectionProfileId;
     }
 
     /// <summary>The program's host with the designer's encryption value and company allow-list.</summary>

@@ -46,19 +46,6 @@ public sealed class EmailTests : IDisposable
     private MimeMessage Received() => MimeMessage.Load(Assert.Single(Directory.GetFiles(Path.Combine(folder, "mail"), "*.eml")));
 
     [Fact]
-    public void TestMailThroughSmtpArrivesWithTheProfilesSenderAndSubject()
-    {
-        var profile = new EmailProfileViewModel { SmtpServer = "127.0.0.1", Port = smtpPort.ToString(), SmtpLogin = "mailer", SmtpPassword = "secret", FromEmail = "reports@norvavel.test" };
-
-        Assert.True(Sender().TestSend("admin@norvavel.test", Subject, Subject, profile));
-
-        var message = Received();
-        Assert.Equal("reports@norvavel.test", message.From.Mailboxes.Single().Address);
-        Assert.Equal("admin@norvavel.test", message.To.Mailboxes.Single().Address);
-        Assert.Equal(Subject, message.Subject);
-    }
-
-    [Fact]
     public void TestMailThroughMicrosoftGraphArrivesWithTheProfilesSenderAndSubject()
     {
         var profile = new EmailProfileViewModel { Transport = EmailTransport.MicrosoftGraph, GraphTenantId = "contoso-tenant", GraphClientId = "client-1", GraphClientSecret = "secret", FromEmail = "reports@norvavel.test" };

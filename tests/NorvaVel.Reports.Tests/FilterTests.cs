@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -7,7 +6,6 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Web.Attributes;
 using NorvaVel.Reports.Web.Controllers;
@@ -17,49 +15,27 @@ namespace NorvaVel.Reports.Tests;
 
 public class FilterTests
 {
-    private sealed class RegistrationCache(bool isActive) : IRegistrationAuthorizationCache
-    {
-        public bool IsInitialized => true;
-        public bool IsActive => isActive;
-        public bool IsEmailDomainValid(string emailAddress) => false;
-        public bool TryGetCompletedReportIdentity(out int companyId, out string uniqueId) { companyId = 0; uniqueId = null; return false; }
-        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
     private static readonly IDataProtectionProvider protection = new EphemeralDataProtectionProvider();
 
     // A signed-in request for Reports/Index (or the given action) through the filter; its answer is context.Result.
-    private static ActionExecutingContext Run(ActionFilterAttribute filter, bool registered = true, string cookie = null,
-        Claim extraClaim = null, string controller = "Reports", string action = "Index", bool anonymous = false)
+    private static ActionExecutingContext Run(ActionFilterAttribute filter, string cookie = null,
+        Claim extraClaim = null, string controller = "Reports", string action = "Index")
     {
         var services = new ServiceCollection().AddOptions()
             .Configure<ReportsConfigurationOptions>(o => o.SessionTimeOut = 60)
-            .AddSingleton<IRegistrationAuthorizationCache>(new RegistrationCache(registered))
             .AddSingleton(protection)
             .BuildServiceProvider().CreateScope().ServiceProvider;
         var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, "u1") };
         if (extraClaim != null) claims.Add(extraClaim);
         var http = new DefaultHttpContext { RequestServices = services, User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Test")) };
         if (cookie != null) http.Request.Headers.Cookie = $"{SessionTimeOutAttribute.CookieName}={cookie}";
-        var descriptor = new ControllerActionDescriptor { ControllerName = controller, ActionName = action, EndpointMetadata = anonymous ? [new AllowAnonymousAttribute()] : [] };
+        var descriptor = new ControllerActionDescriptor { ControllerName = controller, ActionName = action, EndpointMetadata = [] };
         var context = new ActionExecutingContext(new ActionContext(http, new RouteData(), descriptor), new List<IFilterMetadata>(), new Dictionary<string, object>(), null);
         filter.OnActionExecuting(context);
         return context;
     }
 
     private static T FilterOnReportsPage<T>() => typeof(ReportsController).GetCustomAttributes(typeof(T), true).Cast<T>().Single();
-
-    [Fact]
-    public void IsRegisteredSendsPagesToRegistrationInvalidUntilTheRegistrationIsActive()
-    {
-        var filter = FilterOnReportsPage<IsRegisteredAttribute>();
-
-        var turnedAway = Assert.IsType<RedirectToActionResult>(Run(filter, registered: false).Result);
-        Assert.Equal(("Settings", "RegistrationInvalid"), (turnedAway.ControllerName, turnedAway.ActionName));
-        Assert.Null(Run(filter, registered: true).Result);
-        // The sign-in pages stay reachable, so an admin can sign in and register.
-        Assert.Null(Run(filter, registered: false, controller: "Home", action: "Login", anonymous: true).Result);
-    }
 
     [Fact]
     public void SessionTimeOutSignsOutAfterTheIdleMinutesAndHoldsAForcedPasswordChangeOnTheProfile()

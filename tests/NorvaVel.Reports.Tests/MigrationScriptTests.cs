@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using NorvaVel.Reports.Database;
 using SolriLor;
 using Xunit;
@@ -17,15 +18,13 @@ public class MigrationScriptTests
     [InlineData("MSSQL", "Server=nowhere", "SYS_GUID\\(")]
     public void ScriptCreatesEveryMappedTableWithTheProvidersTypes(string databaseType, string connectionString, string otherProvidersDefault)
     {
-        IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        using var host = Program.CreateHostBuilder([]).ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["DatabaseType"] = databaseType,
-            ["ConnectionStrings:DefaultConnection"] = connectionString
-        }).Build();
-        var services = new ServiceCollection();
-        new Startup(configuration).ConfigureServices(services);
-        using var provider = services.BuildServiceProvider();
-        using var context = provider.CreateScope().ServiceProvider.GetRequiredService<WebReportsDatabaseContext>();
+            ["ConnectionStrings:DefaultConnection"] = connectionString,
+            ["Extensions:Enabled"] = "false"
+        })).Build();
+        using var context = host.Services.CreateScope().ServiceProvider.GetRequiredService<WebReportsDatabaseContext>();
 
         var script = context.GetService<IMigrator>().GenerateScript();
 

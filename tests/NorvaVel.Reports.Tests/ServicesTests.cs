@@ -1,6 +1,7 @@
 using System.Data;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;
@@ -53,29 +54,23 @@ public class ServicesTests
     }
 
     /// <summary>
-    /// Registrations are stored by RegistrationService on a fresh MariaDB database (see
-    /// MySqlDatabaseTests); the licensing address is a closed local port, so no call leaves the
-    /// machine, and no offline key is made.
+    /// Registrations are stored by RegistrationService on a fresh MariaDB database of the program's
+    /// host; the licensing address is a closed local port, so no call leaves the machine, and no
+    /// offline key is made.
     /// </summary>
     [Fact]
     public async Task RegistrationCacheIsActiveOnlyForAStoredActiveRegistration()
     {
         var connection = TestDatabase.Fresh();
-        IConfiguration configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        using var host = Program.CreateHostBuilder([]).ConfigureAppConfiguration(settings => settings.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["DatabaseType"] = "MYSQL",
             ["ConnectionStrings:DefaultConnection"] = connection.ConnectionString,
             ["Registration:CompanyID"] = "1001",
             ["Registration:LicenseKey"] = "TEST-KEY"
-        }).Build();
-        var services = new ServiceCollection();
-        new Startup(configuration).ConfigureServices(services);
-        services.AddLogging().AddHttpContextAccessor().AddSingleton(configuration);
-        services.Configure<RegistrationOptions>(configuration.GetSection("Registration"));
-        services.AddScoped<IEncryptionService, EncryptionService>();
-        services.AddScoped<IAtRestEncryptionService, AtRestEncryptionService>();
-        services.AddSingleton<IRegistrationAuthorizationCache, RegistrationAuthorizationCache>();
-        using var provider = services.BuildServiceProvider();
+        })).Build();
+        var provider = host.Services;
+        var configuration = provider.GetRequiredService<IConfiguration>();
         var cache = provider.GetRequiredService<IRegistrationAuthorizationCache>();
         void Register(bool offline, Action<RegistrationService, RegistrationViewModel> update)
         {

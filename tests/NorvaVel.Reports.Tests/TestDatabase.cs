@@ -15,15 +15,15 @@ internal static class TestDatabase
 }
 
 /// <summary>
-/// The test DSNs, one per test class that runs reports through Standard ODBC (WebReportsTest,
-/// WebReportsApi, WebReportsJobs), in a system odbc.ini of their own beside a copy of the installed
-/// driver list. unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads,
-/// before any test connects. Each DSN names a database of its own; names follow the process id, so
+/// The test DSNs, one per test class that runs reports through Standard ODBC (WebReportsApi,
+/// WebReportsJobs), in a system odbc.ini of their own beside a copy of the installed driver list.
+/// unixODBC reads ODBCSYSINI once per process, so it is set as the test assembly loads, before any
+/// test connects. Each DSN names a database of its own; names follow the process id, so
 /// an assembly loaded twice in the process writes the same DSNs.
 /// </summary>
 internal static class OdbcDsn
 {
-    private static readonly string[] Names = ["WebReportsTest", "WebReportsApi", "WebReportsJobs"];
+    private static readonly string[] Names = ["WebReportsApi", "WebReportsJobs"];
     public static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvavel-odbc-" + Environment.ProcessId)).FullName;
 
     /// <summary>The database the DSN names, on the test server.</summary>

@@ -52,7 +52,7 @@ namespace SolriLor
         /// Builds the main application logger (Log.Logger), which replaces the bootstrap logger of
         /// Program once the host is built.
         /// </summary>
-        public Startup(IConfiguration configuration, IWebHostEnvironment environment = null)
+        public Startup(IConfiguration configuration, IWebHostEnvironment environment)
         {
             Configuration = configuration;
             HostEnvironment = environment;
@@ -102,9 +102,8 @@ namespace SolriLor
             services.AddScoped<IAuthorizationHandler, ExtensionPermissionHandler>();
 
             // Extension packages are discovered, verified and registered before MVC, so their
-            // assemblies join the application parts below. A bare service collection built
-            // without a web host (as tests build one) has no content root to find them in.
-            ExtensionBootstrapResult extensions = HostEnvironment == null ? null : WebReportsExtensionBootstrapper.Configure(services, Configuration, HostEnvironment,
+            // assemblies join the application parts below.
+            ExtensionBootstrapResult extensions = WebReportsExtensionBootstrapper.Configure(services, Configuration, HostEnvironment,
                 typeof(Startup).Assembly.GetName().Version, CreateDatabase);
 
             services.AddControllersWithViews()
@@ -115,7 +114,7 @@ namespace SolriLor
                     // [RazorCompiledItem] list, and each extension's through its part factory.
                     if (!manager.ApplicationParts.OfType<CompiledRazorAssemblyPart>().Any(part => part.Assembly == typeof(Startup).Assembly))
                         manager.ApplicationParts.Add(new CompiledRazorAssemblyPart(typeof(Startup).Assembly));
-                    foreach (Assembly assembly in extensions?.ApplicationPartAssemblies ?? [])
+                    foreach (Assembly assembly in extensions.ApplicationPartAssemblies)
                     {
                         foreach (ApplicationPart part in ApplicationPartFactory.GetApplicationPartFactory(assembly).GetApplicationParts(assembly))
                             manager.ApplicationParts.Add(part);
