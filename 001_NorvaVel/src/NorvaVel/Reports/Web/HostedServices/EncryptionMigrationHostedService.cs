@@ -67,7 +67,8 @@ public sealed class EncryptionMigrationHostedService : BackgroundService
                     connection.Data = Rewrite(connection.Data, dataKey, EncryptionPurpose.ConnectionPrivate, $"{connection.ConnectionProfileId}|{connection.UserId}");
                 foreach (var emailProfile in dbContext.EmailProfiles)
                     emailProfile.Data = Rewrite(emailProfile.Data, dataKey, EncryptionPurpose.EmailProfile, emailProfile.Id.ToString());
-                foreach (var setting in dbContext.Configurations.Where(c => c.Section == "APISettings" && c.Name == "Beltalor_APIKey"))
+                // A blank key is stored as it is (ApiSettingsSecretProtector.Protect).
+                foreach (var setting in dbContext.Configurations.Where(c => c.Section == "APISettings" && c.Name == "Beltalor_APIKey" && c.Value != ""))
                     setting.Value = Rewrite(setting.Value, dataKey, EncryptionPurpose.ConfigurationSecret, ApiSettingsSecretProtector.Context);
                 // User defined field values are encrypted only while EncryptUDFs is on
                 // (DefinedFieldService); otherwise they are plain text.
