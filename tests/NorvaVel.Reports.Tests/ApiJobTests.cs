@@ -11,6 +11,7 @@ using MySql.Data.MySqlClient;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Connections;
+using NorvaVel.Reports.Core.Models.DefineFields;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Database.Entities;
 using Xunit;
@@ -51,6 +52,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         await host.CreateUserAsync("plain", Password, "User");
         var client = host.Client();
         Assert.Equal("Unauthorized", await DesignerLoginAsync(client, host, "designer", Password, "9999"));
+        Assert.Equal("Model Invalid", await (await client.PostAsJsonAsync("/api/VDMAccount/Login", new { UserName = "designer" })).Content.ReadAsStringAsync());
         Assert.Equal("Invalid Username/Password", await DesignerLoginAsync(client, host, "designer", "wrong"));
         Assert.Equal("Missing role: Publisher", await DesignerLoginAsync(client, host, "plain", Password));
         Assert.Contains("\"LoginMethod\":\"Default\"", await DesignerLoginAsync(client, host, "designer", Password));
@@ -89,8 +91,15 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         {
             var db = host.Service<WebReportsDatabaseContext>(scope);
             db.ConnectionProfilesRoles.Add(new ConnectionProfileRole { ConnectionProfileId = warehouse, UserId = backend.Id });
+            db.DefinedFields.Add(new DefinedField { Name = "Region53", QueryIdentifier = "REGION53", UserDefinedFields = [new UserDefinedField { UserId = backend.Id, Value = "North" }] });
             db.SaveChanges();
         }
+        // The designer sends only the user name, encrypted under WRXValue.
+        string userName;
+        using (var scope = host.Host.Services.CreateScope())
+            userName = host.Service<IEncryptionService>(scope).Encrypt("backend", WRXValue);
+        var fields = await (await client.PostAsJsonAsync("/api/VDM/UserUDF", new { UserName = userName })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Contains(fields.EnumerateArray(), f => f.GetProperty("QueryValue").GetString() == "REGION53" && f.GetProperty("Value").GetString() == "North");
         var schema = await (await client.PostAsJsonAsync("/api/VDM/GetSchema", new { ConnectionName = "Warehouse", TableType = "Tables" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Contains("\"Orders\"", schema.GetProperty("Result").GetString());
     }
@@ -188,6 +197,8 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         var reports = await api.GetFromJsonAsync<JsonElement>("/extapi/VDMAPIWebReports/Reports");
         Assert.Contains(JsonDocument.Parse(reports.GetProperty("Result").GetString()).RootElement.EnumerateArray(), r => r.GetProperty("Name").GetString() == "KeyDesigned" && r.GetProperty("Description").GetString() == "by key");
         Assert.Equal(Definition, (await (await api.PostAsJsonAsync("/extapi/VDMAPIWebReports/OpenReport", new { viewName = "KeyDesigned" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("Result").GetString());
+        var completed = await (await api.PostAsJsonAsync("/extapi/VDMAPIWebReports/CompletedReports", new { })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(("Success", 0), (completed.GetProperty("Message").GetString(), JsonDocument.Parse(completed.GetProperty("Result").GetString()).RootElement.GetArrayLength()));
 
         Assert.Equal(HttpStatusCode.Forbidden, (await KeyClient("management-key", "key-management", Caller).GetAsync("/extapi/VDMAPIWebReports/Reports")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await KeyClient("designer-key", "key-designer", IPAddress.Loopback).GetAsync("/extapi/VDMAPIWebReports/Reports")).StatusCode);

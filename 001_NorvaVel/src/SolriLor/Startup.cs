@@ -23,6 +23,7 @@ using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -123,6 +124,8 @@ namespace SolriLor
             // Pages that may be framed get their frame-ancestors from the IFRAME settings (Configure),
             // so the antiforgery X-Frame-Options: SAMEORIGIN is left out.
             services.AddAntiforgery(options => options.SuppressXFrameOptionsHeader = true);
+            // The API actions check ModelState themselves ("Model Invalid"), so [ApiController] does not answer 400 first.
+            services.Configure<ApiBehaviorOptions>(options => options.SuppressModelStateInvalidFilter = true);
             services.AddSignalR().AddJsonProtocol(options => options.PayloadSerializerOptions.PropertyNamingPolicy = null);
             services.AddMemoryCache();
             services.AddHttpContextAccessor();

@@ -636,7 +636,7 @@ public class HomeController : BaseController
                         var finalEmailText = emailText.Replace("[@PasswordResetLink]", resetLink);
 
                         emailSender.Send(user.Email, "WebReports - Password reset request ", finalEmailText);
-                        logger.LogApplication("HomeController | Password reset requested:" + user.Email, "WebReports",userId: requestedBy, errorId: (int)EventIDEnum.PasswordResetRequested);
+                        logger.LogApplication("HomeController | Password reset requested:" + model.Email, "WebReports",userId: requestedBy, errorId: (int)EventIDEnum.PasswordResetRequested);
 
                     }
                 }).ConfigureAwait(false);
