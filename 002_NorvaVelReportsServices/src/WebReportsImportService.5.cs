@@ -51,6 +51,7 @@ public partial class WebReportsImportService : IWebReportsImportService
             using var scope = scopeFactory.CreateScope();
             var targetContext = scope.ServiceProvider.GetRequiredService<WebReportsDatabaseContext>();
             var atRestEncryptionService = scope.ServiceProvider.GetRequiredService<IAtRestEncryptionService>();
+            var registrationTenantsService = scope.ServiceProvider.GetRequiredService<IRegistrationTenantsService>();
             var importState = BuildImportRegistrationState(request, scope.ServiceProvider);
 
             SetStatus(jobId, 5, "Connecting", "Connecting to the source database.");
@@ -78,7 +79,7 @@ public partial class WebReportsImportService : IWebReportsImportService
             var steps = new (bool Selected, string Name, Func<Task> Run)[]
             {
                 (request.ImportRoles, "Roles", () => ImportRolesAsync(sourceContext, targetContext, maps, jobId)),
-                (request.ImportUsers, "Users", () => ImportUsersAsync(sourceContext, targetContext, maps, jobId)),
+                (request.ImportUsers, "Users", () => ImportUsersAsync(sourceContext, targetContext, maps, registrationTenantsService, jobId)),
                 (request.ImportUsers, "User logins", () => ImportUserLoginsAsync(sourceContext, targetContext, maps)),
                 (request.ImportUsers, "User tokens", () => ImportUserTokensAsync(sourceContext, targetContext, maps)),
                 (request.ImportConnectionProfiles, "Connection profiles", () => ImportConnectionProfilesAsync(sourceContext, targetContext, maps, importState, atRestEncryptionService, jobId)),

@@ -56,12 +56,14 @@ public partial class WebReportsImportService : IWebReportsImportService
     /// Source users that MapExistingUsersAsync matched stay as they are; the others are inserted
     /// with their source id, user name, email, password hash and stamps, so they sign in with the
     /// password they had. Role links and claims are then added for every mapped user where this
-    /// database lacks them.
+    /// database lacks them. A user whose email domain is not an active tenant's is not inserted, as
+    /// the Users page adds none.
     /// </summary>
     private async Task ImportUsersAsync(
         WebReportsDatabaseContext sourceContext,
         WebReportsDatabaseContext targetContext,
         ImportMaps maps,
+        IRegistrationTenantsService registrationTenantsService,
         Guid jobId)
     {
         var imported = 0;
@@ -70,6 +72,12 @@ public partial class WebReportsImportService : IWebReportsImportService
             if (maps.UserIds.TryGetValue(sourceUser.Id, out var targetUserId))
             {
                 AddDetail(jobId, $"Users | Skipped existing user '{sourceUser.UserName}' mapped to target user '{targetUserId}'.");
+                continue;
+            }
+
+            if (string.IsNullOrEmpty(sourceUser.Email) || !registrationTenantsService.CheckIfEmailDomainIsValid(sourceUser.Email))
+            {
+                AddDetail(jobId, $"Users | Skipped user '{sourceUser.UserName}'; user email domain is not valid, check tenants license validation.");
                 continue;
             }
 

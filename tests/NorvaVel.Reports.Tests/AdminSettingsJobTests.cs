@@ -107,8 +107,10 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
         Assert.Contains("notification threshold 8 GB", await PageAsync(client, "/Management/Maintenance"));
         Assert.Contains("Shrink has been executed over database successfully", await BodyAsync(await client.PostAsync("/Management/MaintenanceShrink", Form())));
 
-        // The source: an API key, a user with a role of its own, a connection profile, a report assigned to that role on
-        // the profile, and a schedule of the assignment.
+        // The source: an API key, a user with a role of its own, a user of a domain no tenant here has, a connection profile,
+        // a report assigned to that role on the profile, and a schedule of the assignment.
+        using (var scope = host.Host.Services.CreateScope())
+            host.Service<IRegistrationTenantsService>(scope).UpdateTenantRegistration(new TenantViewModel { CompanyId = 39, LicenseKey = "tenant-key-39", EmailDomain = "example.com" }, "test", "Active");
         var source = new ProgramHost();
         await source.InitializeAsync();
         try
@@ -119,6 +121,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
             using (var scope = source.Host.Services.CreateScope())
             {
                 await source.Service<RoleManager<IdentityRole>>(scope).CreateAsync(new IdentityRole("Auditors39"));
+                await source.Service<UserManager<IdentityUser>>(scope).CreateAsync(new IdentityUser("eve39") { Email = "eve39@elsewhere.test" }, "Eve@0039");
                 source.Service<IConnectionProfileService>(scope).AddConnectionProfiles(new ConnectionProfileViewModel
                 {
                     ProfileName = "Profile39", ConnectionType = "MySQL", Server = "127.0.0.1:3306", Database = "webreports", UserName = "webreports", Password = "secret39"
@@ -169,6 +172,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
 
             var imported = await ImportAsync();
             Assert.Contains(imported.GetProperty("Details").EnumerateArray(), detail => detail.GetString().StartsWith("Tenants | Not imported"));
+            Assert.Contains(imported.GetProperty("Details").EnumerateArray(), detail => detail.GetString().StartsWith("Users | Skipped user 'eve39'"));
             Assert.Contains(await LoadAsync(client, "/Settings/GetAPIKeys"), key => key.GetProperty("Name").GetString() == "imported-key");
             await host.SignedInClientAsync("dora39", "Dora@0039");
             using (var scope = host.Host.Services.CreateScope())
@@ -178,6 +182,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
                 Assert.Equal("secret39", profile.Password);
                 var role = db.Roles.Single(r => r.Name == "Auditors39").Id;
                 var doraId = db.Users.Single(u => u.UserName == "dora39").Id;
+                Assert.False(db.Users.Any(u => u.UserName == "eve39"));
                 Assert.True(db.UserRoles.Any(ur => ur.UserId == doraId && ur.RoleId == role));
                 var assignment = db.AspNetViewRoles.Single(a => a.ViewId == "v39" && a.RoleId == role && a.ConnectionProfileId == profile.ConnectionProfileId);
                 Assert.Equal("Report39", db.Reports.Single(r => r.ViewId == "v39").Name);
