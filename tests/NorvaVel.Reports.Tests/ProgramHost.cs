@@ -38,6 +38,9 @@ public class ProgramHost : IAsyncLifetime
 
     protected virtual bool Registered => true;
 
+    /// <summary>What a test class stores after Main's phases, before the host starts.</summary>
+    protected virtual Task SeedAsync(IServiceProvider services) => Task.CompletedTask;
+
     public async Task InitializeAsync()
     {
         var connection = TestDatabase.Fresh();
@@ -73,6 +76,8 @@ public class ProgramHost : IAsyncLifetime
             await services.GetRequiredService<IRegistrationAuthorizationCache>().RefreshAsync();
             await services.GetRequiredService<ExtensionEntitlementService>().RefreshAsync();
             await services.GetRequiredService<IExtensionSchemaManager>().ApplyAsync();
+            await SeedAsync(services);
+            Program.RegisterStartupNotification(Host.Services);
         }
         await Host.StartAsync();
     }

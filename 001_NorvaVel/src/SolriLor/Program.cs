@@ -211,7 +211,7 @@ namespace SolriLor
             Log.Information("Startup step completed: {StartupPhase} - {StartupStep}", phaseName, stepName);
         }
 
-        private static void RegisterStartupNotification(IServiceProvider serviceProvider)
+        public static void RegisterStartupNotification(IServiceProvider serviceProvider)
         {
             IHostApplicationLifetime lifetime = serviceProvider.GetRequiredService<IHostApplicationLifetime>();
             // The callback runs once Kestrel has started. The mail work moves to the thread pool
