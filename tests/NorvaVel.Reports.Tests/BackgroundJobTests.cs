@@ -87,12 +87,17 @@ public sealed class BackgroundJobTests(BackgroundJobTests.JobsHost host) : IClas
     {
         var options = host.Host.Services.GetRequiredService<IOptionsMonitor<ReportsConfigurationOptions>>();
         Assert.Equal(60, options.CurrentValue.SessionTimeOut);
-        // Stored with a new revision, as another instance saves it, and no signal to this one.
-        using (var scope = host.Host.Services.CreateScope())
+        // Stored with a new revision, as another instance saves it, and no signal to this one. Stored
+        // again until a poll sees it: the poll reads its baseline on its own thread after the start.
+        void Store()
+        {
+            using var scope = host.Host.Services.CreateScope();
             host.Service<IConfigurationService>(scope).AddConfiguration("ReportsConfiguration", new Dictionary<string, string> { ["SessionTimeOut"] = "75" });
+        }
+        Store();
         Assert.Equal(60, options.CurrentValue.SessionTimeOut);
-
-        Assert.True(await Eventually(_ => options.CurrentValue.SessionTimeOut == 75, 75));
+        for (var deadline = DateTime.UtcNow.AddSeconds(90); options.CurrentValue.SessionTimeOut != 75; await Task.Delay(5000), Store())
+            Assert.True(DateTime.UtcNow < deadline);
     }
 
     [Fact]
