@@ -15,6 +15,7 @@ namespace BraneNo.Hubs {
         private const string USERS = "USERS";
         private const string ACTIVE = "ACTIVE";
         private const string ALL = "ALL";
+        private static readonly System.Threading.SemaphoreSlim connectionLock = new System.Threading.SemaphoreSlim(1, 1);
 
         private System.Collections.Generic.List<Item> allConnections;
         private System.Collections.Generic.List<Item> activeConnection;
@@ -36,6 +37,11 @@ namespace BraneNo.Hubs {
 
         public override async System.Threading.Tasks.Task OnConnectedAsync() {
 
+            await connectionLock.WaitAsync().ConfigureAwait(false);
+            try {
+            activeConnection = this.cache.Get<System.Collections.Generic.List<Item>>($"{groupName}_{ACTIVE}") ?? new System.Collections.Generic.List<Item>();
+            allConnections = this.cache.Get<System.Collections.Generic.List<Item>>($"{groupName}_{ALL}") ?? new System.Collections.Generic.List<Item>();
+
             var connection = new Item {
                 Name = groupName,
                 Value = Context.ConnectionId,
@@ -55,11 +61,19 @@ namespace BraneNo.Hubs {
             allConnections.Add(connection);
 
             UpdateCache();
+            } finally {
+                connectionLock.Release();
+            }
 
             await base.OnConnectedAsync().ConfigureAwait(false);
         }
 
         public override async System.Threading.Tasks.Task OnDisconnectedAsync(System.Exception exception) {
+
+            await connectionLock.WaitAsync().ConfigureAwait(false);
+            try {
+            activeConnection = this.cache.Get<System.Collections.Generic.List<Item>>($"{groupName}_{ACTIVE}") ?? new System.Collections.Generic.List<Item>();
+            allConnections = this.cache.Get<System.Collections.Generic.List<Item>>($"{groupName}_{ALL}") ?? new System.Collections.Generic.List<Item>();
 
             var connection = new Item {
                 Name = groupName,
@@ -95,6 +109,9 @@ namespace BraneNo.Hubs {
             }
 
             UpdateCache();
+            } finally {
+                connectionLock.Release();
+            }
 
             await base.OnDisconnectedAsync(exception).ConfigureAwait(false);
         }
