@@ -52,6 +52,7 @@ public static class DependencyInjectionExtensions
             
             // Using a scoped provider.
             var scope = serviceProvider.CreateScope();
+            serviceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.Response.RegisterForDispose(scope);
 
             // Registers a connection string provider to obtain data source connection strings. 
             configurator.SetConnectionStringsProvider(
