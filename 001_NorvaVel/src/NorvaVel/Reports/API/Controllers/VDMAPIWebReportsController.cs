@@ -443,12 +443,11 @@ namespace NorvaVel.Reports.API.Controllers
             try
             {
                 DataTable data = queryService.GetDataSourceInformation(parameter.ConnectionName);
-                data.Columns.Add(new DataColumn("WRVersion"));
-                data.Columns["WRVersion"].DefaultValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() ?? "";
+                data.Columns.Add(new DataColumn("WRVersion") { DefaultValue = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString() ?? "" });
                 result = new TableResult
                 {
                     ConnectionType = connectionProfile.ConnectionType,
-                    Result = Newtonsoft.Json.JsonConvert.SerializeObject(queryService.GetDataSourceInformation(parameter.ConnectionName), Newtonsoft.Json.Formatting.Indented)
+                    Result = Newtonsoft.Json.JsonConvert.SerializeObject(data, Newtonsoft.Json.Formatting.Indented)
                 };
                 result.Message = "Success";
 
@@ -705,7 +704,7 @@ namespace NorvaVel.Reports.API.Controllers
                                 // list is silently dropped.
                                 if (t.Trim() == "Finished Report" || t.Trim() == "Detail Grid" || t.Trim() == "Summary Grid" || t.Trim() == "Visualize")
                                 {
-                                    repTypes += t + ",";
+                                    repTypes += t.Trim() + ",";
                                 }
                             }
                             if (repTypes == "")
