@@ -184,7 +184,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
 
                     foreach (var type in types) {
                         if (type.Trim() == "Finished Report" || type.Trim() == "Detail Grid" || type.Trim() == "Summary Grid" || type.Trim() == "Visualize") {
-                            typesValid = typesValid + type + ",";
+                            typesValid = typesValid + type.Trim() + ",";
                         }
                     }
                     if (typesValid == "") { return "No Valid Types"; }
@@ -299,7 +299,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     var find = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
                     if (find != null) {
                         find.Name = udf.Name;
-                        find.QueryIdentifier = udf.QueryIdentifier;
+                        var clearIdentifierModel = udf.QueryIdentifier.ClearSQLInjection();
+                        if (clearIdentifierModel.found) {
+                            logger.LogApplication($"ManagementController | SQL Injection detected. {clearIdentifierModel.Message}", "WebReports", null, User?.FindFirstValue(ClaimTypes.NameIdentifier), 0, null);
+                        }
+                        find.QueryIdentifier = clearIdentifierModel.value.Replace("?", string.Empty);
                         find.Description = udf.Desc;
                         dbContext.SaveChanges();
                         LoggingExtension.LogApplication(logger, $"ServiceController | Updated defined field: {udf.Name} ", "WebReports", userId: currentUserId);
@@ -328,6 +332,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var partial_success = false;
             foreach (var user in usersUDFs) {
                 var findUser = userManager.FindByNameAsync(user.UserName).GetAwaiter().GetResult();
+                if (findUser == null) {
+                    partial_success = true;
+                    logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | User Not Found: {user.UserName}", "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    continue;
+                }
                 var userUpdate = managementService.GetUserAsync(findUser.Id).GetAwaiter().GetResult();
                 var userUpdateView = new UserUpdateViewModel() {
                     Name = userUpdate.Name,
@@ -342,6 +351,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 foreach (var udf in user.UDFs) {
                     if (userUpdateView.NewDefineFieldsIds != null && userUpdateView.NewDefineFieldsIds.Any()) {
                         var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (df == null) {
+                            partial_success = true;
+                            logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Could not find defined field: {udf.Name}", "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         var exists = userUpdateView.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == df.Id);
 
                         //check if exists so we update
@@ -362,6 +376,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     } else {
                         userUpdateView.NewDefineFieldsIds = new List<Item>();
                         var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (df == null) {
+                            partial_success = true;
+                            logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Could not find defined field: {udf.Name}", "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         var clearNameModel = udf.Value.ClearSQLInjection();
                         if (clearNameModel.found) {
                             logger.LogApplication($"ManagementController | SQL Injection detected. {clearNameModel.Message}", "WebReports", null, User?.FindFirstValue(ClaimTypes.NameIdentifier), 0, null);
@@ -397,6 +416,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
             var partial_success = false;
             foreach (var user in usersUDFs) {
                 var findUser = userManager.FindByNameAsync(user.UserName).GetAwaiter().GetResult();
+                if (findUser == null) {
+                    partial_success = true;
+                    logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | User Not Found: {user.UserName}", "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    continue;
+                }
                 var userUpdate = managementService.GetUserAsync(findUser.Id).GetAwaiter().GetResult();
                 var userUpdateView = new UserUpdateViewModel() {
                     Name = userUpdate.Name,
@@ -411,6 +435,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 foreach (var udf in user.UDFs) {
                     if (userUpdateView.NewDefineFieldsIds != null && userUpdateView.NewDefineFieldsIds.Any()) {
                         var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (df == null) {
+                            logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Could not find defined field: {udf.Name}", "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         var exists = userUpdateView.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == df.Id);
 
                         userUpdateView.NewDefineFieldsIds.Remove(exists);
@@ -691,6 +719,11 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     //Get Connection IDs
                     foreach (var connection in inviteUser.Connections) {
                         var ConProfile = dbContext.ConnectionProfiles.AsQueryable().Where(a => a.ProfileName == connection).FirstOrDefault();
+                        if (ConProfile == null) {
+                            partial_success = true;
+                            logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Connection profile not found: {connection}", "WebReports", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         CP_IDs.Add(ConProfile.ConnectionProfileId);
                     }
                     //Get role IDs
@@ -756,10 +789,19 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 foreach (var user in users) {
                     logger.LogApplication("Service Controller | Deleting user:" + user, "Background", null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     var userDel = userManager.FindByNameAsync(user).GetAwaiter().GetResult();
+                    if (userDel == null) {
+                        logger.LogApplication("Service Controller | User Not Found: " + user, "Background", "Warning", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return "User Not Found: " + user;
+                    }
                     var result = managementService.DeleteUserAsync(userDel.Id).GetAwaiter().GetResult();
+                    if (!result.Succeeded) {
+                        logger.LogApplication("Service Controller | Error deleting user: " + user + ": " + result.Message, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return "Error: " + result.Message;
+                    }
                 }
             } catch (Exception ex) {
-                return "Error";
+                logger.LogApplication("Service Controller | Error deleting users: " + ex.Message, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                return "Error: " + ex.Message;
             }
 
             return "Success";
@@ -809,11 +851,16 @@ namespace NorvaVel.Reports.Web.Controllers.API
             }
 
             try {
-                var result = availableReports.DeleteReportsAssignments(ReportAssignmentIDs.ToArray());
+                var result = availableReports.DeleteReportsAssignments(ReportAssignmentIDs.ToArray()).GetAwaiter().GetResult();
+                if (!result.Succeeded) {
+                    logger.LogApplication("API Service | Error deleting Report assignments: " + result.Message, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    return "Error: " + result.Message;
+                }
                 LoggingExtension.LogApplication(logger, $"API Service | Deleted Report assignments", "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Success";
             } catch (Exception ex) {
-                return "Success";
+                logger.LogApplication("API Service | Error deleting Report assignments: " + ex.Message, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                return "Error: " + ex.Message;
             }
         }
 
