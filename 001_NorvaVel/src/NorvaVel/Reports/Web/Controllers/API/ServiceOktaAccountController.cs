@@ -198,14 +198,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                         // Check if 2 Factor is required.
                         if (result.RequiresTwoFactor)
                         {
-                            var user = signInManager.GetTwoFactorAuthenticationUserAsync().GetAwaiter().GetResult();
-
-                            if (user == null)
-                            {
-                                return Ok(new OktaToken { LoginMethod = authOptions.Value.Method, MFA = true });
-                            }
-
-                            signInManager.RefreshSignInAsync(user).GetAwaiter().GetResult();
+                            return Ok(new OktaToken { LoginMethod = authOptions.Value.Method, MFA = true });
                         }
 
                         var user1 = signInManager.UserManager.FindByNameAsync(model.UserName).GetAwaiter().GetResult();
