@@ -122,6 +122,13 @@ namespace NorvaVel.Reports.Web.Controllers.API
             try
             {
                 var identityUserId = User?.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier);
+                var identityUser = userManager.FindByIdAsync(identityUserId).GetAwaiter().GetResult();
+                var serviceRole = userManager.IsInRoleAsync(identityUser, "API").GetAwaiter().GetResult();
+                if (!serviceRole)
+                {
+                    logger.LogApplication("API Service | Username:" + identityUser.UserName + ", Missing role: API", "Background", null, null, 0, null, 97);
+                    return "Missing role: API";
+                }
 
                 logger.LogApplication("API Controller | Publishing Report:" + view.viewName, "Background", null, identityUserId, 0, null, 80);
 
@@ -187,7 +194,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                         Description = view.description
                     };
                     var result = availableReports.AddReportAssignment(info).GetAwaiter().GetResult();
-                    if (result.Succeeded)
+                    if (!result.Succeeded)
                     {
                         return result.Message;
                     }
@@ -307,7 +314,12 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 if (updateDF != null)
                 {
                     updateDF.Name = udf.definedFieldName;
-                    updateDF.QueryIdentifier = udf.queryIdentifier;
+                    var definedfieldString = StringExtension.ClearSQLInjection(udf.queryIdentifier);
+                    if (definedfieldString.found)
+                    {
+                        logger.LogApplication($"{"ManagementController"} | SQL Injection detected. " + definedfieldString.Message, "WebReports", null, User?.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier), 0, null, 407);
+                    }
+                    updateDF.QueryIdentifier = definedfieldString.value.Replace("?", string.Empty);
                     updateDF.Description = udf.definedFieldDesc;
                     dbContext.SaveChanges();
                     logger.LogApplication("DefinedFieldService | Updated defined field: " + udf.definedFieldName + " ", "WebReports", null, identityUserId, 0, null, 160);
@@ -334,6 +346,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 return "Missing role: API";
             }
             var user = userManager.FindByNameAsync(udf.user).GetAwaiter().GetResult();
+            if (user == null)
+            {
+                return "User Not Found: " + udf.user;
+            }
             var userManage = managementService.GetUserAsync(user.Id).GetAwaiter().GetResult();
 
             var userModel = new UserUpdateViewModel
@@ -350,6 +366,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
             if (userModel.NewDefineFieldsIds != null && userModel.NewDefineFieldsIds.Any())
             {
                 var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.definedFieldName);
+                if (df == null)
+                {
+                    return "Could not find defined field: " + udf.definedFieldName;
+                }
                 Item definedField = userModel.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == df.Id);
                 if (definedField != null)
                 {
@@ -375,6 +395,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
             {
                 userModel.NewDefineFieldsIds = new();
                 var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.definedFieldName);
+                if (df == null)
+                {
+                    return "Could not find defined field: " + udf.definedFieldName;
+                }
                 var sqlString = StringExtension.ClearSQLInjection(udf.value);
                 if (sqlString.found)
                 {
@@ -406,6 +430,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
                 return "Missing role: API";
             }
             var user = userManager.FindByNameAsync(udf.user).GetAwaiter().GetResult();
+            if (user == null)
+            {
+                return "User Not Found: " + udf.user;
+            }
             var userManage = managementService.GetUserAsync(user.Id).GetAwaiter().GetResult();
 
             var userModel = new UserUpdateViewModel
@@ -422,6 +450,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
             if (userModel.NewDefineFieldsIds != null && userModel.NewDefineFieldsIds.Any())
             {
                 var df = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.definedFieldName);
+                if (df == null)
+                {
+                    return "Could not find defined field: " + udf.definedFieldName;
+                }
                 Item definedField = userModel.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == df.Id);
                 userModel.NewDefineFieldsIds.Remove(definedField);
             }
