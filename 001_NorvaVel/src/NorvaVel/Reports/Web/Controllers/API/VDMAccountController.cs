@@ -202,7 +202,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
             {
                 logger.LogApplication("API Account Login | Windows(AD) login attempt.", "Background");
 
-                var ident = (System.Security.Principal.GenericIdentity)HttpContext?.User?.Identity;
+                var ident = HttpContext?.User?.Identity;
                 if (ident == null || !ident.IsAuthenticated)
                 {
                     return BadRequest("Invalid User");
@@ -252,7 +252,6 @@ namespace NorvaVel.Reports.Web.Controllers.API
             {
                 var token = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 OktaToken deserializedToken = Newtonsoft.Json.JsonConvert.DeserializeObject<OktaToken>(token)!;
-                deserializedToken.ExpiresIn = deserializedToken.ExpiresIn * 2;
                 deserializedToken.ExpiresAt = DateTime.UtcNow.AddSeconds(deserializedToken.ExpiresIn);
                 return deserializedToken;
             }
