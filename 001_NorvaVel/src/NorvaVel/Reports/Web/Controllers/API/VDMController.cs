@@ -446,6 +446,10 @@ namespace NorvaVel.Reports.Web.Controllers.API
             {
                 result.Message = "Could not Locate view.";
             }
+            else if (!GetOpenCompletedDataStorages(userId).Any(a => string.Equals(a.Id, parameter.completedID, StringComparison.OrdinalIgnoreCase)))
+            {
+                result.Message = "Permission Denied";
+            }
             else
             {
                 byte[] definitionBytes = report.Definition;
