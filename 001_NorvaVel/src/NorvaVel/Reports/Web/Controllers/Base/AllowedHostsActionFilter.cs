@@ -108,7 +108,7 @@ namespace NorvaVel.Reports.Web.Controllers.Base
 
                         // Clients reached over a dual-stack socket show as ::ffff:a.b.c.d, so they
                         // are reduced to IPv4 to match plain IPv4 entries.
-                        if (remoteAddress.IsIPv4MappedToIPv6)
+                        if (remoteAddress != null && remoteAddress.IsIPv4MappedToIPv6)
                         {
                             remoteAddress = remoteAddress.MapToIPv4();
                         }
