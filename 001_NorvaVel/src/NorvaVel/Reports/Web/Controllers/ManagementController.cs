@@ -422,6 +422,7 @@ public class ManagementController : BaseController
             return BadRequest();
         }
 
+        model.UserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
         // Only the ProfilUpdate rule set is applied here.
         var results = validator.Validate(model, options =>
         {
@@ -987,6 +988,10 @@ public class ManagementController : BaseController
         logger.LogApplication($"{LoggerNames.ManagementController} | Deleting User: {currentUser.UserName}", LogApplicationType.WebReports);
 
         Result result = managementService.DeleteUserAsync(userId).GetAwaiter().GetResult();
+        if (!result.Succeeded)
+        {
+            return BadRequest(result.Message);
+        }
         return Ok();
     }
 
@@ -1141,7 +1146,7 @@ public class ManagementController : BaseController
         }
         else
         {
-            var result = await managementService.CreateUserAsync(model);
+            var result = await managementService.UpdateUserAsync(model);
             if (result.Succeeded)
             {
                 return Ok();
