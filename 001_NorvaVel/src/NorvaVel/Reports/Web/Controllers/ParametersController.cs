@@ -1228,17 +1228,17 @@ namespace NorvaVel.Reports.Web.Controllers
                     {
                         if (parameter.QueryValue == currentParameter.SuppressValue)
                         {
-                            currentParameter.DynamicQuery = currentParameter.DynamicQuery.Replace(parameter.Name, "");
+                            currentParameter.DefaultValue = currentParameter.DefaultValue.Replace(parameter.Name, "");
                         }
                         else
                         {
-                            currentParameter.DynamicQuery = currentParameter.DynamicQuery.Replace(parameter.Name, parameter.SQLStatement);
-                            currentParameter.DynamicQuery = currentParameter.DynamicQuery.Replace(parameter.Name, parameter.QueryValue);
+                            currentParameter.DefaultValue = currentParameter.DefaultValue.Replace(parameter.Name, parameter.SQLStatement);
+                            currentParameter.DefaultValue = currentParameter.DefaultValue.Replace(parameter.Name, parameter.QueryValue);
                         }
                     }
                     else
                     {
-                        currentParameter.DynamicQuery = currentParameter.DynamicQuery.Replace(parameter.Name, parameter.QueryValue);
+                        currentParameter.DefaultValue = currentParameter.DefaultValue.Replace(parameter.Name, parameter.QueryValue);
                     }
 
 
