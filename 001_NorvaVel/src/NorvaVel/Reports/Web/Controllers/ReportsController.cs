@@ -515,6 +515,11 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     if (parameters != null && parameters.Any())
                     {
+                        if (ValidateSQLInjection(parameters, schedule.ReportName, schedule.UserId))
+                        {
+                            throw new ArgumentException("One of parameters contains forbidden value or statement!");
+                        }
+
                         parametersList = parametersService.UpdateParametersValues(schedule.ReportName, parameters);
                         parametersList = ResolveSchedulingDefaultValues(schedule.AssignmentId, parametersList);
                         SyncResolvedSchedulingValues(parameters, parametersList);
