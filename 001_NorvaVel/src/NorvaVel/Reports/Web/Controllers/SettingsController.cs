@@ -554,9 +554,9 @@ namespace NorvaVel.Reports.Web.Controllers
             catch (Exception e)
             {
                 ModelState.AddModelError("", e.Message);
-
+                return View("Configuration");
             }
-            // The request always redirects, including after an error.
+            // The request redirects after a successful save.
             return RedirectToAction("Configuration");
         }
 
