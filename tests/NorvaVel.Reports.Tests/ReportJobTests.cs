@@ -321,7 +321,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         var viewer = "/Visualize/Report?" + Ids(stored) + "&type=Finished%20Report";
         Assert.Contains("/WRv10WebDocumentViewer/Invoke?reportId=", await client.GetStringAsync(viewer));
         var refresh = await client.GetAsync(viewer.Replace("/Report?", "/ReportRefresh?"));
-        Assert.Equal(HttpStatusCode.MovedPermanently, refresh.StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, refresh.StatusCode);
         Assert.Contains("\"Amount\":30", await client.GetStringAsync(refresh.Headers.Location.OriginalString.Replace("Finished%20Report", "Detail%20Grid").Replace("Finished Report", "Detail%20Grid")));
         Assert.Contains("Permission denied", await (await host.SignedInClientAsync("outsider", ReportJobHost.Password)).GetStringAsync(viewer));
 

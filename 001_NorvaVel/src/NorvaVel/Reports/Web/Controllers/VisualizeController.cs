@@ -259,6 +259,8 @@ namespace NorvaVel.Reports.Web.Controllers
 
             IEnumerable<Parameter> baseParameters = this.dataStoragesService.GetParametersValues(id, roleIdString);
             DataStorageViewModel storageDetails = this.dataStoragesService.GetDataStorageDetails(id, roleIdString);
+            if (storageDetails == null)
+                return this.RedirectToAction("Completed", "Reports");
 
             // Validate access.
             ExecutionRights executionRights = this.availableReports.GetRights(storageDetails.ReportViewId, userId);
@@ -284,7 +286,7 @@ namespace NorvaVel.Reports.Web.Controllers
                 }
                 // The original protected storageId and roleId are passed on unchanged, so the
                 // report page unprotects them itself.
-                return this.RedirectPermanent($"/Visualize/Report?storageId={storageId}&roleId={roleId}&type={type}");
+                return this.Redirect($"/Visualize/Report?storageId={storageId}&roleId={roleId}&type={type}");
             }
             else
                 return this.RedirectToAction("Completed", "Reports");
