@@ -16,7 +16,7 @@ namespace NorvaVel.Reports.Web.Extensions.Dashboards
     public class WRDashboardStorage : IEditableDashboardStorage
     {
         /// <summary>
-        /// These service fields are overwritten with scoped instances on each call, so they must
+        /// These service fields are overwritten with scoped instances on each layout load, so they must
         /// not be used after that call's scope is disposed.
         /// </summary>
         IDashboardService? dashboardService;
@@ -48,7 +48,7 @@ namespace NorvaVel.Reports.Web.Extensions.Dashboards
 		public IEnumerable<DashboardInfo> GetAvailableDashboardsInfo()
         {
             using var scope = serviceProvider.CreateScope();
-            reportService = scope.ServiceProvider.GetService<IReportService>();
+            var reportService = scope.ServiceProvider.GetService<IReportService>();
             IDictionary<string, string> availabelDashboards = reportService.GetAvailableDashboardsID();
 
             var list2 = new List<DashboardInfo>();
@@ -155,7 +155,7 @@ namespace NorvaVel.Reports.Web.Extensions.Dashboards
 		public void SaveDashboard(string dashboardID, XDocument dashboardDoc)
         {
 			using var scope = serviceProvider.CreateScope();
-            reportService = scope.ServiceProvider.GetService<IReportService>();
+            var reportService = scope.ServiceProvider.GetService<IReportService>();
             DevExpress.DashboardCommon.Dashboard d = new DevExpress.DashboardCommon.Dashboard();
             d.LoadFromXDocument(dashboardDoc);
 			// The title stored in the database is taken from the layout itself, not from a
@@ -172,7 +172,7 @@ namespace NorvaVel.Reports.Web.Extensions.Dashboards
             string dashboardID = Guid.NewGuid().ToString();
 			using (var scope = serviceProvider.CreateScope())
 			{
-				reportService = scope.ServiceProvider.GetService<IReportService>();
+				var reportService = scope.ServiceProvider.GetService<IReportService>();
 				reportService.MaintainReport(dashboardID, dashboardName, dashboardDoc.ToString());
 			}
             return dashboardID;
