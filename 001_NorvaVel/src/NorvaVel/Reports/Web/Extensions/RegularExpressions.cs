@@ -14,7 +14,7 @@ public partial class RegularExpressions
         var regex = AlfaNumericCharsRegex();
         return regex.Replace(item, string.Empty);
     }
-    [GeneratedRegex("[^A-Z0-9]+")]
+    [GeneratedRegex("[^A-Za-z0-9]+")]
     private static partial Regex AlfaNumericCharsRegex();
 
     public static string ClearSAPGlobalIDChars(string item)
@@ -26,7 +26,7 @@ public partial class RegularExpressions
         var regex = GetGlobalIDRegex();
         return regex.Replace(item, string.Empty);
     }
-    [GeneratedRegex("^[a-z0-9]+(?:[._-][a-z0-9]+)*$")]
+    [GeneratedRegex("[^a-z0-9._-]+")]
     private static partial Regex GetGlobalIDRegex();
 
     public static bool IsValidOwnerId(string item)
