@@ -33,6 +33,11 @@ public class WindowsAuthenticationClaimsTransformation : IClaimsTransformation
 
     public Task<ClaimsPrincipal> TransformAsync(ClaimsPrincipal principal)
     {
+        if (httpContext?.HttpContext?.User is GenericPrincipal rebuiltPrincipal)
+        {
+            return Task.FromResult<ClaimsPrincipal>(rebuiltPrincipal);
+        }
+
         // The direct cast throws InvalidCastException if the current identity is not a
         // WindowsIdentity.
         WindowsIdentity windowsIdentity = (WindowsIdentity)httpContext?.HttpContext?.User?.Identity;
