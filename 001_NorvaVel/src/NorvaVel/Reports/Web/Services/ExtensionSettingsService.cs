@@ -196,13 +196,14 @@ public sealed class ExtensionSettingsService {
     }
 
     /// <summary>
-    /// An empty optional value passes as empty for most types, but integer, decimal, boolean, time
-    /// and choice still fail to parse empty input, so they behave as required.
+    /// An empty optional value passes as empty for text types and is stored as null for integer,
+    /// decimal, boolean, date, time and choice.
     /// </summary>
     private static bool TryConvert(ExtensionSettingDefinition definition, IReadOnlyList<string> allowedValues, string? input, out object? value, out string? error) {
         string trimmed = input?.Trim() ?? string.Empty;
         value = null; error = null;
         if (definition.Required && trimmed.Length == 0) { error = $"{definition.DisplayName} is required."; return false; }
+        if (trimmed.Length == 0 && new[] { "integer", "decimal", "boolean", "time", "choice" }.Contains(definition.Type, StringComparer.OrdinalIgnoreCase)) { value = null; return true; }
         if (String.Equals(definition.Type, "integer", StringComparison.OrdinalIgnoreCase)) {
             if (!int.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)) { error = $"{definition.DisplayName} must be a whole number."; return false; }
             if (!WithinRange(definition, number, out error)) return false;
@@ -215,7 +216,7 @@ public sealed class ExtensionSettingsService {
             if (!bool.TryParse(trimmed, out var flag)) { error = $"{definition.DisplayName} must be true or false."; return false; }
             value = flag;
         } else if (String.Equals(definition.Type, "date", StringComparison.OrdinalIgnoreCase)) {
-            // Date is the only type where empty optional input is stored as null.
+            // Empty optional date input is stored as null.
             if (trimmed.Length == 0) { value = null; return true; }
             if (!DateOnly.TryParseExact(trimmed, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)) { error = $"{definition.DisplayName} must be a valid date."; return false; }
             value = date;
