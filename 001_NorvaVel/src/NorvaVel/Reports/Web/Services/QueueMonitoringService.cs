@@ -272,21 +272,21 @@ public sealed class QueueMonitoringService : IQueueMonitoringService, IReportExe
                 GeneratedAtUtc = now,
                 Items = itemSnapshots,
                 Queues = summaries,
-                Process = CreateProcessSnapshotAndRecordHistory(process, summaries, itemSnapshots),
+                Process = process is null ? null : CreateProcessSnapshotAndRecordHistory(process, summaries, itemSnapshots),
                 PerformanceHistory = GetPerformanceHistory()
             };
         }
         catch (Exception ex)
         {
             // Snapshot failures are logged and an empty dashboard is returned, so monitoring never
-            // throws to the dashboard. Telemetry is read again here without the safe wrapper.
+            // throws to the dashboard. Telemetry is read again here through the safe wrapper.
             LogMonitoringFailure(ex, "creating a queue snapshot");
             return new QueueDashboardSnapshot
             {
                 GeneratedAtUtc = timeProvider.GetUtcNow(),
                 Items = [],
                 Queues = [],
-                Process = telemetrySampler.GetSnapshot(),
+                Process = GetProcessSnapshotSafely(),
                 PerformanceHistory = GetPerformanceHistory()
             };
         }
