@@ -1114,7 +1114,9 @@ public sealed class StatisticsHistoryService : IStatisticsHistoryService
         const long millisecondTicks = 10_000;
         // ToUniversalTime converts Unspecified values as local time. SpecifyKind to Utc beforehand
         // keeps stored and live keys aligned.
-        var ticks = sampledAtUtc.ToUniversalTime().Ticks;
+        var ticks = (sampledAtUtc.Kind == DateTimeKind.Unspecified
+            ? DateTime.SpecifyKind(sampledAtUtc, DateTimeKind.Utc)
+            : sampledAtUtc).ToUniversalTime().Ticks;
         // Truncating to whole milliseconds makes a live time and its stored copy, which may differ
         // below a millisecond, produce the same key.
         var normalizedTicks = ticks - (ticks % millisecondTicks);
