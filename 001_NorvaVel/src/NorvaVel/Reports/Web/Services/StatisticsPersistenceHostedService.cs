@@ -147,11 +147,14 @@ namespace NorvaVel.Reports.Web.Services
                 foreach (StatisticsReportActivity activity in batch.Activities)
                 {
                     // An existing row is updated through change tracking from the fetched entity;
-                    // a new one is added as is.
+                    // a new one is added as is, and later records with its Id update it.
                     if (existingActivities.TryGetValue(activity.Id, out StatisticsReportActivity existing))
                         CopyActivity(activity, existing);
                     else
+                    {
                         database.StatisticsReportActivities.Add(activity);
+                        existingActivities[activity.Id] = activity;
+                    }
                 }
             }
 
