@@ -514,7 +514,7 @@ public class AvailableReportsService : IAvailableReports
     public string GetReportInfo(string key) 
     {
         var report = dbContext.Reports.FirstOrDefault(r => r.ViewId == key);
-        return $"ID:{key}, Name: {report.Name}, Description: {report.Description}, Category: {report.Category}";
+        return $"ID:{key}, Name: {report?.Name}, Description: {report?.Description}, Category: {report?.Category}";
     }
 
     public void UpdateReportsManagement(ReportManagement value)
