@@ -342,7 +342,7 @@ namespace NorvaVel.Reports.Services
                     // Create a byte array with XML encoded report.
                     var byteArray = CurrentReport.SubReports[i].Report;
                     string json = "";
-                    foreach (byte? b in byteArray)
+                    foreach (object b in byteArray)
                     { json = json + b?.ToString(); }
 
                     byte[] array = Encoding.UTF8.GetBytes(json);
