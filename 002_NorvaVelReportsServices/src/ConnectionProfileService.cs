@@ -399,14 +399,13 @@ namespace NorvaVel.Reports.Services
         {
             var connection = dbContext.ConnectionProfiles.FirstOrDefault(c => c.ProfileName == connectionProfileName);
 
-            // A name that matches no profile is retried as an id; non-numeric text makes
-            // Convert.ToInt32 throw FormatException, while an empty string skips the retry and
-            // returns null.
-            if (connection is null && connectionProfileName != "")
+            // A name that matches no profile is retried as an id when it parses as an integer;
+            // any other text skips the retry and returns null.
+            if (connection is null && int.TryParse(connectionProfileName, out var connectionProfileId))
             {
                 // try looking up the connection by what is now the ID rather than name
                 // this is mostly just for backwards compatibility with old reports, newer ones should be well adhered to converstions via ID
-                connection = dbContext.ConnectionProfiles.FirstOrDefault(c => c.ConnectionProfileId == Convert.ToInt32(connectionProfileName));
+                connection = dbContext.ConnectionProfiles.FirstOrDefault(c => c.ConnectionProfileId == connectionProfileId);
             }
 
             if (connection is null)
@@ -525,9 +524,10 @@ namespace NorvaVel.Reports.Services
                         // The mask keeps only the password length.
                         connectionView.Password = new string('*', connectionProfile.Password.Length);
                         // Shows first and last character with stars between, e.g. "admin" becomes
-                        // "a***n". A one-character name gives a negative count and throws, and an
-                        // empty name throws on index 0.
-                        connectionView.UserName = $"{connectionProfile.UserName.ToArray()[0]}{new string('*', connectionProfile.UserName.Length - 2)}{connectionProfile.UserName.ToArray()[connectionProfile.UserName.Length - 1]}";
+                        // "a***n". A name shorter than two characters is fully masked.
+                        connectionView.UserName = connectionProfile.UserName.Length < 2
+                            ? new string('*', connectionProfile.UserName.Length)
+                            : $"{connectionProfile.UserName.ToArray()[0]}{new string('*', connectionProfile.UserName.Length - 2)}{connectionProfile.UserName.ToArray()[connectionProfile.UserName.Length - 1]}";
                     }
                     else
                     {
