@@ -494,10 +494,9 @@ namespace NorvaVel.Reports.Services
             //userId
             var userStorage = dbContext.DataStorages.Include(s => s.Report).Include(s => s.Role)
                 .Include(s => s.ViewRoles)
-                .ThenInclude(v => v.ConnectionProfile).Where(s => s.UserId == userId).ToList();
+                .ThenInclude(v => v.ConnectionProfile).Where(s => s.UserId == userId).Where(s => s.CreationDate >= startDate && s.CreationDate <= endDate).ToList();
 
-            // Only the role-shared rows are limited to the date range; the user's own rows are
-            // returned for all dates.
+            // Both the user's own rows and the role-shared rows are limited to the date range.
             var roleStorage = dbContext.DataStorages.Include(s => s.Report).Include(s => s.Role)
                 .Include(s => s.ViewRoles)
                 .ThenInclude(v => v.ConnectionProfile).WhereEqualsAny(roles, s => s.Role.Name).Where(s => s.CreationDate >= startDate && s.CreationDate <= endDate).ToList();
@@ -1550,7 +1549,8 @@ namespace NorvaVel.Reports.Services
                     detailsTable.Namespace = "Details";
 
                     for (int i = 1; i <= ds.Tables.Count - 1; i++)
-                        detailsTable.Merge(ds.Tables[i].Copy(), true, MissingSchemaAction.Add);
+                        if (ds.Tables[i].TableName.EndsWith("_Details"))
+                            detailsTable.Merge(ds.Tables[i].Copy(), true, MissingSchemaAction.Add);
 
                     // The result always has the Details and Summary tables that finished reports
                     // expect, with an empty Summary.
@@ -1821,8 +1821,7 @@ namespace NorvaVel.Reports.Services
                     "Executions", null, currentUserId, conID, viewInfo.ID, 28);
                     DataSet newds = new DataSet();
                     // Each connection's result table is named after the connection before MDS
-                    // combines them. In the master list path, rows go into dt instead and newds
-                    // stays empty.
+                    // combines them.
                     foreach (string c in connections)
                     {
                         string querystring = viewService.GetQuery(viewInfo, c, true);
@@ -1832,10 +1831,13 @@ namespace NorvaVel.Reports.Services
                         if (viewInfo.MasterDeskList != null)
                         {
                             viewInfo.MasterDeskSearchStrings = viewService.GetMasterListQueries(querystring, viewInfo);
+                            var masterdt = new DataTable(c);
                             foreach (string q in viewInfo.MasterDeskSearchStrings)
                             {
-                                dt = queryService.SendQuery(c, q, viewInfo, dt, currentUserId);
+                                masterdt = queryService.SendQuery(c, q, viewInfo, masterdt, currentUserId);
                             }
+                            masterdt.TableName = c;
+                            newds.Tables.Add(masterdt);
                         }
                         else
                         {
