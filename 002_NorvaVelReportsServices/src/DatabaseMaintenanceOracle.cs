@@ -61,7 +61,7 @@ namespace NorvaVel.Reports.Services
             }
             else if (raw.EndsWith(" MB"))
             {
-                raw  = raw.Substring(0, raw.Length - 3);
+                raw  = raw.Substring(0, raw.Length - 3).Replace(',', '.');
                 // Megabytes become gigabytes, so "1536 MB" gives 1536 / 1024 = 1.5.
                 size = decimal.Parse(raw, CultureInfo.InvariantCulture) / 1024;
             }
@@ -100,7 +100,7 @@ namespace NorvaVel.Reports.Services
                 command.CommandText = @"
 SELECT
     -- total allocated to this schema
-    ROUND(SUM(bytes)/1024/1024,2) || ' MB'            AS DATABASE_SIZE,
+    ROUND(NVL(SUM(bytes),0)/1024/1024,2) || ' MB'     AS DATABASE_SIZE,
     -- total data (non-index) segments
     ROUND(SUM(CASE segment_type WHEN 'INDEX' THEN 0 ELSE bytes END)/1024/1024,2)
         || ' MB'                                        AS DATA,
