@@ -91,12 +91,12 @@ public class ExpressionService : IExpressionService
             {
                 string name = "@VDMEX." + expression.ColumnName;
                 // Type.GetType returns null for names it cannot resolve.
-                source.Columns.Add(name, Type.GetType(expression.DataType));
+                source.Columns.Add(name, Type.GetType(expression.DataType) ?? typeof(object));
             }
             else if (!detail && expression.SummaryExpression)
             {
                 string name = "@VDMEX." + expression.ColumnName;
-                source.Columns.Add(name, Type.GetType(expression.DataType));
+                source.Columns.Add(name, Type.GetType(expression.DataType) ?? typeof(object));
             }
         }
 
