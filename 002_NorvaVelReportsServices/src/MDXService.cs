@@ -780,8 +780,7 @@ namespace NorvaVel.Reports.Services
                                         var colName = ColGroups[y].Name;
 
                                         // A nameless column group is looked up as the column
-                                        // "null"; AddColumnGroups never adds nameless columns, so
-                                        // this needs a column of that name to be there.
+                                        // "null", which AddColumnGroups adds for nameless groups.
                                         if (colName == "")
                                         {
                                             colName = "null";
@@ -962,13 +961,19 @@ namespace NorvaVel.Reports.Services
         }
 
         /// <summary>
-        /// Adds a string column for each distinct group name at any depth. Names already present or
-        /// empty are skipped, so groups with the same level name share one column.
+        /// Adds a string column for each distinct group name at any depth. Names already present are
+        /// skipped, so groups with the same level name share one column; nameless groups are named
+        /// "null" and share a column of that name.
         /// </summary>
         private DataTable AddColumnGroups(DataTable Table, List<ColGroup> Groups)
         {
             for (var x = 0; x <= Groups.Count - 1; x++)
             {
+                if (Groups[x].Name == "")
+                {
+                    Groups[x].Name = "null";
+                }
+
                 if (Table.Columns[Groups[x].Name] == null && Groups[x].Name != "")
                 {
                     Table.Columns.Add(Groups[x].Name, typeof(string));
@@ -1042,8 +1047,8 @@ namespace NorvaVel.Reports.Services
         }
 
         /// <summary>
-        /// Matches by caption only at depth 0; at deeper levels it searches by ID through
-        /// ReturnRowGroup with the caption text.
+        /// Matches by caption only at depth 0; at deeper levels it searches the children for a
+        /// caption match at the target depth.
         /// </summary>
         private RowGroup ReturnRowGroupByCaption(List<RowGroup> Groups, string Group, int level,
             int CurrentOuterLevel = 0)
@@ -1052,7 +1057,7 @@ namespace NorvaVel.Reports.Services
             {
                 for (var x = Groups.Count - 1; x >= 0; x += -1)
                 {
-                    var Result = ReturnRowGroup(Groups[x].RowValues, Group, level - 1);
+                    var Result = ReturnRowGroupByCaption(Groups[x].RowValues, Group, level - 1);
 
                     if (Result != null)
                     {
@@ -1147,7 +1152,7 @@ namespace NorvaVel.Reports.Services
 
         /// <summary>
         /// Returns the level name of the member whose ID matches after prefix stripping, or an
-        /// empty string, which AddColumnGroups and AddRowGroups skip.
+        /// empty string, which AddRowGroups skips and AddColumnGroups renames "null".
         /// </summary>
         private string GetGroupName(MemberInfo[] MemberInf, string Value)
         {
@@ -1605,10 +1610,10 @@ namespace NorvaVel.Reports.Services
                                     {
                                         var itemNext = GetMemberInfoByID(tuple.MemberInfo, tuple.Members[a]._ID);
 
-                                        // In comma mode each tuple adds a row group for its last
-                                        // member with no existence check, so repeats give repeated
-                                        // groups.
-                                        if (CheckRow)
+                                        // In comma mode each tuple with member info adds a row
+                                        // group for its last member with no existence check, so
+                                        // repeats give repeated groups.
+                                        if (CheckRow && itemNext != null)
                                         {
                                             var newItem = new RowGroup
                                             {
