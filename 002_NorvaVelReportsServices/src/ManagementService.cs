@@ -321,6 +321,8 @@ namespace NorvaVel.Reports.Services
                             // literal name "Publisher" to capture PublisherRoleId for the
                             // connection-profile step.
                             var identityRole = await roleManager.FindByIdAsync(role);
+                            if (identityRole is null)
+                                continue;
                             if (identityRole.Name == "Publisher")
                             {
                                 user.PublisherRoleId = identityRole.Id;
@@ -385,6 +387,8 @@ namespace NorvaVel.Reports.Services
                             if (!string.IsNullOrEmpty(role))
                             {
                                 var identityRole = await roleManager.FindByIdAsync(role);
+                                if (identityRole is null)
+                                    continue;
                                 if (identityRole.Name == "Publisher")
                                 {
                                     user.PublisherRoleId = identityRole.Id;
@@ -671,8 +675,8 @@ namespace NorvaVel.Reports.Services
         }
 
         /// <summary>
-        /// The account starts unconfirmed and uses the email as the user name. Unlike
-        /// CreateUserAsync, empty role entries are not skipped, and no defined fields are saved.
+        /// The account starts unconfirmed and uses the email as the user name. Empty or unknown
+        /// role entries are skipped. Unlike CreateUserAsync, no defined fields are saved.
         /// </summary>
         public async Task<Result> CreateUserInvitationAccountAsync(UserViewModel user)
         {
@@ -699,7 +703,11 @@ namespace NorvaVel.Reports.Services
 
                     foreach (var role in user.Role)
                     {
+                        if (string.IsNullOrEmpty(role))
+                            continue;
                         var identityRole = await roleManager.FindByIdAsync(role);
+                        if (identityRole is null)
+                            continue;
                         if (identityRole.Name == "Publisher")
                         {
                             user.PublisherRoleId = identityRole.Id;
