@@ -123,7 +123,9 @@ namespace NorvaVel.Reports.Services
 
                 if (masterDataTable.Rows.Count > 0)
                 {
-                    return System.Convert.ToBoolean(masterDataTable.Rows[0][0].ToString());
+                    var enabledValue = masterDataTable.Rows[0][0].ToString().Trim();
+                    if (decimal.TryParse(enabledValue, out var numericValue)) { return numericValue != 0; }
+                    return System.Convert.ToBoolean(enabledValue);
                 }
 
                 return true;
