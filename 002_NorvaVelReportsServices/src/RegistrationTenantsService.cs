@@ -274,10 +274,9 @@ namespace NorvaVel.Reports.Services
                             var allUsers = managementService.GetUsersAsync().GetAwaiter().GetResult();
                             foreach (var domain in _emails)
                             {
-                                // A user matches when the domain text appears anywhere in their
-                                // email or name, so users outside the tenant whose name contains
-                                // that text are deleted too.
-                                var domainUsers = allUsers.Where(u=> (!string.IsNullOrEmpty(u.Email) && u.Email.Contains(domain)) || u.Name.Contains(domain)).ToList();
+                                // A user matches when their email or name ends with "@" and
+                                // this domain.
+                                var domainUsers = allUsers.Where(u=> (!string.IsNullOrEmpty(u.Email) && u.Email.EndsWith("@" + domain.Trim(), StringComparison.OrdinalIgnoreCase)) || (!string.IsNullOrEmpty(u.Name) && u.Name.EndsWith("@" + domain.Trim(), StringComparison.OrdinalIgnoreCase))).ToList();
                                 if (domainUsers.Any())
                                 {
                                     foreach (var user in domainUsers)
