@@ -324,8 +324,8 @@ namespace NorvaVel.Reports.Services
                     var currentTime = DateTime.Now;
                     // A date that does not match the exact pattern throws. The catch below logs
                     // it, and the remaining schedules in the loop still get processed.
-                    var start = DateTime.ParseExact(scheduledReport.StartDate, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.CurrentCulture);
-                    var end = DateTime.ParseExact(scheduledReport.EndDate, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.CurrentCulture);
+                    var start = DateTime.ParseExact(scheduledReport.StartDate, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
+                    var end = DateTime.ParseExact(scheduledReport.EndDate, "yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
                     if (string.IsNullOrEmpty(scheduledReport.RecurrenceRule))
                     {
                         // A one-off schedule runs only inside its start-to-end window and only
