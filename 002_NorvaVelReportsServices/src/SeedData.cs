@@ -257,8 +257,8 @@ namespace NorvaVel.Reports.Services
             foreach (IGroup group in groups)
             {
                 // The group assignment is looked up with the group name as a search filter, and
-                // the first result is taken.
-                var assigned = OktaAsyncHelpers.FirstOrDefaultAsyncCompat(app.ListGroupAssignments(group.Profile.Name, null, -1)).GetAwaiter().GetResult();
+                // the result whose Id is the group's id is taken.
+                var assigned = OktaAsyncHelpers.ToListAsyncCompat(app.ListGroupAssignments(group.Profile.Name, null, -1)).GetAwaiter().GetResult().FirstOrDefault(o => o.Id == group.Id);
                 var isValid = AllRoles.Values.Any(v => v != null && v.Equals(group.Profile.Name));
 
                 if (assigned != null && isValid)
@@ -294,7 +294,7 @@ namespace NorvaVel.Reports.Services
             List<string> reportRoles = new List<string>();
             foreach (IGroup group in groups)
             {
-                var assigned = OktaAsyncHelpers.FirstOrDefaultAsyncCompat(app.ListGroupAssignments(group.Profile.Name, null, -1)).GetAwaiter().GetResult();
+                var assigned = OktaAsyncHelpers.ToListAsyncCompat(app.ListGroupAssignments(group.Profile.Name, null, -1)).GetAwaiter().GetResult().FirstOrDefault(o => o.Id == group.Id);
                 var isValid = AllRoles.Values.Any(v => v != null && v.Equals(group.Profile.Name));
 
                 if (assigned != null && isValid)
