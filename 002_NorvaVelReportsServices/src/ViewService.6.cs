@@ -509,7 +509,7 @@ public partial class ViewService : IView
 				{
 					if (joinStatement.StartsWith(" FROM "))
 					{
-						joinStatement = joinStatement.Substring(7, joinStatement.Length);
+						joinStatement = joinStatement.Substring(" FROM ".Length);
 					}
 					sqlLimit = true;
 					if (sqlTables.StartsWith(", "))
@@ -549,7 +549,7 @@ public partial class ViewService : IView
 					string temp3 = sortStatement;
 					sortStatement = temp3.Substring(0, temp3.Length - 2);
 					temp3 = sortStatementCS;
-					sortStatementCS = temp3.Substring(0, temp3.Length - 2);
+					sortStatementCS = temp3.Length >= 2 ? temp3.Substring(0, temp3.Length - 2) : temp3;
 				}
 				if (sortStatement.StartsWith(", "))
 				{
