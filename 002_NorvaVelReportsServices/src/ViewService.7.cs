@@ -33,7 +33,7 @@ namespace NorvaVel.Reports.Services
                             {
                                 if (report.Parameters[i].Name.Replace("?", "") == parameter.QueryOverride_ParameterOverride.Replace("?", ""))
                                 {
-                                    if (parameter.QueryValue == null || report.Parameters[i].QueryValue.Replace(report.Parameters[i].ObjectIdentifier, "") != parameter.QueryOverride_ParameterOverrideValue)
+                                    if (parameter.QueryValue == null || report.Parameters[i].QueryValue == null || report.Parameters[i].QueryValue.Replace(report.Parameters[i].ObjectIdentifier, "") != parameter.QueryOverride_ParameterOverrideValue)
                                     {
                                         break;
                                     }
@@ -103,6 +103,7 @@ namespace NorvaVel.Reports.Services
                                 catch (Exception ex01)
                                 {
                                     LoggingExtension.LogApplication(logger, ("ViewService | " + ("Error during dynamic Override Query: " + (ex01.Message + "."))), "Executions", "Warning", currentUserId, 0, null);
+                                    parameter.QueryValue = "";
                                 }
                             }
                             else
