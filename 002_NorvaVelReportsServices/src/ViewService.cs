@@ -185,7 +185,19 @@ namespace NorvaVel.Reports.Services
                         {
                             foreach (var Param in cached)
                             {
-                                DynValQuery = DynValQuery.Replace(Param.Name, Param.Value);
+                                string cachedVal = Param.Value;
+                                if (cachedVal != null)
+                                {
+                                    if (Param.Type == "IN" || Param.Type == "IN No Parenthesis")
+                                    {
+                                        cachedVal = "(" + string.Join(",", cachedVal.Split("|,|", StringSplitOptions.RemoveEmptyEntries).Select(v => FormatParameterLiteral(v, Param, true))) + ")";
+                                    }
+                                    else
+                                    {
+                                        cachedVal = FormatParameterLiteral(cachedVal, Param, Param.DataType == "String" || Param.DataType == "DateTime");
+                                    }
+                                }
+                                DynValQuery = DynValQuery.Replace(Param.Name, cachedVal);
                             }
                         }
 
