@@ -167,9 +167,8 @@ namespace NorvaVel.Reports.Services
                     object groupKey1s = default(object);
                     groupKey1 = dtwRow[dtb1MatchField];
                     groupKey1s = dtwRow[dtb2MatchField];
-                    // The key parts are joined as text without a separator. For example ("1","23")
-                    // and ("12","3") both give "123" and count as one group. DBNull parts give "".
-                    if (groupKey1.ToString() + groupKey1s.ToString() == groupKey2.ToString() + groupKey2s.ToString())
+                    // Each key part is compared as text on its own. DBNull parts give "".
+                    if (groupKey1.ToString() == groupKey2.ToString() && groupKey1s.ToString() == groupKey2s.ToString())
                     {
                         // Fills only columns that table 1 did not have before this call.
                         foreach (DataColumn colOfDtb2 in dtblNew.Columns)
@@ -261,9 +260,8 @@ namespace NorvaVel.Reports.Services
                     groupKey1 = dtwRow[dtb1MatchField];
                     groupKey1s = dtwRow[dtb2MatchField];
                     groupKey1t = dtwRow[dtb3MatchField];
-                    // Joined text with no separator. ("a","bc","d") equals ("ab","c","d"). DBNull
-                    // becomes "".
-                    if (groupKey1.ToString() + groupKey1s.ToString() + groupKey1t.ToString() == groupKey2.ToString() + groupKey2s.ToString() + groupKey2t.ToString())
+                    // Each key part is compared as text on its own. DBNull becomes "".
+                    if (groupKey1.ToString() == groupKey2.ToString() && groupKey1s.ToString() == groupKey2s.ToString() && groupKey1t.ToString() == groupKey2t.ToString())
                     {
                         // Only columns new to table 1 in this call are taken from table 2.
                         foreach (DataColumn colOfDtb2 in dtblNew.Columns)
@@ -355,9 +353,8 @@ namespace NorvaVel.Reports.Services
                     groupKey1s = dtwRow[dtb2MatchField];
                     groupKey1t = dtwRow[dtb3MatchField];
                     groupKey1fth = dtwRow[dtb4MatchField];
-                    // Keys match when their concatenated text is equal. Part boundaries are not
-                    // kept, and DBNull reads as "".
-                    if (groupKey1.ToString() + groupKey1s.ToString() + groupKey1t.ToString() + groupKey1fth.ToString() == groupKey2.ToString() + groupKey2s.ToString() + groupKey2t.ToString() + groupKey2fth.ToString())
+                    // Keys match when each part's text is equal, and DBNull reads as "".
+                    if (groupKey1.ToString() == groupKey2.ToString() && groupKey1s.ToString() == groupKey2s.ToString() && groupKey1t.ToString() == groupKey2t.ToString() && groupKey1fth.ToString() == groupKey2fth.ToString())
                     {
                         // Copies only columns that table 1 gained in this call.
                         foreach (DataColumn colOfDtb2 in dtblNew.Columns)
@@ -454,9 +451,8 @@ namespace NorvaVel.Reports.Services
                     groupKey1t = dtwRow[dtb3MatchField];
                     groupKey1fth = dtwRow[dtb4MatchField];
                     groupKey1ffth = dtwRow[dtb5MatchField];
-                    // The five parts are compared as one concatenated string. DBNull gives "", and
-                    // part boundaries are lost.
-                    if (groupKey1.ToString() + groupKey1s.ToString() + groupKey1t.ToString() + groupKey1fth.ToString() + groupKey1ffth.ToString() == groupKey2.ToString() + groupKey2s.ToString() + groupKey2t.ToString() + groupKey2fth.ToString() + groupKey2ffth.ToString())
+                    // The five parts are compared as text one by one. DBNull gives "".
+                    if (groupKey1.ToString() == groupKey2.ToString() && groupKey1s.ToString() == groupKey2s.ToString() && groupKey1t.ToString() == groupKey2t.ToString() && groupKey1fth.ToString() == groupKey2fth.ToString() && groupKey1ffth.ToString() == groupKey2ffth.ToString())
                     {
                         // Only columns new to table 1 are filled from table 2.
                         foreach (DataColumn colOfDtb2 in dtblNew.Columns)
@@ -559,9 +555,8 @@ namespace NorvaVel.Reports.Services
                     groupKey1fth = dtwRow[dtb4MatchField];
                     groupKey1ffth = dtwRow[dtb5MatchField];
                     groupKey1sxth = dtwRow[dtb6MatchField];
-                    // Equality of the six parts joined as text without separators. DBNull reads as
-                    // "".
-                    if (groupKey1.ToString() + groupKey1s.ToString() + groupKey1t.ToString() + groupKey1fth.ToString() + groupKey1ffth.ToString() + groupKey1sxth.ToString() == groupKey2.ToString() + groupKey2s.ToString() + groupKey2t.ToString() + groupKey2fth.ToString() + groupKey2ffth.ToString() + groupKey2sxth.ToString())
+                    // Equality of each of the six parts as text. DBNull reads as "".
+                    if (groupKey1.ToString() == groupKey2.ToString() && groupKey1s.ToString() == groupKey2s.ToString() && groupKey1t.ToString() == groupKey2t.ToString() && groupKey1fth.ToString() == groupKey2fth.ToString() && groupKey1ffth.ToString() == groupKey2ffth.ToString() && groupKey1sxth.ToString() == groupKey2sxth.ToString())
                     {
                         // Only columns that are new to table 1 are copied.
                         foreach (DataColumn colOfDtb2 in dtblNew.Columns)
@@ -612,10 +607,9 @@ namespace NorvaVel.Reports.Services
             // ends up as an empty table in the catch.
             try
             {
-                // Stays an empty table with no columns if the data set has fewer than two tables,
-                // because no merge runs. The sort then fails on Columns[0], and the result is
-                // empty.
-                DataTable dtblMerged = new DataTable();
+                // Starts as table 0, so with a single table no merge runs and table 0 itself is
+                // sorted.
+                DataTable dtblMerged = dsVoV.Tables[0];
                 int vOVLevel = viewInfo.VoVGroupLevel;
                 
                 // Each case handles one key width. Cases 2–6 differ only in how many leading
@@ -774,9 +768,8 @@ namespace NorvaVel.Reports.Services
                         }
 
                         bool Found = false;
-                        // fld1 and fld2 start as null. A DBNull key part in the first group leaves
-                        // them null, and the ToString below then throws, which returns an empty
-                        // table.
+                        // fld1 and fld2 are reset to "" for each group in the loop below, so a
+                        // DBNull key part reads as "".
                         object fld1 = null;
                         object fld2 = null;
                         object fld1a;
@@ -785,8 +778,9 @@ namespace NorvaVel.Reports.Services
                         for (int i = 0; i <= arrList2.Count - 1; i++)
                         {
                             var TwoFlds = (ArrayList)arrList2[i];
-                            // A DBNull part is skipped here, so fld keeps the value from the
-                            // previous group.
+                            fld1 = "";
+                            fld2 = "";
+                            // A DBNull part is skipped here, so fld stays "" for it.
                             if (!DBNull.Value.Equals(TwoFlds[0]))
                             {
                                 fld1 = TwoFlds[0].ToString();
@@ -954,8 +948,7 @@ namespace NorvaVel.Reports.Services
                         }
 
                         bool Found = false;
-                        // These start as "". A DBNull part keeps the value from the previous
-                        // group, or "" at the first one.
+                        // These are reset to "" for each group, so a DBNull part reads as "".
                         string fld1 = "";
                         string fld2 = "";
                         string fld3 = "";
@@ -966,6 +959,9 @@ namespace NorvaVel.Reports.Services
                         for (int i = 0; i <= arrList3.Count - 1; i++)
                         {
                             ArrayList ThrFlds = (ArrayList)arrList3[i];
+                            fld1 = "";
+                            fld2 = "";
+                            fld3 = "";
                             if (!DBNull.Value.Equals(ThrFlds[0]))
                             {
                                 fld1 = ThrFlds[0].ToString();
@@ -1152,8 +1148,7 @@ namespace NorvaVel.Reports.Services
                         }
 
                         bool Found = false;
-                        // Start values are "". A DBNull part keeps the value from the previous
-                        // group.
+                        // These are reset to "" for each group, so a DBNull part reads as "".
                         string fld1 = "";
                         string fld2 = "";
                         string fld3 = "";
@@ -1165,6 +1160,10 @@ namespace NorvaVel.Reports.Services
                         for (int i = 0; i <= arrList4.Count - 1; i++)
                         {
                             ArrayList FoFlds = (ArrayList)arrList4[i];
+                            fld1 = "";
+                            fld2 = "";
+                            fld3 = "";
+                            fld4 = "";
 
                             if (!DBNull.Value.Equals(FoFlds[0]))
                             {
@@ -1382,8 +1381,7 @@ namespace NorvaVel.Reports.Services
                         }
 
                         bool Found = false;
-                        // Start values are "". A DBNull part keeps the value from the previous
-                        // group.
+                        // These are reset to "" for each group, so a DBNull part reads as "".
                         string fld1 = "";
                         string fld2 = "";
                         string fld3 = "";
@@ -1398,6 +1396,11 @@ namespace NorvaVel.Reports.Services
                         for (int i = 0; i <= arrList5.Count - 1; i++)
                         {
                             ArrayList FvFlds = (ArrayList)arrList5[i];
+                            fld1 = "";
+                            fld2 = "";
+                            fld3 = "";
+                            fld4 = "";
+                            fld5 = "";
 
                             if (!DBNull.Value.Equals(FvFlds[0]))
                             {
@@ -1649,8 +1652,7 @@ namespace NorvaVel.Reports.Services
                         }
 
                         bool Found = false;
-                        // Start values are "". A DBNull part keeps the value from the previous
-                        // group.
+                        // These are reset to "" for each group, so a DBNull part reads as "".
                         string fld1 = "";
                         string fld2 = "";
                         string fld3 = "";
@@ -1667,6 +1669,12 @@ namespace NorvaVel.Reports.Services
                         for (int i = 0; i <= arrList6.Count - 1; i++)
                         {
                             ArrayList SvFlds = (ArrayList)arrList6[i];
+                            fld1 = "";
+                            fld2 = "";
+                            fld3 = "";
+                            fld4 = "";
+                            fld5 = "";
+                            fld6 = "";
 
                             if (!DBNull.Value.Equals(SvFlds[0]))
                             {
