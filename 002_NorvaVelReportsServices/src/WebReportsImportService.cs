@@ -323,7 +323,8 @@ public partial class WebReportsImportService : IWebReportsImportService
         foreach (var sourceField in sourceFields)
         {
             // Definitions are matched by QueryIdentifier when the source has a non-blank one, then
-            // by name ignoring case, then by equal Id.
+            // by name ignoring case, then by equal Id only when the source has neither identifier
+            // nor name.
             var targetField =
                 (string.IsNullOrWhiteSpace(sourceField.QueryIdentifier)
                     ? null
@@ -334,7 +335,10 @@ public partial class WebReportsImportService : IWebReportsImportService
                             StringComparison.OrdinalIgnoreCase)))
                 ?? targetFields.FirstOrDefault(
                     f => string.Equals(f.Name, sourceField.Name, StringComparison.OrdinalIgnoreCase))
-                ?? targetFields.FirstOrDefault(f => f.Id == sourceField.Id);
+                ?? (string.IsNullOrWhiteSpace(sourceField.QueryIdentifier)
+                    && string.IsNullOrWhiteSpace(sourceField.Name)
+                        ? targetFields.FirstOrDefault(f => f.Id == sourceField.Id)
+                        : null);
 
             if (targetField is null)
             {
