@@ -78,7 +78,11 @@ namespace NorvaVel.Reports.Services
 								continue;
 							}
 							logger.LogApplication("WindowsAuthenticationService | Creating User:" + newUser.UserName, "Background", "Info");
-							await userManager.CreateAsync(newUser);
+							IdentityResult createResult = await userManager.CreateAsync(newUser);
+							if (!createResult.Succeeded)
+							{
+								throw new InvalidOperationException(string.Join("; ", createResult.Errors.Select(e => e.Description)));
+							}
 							foreach (string curRoleId in roles)
 							{
 								logger.LogApplication("WindowsAuthenticationService | Adding role: " + curRoleId + " to User:" + newUser.UserName, "Background", "Info");
