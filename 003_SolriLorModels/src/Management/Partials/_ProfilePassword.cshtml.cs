@@ -35,9 +35,9 @@ namespace SolriLor.Models.Management.Partials
                     WriteLiteral("\r\n\t\t\t</div>\r\n\t\t\t<div class=\"col-12 py-3\">\r\n\t\t\t\t");
                     Write(Html.DevExtreme().TextBoxFor(m => m.Password).Mode(TextBoxMode.Password).Placeholder("Enter new password").ShowClearButton(true).InputAttr("autocomplete", "new-password").ValidationMessageMode(ValidationMessageMode.Always));
                     WriteLiteral("\r\n\t\t\t</div>\r\n\t\t\t<div class=\"col-12 py-3\">\r\n\t\t\t\t");
-                    // Value(Model.Password) replaces the bound RePassword value, so on re-render
-                    // this box shows whatever Model.Password holds.
-                    Write(Html.DevExtreme().TextBoxFor(m => m.RePassword).Mode(TextBoxMode.Password).Placeholder("Re enter new password").ShowClearButton(true).Value(Model.Password).InputAttr("autocomplete", "new-password").ValidationMessageMode(ValidationMessageMode.Always));
+                    // This box is bound to RePassword alone, so on re-render it never shows
+                    // the value held in Model.Password.
+                    Write(Html.DevExtreme().TextBoxFor(m => m.RePassword).Mode(TextBoxMode.Password).Placeholder("Re enter new password").ShowClearButton(true).InputAttr("autocomplete", "new-password").ValidationMessageMode(ValidationMessageMode.Always));
                     WriteLiteral("\r\n\t\t\t</div>\r\n");
                     // Without built-in authentication no submit button is rendered, but the fields
                     // are still shown.
