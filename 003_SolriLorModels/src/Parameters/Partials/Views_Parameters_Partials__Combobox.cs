@@ -100,7 +100,8 @@ using DevExtreme.AspNet.Mvc;
 				"validationRules: [{\t" +
 				"type: 'required'," +
 				" message: 'Value is required' }] " +
-				" }); }");
+				" }); " +
+				$"View.Parameters.CallVariableFilter(e, '{elementId}', {Model.VariableFilter.ToString().ToLowerInvariant()}); }}");
 		// Always shows the validation message, not only on hover or focus.
 		comboBox.ValidationMessageMode(ValidationMessageMode.Always);
 	}
