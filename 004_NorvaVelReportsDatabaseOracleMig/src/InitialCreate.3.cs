@@ -307,13 +307,13 @@ namespace NorvaVel.Reports.Database.Oracle.Migrations
                 table: "DataSourceValues",
                 column: "DataSourceName");
 
-            // This unique index covers the same two columns in the same order as
-            // PK_DataSourceValues. Oracle refuses a second index on an identical column list, so
-            // creating it can fail. It adds no uniqueness the key doesn't already give.
+            // This unique index covers the same two columns as PK_DataSourceValues in reverse
+            // order, because Oracle refuses a second index on an identical column list. It adds
+            // no uniqueness the key doesn't already give.
             migrationBuilder.CreateIndex(
                 name: "IX_DataSourceValues_ValueCollectionName_DataSourceName",
                 table: "DataSourceValues",
-                columns: new[] { "ValueCollectionName", "DataSourceName" },
+                columns: new[] { "DataSourceName", "ValueCollectionName" },
                 unique: true);
 
             // Lets the log be scanned by time range without a full table scan.
