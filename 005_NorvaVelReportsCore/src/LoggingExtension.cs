@@ -132,10 +132,10 @@ public static class LoggingExtension
 		else
 		{
 			// Without details only the application type is scoped, as "Not Set", and the entry
-			// goes out at Warning level.
+			// goes out at Error level.
 			using (logger.BeginScope($"{{ApplicationType}}", LogApplicationType.NotSet))
 			{
-				logger.LogWarning(message);
+				logger.LogError(ex, message);
 			}
 		}
 	}
