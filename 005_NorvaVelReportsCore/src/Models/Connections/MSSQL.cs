@@ -210,8 +210,8 @@ namespace NorvaVel.Reports.Core.Models.Connections
         {
             Connection = new SqlConnection();
 
-            // The port split from "host:port" is stored but never put into the connection string,
-            // so Data Source carries only the host and the driver's default port applies.
+            // The port split from "host:port" is stored and put into Data Source as "host,port"
+            // below, so the driver connects to that port.
             if (Strings.InStr(m_Server, ":") != 0)
             {
                 string[] parts = m_Server.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
@@ -219,24 +219,25 @@ namespace NorvaVel.Reports.Core.Models.Connections
                 m_Port = parts[1];
             }
 
-            // An empty port is normalised to "", which has no effect because Port is not used
-            // below.
+            // An empty port is normalised to "", and Data Source then carries only the host so
+            // the driver's default port applies.
             if (String.IsNullOrEmpty(m_Port))
             {
                 m_Port = "";
             }
+            string dataSource = String.IsNullOrEmpty(m_Port) ? m_Server : m_Server + "," + m_Port;
 
             // Trusted switches to Windows integrated authentication, and UserName and Password are
             // then ignored.
             if (m_Trusted == true)
             {
-                m_ConnectionString = "Data Source=" + m_Server + ";Initial Catalog=" + m_Database + ";Integrated Security=SSPI;Connect Timeout=30;Pooling=False";
+                m_ConnectionString = "Data Source=" + dataSource + ";Initial Catalog=" + m_Database + ";Integrated Security=SSPI;Connect Timeout=30;Pooling=False";
             }
             else
             {
                 // Persist Security Info=False keeps the password out of the ConnectionString the
                 // driver reports once the connection is open.
-                m_ConnectionString = "Persist Security Info=False;Data Source=" + m_Server + ";Initial Catalog=" + m_Database + "; Password=" + m_Password + "; User ID=" + m_UserName + ";Connect Timeout=30;Pooling=False";
+                m_ConnectionString = "Persist Security Info=False;Data Source=" + dataSource + ";Initial Catalog=" + m_Database + "; Password=" + m_Password + "; User ID=" + m_UserName + ";Connect Timeout=30;Pooling=False";
             }
 
             // Add SSL/TLS encryption parameters
