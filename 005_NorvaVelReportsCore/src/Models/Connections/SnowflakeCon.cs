@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using Microsoft.VisualBasic;
 using Snowflake.Data.Client;
 
@@ -191,9 +192,14 @@ namespace NorvaVel.Reports.Core.Models.Connections
             // example, "acme.snowflakecomputing.com" gives ACCOUNT "ACME", while HOST keeps
             // "acme.snowflakecomputing.com" as entered.
             string upper = this.m_Server.ToUpper().Replace(".SNOWFLAKECOMPUTING.COM", "");
-            // Values are joined without quoting, so a value containing ";" would split into extra
-            // keys.
-            this.m_ConnectionString = ("ACCOUNT=" + upper) + ";DB=" + this.m_Database + "; USER=" + this.m_UserName + ";PASSWORD=" + this.m_Password + ";HOST=" + this.m_Server + ";";
+            // Values are quoted where needed, so a value containing ";" or "=" stays one value.
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
+            builder["ACCOUNT"] = upper;
+            builder["DB"] = this.m_Database;
+            builder["USER"] = this.m_UserName;
+            builder["PASSWORD"] = this.m_Password;
+            builder["HOST"] = this.m_Server;
+            this.m_ConnectionString = builder.ConnectionString;
             this.Connection.ConnectionString = this.m_ConnectionString;
             this.Connection.Open();
             // A CommandTimeout of 0 means no time limit for report queries.
