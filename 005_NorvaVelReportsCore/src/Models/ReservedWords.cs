@@ -100,8 +100,8 @@ namespace NorvaVel.Reports.Core.Models
         }
 
         /// <summary>
-        /// Returns 31 December of the date's year. The "12/31/yyyy" text is parsed with the current
-        /// culture.
+        /// Returns 31 December of the date's year. The date is built from the year directly, so the
+        /// culture does not matter.
         /// </summary>
         public static DateTime GetLastDayOfYear(DateTime dtDate)
         {
@@ -113,7 +113,7 @@ namespace NorvaVel.Reports.Core.Models
             DayOfYear = DatePart(DateInterval.Year, CurrentYear, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);
 
 
-            CurrentYear = Convert.ToDateTime("12/31/" + DayOfYear.ToString());
+            CurrentYear = new DateTime(DayOfYear, 12, 31);
 
             return CurrentYear;
         }
@@ -250,7 +250,6 @@ namespace NorvaVel.Reports.Core.Models
             // Date-only "now". The day-of-month and quarter branches below use DateTime.Now
             // directly, so the time of day is kept there until the date is reparsed.
             var today = DateTime.Now.Date;
-            var culture = System.Globalization.CultureInfo.CurrentCulture; ;
             string sQuote = "'";
 
 
@@ -679,12 +678,12 @@ namespace NorvaVel.Reports.Core.Models
                                     var user = userManager.FindByIdAsync(currentUserID).GetAwaiter().GetResult();
                                     if (DoNotSetValue == true)
                                     {
-                                        // The user name is inserted without quotes.
-                                        ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, user.UserName);
+                                        // The user name is inserted without surrounding quotes, and any quote in it is doubled.
+                                        ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, (user.UserName ?? "").Replace(sQuote, sQuote + sQuote));
                                         return ReservedSearchString;
                                     }
 
-                                    ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, user.UserName);
+                                    ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, (user.UserName ?? "").Replace(sQuote, sQuote + sQuote));
                                     Parameter.Value = user.UserName;
                                 }
 
@@ -1219,10 +1218,10 @@ namespace NorvaVel.Reports.Core.Models
                                     s = ReservedWordFilterValueAdvQuery.ToUpper().Replace("@", "");
                                     s = s.Replace("MONTHSAGOENDDATE", "");
                                     GetFirstDayOfMonth(today).AddMonths(-Convert.ToInt32(s));
-                                    // The last day of this month is shifted with AddMonths, which
-                                    // clamps to the length of the target month. On 2024-05-31,
-                                    // going back 3 months gives 2024-02-29.
-                                    DateTime lfma = GetLastDayOfMonth(today).AddMonths(-Convert.ToInt32(s));
+                                    // Today is shifted with AddMonths and then moved to the last
+                                    // day of that month. On 2024-05-31, going back 3 months gives
+                                    // 2024-02-29.
+                                    DateTime lfma = GetLastDayOfMonth(today.AddMonths(-Convert.ToInt32(s)));
                                     if (DoNotSetValue == true)
                                     {
                                         ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, " " + sQuote + lfma.ToString("yyyy-MM-dd") + sQuote);
@@ -1241,7 +1240,7 @@ namespace NorvaVel.Reports.Core.Models
                                     s = ReservedWordFilterValueAdvQuery.ToUpper().Replace("@", "");
                                     s = s.Replace("MONTHSOUTENDDATE", "");
                                     GetFirstDayOfMonth(today).AddMonths(Convert.ToInt32(s));
-                                    DateTime lfma = GetLastDayOfMonth(today).AddMonths(Convert.ToInt32(s));
+                                    DateTime lfma = GetLastDayOfMonth(today.AddMonths(Convert.ToInt32(s)));
                                     if (DoNotSetValue == true)
                                     {
                                         ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, " " + sQuote + lfma.ToString("yyyy-MM-dd") + sQuote);
@@ -1314,9 +1313,8 @@ namespace NorvaVel.Reports.Core.Models
                                     }
 
                                     ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, " " + sQuote + A.ToString("yyyy-MM-dd") + sQuote);
-                                    // The text gets an ISO date, but the Parameter gets the
-                                    // current culture's short date format.
-                                    Parameter.Value = sQuote + A.ToString("d", culture) + sQuote;
+                                    // The text and the Parameter both get an ISO date.
+                                    Parameter.Value = sQuote + A.ToString("yyyy-MM-dd") + sQuote;
                                     break;
                                 }
                         }
@@ -1425,11 +1423,11 @@ namespace NorvaVel.Reports.Core.Models
 
                             if (DoNotSetValue == true)
                             {
-                                ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, user.Email);
+                                ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, (user.Email ?? "").Replace(sQuote, sQuote + sQuote));
                                 return ReservedSearchString;
                             }
 
-                            ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, user.Email);
+                            ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, (user.Email ?? "").Replace(sQuote, sQuote + sQuote));
                             Parameter.Value = user.Email;
                         }
 
