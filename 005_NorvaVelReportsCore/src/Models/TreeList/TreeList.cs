@@ -127,6 +127,8 @@ namespace NorvaVel.Reports.Core.Models.TreeList
         {
             List<TreeListNode> rootNodes = new List<TreeListNode>();
             Dictionary<int, TreeListNode> dictionary = new Dictionary<int, TreeListNode>();
+            if (treeList.Nodes == null)
+                return;
             foreach (TreeListNode node in treeList.Nodes)
             {
                 if (dictionary.ContainsKey(node.ParentId) && node.ParentId >= 0)
