@@ -520,7 +520,12 @@ namespace NorvaVel.Reports.API.Controllers
                     if (found != null)
                     {
                         found.Name = udf.Name;
-                        found.QueryIdentifier = udf.QueryIdentifier;
+                        SQLInjectionModel injByQueryId = udf.QueryIdentifier.ClearSQLInjection();
+                        if (injByQueryId.found)
+                        {
+                            logger.LogApplication($"{Models.ApplicationNames.MANAGEMENTCONTROLLER} | {Messages.SQLInjectionDetected} {injByQueryId.Message}", Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        }
+                        found.QueryIdentifier = injByQueryId.value.Replace("?", string.Empty);
                         found.Description = udf.Desc;
                         dbContext.SaveChanges();
                         this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {SystemMessages.UpedatedDefinedField} {udf.Name} ", Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
@@ -552,6 +557,12 @@ namespace NorvaVel.Reports.API.Controllers
             foreach (var item in usersUDFs)
             {
                 IdentityUser? requestedUser = userManager.FindByNameAsync(item.UserName).GetAwaiter().GetResult();
+                if (requestedUser == null)
+                {
+                    error = true;
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    continue;
+                }
                 var user = managementService.GetUserAsync(requestedUser.Id).GetAwaiter().GetResult();
                 var userViewModel = new UserUpdateViewModel
                 {
@@ -568,6 +579,12 @@ namespace NorvaVel.Reports.API.Controllers
                     if (userViewModel.NewDefineFieldsIds != null && userViewModel.NewDefineFieldsIds.Any())
                     {
                         var def = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (def == null)
+                        {
+                            error = true;
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.CannotFindDefinedField}{udf.Name}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         var exist = userViewModel.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == def.Id);
                         if (exist != null)
                         {
@@ -593,6 +610,12 @@ namespace NorvaVel.Reports.API.Controllers
                     {
                         userViewModel.NewDefineFieldsIds = new List<Core.Models.Item>();
                         var def = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (def == null)
+                        {
+                            error = true;
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.CannotFindDefinedField}{udf.Name}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         SQLInjectionModel sqlInjectionNewKVPValue = udf.Value.ClearSQLInjection();
                         if (sqlInjectionNewKVPValue.found)
                         {
@@ -633,6 +656,12 @@ namespace NorvaVel.Reports.API.Controllers
             foreach (var item in usersUDFs)
             {
                 IdentityUser? requestedUser = userManager.FindByNameAsync(item.UserName).GetAwaiter().GetResult();
+                if (requestedUser == null)
+                {
+                    error = true;
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + item.UserName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    continue;
+                }
                 var user = managementService.GetUserAsync(requestedUser.Id).GetAwaiter().GetResult();
                 var userViewModel = new UserUpdateViewModel
                 {
@@ -649,6 +678,11 @@ namespace NorvaVel.Reports.API.Controllers
                     if (userViewModel.NewDefineFieldsIds != null && userViewModel.NewDefineFieldsIds.Any())
                     {
                         var def = dbContext.DefinedFields.FirstOrDefault(f => f.Name == udf.Name);
+                        if (def == null)
+                        {
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.CannotFindDefinedField}{udf.Name}", Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         var found = userViewModel.NewDefineFieldsIds.FirstOrDefault(f => f.IdExp == def.Id);
                         userViewModel.NewDefineFieldsIds.Remove(found);
                         user.NewDefineFieldsIds = userViewModel.NewDefineFieldsIds;
@@ -954,6 +988,12 @@ namespace NorvaVel.Reports.API.Controllers
                     foreach (var connection in inviteUser.Connections)
                     {
                         var con = dbContext.ConnectionProfiles.AsQueryable().Where(a => a.ProfileName == connection).FirstOrDefault();
+                        if (con == null)
+                        {
+                            error = true;
+                            this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Connection profile not found: " + connection, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                            continue;
+                        }
                         conActList.Add(con.ConnectionProfileId);
                     }
 
@@ -1031,13 +1071,23 @@ namespace NorvaVel.Reports.API.Controllers
                 {
                     this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {SystemMessages.DeletingUser}" + userName, Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     var user = userManager.FindByNameAsync(userName).GetAwaiter().GetResult();
+                    if (user == null)
+                    {
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendUserNotFound}" + userName, Models.ApplicationNames.WEBREPORTS, LogErrorType.Warrning, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return Messages.Error.AppendUserNotFound + userName;
+                    }
                     var result = this.managementService.DeleteUserAsync(user.Id.ToString()).GetAwaiter().GetResult();
+                    if (!result.Succeeded)
+                    {
+                        this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUser}" + userName + ": " + result.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return Messages.Error.AppendErrorMessage + result.Message;
+                    }
                 }
             }
             catch (Exception ex)
             {
                 this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingUser}" + ex.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
-                return "Error";
+                return Messages.Error.AppendErrorMessage + ex.Message;
             }
             return "Success";
 
@@ -1091,6 +1141,11 @@ namespace NorvaVel.Reports.API.Controllers
             try
             {
                 var result = availableReports.DeleteReportsAssignments(ReportAssignmentIDs.ToArray()).GetAwaiter().GetResult();
+                if (!result.Succeeded)
+                {
+                    this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | {Messages.Error.AppendErrorDeletingReportAssignments}" + result.Message, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                    return Messages.Error.AppendErrorMessage + result.Message;
+                }
                 this.logger.LogApplication($"API Service | {SystemMessages.DeletedReportAssignments}", Models.ApplicationNames.WEBREPORTS, null, User?.FindFirstValue(ClaimTypes.NameIdentifier));
                 return "Success";
             }
