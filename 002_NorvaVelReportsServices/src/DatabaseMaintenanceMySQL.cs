@@ -106,7 +106,7 @@ namespace NorvaVel.Reports.Services
                         // the values of the last row read.
                         while (reader.Read())
                         {
-                            stats.database_size = reader["database_size"].ToString();
+                            stats.database_size = Convert.ToString(reader["database_size"], CultureInfo.InvariantCulture);
                             stats.unallocated_space = reader["unallocated_space"].ToString();
                         }
 
