@@ -190,7 +190,8 @@ namespace NorvaVel.Reports.Web.Controllers
                         var enableExpression = queryService.SendQuery(conID, parameter.EnabledByExpression, false, null, "Dynamic query for the parameter: " + parameter.CleanName() + ". ");
                         if (enableExpression != null && enableExpression.Rows.Count > 0)
                         {
-                            var enabled = Convert.ToBoolean(enableExpression.Rows[0].ItemArray[0].ToString());
+                            var enabledValue = enableExpression.Rows[0].ItemArray[0].ToString().Trim();
+                            var enabled = decimal.TryParse(enabledValue, out var numericValue) ? numericValue != 0 : Convert.ToBoolean(enabledValue);
                             parameter.Enabled = enabled;
                         }
                     }

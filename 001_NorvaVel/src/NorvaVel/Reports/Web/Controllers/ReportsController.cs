@@ -838,7 +838,8 @@ namespace NorvaVel.Reports.Web.Controllers
 
                 if (expressionValue != null && expressionValue.Rows.Count > 0)
                 {
-                    return Convert.ToBoolean(expressionValue.Rows[0].ItemArray[0].ToString());
+                    var enabledValue = expressionValue.Rows[0].ItemArray[0].ToString().Trim();
+                    return decimal.TryParse(enabledValue, out var numericValue) ? numericValue != 0 : Convert.ToBoolean(enabledValue);
                 }
             }
             catch
