@@ -198,7 +198,10 @@ namespace NorvaVel.Reports.Core.Models.Connections
                 m_Port = "3306";
             }
             // Unlike IRIS, no quote doubling is applied and pooling is left at the driver default.
-            m_ConnectionString = "server=" + m_Server + ";database=" + m_Database + "; pwd=" + m_Password + "; uid=" + m_UserName + "; port=" + m_Port;
+            // The builder quotes the password and user name, so a ";" or "=" in them stays one
+            // value.
+            DbConnectionStringBuilder credentials = new DbConnectionStringBuilder() { { "pwd", m_Password }, { "uid", m_UserName } };
+            m_ConnectionString = "server=" + m_Server + ";database=" + m_Database + "; " + credentials.ConnectionString + "; port=" + m_Port;
 
             Connection.ConnectionString = m_ConnectionString;
             Connection.Open();

@@ -236,8 +236,10 @@ namespace NorvaVel.Reports.Core.Models.Connections
             else
             {
                 // Persist Security Info=False keeps the password out of the ConnectionString the
-                // driver reports once the connection is open.
-                m_ConnectionString = "Persist Security Info=False;Data Source=" + dataSource + ";Initial Catalog=" + m_Database + "; Password=" + m_Password + "; User ID=" + m_UserName + ";Connect Timeout=30;Pooling=False";
+                // driver reports once the connection is open. The builder quotes the password and
+                // user name, so a ";" or "=" in them stays one value.
+                DbConnectionStringBuilder credentials = new DbConnectionStringBuilder() { { "Password", m_Password }, { "User ID", m_UserName } };
+                m_ConnectionString = "Persist Security Info=False;Data Source=" + dataSource + ";Initial Catalog=" + m_Database + "; " + credentials.ConnectionString + ";Connect Timeout=30;Pooling=False";
             }
 
             // Add SSL/TLS encryption parameters
