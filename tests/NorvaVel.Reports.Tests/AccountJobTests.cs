@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Negotiate;
@@ -87,6 +88,9 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
             Assert.Equal("/Logout", response.Headers.Location.OriginalString);
             Assert.Equal("/Login", (await client.GetAsync("/Logout")).Headers.Location.OriginalString);
             Assert.Contains("Authentication code has ben enabled successfully", await PageAsync(client, "/Login"));
+
+            // The management API's sign-in asks for the code too.
+            Assert.Contains("\"MFA\":true", await (await mfa.Client().PostAsJsonAsync("/api/ServiceOktaAccount/Login", new { UserName = "a2.mia", Password })).Content.ReadAsStringAsync());
 
             // From now on the password leads to the code, which signs in.
             response = await SubmitAsync(client, "/Login", new() { ["UserName"] = "a2.mia", ["Password"] = Password });

@@ -66,6 +66,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         var token = JsonDocument.Parse(await DesignerLoginAsync(okta.Client(), okta, "pat.pub@example.com", OktaPassword)).RootElement;
         Assert.Equal(("Okta", "Bearer"), (token.GetProperty("LoginMethod").GetString(), token.GetProperty("TokenType").GetString()));
         Assert.NotEmpty(token.GetProperty("AccessToken").GetString());
+        Assert.Equal(3600, token.GetProperty("ExpiresIn").GetInt32());
     }
 
     /// <summary>
@@ -124,6 +125,12 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         Assert.Equal("Success", await (await client.PostAsJsonAsync("/api/Service/AssignRolesToUsers", new[] { new { UserName = "nonservice", Roles = new[] { "API" } } })).Content.ReadAsStringAsync());
         Assert.Contains("\"LoginMethod\":\"Default\"", await ServiceLoginAsync(host.Client(), "nonservice", Password));
         Assert.Contains("API", await client.GetFromJsonAsync<string[]>("/api/ServiceOkta/Roles"));
+        SetUpWarehouse();
+        Assert.Equal("Success", await (await client.PostAsJsonAsync("/api/ServiceOkta/PublishReport", new { viewName = "Serviced", viewInfo = Definition, conProfiles = "Warehouse", roles = "User", reportTypes = "Finished Report" })).Content.ReadAsStringAsync());
+        // An unknown user among the others is skipped and reported.
+        await client.PostAsJsonAsync("/api/Service/AddDefinedFields", new[] { new { Name = "Region54", QueryIdentifier = "REGION54" } });
+        var fields = new[] { new { Name = "Region54", Value = "North" } };
+        Assert.Equal("Completed with Errors", await (await client.PostAsJsonAsync("/api/Service/SetUsersDefinedFields", new[] { new { UserName = "nonservice", UDFs = fields }, new { UserName = "nobody", UDFs = fields } })).Content.ReadAsStringAsync());
         var admin = await host.SignedInClientAsync();
         Assert.Equal(["Missing role: API"], await admin.GetFromJsonAsync<string[]>("/api/Service/Roles"));
 
