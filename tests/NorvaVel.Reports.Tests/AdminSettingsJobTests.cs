@@ -282,11 +282,14 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
         Assert.Contains("tenantRegistrationForm", await BodyAsync(await client.PostAsync("/Settings/AddNewTenant", Form())));
         using (var scope = host.Host.Services.CreateScope())
         {
-            var admin = await host.Service<UserManager<IdentityUser>>(scope).FindByNameAsync(ProgramHost.AdminName);
+            var users = host.Service<UserManager<IdentityUser>>(scope);
+            var admin = await users.FindByNameAsync(ProgramHost.AdminName);
             host.Service<IRegistrationTenantsService>(scope).UpdateTenantRegistration(new TenantViewModel
             {
                 CompanyId = 42, LicenseKey = "tenant-key-42", EmailDomain = "acme.example", RegistrationPW = "pw"
             }, admin.Id, "Active");
+            // A user of another domain, whose name holds the tenant's; deleting the tenant keeps him.
+            await users.CreateAsync(new IdentityUser("carl43") { Email = "carl43@notacme.example" });
         }
         // The list also holds this installation's own registration.
         var tenant = Assert.Single(await LoadAsync(client, "/Settings/GetTenantsRegistration"), t => t.GetProperty("EmailDomain").GetString() == "acme.example");
@@ -302,6 +305,8 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Settings/DeleteTenantRegistration", Form(("id", id)))).StatusCode);
         Assert.DoesNotContain(await LoadAsync(client, "/Settings/GetTenantsRegistration"), t => t.GetProperty("EmailDomain").GetString() == "acme.example");
+        using (var scope = host.Host.Services.CreateScope())
+            Assert.NotNull(await host.Service<UserManager<IdentityUser>>(scope).FindByNameAsync("carl43"));
     }
 
     [Fact]

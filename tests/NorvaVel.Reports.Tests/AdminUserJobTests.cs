@@ -116,6 +116,11 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.Equal(["User"], row.GetProperty("Role").EnumerateArray().Select(r => r.GetString()));
         var fields = await Data(admin, "/Management/GetDefinedFields", ("userId", carolId));
         Assert.Equal("South", fields.Single(f => f.GetProperty("Id").GetInt32() == field).GetProperty("UserDefinedFields")[0].GetProperty("Value").GetString());
+        // The grid's update URL changes the user with the posted CurrentId; it adds no second one.
+        await Ok(admin, "/Management/UpdateUser", ("values", JsonSerializer.Serialize(new { CurrentId = carolId, Name = "carol29", Email = "carol.grid29@" + Tenant, Password = "Carol@2029", RePassword = "Carol@2029", Role = new[] { RoleId(host, "User") } })));
+        var listed = await Data(admin, "/Management/GetUsers");
+        Assert.Equal(users.Count, listed.Count);
+        Assert.Equal("carol.grid29@" + Tenant, listed.Single(u => u.GetProperty("CurrentId").GetString() == carolId).GetProperty("Email").GetString());
 
         // Deleting a user who has a schedule asks for the user it goes to.
         var scheduleId = Use<WebReportsDatabaseContext, int>(host, db =>

@@ -26,9 +26,10 @@ namespace NorvaVel.Reports.Tests;
 /// The program's host with a Sales table in the database of the DSN WebReportsJobs, reached through two Standard
 /// ODBC profiles on that DSN: Warehouse with the database credentials and Personal, private, where
 /// each user gives their own. The report "Sales" (an advanced query with a required Region, a
-/// dynamic list and a parameter shown only for North; a finished report layout in the DevExpress
-/// stand-in's form; a dashboard over Details) is assigned to the role User on both for all four
-/// output types. Users: reporter (User, Queue, Beltalor Analysis), outsider (Publisher only).
+/// dynamic list that its enable expression turns off and a parameter shown only for North; a
+/// finished report layout in the DevExpress stand-in's form; a dashboard over Details) is assigned
+/// to the role User on both for all four output types. Users: reporter (User, Queue, Beltalor
+/// Analysis), outsider (Publisher only).
 /// stubs/AiServer runs as a child process for the viewer chat.
 /// </summary>
 public class ReportJobHost : ProgramHost, IAsyncLifetime
@@ -89,14 +90,15 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
     /// "!!Key!!value" lines as ViewService reads them. A Parameter line's parts: name, type,
     /// dynamic, default, value list, dynamic query, data type, identifier, description, prompt page,
     /// order, enabled, variable filter, suppress SQL, SQL statement, suppress value, required, shown
-    /// by parameter, shown for value.
+    /// by parameter, shown for value, dialog type, picker type, date format, time format, default
+    /// query, reset on search, dynamic default, enabled by expression.
     /// </summary>
     private const string Definition = """
         !!Version!!10.0.0.0
         !!UseAdvancedQuery!!True
         !!AdvancedDetails!!SELECT Id, Region, Amount FROM Sales WHERE Region = ?Region? ORDER BY Id
         !!Parameter!!?Region?!!Value!!False!!!!!!!!String!!'!!Region!!1!!1!!True!!False!!False!!!!!!True
-        !!Parameter!!?Areas?!!IN!!True!!!!!!SELECT DISTINCT Region FROM Sales ORDER BY Region!!String!!'!!Areas!!1!!2!!True!!False!!False!!!!!!False
+        !!Parameter!!?Areas?!!IN!!True!!!!!!SELECT DISTINCT Region FROM Sales ORDER BY Region!!String!!'!!Areas!!1!!2!!True!!False!!False!!!!!!False!!!!!!!!!!!!!!!!False!!False!!SELECT 0
         !!Parameter!!?Minimum?!!Value!!False!!!!!!!!Number!!!!Minimum!!2!!3!!True!!False!!False!!!!!!False!!Region!!North
         !!StartFinishedReport!!
         <Report Name="Sales" DataMember="Details"><Bands><DetailBand /></Bands></Report>
@@ -197,6 +199,8 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         // Rule: a required parameter left empty is refused with its message (the page's validator).
         Assert.Matches(new Regex(@"#Region_Value_1'\)\.dxValidator\(\{ validationGroup: '1', validationRules: \[\{ type: 'required', message: 'Value is required' \}\]"), form);
         Assert.DoesNotMatch(new Regex(@"#Minimum_Value_3'\)\.dxValidator"), form);
+        // An enable expression answering 0 hides its parameter.
+        Assert.Contains("id=\"Areas_IN_2_Container\" style=\"display:none;\"", form);
         Assert.Contains("downloadTypeDx", await (await Post(client, "/Parameters/GetParametersForDownloads", report)).Content.ReadAsStringAsync());
 
         // The dependent parameter is shown for North only.
