@@ -515,6 +515,11 @@ namespace NorvaVel.Reports.Web.Controllers
 
                     if (parameters != null && parameters.Any())
                     {
+                        if (ValidateSQLInjection(parameters, schedule.ReportName, schedule.UserId))
+                        {
+                            throw new ArgumentException("One of parameters contains forbidden value or statement!");
+                        }
+
                         parametersList = parametersService.UpdateParametersValues(schedule.ReportName, parameters);
                         parametersList = ResolveSchedulingDefaultValues(schedule.AssignmentId, parametersList);
                         SyncResolvedSchedulingValues(parameters, parametersList);
@@ -833,7 +838,8 @@ namespace NorvaVel.Reports.Web.Controllers
 
                 if (expressionValue != null && expressionValue.Rows.Count > 0)
                 {
-                    return Convert.ToBoolean(expressionValue.Rows[0].ItemArray[0].ToString());
+                    var enabledValue = expressionValue.Rows[0].ItemArray[0].ToString().Trim();
+                    return decimal.TryParse(enabledValue, out var numericValue) ? numericValue != 0 : Convert.ToBoolean(enabledValue);
                 }
             }
             catch
