@@ -62,7 +62,7 @@ public sealed class ProcessTelemetrySampler : IDisposable {
     private TimeSpan GetSamplingInterval() {
         int seconds = options?.CurrentValue?.QueueDashboardPollingSeconds
             ?? fixedOptions?.QueueDashboardPollingSeconds
-            ?? 30;
+            ?? ReportsConfigurationOptions.DefaultQueueDashboardPollingSeconds;
         return TimeSpan.FromSeconds(ReportsConfigurationOptions.NormalizeQueueDashboardPollingSeconds(seconds));
     }
 

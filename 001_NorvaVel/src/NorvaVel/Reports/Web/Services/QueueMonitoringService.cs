@@ -68,9 +68,9 @@ public sealed class QueueMonitoringService : IQueueMonitoringService, IReportExe
         // the defaults before normalisation.
         statisticsEnabled = options?.EnableStatistics ?? true;
         var retentionMinutes = ReportsConfigurationOptions.NormalizeQueueDashboardHistoryMinutes(
-            options?.QueueDashboardHistoryMinutes ?? 15);
+            options?.QueueDashboardHistoryMinutes ?? ReportsConfigurationOptions.DefaultQueueDashboardHistoryMinutes);
         var pollingSeconds = ReportsConfigurationOptions.NormalizeQueueDashboardPollingSeconds(
-            options?.QueueDashboardPollingSeconds ?? 30);
+            options?.QueueDashboardPollingSeconds ?? ReportsConfigurationOptions.DefaultQueueDashboardPollingSeconds);
         completedRetention = TimeSpan.FromMinutes(retentionMinutes);
         // Sets the history length so it covers the retention window at the polling rate. For
         // example, 15 minutes at 30 seconds gives ceil(900 / 30) = 30 samples, and 1 minute at 45

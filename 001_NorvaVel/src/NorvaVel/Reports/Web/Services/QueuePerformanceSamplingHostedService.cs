@@ -34,7 +34,7 @@ public sealed class QueuePerformanceSamplingHostedService : BackgroundService {
                 // starts.
                 Capture();
                 var delay = TimeSpan.FromSeconds(ReportsConfigurationOptions.NormalizeQueueDashboardPollingSeconds(
-                    options?.CurrentValue?.QueueDashboardPollingSeconds ?? 30));
+                    options?.CurrentValue?.QueueDashboardPollingSeconds ?? ReportsConfigurationOptions.DefaultQueueDashboardPollingSeconds));
                 // A fresh linked source each pass, since the interval token is replaced after
                 // every change and the old one is disposed.
                 using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(
