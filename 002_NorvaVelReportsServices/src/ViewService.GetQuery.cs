@@ -434,8 +434,7 @@ public partial class ViewService : IView
 				}
 				if (sQL.EndsWith(", "))
 				{
-					string temp = sQL;
-					sQL = temp.Substring(0, temp.Length - 2);
+					sQL = sQL.Substring(0, sQL.Length - 2);
 				}
 				if (sqlTables.StartsWith(", "))
 				{
@@ -529,8 +528,7 @@ public partial class ViewService : IView
 				}
 				if (fromStatement.EndsWith(" AND "))
 				{
-					string temp2 = fromStatement;
-					fromStatement = temp2.Substring(0, temp2.Length - 5);
+					fromStatement = fromStatement.Substring(0, fromStatement.Length - 5);
 				}
 				if (report.INORDER)
 				{
@@ -546,10 +544,8 @@ public partial class ViewService : IView
 				}
 				if (sortStatement.EndsWith(", "))
 				{
-					string temp3 = sortStatement;
-					sortStatement = temp3.Substring(0, temp3.Length - 2);
-					temp3 = sortStatementCS;
-					sortStatementCS = temp3.Length >= 2 ? temp3.Substring(0, temp3.Length - 2) : temp3;
+					sortStatement = sortStatement.Substring(0, sortStatement.Length - 2);
+					sortStatementCS = sortStatementCS.Length >= 2 ? sortStatementCS.Substring(0, sortStatementCS.Length - 2) : sortStatementCS;
 				}
 				if (sortStatement.StartsWith(", "))
 				{
@@ -557,8 +553,7 @@ public partial class ViewService : IView
 				}
 				if (sortStatementCS.EndsWith(", "))
 				{
-					string temp4 = sortStatementCS;
-					sortStatementCS = temp4.Substring(0, temp4.Length - 2);
+					sortStatementCS = sortStatementCS.Substring(0, sortStatementCS.Length - 2);
 				}
 				if (sortStatementCS.StartsWith(", "))
 				{
@@ -598,8 +593,7 @@ public partial class ViewService : IView
 				}
 				if (criteria.EndsWith(" AND "))
 				{
-					string temp5 = criteria;
-					criteria = temp5.Substring(0, temp5.Length - 5);
+					criteria = criteria.Substring(0, criteria.Length - 5);
 				}
 				if (criteria.StartsWith(" AND "))
 				{
@@ -702,13 +696,11 @@ public partial class ViewService : IView
 					}
 					if (sqlGroup.EndsWith(","))
 					{
-						string temp6 = sqlGroup;
-						sqlGroup = temp6.Substring(0, temp6.Length - 1);
+						sqlGroup = sqlGroup.Substring(0, sqlGroup.Length - 1);
 					}
 					if (sqlFields.EndsWith(","))
 					{
-						string temp7 = sqlFields;
-						sqlFields = temp7.Substring(0, temp7.Length - 1);
+						sqlFields = sqlFields.Substring(0, sqlFields.Length - 1);
 					}
 					List<string> Tables3 = new List<string>();
 					for (int m5 = 0; m5 <= report.ReportTables.Count - 1; m5++)

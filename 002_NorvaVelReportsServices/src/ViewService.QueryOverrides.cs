@@ -81,17 +81,17 @@ namespace NorvaVel.Reports.Services
                                         switch (parameter.DataType)
                                         {
                                             case "None":
-                                                parameter.QueryValue = System.Convert.ToString(result.Rows[0].ItemArray[0].ToString());
+                                                parameter.QueryValue = result.Rows[0].ItemArray[0].ToString();
                                                 break;
                                             case "String":
-                                                parameter.QueryValue = parameter.ObjectIdentifier + System.Convert.ToString(result.Rows[0].ItemArray[0].ToString()) + parameter.ObjectIdentifier;
+                                                parameter.QueryValue = parameter.ObjectIdentifier + result.Rows[0].ItemArray[0].ToString() + parameter.ObjectIdentifier;
                                                 break;
                                             case "DateTime":
                                                 System.DateTime d = (System.DateTime)result.Rows[0].ItemArray[0];
                                                 parameter.QueryValue = parameter.ObjectIdentifier + d.ToString(parameter.DateFormat) + parameter.ObjectIdentifier;
                                                 break;
                                             default:
-                                                parameter.QueryValue = System.Convert.ToString(result.Rows[0].ItemArray[0].ToString());
+                                                parameter.QueryValue = result.Rows[0].ItemArray[0].ToString();
                                                 break;
                                         }
                                     }
