@@ -365,21 +365,21 @@ namespace NorvaVel.Reports.Services
             //'////////////////////////////////////////////////////////////////////////////
             if (Value.ToUpper().StartsWith("@TODAY") && Value.ToUpper().Contains("YEARSAGO"))
             {
-                var _rvDaysAgo = Value.ToUpper().Replace("@TODAY", "");
-                _rvDaysAgo = _rvDaysAgo.Replace("YEARSAGO", "");
-                _rvDaysAgo = "-" + _rvDaysAgo;
+                var _rvYearsAgo = Value.ToUpper().Replace("@TODAY", "");
+                _rvYearsAgo = _rvYearsAgo.Replace("YEARSAGO", "");
+                _rvYearsAgo = "-" + _rvYearsAgo;
 
-                if (Information.IsNumeric(_rvDaysAgo))
+                if (Information.IsNumeric(_rvYearsAgo))
                 {
 
                     if (useDBDFormat == true)
                     {
-                        Value = delim + _date.AddYears(Convert.ToInt32(_rvDaysAgo)).ToString("yyyy-MM-dd") + delim;
+                        Value = delim + _date.AddYears(Convert.ToInt32(_rvYearsAgo)).ToString("yyyy-MM-dd") + delim;
                         return Field + " " + ReturnOperator(Op) + " " + Value;
                     }
                     else
                     {
-                        Value = delim + _date.AddYears(Convert.ToInt32(_rvDaysAgo)).ToString("d", ci) + delim;
+                        Value = delim + _date.AddYears(Convert.ToInt32(_rvYearsAgo)).ToString("d", ci) + delim;
                         return Field + " " + ReturnOperator(Op) + " " + Value;
                     }
                 }
@@ -395,19 +395,19 @@ namespace NorvaVel.Reports.Services
             //'////////////////////////////////////////////////////////////////////////////
             if (Value.ToUpper().StartsWith("@TODAY") && Value.ToUpper().Contains("YEARSOUT"))
             {
-                var _rvDaysOut = Value.ToUpper().Replace("@TODAY", "");
-                _rvDaysOut = _rvDaysOut.Replace("YEARSOUT", "");
+                var _rvYearsOut = Value.ToUpper().Replace("@TODAY", "");
+                _rvYearsOut = _rvYearsOut.Replace("YEARSOUT", "");
 
-                if (Information.IsNumeric(_rvDaysOut))
+                if (Information.IsNumeric(_rvYearsOut))
                 {
                     if (useDBDFormat == true)
                     {
-                        Value = delim + _date.AddYears(Convert.ToInt32(_rvDaysOut)).ToString("yyyy-MM-dd") + delim;
+                        Value = delim + _date.AddYears(Convert.ToInt32(_rvYearsOut)).ToString("yyyy-MM-dd") + delim;
                         return Field + " " + ReturnOperator(Op) + " " + Value;
                     }
                     else
                     {
-                        Value = delim + _date.AddYears(Convert.ToInt32(_rvDaysOut)).ToString("d", ci) + delim;
+                        Value = delim + _date.AddYears(Convert.ToInt32(_rvYearsOut)).ToString("d", ci) + delim;
                         return Field + " " + ReturnOperator(Op) + " " + Value;
                     }
                 }
