@@ -20,7 +20,7 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The sign-in and account jobs (JOBS.md A1-A12) through the program's host, as a browser goes
+/// The sign-in and account jobs through the program's host, as a browser goes
 /// through them: each page is read for its form (action, hidden fields, the antiforgery token among
 /// them) and posted back. Mails come from stubs/MailSink, which the email profile points at as the
 /// settings page stores it. A job that needs another sign-in method or an unregistered installation
@@ -32,7 +32,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     private const string Password = "Secret@Pass01";
 
     [Fact]
-    public async Task A1_SignInWithUserNameAndPasswordLocksOutAfterTheConfiguredFailures()
+    public async Task SignInWithUserNameAndPasswordLocksOutAfterTheConfiguredFailures()
     {
         await host.CreateUserAsync("a1.anna", Password);
         await host.CreateUserAsync("a1.ben", Password);
@@ -65,7 +65,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A2_TwoFactorEnrolmentThenTheCodeAtEverySignIn()
+    public async Task TwoFactorEnrolmentThenTheCodeAtEverySignIn()
     {
         await WithHostAsync(new() { ["Authentication:MFAEnabled"] = "true", ["Authentication:MFAAddress"] = "NorvaVel Reports" }, async mfa =>
         {
@@ -103,7 +103,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A3_OktaSignInThroughTheSignInStandIn()
+    public async Task OktaSignInThroughTheSignInStandIn()
     {
         using var signIn = new SignInServer("""
             { "users": [
@@ -156,7 +156,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A4_CaiaAndOidcSignInThroughTheConfiguredProvider()
+    public async Task CaiaAndOidcSignInThroughTheConfiguredProvider()
     {
         // Both users' groups hold Scheduler and a role the program doesn't know; one user has no email.
         using var signIn = new SignInServer("""
@@ -220,7 +220,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A5_WindowsSignInNegotiatesWithTheBrowser()
+    public async Task WindowsSignInNegotiatesWithTheBrowser()
     {
         await WithHostAsync(new() { ["Authentication:Method"] = "Windows" }, async windows =>
         {
@@ -250,7 +250,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A6_HeaderSignInByTheUserNameAReverseProxySets()
+    public async Task HeaderSignInByTheUserNameAReverseProxySets()
     {
         await WithHostAsync(new() { ["CustomSSO"] = "true", ["CustomSSOHeader"] = "X-Remote-User" }, async sso =>
         {
@@ -269,7 +269,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A7_SignOutEndsTheSession()
+    public async Task SignOutEndsTheSession()
     {
         await host.CreateUserAsync("a7.sue", Password);
         foreach (var persistent in new[] { "false", "true" })
@@ -287,7 +287,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A8_PasswordResetMailHoldsTheResetLink()
+    public async Task PasswordResetMailHoldsTheResetLink()
     {
         ConfigureMail();
         await host.CreateUserAsync("a8.rita", Password);
@@ -308,7 +308,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A9_ResetThePasswordFromTheMailedLink()
+    public async Task ResetThePasswordFromTheMailedLink()
     {
         ConfigureMail();
         await host.CreateUserAsync("a9.tom", Password);
@@ -329,7 +329,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A10_ActivateAnInvitedAccount()
+    public async Task ActivateAnInvitedAccount()
     {
         // The account and the link as Management/InviteUsersSubmit makes them for its mail (which
         // waits for a tenant registration of the address's domain).
@@ -359,7 +359,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A11_ForgotUserNameMailsIt()
+    public async Task ForgotUserNameMailsIt()
     {
         ConfigureMail();
         await host.CreateUserAsync("a11.uma", Password);
@@ -377,7 +377,7 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
     }
 
     [Fact]
-    public async Task A12_AccessDeniedAndRegistrationInvalidPages()
+    public async Task AccessDeniedAndRegistrationInvalidPages()
     {
         await host.CreateUserAsync("a12.val", Password, "User");
         var client = await host.SignedInClientAsync("a12.val", Password);

@@ -77,7 +77,7 @@ public sealed class AdminSettingsHost : ProgramHost, IAsyncLifetime
 }
 
 /// <summary>
-/// The administration jobs C39-C51 (JOBS.md) as an admin does them through the program's pages and
+/// The administration jobs as an admin does them through the program's pages and
 /// endpoints.
 /// </summary>
 public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixture<AdminSettingsHost>
@@ -101,7 +101,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     };
 
     [Fact]
-    public async Task C39_MaintenanceShowsTheSizeShrinksAndImportsAnotherDatabaseOfTheProgramOnce()
+    public async Task MaintenanceShowsTheSizeShrinksAndImportsAnotherDatabaseOfTheProgramOnce()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("notification threshold 8 GB", await PageAsync(client, "/Management/Maintenance"));
@@ -201,7 +201,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C40_QueueDashboardShowsTheQueuesAndActivitiesWhileStatisticsAreOn()
+    public async Task QueueDashboardShowsTheQueuesAndActivitiesWhileStatisticsAreOn()
     {
         var client = await host.SignedInClientAsync();
         var page = await PageAsync(client, "/Management/Queue");
@@ -227,7 +227,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C41_PresenceFollowsHeartbeatsAndClosedTabsOnceTrackingIsOn()
+    public async Task PresenceFollowsHeartbeatsAndClosedTabsOnceTrackingIsOn()
     {
         var client = await host.SignedInClientAsync();
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/Management/UserPresenceHeartbeat", Form(("connectionId", "tab-1")))).StatusCode);
@@ -257,7 +257,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C42_RegistrationShowsTheLicensingServersRefusal()
+    public async Task RegistrationShowsTheLicensingServersRefusal()
     {
         var client = await host.SignedInClientAsync();
         var page = await PageAsync(client, "/Settings/Registration");
@@ -275,7 +275,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C43_TenantsAreListedEditedAndDeletedAndNewOnesGoToTheLicensingServer()
+    public async Task TenantsAreListedEditedAndDeletedAndNewOnesGoToTheLicensingServer()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("tenantsGridDx", await PageAsync(client, "/Settings/TenantsRegistration"));
@@ -310,7 +310,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C44_EmailProfileAndTemplatesAreSavedAndTheTestMailArrives()
+    public async Task EmailProfileAndTemplatesAreSavedAndTheTestMailArrives()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("emailProfileForm", await PageAsync(client, "/Settings/EmailProfile"));
@@ -337,7 +337,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C45_BrandingIsSavedWithAnUploadedLogoAndRestored()
+    public async Task BrandingIsSavedWithAnUploadedLogoAndRestored()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("brandingForm", await PageAsync(client, "/Settings/Branding"));
@@ -359,7 +359,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C46_ConfigurationIsSavedNormalizedAppliedAndRestored()
+    public async Task ConfigurationIsSavedNormalizedAppliedAndRestored()
     {
         var client = await host.SignedInClientAsync();
         var page = await PageAsync(client, "/Settings/Configuration");
@@ -398,7 +398,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C47_ApiKeysAreAddedEditedListedAndDeleted()
+    public async Task ApiKeysAreAddedEditedListedAndDeleted()
     {
         var client = await host.SignedInClientAsync();
         var page = await PageAsync(client, "/Settings/APIKeys");
@@ -437,7 +437,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C48_ExtensionInstallIsRefusedByTheLicensingServerAndOtherUsersAreKeptOut()
+    public async Task ExtensionInstallIsRefusedByTheLicensingServerAndOtherUsersAreKeptOut()
     {
         var client = await host.SignedInClientAsync();
         var install = await client.PostAsync("/Settings/Extensions/install", Form(("extensionId", "acme.kit"), ("version", "1.0.0")));
@@ -467,7 +467,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C49_DashboardDataComesThroughTheDashboardRouteAndTheDesignersAnswerPlainly()
+    public async Task DashboardDataComesThroughTheDashboardRouteAndTheDesignersAnswerPlainly()
     {
         var client = await host.SignedInClientAsync();
         Assert.Contains("dashboardDx", await PageAsync(client, "/UserDashboard/Index"));
@@ -506,7 +506,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C50_ExpressionPlaygroundAddsComputedColumnsToTheSampleRows()
+    public async Task ExpressionPlaygroundAddsComputedColumnsToTheSampleRows()
     {
         var client = await host.SignedInClientAsync();
         Assert.Equal(5, (await LoadAsync(client, "/Reports/GetExpressionData", HttpMethod.Get)).Count);
@@ -523,7 +523,7 @@ public sealed class AdminSettingsJobTests(AdminSettingsHost host) : IClassFixtur
     }
 
     [Fact]
-    public async Task C51_DynamicReportsPageAnswersTheQuestionAndShowsItsData()
+    public async Task DynamicReportsPageAnswersTheQuestionAndShowsItsData()
     {
         var client = await host.SignedInClientAsync();
         var page = await PageAsync(client, "/DynamicReports/Index");

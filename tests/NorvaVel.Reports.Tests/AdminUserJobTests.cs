@@ -18,7 +18,7 @@ namespace NorvaVel.Reports.Tests;
 
 /// <summary>
 /// The administration jobs on users, roles, report assignments, report definitions, defined fields and
-/// connection profiles (JOBS.md C29-C38), used as an admin uses them: the management pages and the
+/// connection profiles, used as an admin uses them: the management pages and the
 /// actions their grids and dialogs post to, through the program's host. Plus the rules they rest on:
 /// a user's email domain must be an active tenant's, a defined-field name is unique, and the admin
 /// pages refuse other users. The tenant rule is RegistrationTenantsService's, which reads the tenant
@@ -68,7 +68,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C29_UsersWithPresenceAreAddedEditedAndDeletedWithTheirSchedulesReassigned()
+    public async Task UsersWithPresenceAreAddedEditedAndDeletedWithTheirSchedulesReassigned()
     {
         EnsureTenant();
         Use<IConfigurationService>(host, c => c.UpdateConfiguration("ReportsConfiguration", new Dictionary<string, string> { ["EnableUserPresence"] = "true" }));
@@ -158,7 +158,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C30_TheAdminResetsAPasswordUnlocksAUserAndResetsTwoFactor()
+    public async Task TheAdminResetsAPasswordUnlocksAUserAndResetsTwoFactor()
     {
         var dave = await host.CreateUserAsync("dave30", "Dave@0030", "User");
         var admin = await host.SignedInClientAsync();
@@ -201,7 +201,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C31_InvitedUsersGetAnActivationMail()
+    public async Task InvitedUsersGetAnActivationMail()
     {
         EnsureTenant();
         var admin = await host.SignedInClientAsync();
@@ -240,7 +240,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C32_ActiveDirectoryUsersAreImportedOnlyUnderWindowsSignIn()
+    public async Task ActiveDirectoryUsersAreImportedOnlyUnderWindowsSignIn()
     {
         var admin = await host.SignedInClientAsync();
         var userRole = RoleId(host, "User");
@@ -265,7 +265,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C33_UsersAreSyncedFromOkta()
+    public async Task UsersAreSyncedFromOkta()
     {
         var refused = await Post(await host.SignedInClientAsync(), "/Management/SyncUsers");
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
@@ -295,7 +295,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C34_RolesAreAddedGivenMembersAndDeleted()
+    public async Task RolesAreAddedGivenMembersAndDeleted()
     {
         var admin = await host.SignedInClientAsync();
         Assert.Contains("roleGridDx", await admin.GetStringAsync("/Management/Roles"));
@@ -323,7 +323,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C35_ReportsAreAssignedToRolesConnectionsAndTypes()
+    public async Task ReportsAreAssignedToRolesConnectionsAndTypes()
     {
         PublishReport("v35", "Sales35");
         var admin = await host.SignedInClientAsync();
@@ -358,7 +358,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C36_ReportDefinitionsAreDescribedAndDeleted()
+    public async Task ReportDefinitionsAreDescribedAndDeleted()
     {
         PublishReport("v36", "Sales36");
         var admin = await host.SignedInClientAsync();
@@ -379,7 +379,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C37_UserDefinedFieldsAreAddedChangedAndDeleted()
+    public async Task UserDefinedFieldsAreAddedChangedAndDeleted()
     {
         var admin = await host.SignedInClientAsync();
         Assert.Contains("definedFieldGridDx", await admin.GetStringAsync("/Management/DefinedFields"));
@@ -415,7 +415,7 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
     }
 
     [Fact]
-    public async Task C38_ConnectionProfilesAreSavedTestedOfferedToPublishersAndDeleted()
+    public async Task ConnectionProfilesAreSavedTestedOfferedToPublishersAndDeleted()
     {
         var admin = await host.SignedInClientAsync();
         var page = await admin.GetStringAsync("/ConnectionProfiles/Index");

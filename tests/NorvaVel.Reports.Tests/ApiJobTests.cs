@@ -19,7 +19,7 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The machine APIs (JOBS.md D52-D56) called as a calling program calls them: the designer with
+/// The machine APIs called as a calling program calls them: the designer with
 /// credentials encrypted under WRXValue, the management API after its sign-in, and /extapi with an
 /// API key as HTTP Basic "name:key" from a given caller address. Okta mode runs against
 /// stubs/SignInServer. Reports run on the MariaDB of scripts/mariadb.sh through a Standard ODBC
@@ -42,7 +42,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
     }
 
     /// <summary>
-    /// D52: the designer's sign-in. Okta mode checks the password at Okta, then hands on a token from
+    /// The designer's sign-in. Okta mode checks the password at Okta, then hands on a token from
     /// Okta's token endpoint (OktaDomain + /oauth2/default/v1/token).
     /// </summary>
     [Fact]
@@ -70,7 +70,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
     }
 
     /// <summary>
-    /// D53: the designer back end on the sign-in's session lists reports, saves a definition and lists
+    /// The designer back end on the sign-in's session lists reports, saves a definition and lists
     /// the tables of a profile given to the user.
     /// </summary>
     [Fact]
@@ -106,7 +106,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
     }
 
     /// <summary>
-    /// D54: the management API for users in the API role, after its sign-in. Default mode: the
+    /// The management API for users in the API role, after its sign-in. Default mode: the
     /// sign-in's cookie. Okta mode: Okta checks the password and the groups, and the UserToken
     /// returned is bound to the caller's bearer token (one from Okta's token endpoint); the requests
     /// carry both. Adding by invitation needs a tenant licence for the address's domain, which the
@@ -153,7 +153,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         Assert.Equal(HttpStatusCode.Unauthorized, (await caller.GetAsync("/api/ServiceOkta/Roles")).StatusCode);
     }
 
-    /// <summary>D55: an API key queues a report and fetches its result; permissions and allowed hosts refuse.</summary>
+    /// <summary>An API key queues a report and fetches its result; permissions and allowed hosts refuse.</summary>
     [Fact]
     public async Task AnApiKeyQueuesAReportAndFetchesItsResult()
     {
@@ -191,7 +191,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         Assert.Equal(["Warehouse"], await api.GetFromJsonAsync<string[]>("/extapi/APIWebReport/Connections"));
     }
 
-    /// <summary>D56: a Report Designer key acts as its Publisher user; other keys and hosts are refused.</summary>
+    /// <summary>A Report Designer key acts as its Publisher user; other keys and hosts are refused.</summary>
     [Fact]
     public async Task ADesignerKeyListsReportsAndSavesADefinition()
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace NorvaVel.Reports.Tests;
 
 /// <summary>
-/// The jobs the program runs by itself (JOBS.md E4, E7, E8, E11), on one host whose database holds,
+/// The jobs the program runs by itself, on one host whose database holds,
 /// before it starts, a stored result past its assignment's expiration and one that is not, a
 /// connection profile and an AI key stored in the legacy format (Encryption:WriteVersion2=false),
 /// and the startup notification on for two addresses of the mail sink.
@@ -75,7 +75,7 @@ public sealed class BackgroundJobTests(BackgroundJobTests.JobsHost host) : IClas
     }
 
     [Fact]
-    public async Task E4_TheSweepersFirstPassDeletesTheExpiredResult()
+    public async Task TheSweepersFirstPassDeletesTheExpiredResult()
     {
         Assert.True(await Eventually(services => !services.GetRequiredService<WebReportsDatabaseContext>().DataStorages.Any(s => s.Id == "e4-expired")));
         using var scope = host.Host.Services.CreateScope();
@@ -83,7 +83,7 @@ public sealed class BackgroundJobTests(BackgroundJobTests.JobsHost host) : IClas
     }
 
     [Fact]
-    public async Task E7_ASettingChangedInTheDatabaseOnlyReachesTheOptionsAtTheNextPoll()
+    public async Task ASettingChangedInTheDatabaseOnlyReachesTheOptionsAtTheNextPoll()
     {
         var options = host.Host.Services.GetRequiredService<IOptionsMonitor<ReportsConfigurationOptions>>();
         Assert.Equal(60, options.CurrentValue.SessionTimeOut);
@@ -101,7 +101,7 @@ public sealed class BackgroundJobTests(BackgroundJobTests.JobsHost host) : IClas
     }
 
     [Fact]
-    public async Task E8_LegacyProfileAndAiKeyAreRewrittenInTheWr2FormatAndReadBackTheSame()
+    public async Task LegacyProfileAndAiKeyAreRewrittenInTheWr2FormatAndReadBackTheSame()
     {
         Assert.True(await Eventually(services => services.GetRequiredService<WebReportsDatabaseContext>() is var db
             && db.ConnectionProfiles.Single(p => p.ConnectionProfileId == host.ProfileId).Data.StartsWith("wr2:")
@@ -112,7 +112,7 @@ public sealed class BackgroundJobTests(BackgroundJobTests.JobsHost host) : IClas
     }
 
     [Fact]
-    public async Task E11_EachAddressGetsTheApplicationStartedMailNamingTheProgramsAddress()
+    public async Task EachAddressGetsTheApplicationStartedMailNamingTheProgramsAddress()
     {
         var mails = await host.Mail.WaitForAsync(2);
         Assert.Equal(["ops1@norvavel.test", "ops2@norvavel.test"], mails.Select(m => m.To.Mailboxes.Single().Address).Order());

@@ -110,7 +110,7 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 }
 
 /// <summary>
-/// B27 reads the log rows its host writes. The program's loggers write through the process-wide
+/// The logs test reads the log rows its host writes. The program's loggers write through the process-wide
 /// Log.Logger, which every Startup replaces, so this class runs alone, after the others.
 /// </summary>
 [CollectionDefinition(nameof(ReportJobTests), DisableParallelization = true)]
@@ -167,7 +167,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     private static string Ids(JsonElement item) => "storageId=" + Uri.EscapeDataString(item.GetProperty("Id").GetString()) + "&roleId=";
 
     [Fact]
-    public async Task B13_CatalogueListsAssignedReportsAndRefusesOthers()
+    public async Task CatalogueListsAssignedReportsAndRefusesOthers()
     {
         var client = await Reporter();
         Assert.Contains("reportsGridDx", await client.GetStringAsync("/Reports/Index"));
@@ -187,7 +187,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B14_ParameterWizardWithRequiredDependentAndDynamicLists()
+    public async Task ParameterWizardWithRequiredDependentAndDynamicLists()
     {
         var client = await Reporter();
         var report = new[] { ("reportName", ReportJobHost.Report), ("conID", host.Warehouse.ToString()) };
@@ -220,7 +220,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B15_RunNowAndViewInEachViewer()
+    public async Task RunNowAndViewInEachViewer()
     {
         var client = await Reporter();
         var grid = await client.GetStringAsync(await Execute(client, "North"));
@@ -247,7 +247,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B16_B18_QueuedReportIsStoredAndAnnouncedOverSignalR()
+    public async Task QueuedReportIsStoredAndAnnouncedOverSignalR()
     {
         var client = await Reporter();
         var messages = new List<string>();
@@ -279,7 +279,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B17_B21_ExportFilesHoldTheQueriedRowsAndDownload()
+    public async Task ExportFilesHoldTheQueriedRowsAndDownload()
     {
         var client = await Reporter();
         var magic = new Dictionary<string, string> { [".PDF"] = "%PDF", [".XLSX"] = "PK", [".DOCX"] = "PK", [".PRNX"] = "<", [".CSV(comma)"] = "Id," };
@@ -303,7 +303,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B19_CompletedResultsShowParametersAndDelete()
+    public async Task CompletedResultsShowParametersAndDelete()
     {
         var client = await Reporter();
         Assert.Contains("completedGridDx", await client.GetStringAsync("/Reports/Completed"));
@@ -316,7 +316,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B20_StoredResultOpensRefreshesAndPreviewsPrnx()
+    public async Task StoredResultOpensRefreshesAndPreviewsPrnx()
     {
         var client = await Reporter();
         var before = await Completed(client);
@@ -340,7 +340,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B22_StoredReportRunsAgain()
+    public async Task StoredReportRunsAgain()
     {
         var client = await Reporter();
         JsonElement stored = default;
@@ -367,7 +367,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B23_ViewerChatAnswersThroughTheAiService()
+    public async Task ViewerChatAnswersThroughTheAiService()
     {
         var client = await Reporter();
         var url = await Execute(client, "North", "Finished Report");
@@ -395,7 +395,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B24_LaunchFromAnExternalUrl()
+    public async Task LaunchFromAnExternalUrl()
     {
         var client = await Reporter();
         var launch = await client.GetAsync("/api/Visualize?Report=Sales&Connection=Warehouse&Type=Detail%20Grid&Parameters=" + Uri.EscapeDataString("Parameter?Region?=North"));
@@ -409,7 +409,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B25_PrivateCredentialsAreSetTestedAndCleared()
+    public async Task PrivateCredentialsAreSetTestedAndCleared()
     {
         var client = await Reporter();
         Assert.Contains("connectionPrivateGridDx", await client.GetStringAsync("/Reports/PrivateConnections"));
@@ -432,7 +432,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B26_ScheduledReportRunsWhenDue()
+    public async Task ScheduledReportRunsWhenDue()
     {
         await host.CreateUserAsync("planner", ReportJobHost.Password, "User", "Scheduler");
         var client = await host.SignedInClientAsync("planner", ReportJobHost.Password);
@@ -456,7 +456,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B27_LogsShowMineAndAdminsSeeAll()
+    public async Task LogsShowMineAndAdminsSeeAll()
     {
         // A run and a failed run (the private profile with a wrong password), logged by the program.
         var client = await Reporter();
@@ -488,7 +488,7 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
     }
 
     [Fact]
-    public async Task B28_ProfileChangesEmailAndPassword()
+    public async Task ProfileChangesEmailAndPassword()
     {
         var user = await host.CreateUserAsync("profiler", ReportJobHost.Password, "User");
         var client = await host.SignedInClientAsync("profiler", ReportJobHost.Password);
