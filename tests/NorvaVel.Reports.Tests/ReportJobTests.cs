@@ -110,8 +110,8 @@ public class ReportJobHost : ProgramHost, IAsyncLifetime
 }
 
 /// <summary>
-/// The logs test reads the log rows its host writes. The program's loggers write through the process-wide
-/// Log.Logger, which every Startup replaces, so this class runs alone, after the others.
+/// The logs test reads the log rows its host writes. The program's loggers write through the
+/// process-wide Log.Logger, which every Startup replaces, so this class runs alone, after the others.
 /// </summary>
 [CollectionDefinition(nameof(ReportJobTests), DisableParallelization = true)]
 public class ReportJobCollection;

@@ -678,7 +678,8 @@ namespace NorvaVel.Reports.Core.Models
                                     var user = userManager.FindByIdAsync(currentUserID).GetAwaiter().GetResult();
                                     if (DoNotSetValue == true)
                                     {
-                                        // The user name is inserted without surrounding quotes, and any quote in it is doubled.
+                                        // The user name is inserted without surrounding quotes, and any
+                                        // quote in it is doubled.
                                         ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, (user.UserName ?? "").Replace(sQuote, sQuote + sQuote));
                                         return ReservedSearchString;
                                     }

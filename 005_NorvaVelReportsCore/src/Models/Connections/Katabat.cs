@@ -197,9 +197,8 @@ namespace NorvaVel.Reports.Core.Models.Connections
             {
                 m_Port = "3306";
             }
-            // Unlike IRIS, no quote doubling is applied and pooling is left at the driver default.
-            // The builder quotes the password and user name, so a ";" or "=" in them stays one
-            // value.
+            // Pooling is left at the driver default. The builder quotes the password and user
+            // name, so a ";" or "=" in them stays one value.
             DbConnectionStringBuilder credentials = new DbConnectionStringBuilder() { { "pwd", m_Password }, { "uid", m_UserName } };
             m_ConnectionString = "server=" + m_Server + ";database=" + m_Database + "; " + credentials.ConnectionString + "; port=" + m_Port;
 
