@@ -484,7 +484,9 @@ namespace NorvaVel.Reports.Web.Controllers
                     }
                     if (parameter.IsDynamicDefault)
                     {
-                        var name = parameter.DefaultValue.ToString();
+                        // The report's stored dynamic default, not the posted one, is what the value may equal.
+                        var name = parametersService.GetParameters(reportName).GetAwaiter().GetResult()?
+                            .FirstOrDefault(p => p.DynamicDefaultValue && (p.ClientId() == parameter.ClientId || (parameter.IsAPIURL && p.Name.Equals(parameter.Name, StringComparison.InvariantCultureIgnoreCase))))?.DefaultValue;
                         var name2 = parameter.Value.ToString();
                         if (name != name2)
                         {
