@@ -1051,6 +1051,11 @@ namespace NorvaVel.Reports.Web.Controllers
         [HttpPost, ValidateAntiForgeryToken]
         public IActionResult Delete(int key)
         {
+            // Admins may delete every schedule, other users only their own, as the calendar lists them.
+            if (!reportSchedulesService.GetSchedulesAsync(User?.FindFirstValue(ClaimTypes.NameIdentifier)).GetAwaiter().GetResult().Any(s => s.Id == key))
+            {
+                return BadRequest("Schedule not found");
+            }
             var query = reportSchedulesService.Delete(key);
 
             if (query.Succeeded)
@@ -1176,7 +1181,7 @@ namespace NorvaVel.Reports.Web.Controllers
         [HttpPost, HttpDelete, ValidateAntiForgeryToken]
         public void DeleteConnectionPrivate(int key)
         {
-            if (key > 0)
+            if (key > 0 && connectionProfileService.GetUserPrivateConnectionsAsync(User?.FindFirstValue(ClaimTypes.NameIdentifier)).GetAwaiter().GetResult().Any(c => c.Id == key))
             {
                 connectionProfileService.DeleteConnectionPrivate(key);
                 logger.LogApplication($"{nameof(ReportsController)} | deleted connection private: {key}", "WebReports", null, User?.FindFirstValue(ClaimTypes.NameIdentifier), 0, null, 171);
