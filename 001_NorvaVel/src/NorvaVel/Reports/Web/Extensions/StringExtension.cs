@@ -24,10 +24,11 @@ public static class StringExtension
     ];
 
     /// <summary>
-    /// Matches a typical address of the form user@domain.tld.
+    /// Matches a typical address of the form user@domain.tld, of letters, digits and . _ % + -
+    /// only and with no "--", so that no quote, semicolon or comment passes as part of an address.
     /// </summary>
     private static readonly Regex EmailRegex = new Regex(
-        @"^[^@\s]+@[^@\s]+\.[^@\s]+$",
+        @"^(?!.*--)[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}$",
         RegexOptions.IgnoreCase);
 
     /// <summary>
