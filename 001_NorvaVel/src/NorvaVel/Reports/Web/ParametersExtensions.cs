@@ -174,18 +174,20 @@ public static class ParametersExtensions
 
         var identifier = param.DataType == "String" || param.DataType == "DateTime" ? param.ObjectIdentifier : "";
         string? paramQueryValue = null;
+        // A quote inside a value is doubled, so the value stays inside its quotes in the query text.
+        var value = string.IsNullOrEmpty(identifier) ? param.Value : param.Value.Replace(identifier, identifier + identifier);
 
         switch (param.Type)
         {
             case "Value":
             case "Date Time Picker":
             case "Combobox":
-                paramQueryValue = identifier + param.Value + identifier;
+                paramQueryValue = identifier + value + identifier;
                 break;
             case "IN":
                 if (string.IsNullOrWhiteSpace(identifier))
                 {
-                    var valueArray = param.Value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
+                    var valueArray = value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
                     var valueList = string.Empty;
                     for (int i = 0; i < valueArray.Count; i++)
                     {
@@ -196,7 +198,7 @@ public static class ParametersExtensions
                     break;
 
                 }
-                var valueArrayIds = param.Value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
+                var valueArrayIds = value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
                 var valueListIds = string.Empty;
                 for (var i = 0; i < valueArrayIds.Count; i++)
                 {
@@ -208,7 +210,7 @@ public static class ParametersExtensions
             case "IN No Parenthesis":
                 if (string.IsNullOrWhiteSpace(identifier))
                 {
-                    var valueArray = param.Value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
+                    var valueArray = value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
                     var valueList = string.Empty;
                     for (int i = 0; i < valueArray.Count; i++)
                     {
@@ -219,7 +221,7 @@ public static class ParametersExtensions
                     break;
 
                 }
-                var valueArrayIdsNotPar = param.Value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
+                var valueArrayIdsNotPar = value.Split("|,|", StringSplitOptions.RemoveEmptyEntries).ToList();
                 var valueListIdsNotPar = string.Empty;
                 for (var i = 0; i < valueArrayIdsNotPar.Count; i++)
                 {
