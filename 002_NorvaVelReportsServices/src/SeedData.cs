@@ -207,7 +207,7 @@ namespace NorvaVel.Reports.Services
                     // assignment runs only when the account is new.
                     if (await userManager.FindByEmailAsync(defaultUser.Email) == null)
                     {
-                        await userManager.CreateAsync(defaultUser, "ChangeMe@0001");
+                        await userManager.CreateAsync(defaultUser, configuration.GetValue<string>("SeedAdministratorPassword"));
                         await userManager.AddToRoleAsync(defaultUser, "Admin");
 
                     }
