@@ -305,6 +305,10 @@ public sealed class AccountJobTests(AccountJobTests.DefaultHost host, MailSink m
         Assert.Equal("WebReports - Password reset request", message.Subject);
         Assert.StartsWith("http://localhost/Home/PasswordReset/?t=", Link(message));
         Assert.Null(await mail.ReceivedAsync("nobody@example.com", TimeSpan.FromSeconds(2)));
+        // The link is built from the request's host, so a host that appsettings.json does not allow is refused.
+        var elsewhere = host.Client();
+        elsewhere.DefaultRequestHeaders.Host = "reset.example";
+        Assert.Equal(HttpStatusCode.BadRequest, (await elsewhere.GetAsync("/Home/PasswordRestore")).StatusCode);
     }
 
     [Fact]

@@ -29,7 +29,7 @@ namespace NorvaVel.Reports.Tests;
 public class ProgramHost : IAsyncLifetime
 {
     public const string AdminName = "Administrator";
-    public const string AdminPassword = "ChangeMe@0001";
+    public const string AdminPassword = "Seeded@Admin0001";
 
     public IHost Host { get; private set; }
 
@@ -48,7 +48,8 @@ public class ProgramHost : IAsyncLifetime
         {
             ["DatabaseType"] = "MYSQL",
             ["ConnectionStrings:DefaultConnection"] = connection.ConnectionString,
-            ["Authentication:Method"] = "Default"
+            ["Authentication:Method"] = "Default",
+            ["SeedAdministratorPassword"] = AdminPassword
         };
         // A registered installation has the registration values the vendor issues; an unregistered
         // one keeps appsettings.json's.

@@ -244,6 +244,12 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         Assert.Contains("Permission denied", await (await host.SignedInClientAsync("outsider", ReportJobHost.Password)).GetStringAsync(url));
         var injected = await Post(client, "/Parameters/Execute", Run("North'; DROP TABLE Sales; --"));
         Assert.Equal(HttpStatusCode.BadRequest, injected.StatusCode);
+        // A quote in a value stays inside the value; neither an address-shaped value nor a posted
+        // dynamic default lets a forbidden keyword pass.
+        Assert.DoesNotContain("\"Amount\"", await client.GetStringAsync(await Execute(client, "North's")));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", Run("North;@sales.example"))).StatusCode);
+        var postedDefault = Run("North--").Append(("viewParameters[0].IsDynamicDefault", "true")).Append(("viewParameters[0].DefaultValue", "North--")).ToArray();
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/Parameters/Execute", postedDefault)).StatusCode);
     }
 
     [Fact]
@@ -427,6 +433,9 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/TestConnectionPrivate", ("ConnectionName", "Personal"))).StatusCode);
         Assert.Contains("\"Amount\":30", await client.GetStringAsync(await Execute(client, "North", profile: host.Personal)));
 
+        // Another user's delete leaves the credentials in place; the owner's removes them.
+        await Post(await host.SignedInClientAsync("outsider", ReportJobHost.Password), "/Reports/DeleteConnectionPrivate", ("key", row.GetProperty("Id").ToString()));
+        Assert.True((await Personal()).GetProperty("Exists").GetBoolean());
         await Post(client, "/Reports/DeleteConnectionPrivate", ("key", row.GetProperty("Id").ToString()));
         Assert.False((await Personal()).GetProperty("Exists").GetBoolean());
     }
@@ -449,6 +458,10 @@ public class ReportJobTests(ReportJobHost host) : IClassFixture<ReportJobHost>
         Assert.Contains("Invalid scheduled task assignment report", await (await Post(client, "/Reports/AddReportSchedule", ("values", Schedule("none")))).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, (await Post(client, "/Reports/AddReportSchedule", ("values", Schedule(assignment)))).StatusCode);
         Assert.Contains("Hourly sales", await (await Post(client, "/Reports/GetScheduledReports")).Content.ReadAsStringAsync());
+        // Another scheduler cannot delete it.
+        await host.CreateUserAsync("planner2", ReportJobHost.Password, "User", "Scheduler");
+        var scheduleId = (await (await Post(client, "/Reports/GetScheduledReports")).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data")[0].GetProperty("Id").ToString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(await host.SignedInClientAsync("planner2", ReportJobHost.Password), "/Reports/Delete", ("key", scheduleId))).StatusCode);
 
         var run = await WaitForNew(client, []);
         Assert.Equal("Hourly sales", run.GetProperty("ScheduleSubject").GetString());
