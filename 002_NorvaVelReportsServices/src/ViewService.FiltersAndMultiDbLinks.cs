@@ -247,9 +247,9 @@ namespace NorvaVel.Reports.Services
                 return VDMStatement;
             }
 
+            bool OrClauseUsed = false;
             for (int Loop = 0; Loop <= TLFilter.Nodes.Count - 1; Loop++)
             {
-                bool OrClauseUsed = false;
                 TreeListNode Node = TLFilter.Nodes[Loop];
                 string LinkText = (string)NodesExtensions.GetValue(Node, 3);
                 List<string> NodeStatement = GetNodeStatement(report, parametersWithTypes, Node, ExcludeExpressions, UseTableName, Con, ExcludeConnection);

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Xml.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -8,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
 using NorvaVel.Reports.Core.Models.Options;
+using NorvaVel.Reports.Core.Models.TreeList;
 using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Services;
@@ -51,6 +53,31 @@ public class ServicesTests
 
         Assert.Equal([("North", 12.5m, 2), ("South", 5m, 1)],
             summary.Rows.Cast<DataRow>().Select(r => ((string)r["Region"], (decimal)r["SUM(Orders.Amount)"], (int)r["Orders"])));
+    }
+
+    /// <summary>
+    /// The filter a query sends to one connection of a multi-database view: a node on another
+    /// connection is left out there, and where that node is Or-linked after an earlier Or the
+    /// filter is left empty, since the rest alone would drop rows that only the left-out node keeps.
+    /// </summary>
+    [Theory]
+    [InlineData("Warehouse", " (Region = 'North' Or\r\n Id = 7 Or\r\n Amount > 5)")]
+    [InlineData("Ledger", "")]
+    public void FilterForOneConnectionLeavesOutTheOtherConnectionsNodes(string secondNodeConnection, string filter)
+    {
+        var view = new ViewInfo();
+        view.ReportFields.AddRange([
+            new() { Connection = "Warehouse", Table = "Sales", Field = "Region" },
+            new() { Connection = secondNodeConnection, Table = "Sales", Field = "Id" },
+            new() { Connection = "Warehouse", Table = "Sales", Field = "Amount" }]);
+        TreeListNode Node(int id, string field, string op, string value, string link) => new() { Id = id, ParentId = -1, Cells = [field, op, value, link, null, true, false] };
+        new XmlSerializer(typeof(TreeList)).Serialize(view.FilterInfo, new TreeList
+        {
+            Columns = [],
+            Nodes = [Node(1, "Sales.Region", "Equals", "'North'", "Or"), Node(2, "Sales.Id", "Equals", "7", "Or"), Node(3, "Sales.Amount", "Greater than", "5", "")]
+        });
+
+        Assert.Equal(filter, new ViewService(null, null, null, null, null, null, null).GetExpressionFilterStatement(view, "Warehouse", false, false));
     }
 
     /// <summary>
