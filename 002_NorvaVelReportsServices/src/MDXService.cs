@@ -1376,8 +1376,7 @@ namespace NorvaVel.Reports.Services
         }
 
         /// <summary>
-        /// Returns null when no ID matches; callers that use the result straight away throw on a
-        /// missing member.
+        /// Returns null when no ID matches; both axis passes take such a member as a group.
         /// </summary>
         private MemberInfo GetMemberInfoByID(MemberInfo[] Members, string ID)
         {
@@ -1453,10 +1452,11 @@ namespace NorvaVel.Reports.Services
                                     {
                                         var val = GetMemberInfoByID(tuple.MemberInfo, tuple.Members[a]._ID);
 
-                                        // A member counts as a group when it has a level name, or
-                                        // a dimension other than "Measures"; anything else is
-                                        // taken as a measure name.
-                                        if (string.IsNullOrEmpty(val.levelName) == false)
+                                        // A member counts as a group when it has no member info,
+                                        // as on the row axis, or a level name, or a dimension
+                                        // other than "Measures"; anything else is taken as a
+                                        // measure name.
+                                        if (val == null || string.IsNullOrEmpty(val.levelName) == false)
                                         {
                                             var Mem = tuple.Members[a];
                                             var Group = Mem.Name + Mem._ID;
@@ -1471,7 +1471,7 @@ namespace NorvaVel.Reports.Services
                                                     Caption = Mem.Name,
                                                     Group = Group,
                                                     ColValues = new List<ColGroup>(),
-                                                    MKey = val.memberKey,
+                                                    MKey = val?.memberKey,
                                                     Name = GetGroupName(tuple.MemberInfo, Mem._ID)
                                                 };
 
@@ -1513,7 +1513,7 @@ namespace NorvaVel.Reports.Services
                                     {
                                         var itemNext = GetMemberInfoByID(tuple.MemberInfo, tuple.Members[a]._ID);
 
-                                        if (string.IsNullOrEmpty(itemNext.levelName) == false)
+                                        if (itemNext == null || string.IsNullOrEmpty(itemNext.levelName) == false)
                                         {
                                             // Depth of this member below the top: with 3 members,
                                             // index 0 gives 2, so its parent is searched one level
@@ -1546,7 +1546,7 @@ namespace NorvaVel.Reports.Services
                                                         Group = rGroup,
                                                         ColValues = new List<ColGroup>(),
                                                         Name = GetGroupName(tuple.MemberInfo, Mem._ID),
-                                                        MKey = itemNext.memberKey
+                                                        MKey = itemNext?.memberKey
                                                     };
 
                                                     GroupInfo.ColValues.Add(newGroup);

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Core.Models.MDX;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Core.Models.TreeList;
 using NorvaVel.Reports.Core.Models.Views;
@@ -53,6 +54,30 @@ public class ServicesTests
 
         Assert.Equal([("North", 12.5m, 2), ("South", 5m, 1)],
             summary.Rows.Cast<DataRow>().Select(r => ((string)r["Region"], (decimal)r["SUM(Orders.Amount)"], (int)r["Orders"])));
+    }
+
+    /// <summary>
+    /// A cube answer whose column axis holds a member with no member info (here the second) gets
+    /// that member as a column group, as the row axis does, with its cell.
+    /// </summary>
+    [Fact]
+    public void DeepSeeColumnMemberWithoutMemberInfoIsKeptAsAGroup()
+    {
+        var answer = new MDXQueryResult
+        {
+            AxesInfo = [new(), new() { Text = "[Region].Members" }, new() { Text = "" }],
+            Result = new()
+            {
+                Axes = [new Axis { Tuples = [
+                    new() { Members = [new() { _ID = "MEMBER_1", Name = "North" }], MemberInfo = [new() { _ID = "MEMBERINFO_1", text = "North", dimName = "Region", levelName = "Region", memberKey = "N" }] },
+                    new() { Members = [new() { _ID = "MEMBER_2", Name = "Other" }], MemberInfo = [] }] }],
+                CellData = [new() { ValueLogical = "10" }, new() { ValueLogical = "20" }]
+            }
+        };
+
+        var table = new MDXService().PopulateDeepSeeTable(answer, "", new ViewInfo());
+
+        Assert.Equal([("North", 10m), ("Other", 20m)], table.Rows.Cast<DataRow>().Select(r => (r.IsNull("Region") ? (string)r["null"] : (string)r["Region"], (decimal)r["Count"])));
     }
 
     /// <summary>
