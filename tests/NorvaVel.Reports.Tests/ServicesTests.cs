@@ -57,6 +57,27 @@ public class ServicesTests
     }
 
     /// <summary>
+    /// The host, connection and report names that a request's reserved words take are the ones it
+    /// built its ReservedWords with, though another request builds its own, or expands dates with
+    /// none, in the meantime.
+    /// </summary>
+    [Fact]
+    public void ReservedWordNamesAreTheOnesTheRequestGave()
+    {
+        _ = new ReservedWords("https://reports.test", "Warehouse", "Sales");
+        var other = new Thread(() =>
+        {
+            _ = new ReservedWords("https://other.test", "Ledger", "Stock");
+            ReservedWords.GetStringDateTimeFromReservedWords("@DATE");
+        });
+        other.Start();
+        other.Join();
+
+        Assert.Equal("'https://reports.test' 'Warehouse' 'Sales'", new[] { "@WRHOSTNAME", "@WRCONNECTIONPROFILE", "@WRREPORTNAME" }
+            .Aggregate("@WRHOSTNAME @WRCONNECTIONPROFILE @WRREPORTNAME", (text, word) => ReservedWords.NonRangeReservedWords(word, word, null, text, true)));
+    }
+
+    /// <summary>
     /// A cube answer whose column axis holds a member with no member info (here the second) gets
     /// that member as a column group, as the row axis does, with its cell.
     /// </summary>

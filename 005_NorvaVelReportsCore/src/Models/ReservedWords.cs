@@ -16,8 +16,9 @@ namespace NorvaVel.Reports.Core.Models
     {
 
         /// <summary>
-        /// The host, connection and report names go into static properties, so every new instance
-        /// overwrites them for all callers, and one built with no arguments sets them back to null.
+        /// The host, connection and report names go into thread-static properties, so a new
+        /// instance sets them for the calls its own thread makes next, and one built with no
+        /// arguments sets them back to null on that thread only.
         /// </summary>
         public ReservedWords(string HostN = null, string connectionProfileName = null, string reportName = null)
         {
@@ -200,8 +201,8 @@ namespace NorvaVel.Reports.Core.Models
         /// </summary>
         public static string GetStringDateTimeFromReservedWords(string value)
         {
-            // A new instance is used only for its pattern list. As a side effect, it resets the
-            // static host, connection and report names to null.
+            // A new instance is used only for its pattern list. As a side effect, it resets this
+            // thread's host, connection and report names to null.
             var reservedWords = new ReservedWords();
 
             for (int i = 0; i <= reservedWords.ReservedWordsList.Count - 1; i++)
@@ -232,8 +233,11 @@ namespace NorvaVel.Reports.Core.Models
             return value.Replace("'", "").Trim();
         }
 
+        [field: ThreadStatic]
         private static string HostName { get; set; }
+        [field: ThreadStatic]
         private static string ConName { get; set; }
+        [field: ThreadStatic]
         private static string ReportName { get; set; }
 
 
@@ -695,10 +699,10 @@ namespace NorvaVel.Reports.Core.Models
                                 {
                                     if (DoNotSetValue == true)
                                     {
-                                        // HostName is whatever the most recent constructor call
-                                        // stored. It is null after
-                                        // GetStringDateTimeFromReservedWords has run, and null
-                                        // concatenates as empty, giving "''".
+                                        // HostName is whatever this thread's most recent
+                                        // constructor call stored. It is null after
+                                        // GetStringDateTimeFromReservedWords has run on this
+                                        // thread, and null concatenates as empty, giving "''".
                                         ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, sQuote + HostName + sQuote);
                                         return ReservedSearchString;
                                     }
@@ -1439,8 +1443,8 @@ namespace NorvaVel.Reports.Core.Models
                             {
                                 if (DoNotSetValue == true)
                                 {
-                                    // ConName comes from the static property that the most recent
-                                    // constructor call set.
+                                    // ConName comes from the thread-static property that this
+                                    // thread's most recent constructor call set.
                                     ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, sQuote + ConName + sQuote);
                                     return ReservedSearchString;
                                 }
@@ -1460,8 +1464,8 @@ namespace NorvaVel.Reports.Core.Models
 
                                 if (DoNotSetValue == true)
                                 {
-                                    // ReportName comes from the static property that the most
-                                    // recent constructor call set.
+                                    // ReportName comes from the thread-static property that this
+                                    // thread's most recent constructor call set.
                                     ReservedSearchString = ReservedSearchString.Replace(ReservedWordFilterValueAdvQuery, sQuote + ReportName + sQuote);
                                     return ReservedSearchString;
                                 }
