@@ -1,4 +1,7 @@
 using System.Data;
+using System.Data.Common;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +11,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Core.Models.Connections;
 using NorvaVel.Reports.Core.Models.MDX;
 using NorvaVel.Reports.Core.Models.Options;
 using NorvaVel.Reports.Core.Models.TreeList;
@@ -54,6 +58,36 @@ public class ServicesTests
 
         Assert.Equal([("North", 12.5m, 2), ("South", 5m, 1)],
             summary.Rows.Cast<DataRow>().Select(r => ((string)r["Region"], (decimal)r["SUM(Orders.Amount)"], (int)r["Orders"])));
+    }
+
+    /// <summary>
+    /// The InterSystems clients get the user name and password as given, quote, ";" and "="
+    /// included, in the connection string they open with (a listener stands in for the server).
+    /// </summary>
+    [Fact]
+    public void InterSystemsConnectionsPassTheCredentialsAsGiven()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        try
+        {
+            var port = ((IPEndPoint)server.LocalEndpoint).Port.ToString();
+            var iris = new IRIS { Server = "127.0.0.1", Port = port, Database = "USER", UserName = "o'neil", Password = "it's;a=b" };
+            var cache = new CACHE { Server = "127.0.0.1", Port = port, Database = "USER", UserName = "o'neil", Password = "it's;a=b" };
+            iris.Open();
+            cache.Open();
+            foreach (var connection in new DbConnection[] { iris.Connection, cache.Connection })
+            {
+                var given = new DbConnectionStringBuilder { ConnectionString = connection.ConnectionString };
+                Assert.Equal(("o'neil", "it's;a=b", "USER"), (given["User ID"], given["Password"], connection.Database));
+            }
+            iris.Close();
+            cache.Close();
+        }
+        finally
+        {
+            server.Stop();
+        }
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Data.SqlClient;
 using InterSystems.Data.CacheClient;
 using Microsoft.VisualBasic;
@@ -46,12 +47,12 @@ public class CACHE {
     }
     
     // SSL is written via bool.ToString, giving "True" or "False". Pooling is off, so each Open
-    // makes a new physical connection.
-    m_ConnectionString = @"Server=" + m_Server + "; Port=" + m_Port + @";Namespace=" + m_Database + "; SSL=" + m_TLSSSL.ToString() + "; Password=" + m_Password + "; User ID=" + m_UserName + @";Pooling=False;";
+    // makes a new physical connection. The builder quotes the password and user name, so a quote,
+    // ";" or "=" in them stays one value.
+    DbConnectionStringBuilder credentials = new DbConnectionStringBuilder() { { "Password", m_Password }, { "User ID", m_UserName } };
+    m_ConnectionString = @"Server=" + m_Server + "; Port=" + m_Port + @";Namespace=" + m_Database + "; SSL=" + m_TLSSSL.ToString() + "; " + credentials.ConnectionString + @";Pooling=False;";
     
-    // Every single quote in the whole string is doubled, including any inside the password or user
-    // name.
-    Connection.ConnectionString = m_ConnectionString.Replace("'", "''");
+    Connection.ConnectionString = m_ConnectionString;
     
     Connection.Open();
 

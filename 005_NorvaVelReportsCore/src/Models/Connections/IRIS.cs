@@ -241,14 +241,14 @@ namespace NorvaVel.Reports.Core.Models.Connections
             {
                 m_Port = "1972";
             }
-            // Values are joined as they are, so a semicolon inside the password or namespace would
-            // start a new key in the string. Pooling is off, so every Open makes a new physical
-            // session.
-            m_ConnectionString = "Server=" + m_Server + "; Port=" + m_Port + ";Namespace=" + m_Database + "; SSL=" + m_TLSSSL.ToString() + "; Password=" + m_Password + "; User ID=" + m_UserName + ";Pooling=False;";
+            // The builder quotes the password and user name, so a quote, ";" or "=" in them stays
+            // one value; the other values are joined as they are, so a semicolon inside the
+            // namespace would start a new key in the string. Pooling is off, so every Open makes a
+            // new physical session.
+            DbConnectionStringBuilder credentials = new DbConnectionStringBuilder() { { "Password", m_Password }, { "User ID", m_UserName } };
+            m_ConnectionString = "Server=" + m_Server + "; Port=" + m_Port + ";Namespace=" + m_Database + "; SSL=" + m_TLSSSL.ToString() + "; " + credentials.ConnectionString + ";Pooling=False;";
 
-            // Every single quote in the whole string is doubled, the password included, so the
-            // server receives "a''b" for a password of "a'b".
-            Connection.ConnectionString = m_ConnectionString.Replace("'", "''");
+            Connection.ConnectionString = m_ConnectionString;
             Connection.Open();
 
             CmdFill = new IRISCommand("", Connection);
@@ -291,8 +291,8 @@ namespace NorvaVel.Reports.Core.Models.Connections
 
             StandardParameters rp = new StandardParameters();
             rp.Username = userName;
-            // The password gets the same quote doubling as the direct connection string; password
-            // must not be null or Replace throws.
+            // Single quotes in the password are doubled for the connector; password must not be
+            // null or Replace throws.
             rp.Password = password.Replace("'","''");
             // The table fields are sent as explicit nulls here, while StandardQuery sends empty
             // strings, so the JSON differs between endpoints.
