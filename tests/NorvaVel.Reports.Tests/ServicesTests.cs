@@ -1,4 +1,8 @@
 using System.Data;
+using System.Data.Common;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -7,7 +11,10 @@ using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;
 using NorvaVel.Reports.Core.Interfaces;
 using NorvaVel.Reports.Core.Models;
+using NorvaVel.Reports.Core.Models.Connections;
+using NorvaVel.Reports.Core.Models.MDX;
 using NorvaVel.Reports.Core.Models.Options;
+using NorvaVel.Reports.Core.Models.TreeList;
 using NorvaVel.Reports.Core.Models.Views;
 using NorvaVel.Reports.Database;
 using NorvaVel.Reports.Services;
@@ -51,6 +58,106 @@ public class ServicesTests
 
         Assert.Equal([("North", 12.5m, 2), ("South", 5m, 1)],
             summary.Rows.Cast<DataRow>().Select(r => ((string)r["Region"], (decimal)r["SUM(Orders.Amount)"], (int)r["Orders"])));
+    }
+
+    /// <summary>
+    /// The InterSystems clients get the user name and password as given, quote, ";" and "="
+    /// included, in the connection string they open with (a listener stands in for the server).
+    /// </summary>
+    [Fact]
+    public void InterSystemsConnectionsPassTheCredentialsAsGiven()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        try
+        {
+            var port = ((IPEndPoint)server.LocalEndpoint).Port.ToString();
+            var iris = new IRIS { Server = "127.0.0.1", Port = port, Database = "USER", UserName = "o'neil", Password = "it's;a=b" };
+            var cache = new CACHE { Server = "127.0.0.1", Port = port, Database = "USER", UserName = "o'neil", Password = "it's;a=b" };
+            iris.Open();
+            cache.Open();
+            foreach (var connection in new DbConnection[] { iris.Connection, cache.Connection })
+            {
+                var given = new DbConnectionStringBuilder { ConnectionString = connection.ConnectionString };
+                Assert.Equal(("o'neil", "it's;a=b", "USER"), (given["User ID"], given["Password"], connection.Database));
+            }
+            iris.Close();
+            cache.Close();
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
+    /// <summary>
+    /// The host, connection and report names that a request's reserved words take are the ones it
+    /// built its ReservedWords with, though another request builds its own, or expands dates with
+    /// none, in the meantime.
+    /// </summary>
+    [Fact]
+    public void ReservedWordNamesAreTheOnesTheRequestGave()
+    {
+        _ = new ReservedWords("https://reports.test", "Warehouse", "Sales");
+        var other = new Thread(() =>
+        {
+            _ = new ReservedWords("https://other.test", "Ledger", "Stock");
+            ReservedWords.GetStringDateTimeFromReservedWords("@DATE");
+        });
+        other.Start();
+        other.Join();
+
+        Assert.Equal("'https://reports.test' 'Warehouse' 'Sales'", new[] { "@WRHOSTNAME", "@WRCONNECTIONPROFILE", "@WRREPORTNAME" }
+            .Aggregate("@WRHOSTNAME @WRCONNECTIONPROFILE @WRREPORTNAME", (text, word) => ReservedWords.NonRangeReservedWords(word, word, null, text, true)));
+    }
+
+    /// <summary>
+    /// A cube answer whose column axis holds a member with no member info (here the second) gets
+    /// that member as a column group, as the row axis does, with its cell.
+    /// </summary>
+    [Fact]
+    public void DeepSeeColumnMemberWithoutMemberInfoIsKeptAsAGroup()
+    {
+        var answer = new MDXQueryResult
+        {
+            AxesInfo = [new(), new() { Text = "[Region].Members" }, new() { Text = "" }],
+            Result = new()
+            {
+                Axes = [new Axis { Tuples = [
+                    new() { Members = [new() { _ID = "MEMBER_1", Name = "North" }], MemberInfo = [new() { _ID = "MEMBERINFO_1", text = "North", dimName = "Region", levelName = "Region", memberKey = "N" }] },
+                    new() { Members = [new() { _ID = "MEMBER_2", Name = "Other" }], MemberInfo = [] }] }],
+                CellData = [new() { ValueLogical = "10" }, new() { ValueLogical = "20" }]
+            }
+        };
+
+        var table = new MDXService().PopulateDeepSeeTable(answer, "", new ViewInfo());
+
+        Assert.Equal([("North", 10m), ("Other", 20m)], table.Rows.Cast<DataRow>().Select(r => (r.IsNull("Region") ? (string)r["null"] : (string)r["Region"], (decimal)r["Count"])));
+    }
+
+    /// <summary>
+    /// The filter a query sends to one connection of a multi-database view: a node on another
+    /// connection is left out there, and where that node is Or-linked after an earlier Or the
+    /// filter is left empty, since the rest alone would drop rows that only the left-out node keeps.
+    /// </summary>
+    [Theory]
+    [InlineData("Warehouse", " (Region = 'North' Or\r\n Id = 7 Or\r\n Amount > 5)")]
+    [InlineData("Ledger", "")]
+    public void FilterForOneConnectionLeavesOutTheOtherConnectionsNodes(string secondNodeConnection, string filter)
+    {
+        var view = new ViewInfo();
+        view.ReportFields.AddRange([
+            new() { Connection = "Warehouse", Table = "Sales", Field = "Region" },
+            new() { Connection = secondNodeConnection, Table = "Sales", Field = "Id" },
+            new() { Connection = "Warehouse", Table = "Sales", Field = "Amount" }]);
+        TreeListNode Node(int id, string field, string op, string value, string link) => new() { Id = id, ParentId = -1, Cells = [field, op, value, link, null, true, false] };
+        new XmlSerializer(typeof(TreeList)).Serialize(view.FilterInfo, new TreeList
+        {
+            Columns = [],
+            Nodes = [Node(1, "Sales.Region", "Equals", "'North'", "Or"), Node(2, "Sales.Id", "Equals", "7", "Or"), Node(3, "Sales.Amount", "Greater than", "5", "")]
+        });
+
+        Assert.Equal(filter, new ViewService(null, null, null, null, null, null, null).GetExpressionFilterStatement(view, "Warehouse", false, false));
     }
 
     /// <summary>
