@@ -434,6 +434,9 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.Contains("serverDx", details);
         Assert.Contains("\"3306\"", details);
         Assert.Contains("trustservercertificateDx", await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", "0"), ("connectionType", "SQL Client")));
+        // The form does not carry the stored password, and a save with the box left empty keeps it.
+        Assert.DoesNotContain("not-the-password", await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", wrong.ToString())));
+        Assert.Equal(local, await SaveProfileAsync(admin, "Local38", "", local));
 
         await Ok(admin, "/ConnectionProfiles/TestConnection", ("profileName", "Local38"));
         var refused = await Post(admin, "/ConnectionProfiles/TestConnection", ("profileName", "Wrong38"));

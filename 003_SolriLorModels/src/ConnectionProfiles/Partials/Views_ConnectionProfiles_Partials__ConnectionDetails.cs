@@ -147,7 +147,7 @@ using SolriLor.Models;
 			");
 #nullable restore
 #line 60 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -290,7 +290,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t\t\t</div>\r\n\t\t\t</div>\r\n\t\t\t<div class=\"row\">\r\n\t\t\t\t<div class=\"col-4 my-3\">\r\n\t\t\t\t\t<label>Password</label>\r\n\t\t\t\t\t");
 #nullable restore
 #line 106 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-           Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").Value(Model?.Password).ShowClearButton(true));
+           Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -341,7 +341,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t\t\t</div>\r\n\t\t\t</div>\r\n\t\t\t<div class=\"row\">\r\n\t\t\t\t<div class=\"col-4 my-3\">\r\n\t\t\t\t\t<label>Password</label>\r\n\t\t\t\t\t");
 #nullable restore
 #line 125 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-           Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").Value(Model?.Password).ShowClearButton(true));
+           Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -385,7 +385,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-1\">\r\n\t\t\t<label>Password</label>\r\n\t\t\t");
 #nullable restore
 #line 140 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -532,7 +532,7 @@ using SolriLor.Models;
 			");
 #nullable restore
 #line 179 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -598,7 +598,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-1\">\r\n\t\t\t<label>Password</label>\r\n\t\t\t");
 #nullable restore
 #line 199 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden

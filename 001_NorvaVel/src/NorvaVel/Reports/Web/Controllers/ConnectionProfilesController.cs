@@ -63,7 +63,8 @@ namespace NorvaVel.Reports.Web.Controllers
         }
 
         /// <summary>
-        /// Adds the profile when ConnectionProfileId is 0, else updates it; answers the profile's id.
+        /// Adds the profile when ConnectionProfileId is 0, else updates it, keeping the stored password
+        /// when none is posted (the form does not show it); answers the profile's id.
         /// </summary>
         [HttpPost, ValidateAntiForgeryToken]
         public IActionResult SaveConnectionProfile(ConnectionProfileViewModel model)
@@ -77,6 +78,7 @@ namespace NorvaVel.Reports.Web.Controllers
 
                 if (model.ConnectionProfileId > 0)
                 {
+                    model.Password ??= connectionProfileService.GetConnectionProfile(model.ConnectionProfileId)?.Password;
                     connectionProfileService.UpdateConnectionProfiles(model);
                 }
                 else

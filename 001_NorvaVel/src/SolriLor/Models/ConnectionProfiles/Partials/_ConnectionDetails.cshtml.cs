@@ -153,7 +153,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 64 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -317,7 +317,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 107 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -427,7 +427,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 134 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -546,7 +546,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t\t\t");
 #nullable restore
 #line 176 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-               Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").Value(Model?.Password).ShowClearButton(true));
+               Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -609,7 +609,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 193 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -697,7 +697,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 218 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -785,7 +785,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 242 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -865,7 +865,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 262 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -1017,7 +1017,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 306 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -1125,7 +1125,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 338 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
