@@ -438,6 +438,14 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.DoesNotContain("not-the-password", await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", wrong.ToString())));
         Assert.Equal(local, await SaveProfileAsync(admin, "Local38", "", local));
 
+        // A server text that ends in its separator still shows.
+        foreach (var (type, server, shown) in new[] { ("MySQL", "dbhost:", "dbhost"), ("MySQL", "dbhost\\", "dbhost") })
+        {
+            var id = await Text(admin, "/ConnectionProfiles/SaveConnectionProfile", ("ProfileName", "Server38 " + type + server), ("ConnectionType", type), ("Server", server));
+            Assert.Contains(JsonSerializer.Serialize(shown), await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", id)));
+            await Ok(admin, "/ConnectionProfiles/DeleteConnectionProfile", ("key", id));
+        }
+
         await Ok(admin, "/ConnectionProfiles/TestConnection", ("profileName", "Local38"));
         var refused = await Post(admin, "/ConnectionProfiles/TestConnection", ("profileName", "Wrong38"));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, refused.StatusCode);

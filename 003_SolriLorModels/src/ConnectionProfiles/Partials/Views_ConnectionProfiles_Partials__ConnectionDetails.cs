@@ -45,11 +45,11 @@ using SolriLor.Models;
 	{
 		if(Model.Server.Contains(":"))
 		{
-			var serverNameArray = Model.Server.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+			var serverNameArray = Model.Server.Split(new string[] { ":" }, StringSplitOptions.None);
 			server = serverNameArray[0];
 			if(serverNameArray[1].Contains("\\"))
 			{
-				serverNameArray = serverNameArray[1].Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+				serverNameArray = serverNameArray[1].Split(new string[] { "\\" }, StringSplitOptions.None);
 				port = serverNameArray[0];
 				instance = serverNameArray[1];
 			}
@@ -60,7 +60,7 @@ using SolriLor.Models;
 		}		
 		else if(Model.Server.Contains("\\"))
 		{
-			var serverNameArray = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+			var serverNameArray = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.None);
 			server = serverNameArray[0];
 			instance = serverNameArray[1];
 		}

@@ -45,11 +45,11 @@ using SolriLor.Models;
                 {
                     if(Model.Server.Contains(":"))//TCP:
                     {
-                        var split = Model.Server.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                        var split = Model.Server.Split(new string[] { ":" }, StringSplitOptions.None);
                         server = split[0];
                         if (split[1].Contains("\\"))//Instance
                         {
-                            split = split[1].Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                            split = split[1].Split(new string[] { "\\" }, StringSplitOptions.None);
                             port = split[0];
                             instance = split[1];
                         }
@@ -60,7 +60,7 @@ using SolriLor.Models;
                     }
                     else if (Model.Server.Contains("\\"))
                     {
-                        var split = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                        var split = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.None);
                         server = split[0];
                         instance = split[1];
                     }
