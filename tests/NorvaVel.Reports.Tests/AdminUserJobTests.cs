@@ -438,8 +438,12 @@ public class AdminUserJobTests : IClassFixture<ProgramHost>, IClassFixture<Admin
         Assert.DoesNotContain("not-the-password", await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", wrong.ToString())));
         Assert.Equal(local, await SaveProfileAsync(admin, "Local38", "", local));
 
-        // A server text that ends in its separator still shows.
-        foreach (var (type, server, shown) in new[] { ("MySQL", "dbhost:", "dbhost"), ("MySQL", "dbhost\\", "dbhost") })
+        // A form with one Server box shows the whole server text it saves back (Oracle, Rocket U2,
+        // Snowflake); SQL Client shows host and port beside its Instance box; a server text that
+        // ends in its separator still shows.
+        foreach (var (type, server, shown) in new[] { ("Oracle", "dbhost:1521/ORCL", "dbhost:1521/ORCL"), ("Rocket U2", "db01:31438", "db01:31438"),
+            ("Snowflake", "acme.snowflakecomputing.com:443", "acme.snowflakecomputing.com:443"), ("SQL Client", "sql01:1433\\SALES", "sql01:1433"),
+            ("MySQL", "dbhost:", "dbhost"), ("MySQL", "dbhost\\", "dbhost") })
         {
             var id = await Text(admin, "/ConnectionProfiles/SaveConnectionProfile", ("ProfileName", "Server38 " + type + server), ("ConnectionType", type), ("Server", server));
             Assert.Contains(JsonSerializer.Serialize(shown), await Text(admin, "/ConnectionProfiles/ConnectionDetails", ("id", id)));

@@ -431,7 +431,7 @@ using SolriLor.Models;
 			");
 #nullable restore
 #line 152 "E:\Working_Repos\ReportWorks\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(Model?.Server).ShowClearButton(true));
 
 #line default
 #line hidden

@@ -269,7 +269,7 @@ using SolriLor.Models;
             WriteLiteral("\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 95 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(string.IsNullOrEmpty(port) ? server : server + ":" + port).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -435,7 +435,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 137 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(Model?.Server).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -617,7 +617,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 196 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(Model?.Server).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -705,7 +705,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-12 my-12\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 221 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextArea().ID("serverDx").Height(120).Placeholder("").Value(server));
+       Write(Html.DevExtreme().TextArea().ID("serverDx").Height(120).Placeholder("").Value(Model?.Server));
 
 #line default
 #line hidden
