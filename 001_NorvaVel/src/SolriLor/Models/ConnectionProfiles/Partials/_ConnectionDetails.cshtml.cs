@@ -45,11 +45,11 @@ using SolriLor.Models;
                 {
                     if(Model.Server.Contains(":"))//TCP:
                     {
-                        var split = Model.Server.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                        var split = Model.Server.Split(new string[] { ":" }, StringSplitOptions.None);
                         server = split[0];
                         if (split[1].Contains("\\"))//Instance
                         {
-                            split = split[1].Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                            split = split[1].Split(new string[] { "\\" }, StringSplitOptions.None);
                             port = split[0];
                             instance = split[1];
                         }
@@ -60,7 +60,7 @@ using SolriLor.Models;
                     }
                     else if (Model.Server.Contains("\\"))
                     {
-                        var split = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
+                        var split = Model.Server.Split(new string[] { "\\" }, StringSplitOptions.None);
                         server = split[0];
                         instance = split[1];
                     }
@@ -153,7 +153,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 64 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -269,7 +269,7 @@ using SolriLor.Models;
             WriteLiteral("\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 95 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(string.IsNullOrEmpty(port) ? server : server + ":" + port).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -317,7 +317,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 107 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -427,7 +427,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 134 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -435,7 +435,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 137 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(Model?.Server).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -546,7 +546,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t\t\t");
 #nullable restore
 #line 176 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-               Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").Value(Model?.Password).ShowClearButton(true));
+               Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -609,7 +609,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 193 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -617,7 +617,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-4 my-3\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 196 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(server).ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("serverDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Text).Placeholder("").Value(Model?.Server).ShowClearButton(true));
 
 #line default
 #line hidden
@@ -697,7 +697,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 218 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -705,7 +705,7 @@ using SolriLor.Models;
             WriteLiteral("\r\n\t\t</div>\r\n\t\t<div class=\"col-12 my-12\">\r\n\t\t\t<label>Server</label>\r\n\t\t\t");
 #nullable restore
 #line 221 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextArea().ID("serverDx").Height(120).Placeholder("").Value(server));
+       Write(Html.DevExtreme().TextArea().ID("serverDx").Height(120).Placeholder("").Value(Model?.Server));
 
 #line default
 #line hidden
@@ -785,7 +785,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 242 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -865,7 +865,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 262 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -1017,7 +1017,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 306 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
@@ -1125,7 +1125,7 @@ using SolriLor.Models;
             WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 338 "C:\source\NorvaVel-Reports\Views\ConnectionProfiles\Partials\_ConnectionDetails.cshtml"
-       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Value(Model?.Password).Placeholder("").ShowClearButton(true));
+       Write(Html.DevExtreme().TextBox().ID("passwordDx").Mode(DevExtreme.AspNet.Mvc.TextBoxMode.Password).Placeholder("").ShowClearButton(true));
 
 #line default
 #line hidden
