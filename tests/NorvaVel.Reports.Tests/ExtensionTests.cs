@@ -92,6 +92,11 @@ public sealed class ExtensionTests : IDisposable
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT * FROM AspNetUsers", Prefix, allowWrites: false)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("DELETE FROM WRX_ACME_KIT_Items WHERE Id IN (SELECT Id FROM AspNetUsers)", Prefix, allowWrites: true)).Message);
+
+        // A second statement that follows the first without a semicolon is refused.
+        foreach (var allowWrites in new[] { false, true })
+            Assert.Contains("TRUNCATE", Assert.Throws<InvalidOperationException>(
+                () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items TRUNCATE TABLE WRX_ACME_KIT_Items", Prefix, allowWrites)).Message);
     }
 
     private ExtensionBootstrapResult Bootstrap(IServiceCollection services)

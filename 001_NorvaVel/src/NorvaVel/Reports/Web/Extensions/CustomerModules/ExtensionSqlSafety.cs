@@ -151,6 +151,18 @@ public static partial class ExtensionSqlSafety
             );
         }
 
+        // SQL Server runs a second statement that follows the first without a semicolon, so
+        // statements other than reads and writes are refused whether writes are allowed or not.
+        var otherStatement = Regex.Match(
+            searchable,
+            @"\b(DROP|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE)\b",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
+        );
+        if (otherStatement.Success)
+            throw new InvalidOperationException(
+                $"Extension database commands cannot contain {otherStatement.Value.ToUpperInvariant()}."
+            );
+
         // CTE names are gathered so that FROM over a CTE defined in the same statement is not
         // treated as a table outside the prefix.
         var commonTableExpressionNames = CteNameRegex()
