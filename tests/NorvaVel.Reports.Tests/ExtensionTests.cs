@@ -97,6 +97,8 @@ public sealed class ExtensionTests : IDisposable
         foreach (var allowWrites in new[] { false, true })
             Assert.Contains("TRUNCATE", Assert.Throws<InvalidOperationException>(
                 () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items TRUNCATE TABLE WRX_ACME_KIT_Items", Prefix, allowWrites)).Message);
+        Assert.Contains("GRANT", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Tags (Id int NOT NULL) GRANT SELECT ON WRX_ACME_KIT_Tags TO public", Prefix)).Message);
     }
 
     private ExtensionBootstrapResult Bootstrap(IServiceCollection services)

@@ -266,6 +266,18 @@ public static partial class ExtensionSqlSafety
             );
         }
 
+        // SQL Server runs a second statement that follows the first without a semicolon, so
+        // statements that no table, index or data migration contains are refused.
+        var otherStatement = Regex.Match(
+            searchable,
+            @"\b(TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|DROP\s+DATABASE)\b",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
+        );
+        if (otherStatement.Success)
+            throw new InvalidOperationException(
+                $"Extension migration batches cannot contain {otherStatement.Value.ToUpperInvariant()}."
+            );
+
         // Both the DML and DDL patterns are applied, so one batch such as INSERT ... SELECT must
         // have every referenced table under the prefix.
         var identifiers = TableReferenceRegex().Matches(searchable)
