@@ -85,11 +85,16 @@ public sealed class ExtensionTests : IDisposable
     {
         ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)", Prefix);
         ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
+        ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT \"Owner's name\" FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
 
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateMigrationBatch("DROP TABLE AspNetUsers", Prefix)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT * FROM AspNetUsers", Prefix, allowWrites: false)).Message);
+        Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT \"Owner's name\" FROM AspNetUsers WHERE \"Owner's id\" = 1", Prefix, allowWrites: false)).Message);
+        Assert.Contains("apostrophe", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT [Owner's name] FROM AspNetUsers WHERE [Owner's id] = 1", Prefix, allowWrites: false)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("DELETE FROM WRX_ACME_KIT_Items WHERE Id IN (SELECT Id FROM AspNetUsers)", Prefix, allowWrites: true)).Message);
 

@@ -349,6 +349,31 @@ public static partial class ExtensionSqlSafety
                     builder.Append(' ');
                 }
             }
+            // A bracketed, double-quoted or backtick identifier is copied as it is, so an apostrophe
+            // inside it does not open a literal; a doubled closing delimiter stays inside it.
+            else if (!inString && current is '[' or '"' or '`')
+            {
+                var closer = current == '[' ? ']' : current;
+                var apostrophes = 0;
+                builder.Append(current);
+                while (++index < sql.Length)
+                {
+                    builder.Append(sql[index]);
+                    apostrophes += sql[index] == '\'' ? 1 : 0;
+                    if (sql[index] != closer)
+                        continue;
+                    if (index + 1 < sql.Length && sql[index + 1] == closer)
+                        builder.Append(sql[++index]);
+                    else
+                        break;
+                }
+
+                // Some dialects read [ as a subscript that can hold a literal, where an odd number of
+                // apostrophes puts the closing bracket inside that literal; as either reading could
+                // hide text from the other, such a bracket is refused.
+                if (closer == ']' && apostrophes % 2 == 1)
+                    throw new InvalidOperationException("The SQL statement contains a bracketed name with an unpaired apostrophe.");
+            }
             else
             {
                 // Output length always equals input length, so match positions in the blanked text
