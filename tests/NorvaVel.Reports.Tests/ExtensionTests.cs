@@ -86,6 +86,10 @@ public sealed class ExtensionTests : IDisposable
         ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)", Prefix);
         ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
         ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT \"Owner's name\" FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
+        foreach (var sql in new[] { "SELECT i.Id FROM WRX_ACME_KIT_Items i, WRX_ACME_KIT_Tags t WHERE t.ItemId = i.Id ORDER BY i.Id, t.Id",
+                     "DELETE i FROM WRX_ACME_KIT_Items i JOIN WRX_ACME_KIT_Tags t ON t.ItemId = i.Id", "INSERT IGNORE INTO WRX_ACME_KIT_Items (Id) VALUES (@id)" })
+            ExtensionSqlSafety.ValidateModuleDatabaseSql(sql, Prefix, allowWrites: true);
+        ExtensionSqlSafety.ValidateMigrationBatch("ALTER TABLE WRX_ACME_KIT_Tags ADD FOREIGN KEY (ItemId) REFERENCES WRX_ACME_KIT_Items (Id) ON DELETE CASCADE", Prefix);
 
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateMigrationBatch("DROP TABLE AspNetUsers", Prefix)).Message);
@@ -97,6 +101,10 @@ public sealed class ExtensionTests : IDisposable
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT [Owner's name] FROM AspNetUsers WHERE [Owner's id] = 1", Prefix, allowWrites: false)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("DELETE FROM WRX_ACME_KIT_Items WHERE Id IN (SELECT Id FROM AspNetUsers)", Prefix, allowWrites: true)).Message);
+        // DELETE without FROM, INSERT without INTO and a second table after a comma name their tables too.
+        foreach (var sql in new[] { "DELETE AspNetUsers WHERE Id = 1", "INSERT AspNetUsers (Id) VALUES (1)", "SELECT i.Id FROM WRX_ACME_KIT_Items i, AspNetUsers u" })
+            Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+                () => ExtensionSqlSafety.ValidateModuleDatabaseSql(sql, Prefix, allowWrites: true)).Message);
 
         // A second statement that follows the first without a semicolon is refused.
         foreach (var allowWrites in new[] { false, true })

@@ -445,8 +445,16 @@ public static partial class ExtensionSqlSafety
     [GeneratedRegex(@"\{\{([A-Za-z][A-Za-z0-9_]*)\}\}", RegexOptions.CultureInvariant)]
     private static partial Regex TemplateParameterRegex();
 
+    /// <summary>
+    /// The word after DELETE, INSERT or MERGE is taken as a table even without FROM or INTO, unless
+    /// it is a modifier or keyword, or an alias that FROM or a comma follows; a foreign key's ON
+    /// DELETE is skipped. Every table of a comma-separated FROM list is captured.
+    /// </summary>
     [GeneratedRegex(
-        @"(?:FROM|JOIN|UPDATE|INTO|MERGE\s+INTO|DELETE\s+FROM|REFERENCES)\s+([A-Za-z0-9_$\.\[\]`""]+)",
+        @"(?:(?:FROM|JOIN|UPDATE|INTO|REFERENCES|(?<![A-Za-z_]|\bON\s+)(?:DELETE|INSERT|MERGE)"
+        + @"(?!\s+(?:(?:FROM|INTO|TOP|IGNORE|LOW_PRIORITY|QUICK|DELAYED|HIGH_PRIORITY|VALUES|DEFAULT|OUTPUT|WHEN|ALL|FIRST)\b"
+        + @"|[A-Za-z0-9_$\.\[\]`""]+(?:\s*,|\s+FROM\b))))\s+"
+        + @"|,(?<=FROM\s+[A-Za-z0-9_$\.\[\]`""]+(?:\s+(?:AS\s+)?[A-Za-z0-9_$\.\[\]`""]+)?(?:\s*,\s*[A-Za-z0-9_$\.\[\]`""]+(?:\s+(?:AS\s+)?[A-Za-z0-9_$\.\[\]`""]+)?)*\s*,)\s*)([A-Za-z0-9_$\.\[\]`""]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
     )]
     private static partial Regex TableReferenceRegex();
