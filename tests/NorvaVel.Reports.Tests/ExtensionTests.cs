@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
@@ -38,10 +39,15 @@ public sealed class ExtensionTests : IDisposable
     [InlineData("tampered file", "Package file 'migrations/001.sql' did not match its SHA-256 hash.")]
     [InlineData("edited manifest", "The document signature is invalid.")]
     [InlineData("untrusted signer", "The signing certificate is not in the configured NorvaVel trust list.")]
+    [InlineData("no entry assembly", "The entry assembly path is required. The entry assembly must be a DLL.")]
     public void PackageFailingItsChecksEndsFailedWithTheReason(string fault, string reason)
     {
         using var untrusted = CreateSigner("CN=Untrusted package signer");
-        var package = WritePackage(fault == "untrusted signer" ? untrusted : signer);
+        var package = WritePackage(fault == "untrusted signer" ? untrusted : signer, fault switch
+        {
+            "no entry assembly" => json => json.Replace("\"entryAssembly\":\"acme.kit.dll\",", ""),
+            _ => null
+        });
         var manifest = Path.Combine(package, "extension.json");
         if (fault == "tampered file")
             File.AppendAllText(Path.Combine(package, "migrations", "001.sql"), " ");
@@ -123,13 +129,13 @@ public sealed class ExtensionTests : IDisposable
         ["Extensions:TrustedSignerThumbprints:0"] = signer.Thumbprint
     }).Build();
 
-    private string WritePackage(X509Certificate2 signingCertificate)
+    private string WritePackage(X509Certificate2 signingCertificate, Func<string, string>? editManifest = null)
     {
         var package = Directory.CreateDirectory(Path.Combine(contentRoot, "CustomerExtensions", "acme.kit")).FullName;
         File.Copy(typeof(ExtensionTests).Assembly.Location, Path.Combine(package, "acme.kit.dll"));
         Directory.CreateDirectory(Path.Combine(package, "migrations"));
         File.WriteAllText(Path.Combine(package, "migrations", "001.sql"), "CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)");
-        var manifest = JsonSerializer.SerializeToUtf8Bytes(new
+        var manifest = Encoding.UTF8.GetBytes((editManifest ?? (json => json))(JsonSerializer.Serialize(new
         {
             schemaVersion = 1,
             id = "acme.kit",
@@ -144,7 +150,7 @@ public sealed class ExtensionTests : IDisposable
             schema = new { tablePrefix = Prefix, migrations = new[] { new { id = "001", provider = "MySQL", path = "migrations/001.sql" } } },
             files = new[] { "acme.kit.dll", "migrations/001.sql" }.ToDictionary(
                 file => file, file => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(package, file)))))
-        });
+        })));
         File.WriteAllBytes(Path.Combine(package, "extension.json"), manifest);
         using var key = signingCertificate.GetRSAPrivateKey()!;
         File.WriteAllText(Path.Combine(package, "extension.signature.json"), JsonSerializer.Serialize(new

@@ -76,9 +76,8 @@ public static partial class ExtensionManifestValidator
         }
 
         ValidateRelativeFile(manifest.EntryAssembly, packageRoot, "entry assembly", errors);
-        // If EntryAssembly is null, ValidateRelativeFile reports it, but this call then throws a
-        // NullReferenceException.
-        if (!manifest.EntryAssembly.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
+        // A missing EntryAssembly, already reported by ValidateRelativeFile, is not a DLL either.
+        if (!(manifest.EntryAssembly ?? string.Empty).EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
         {
             errors.Add("The entry assembly must be a DLL.");
         }
