@@ -40,12 +40,14 @@ public sealed class ExtensionTests : IDisposable
     [InlineData("edited manifest", "The document signature is invalid.")]
     [InlineData("untrusted signer", "The signing certificate is not in the configured NorvaVel trust list.")]
     [InlineData("no entry assembly", "The entry assembly path is required. The entry assembly must be a DLL.")]
+    [InlineData("invalid file path", "The signed manifest references missing package file 'bad\0name'. The package file path is invalid: Null character in path. (Parameter 'path')")]
     public void PackageFailingItsChecksEndsFailedWithTheReason(string fault, string reason)
     {
         using var untrusted = CreateSigner("CN=Untrusted package signer");
         var package = WritePackage(fault == "untrusted signer" ? untrusted : signer, fault switch
         {
             "no entry assembly" => json => json.Replace("\"entryAssembly\":\"acme.kit.dll\",", ""),
+            "invalid file path" => json => json.Replace("\"files\":{", "\"files\":{\"bad\\u0000name\":\"00\","),
             _ => null
         });
         var manifest = Path.Combine(package, "extension.json");

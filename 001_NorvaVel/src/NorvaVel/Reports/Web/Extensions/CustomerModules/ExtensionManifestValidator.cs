@@ -362,7 +362,17 @@ public static partial class ExtensionManifestValidator
         foreach (var (relativePath, expectedHash) in manifest.Files)
         {
             ValidateRelativeFile(relativePath, packageRoot, "package file", errors);
-            var fullPath = ResolvePath(packageRoot, relativePath);
+            string fullPath;
+            // A path that cannot be resolved was reported by ValidateRelativeFile and is not hashed.
+            try
+            {
+                fullPath = ResolvePath(packageRoot, relativePath);
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                continue;
+            }
+
             if (!File.Exists(fullPath))
             {
                 continue;
