@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
@@ -38,10 +39,17 @@ public sealed class ExtensionTests : IDisposable
     [InlineData("tampered file", "Package file 'migrations/001.sql' did not match its SHA-256 hash.")]
     [InlineData("edited manifest", "The document signature is invalid.")]
     [InlineData("untrusted signer", "The signing certificate is not in the configured NorvaVel trust list.")]
+    [InlineData("no entry assembly", "The entry assembly path is required. The entry assembly must be a DLL.")]
+    [InlineData("invalid file path", "The signed manifest references missing package file 'bad\0name'. The package file path is invalid: Null character in path. (Parameter 'path')")]
     public void PackageFailingItsChecksEndsFailedWithTheReason(string fault, string reason)
     {
         using var untrusted = CreateSigner("CN=Untrusted package signer");
-        var package = WritePackage(fault == "untrusted signer" ? untrusted : signer);
+        var package = WritePackage(fault == "untrusted signer" ? untrusted : signer, fault switch
+        {
+            "no entry assembly" => json => json.Replace("\"entryAssembly\":\"acme.kit.dll\",", ""),
+            "invalid file path" => json => json.Replace("\"files\":{", "\"files\":{\"bad\\u0000name\":\"00\","),
+            _ => null
+        });
         var manifest = Path.Combine(package, "extension.json");
         if (fault == "tampered file")
             File.AppendAllText(Path.Combine(package, "migrations", "001.sql"), " ");
@@ -85,13 +93,33 @@ public sealed class ExtensionTests : IDisposable
     {
         ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)", Prefix);
         ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
+        ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT \"Owner's name\" FROM WRX_ACME_KIT_Items", Prefix, allowWrites: false);
+        foreach (var sql in new[] { "SELECT i.Id FROM WRX_ACME_KIT_Items i, WRX_ACME_KIT_Tags t WHERE t.ItemId = i.Id ORDER BY i.Id, t.Id",
+                     "DELETE i FROM WRX_ACME_KIT_Items i JOIN WRX_ACME_KIT_Tags t ON t.ItemId = i.Id", "INSERT IGNORE INTO WRX_ACME_KIT_Items (Id) VALUES (@id)" })
+            ExtensionSqlSafety.ValidateModuleDatabaseSql(sql, Prefix, allowWrites: true);
+        ExtensionSqlSafety.ValidateMigrationBatch("ALTER TABLE WRX_ACME_KIT_Tags ADD FOREIGN KEY (ItemId) REFERENCES WRX_ACME_KIT_Items (Id) ON DELETE CASCADE", Prefix);
 
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateMigrationBatch("DROP TABLE AspNetUsers", Prefix)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT * FROM AspNetUsers", Prefix, allowWrites: false)).Message);
         Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT \"Owner's name\" FROM AspNetUsers WHERE \"Owner's id\" = 1", Prefix, allowWrites: false)).Message);
+        Assert.Contains("apostrophe", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT [Owner's name] FROM AspNetUsers WHERE [Owner's id] = 1", Prefix, allowWrites: false)).Message);
+        Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
             () => ExtensionSqlSafety.ValidateModuleDatabaseSql("DELETE FROM WRX_ACME_KIT_Items WHERE Id IN (SELECT Id FROM AspNetUsers)", Prefix, allowWrites: true)).Message);
+        // DELETE without FROM, INSERT without INTO and a second table after a comma name their tables too.
+        foreach (var sql in new[] { "DELETE AspNetUsers WHERE Id = 1", "INSERT AspNetUsers (Id) VALUES (1)", "SELECT i.Id FROM WRX_ACME_KIT_Items i, AspNetUsers u" })
+            Assert.Contains("AspNetUsers", Assert.Throws<InvalidOperationException>(
+                () => ExtensionSqlSafety.ValidateModuleDatabaseSql(sql, Prefix, allowWrites: true)).Message);
+
+        // A second statement that follows the first without a semicolon is refused.
+        foreach (var allowWrites in new[] { false, true })
+            Assert.Contains("TRUNCATE", Assert.Throws<InvalidOperationException>(
+                () => ExtensionSqlSafety.ValidateModuleDatabaseSql("SELECT Id FROM WRX_ACME_KIT_Items TRUNCATE TABLE WRX_ACME_KIT_Items", Prefix, allowWrites)).Message);
+        Assert.Contains("GRANT", Assert.Throws<InvalidOperationException>(
+            () => ExtensionSqlSafety.ValidateMigrationBatch("CREATE TABLE WRX_ACME_KIT_Tags (Id int NOT NULL) GRANT SELECT ON WRX_ACME_KIT_Tags TO public", Prefix)).Message);
     }
 
     private ExtensionBootstrapResult Bootstrap(IServiceCollection services)
@@ -103,13 +131,13 @@ public sealed class ExtensionTests : IDisposable
         ["Extensions:TrustedSignerThumbprints:0"] = signer.Thumbprint
     }).Build();
 
-    private string WritePackage(X509Certificate2 signingCertificate)
+    private string WritePackage(X509Certificate2 signingCertificate, Func<string, string>? editManifest = null)
     {
         var package = Directory.CreateDirectory(Path.Combine(contentRoot, "CustomerExtensions", "acme.kit")).FullName;
         File.Copy(typeof(ExtensionTests).Assembly.Location, Path.Combine(package, "acme.kit.dll"));
         Directory.CreateDirectory(Path.Combine(package, "migrations"));
         File.WriteAllText(Path.Combine(package, "migrations", "001.sql"), "CREATE TABLE WRX_ACME_KIT_Items (Id int NOT NULL)");
-        var manifest = JsonSerializer.SerializeToUtf8Bytes(new
+        var manifest = Encoding.UTF8.GetBytes((editManifest ?? (json => json))(JsonSerializer.Serialize(new
         {
             schemaVersion = 1,
             id = "acme.kit",
@@ -124,7 +152,7 @@ public sealed class ExtensionTests : IDisposable
             schema = new { tablePrefix = Prefix, migrations = new[] { new { id = "001", provider = "MySQL", path = "migrations/001.sql" } } },
             files = new[] { "acme.kit.dll", "migrations/001.sql" }.ToDictionary(
                 file => file, file => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(package, file)))))
-        });
+        })));
         File.WriteAllBytes(Path.Combine(package, "extension.json"), manifest);
         using var key = signingCertificate.GetRSAPrivateKey()!;
         File.WriteAllText(Path.Combine(package, "extension.signature.json"), JsonSerializer.Serialize(new

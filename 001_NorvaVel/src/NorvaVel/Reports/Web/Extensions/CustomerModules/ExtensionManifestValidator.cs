@@ -76,9 +76,8 @@ public static partial class ExtensionManifestValidator
         }
 
         ValidateRelativeFile(manifest.EntryAssembly, packageRoot, "entry assembly", errors);
-        // If EntryAssembly is null, ValidateRelativeFile reports it, but this call then throws a
-        // NullReferenceException.
-        if (!manifest.EntryAssembly.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
+        // A missing EntryAssembly, already reported by ValidateRelativeFile, is not a DLL either.
+        if (!(manifest.EntryAssembly ?? string.Empty).EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
         {
             errors.Add("The entry assembly must be a DLL.");
         }
@@ -363,7 +362,17 @@ public static partial class ExtensionManifestValidator
         foreach (var (relativePath, expectedHash) in manifest.Files)
         {
             ValidateRelativeFile(relativePath, packageRoot, "package file", errors);
-            var fullPath = ResolvePath(packageRoot, relativePath);
+            string fullPath;
+            // A path that cannot be resolved was reported by ValidateRelativeFile and is not hashed.
+            try
+            {
+                fullPath = ResolvePath(packageRoot, relativePath);
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                continue;
+            }
+
             if (!File.Exists(fullPath))
             {
                 continue;

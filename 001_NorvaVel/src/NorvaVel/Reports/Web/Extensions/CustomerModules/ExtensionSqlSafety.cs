@@ -151,6 +151,18 @@ public static partial class ExtensionSqlSafety
             );
         }
 
+        // SQL Server runs a second statement that follows the first without a semicolon, so
+        // statements other than reads and writes are refused whether writes are allowed or not.
+        var otherStatement = Regex.Match(
+            searchable,
+            @"\b(DROP|ALTER|CREATE|TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE)\b",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
+        );
+        if (otherStatement.Success)
+            throw new InvalidOperationException(
+                $"Extension database commands cannot contain {otherStatement.Value.ToUpperInvariant()}."
+            );
+
         // CTE names are gathered so that FROM over a CTE defined in the same statement is not
         // treated as a table outside the prefix.
         var commonTableExpressionNames = CteNameRegex()
@@ -254,6 +266,18 @@ public static partial class ExtensionSqlSafety
             );
         }
 
+        // SQL Server runs a second statement that follows the first without a semicolon, so
+        // statements that no table, index or data migration contains are refused.
+        var otherStatement = Regex.Match(
+            searchable,
+            @"\b(TRUNCATE|EXEC|EXECUTE|GRANT|REVOKE|DROP\s+DATABASE)\b",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
+        );
+        if (otherStatement.Success)
+            throw new InvalidOperationException(
+                $"Extension migration batches cannot contain {otherStatement.Value.ToUpperInvariant()}."
+            );
+
         // Both the DML and DDL patterns are applied, so one batch such as INSERT ... SELECT must
         // have every referenced table under the prefix.
         var identifiers = TableReferenceRegex().Matches(searchable)
@@ -324,6 +348,31 @@ public static partial class ExtensionSqlSafety
                     inString = !inString;
                     builder.Append(' ');
                 }
+            }
+            // A bracketed, double-quoted or backtick identifier is copied as it is, so an apostrophe
+            // inside it does not open a literal; a doubled closing delimiter stays inside it.
+            else if (!inString && current is '[' or '"' or '`')
+            {
+                var closer = current == '[' ? ']' : current;
+                var apostrophes = 0;
+                builder.Append(current);
+                while (++index < sql.Length)
+                {
+                    builder.Append(sql[index]);
+                    apostrophes += sql[index] == '\'' ? 1 : 0;
+                    if (sql[index] != closer)
+                        continue;
+                    if (index + 1 < sql.Length && sql[index + 1] == closer)
+                        builder.Append(sql[++index]);
+                    else
+                        break;
+                }
+
+                // Some dialects read [ as a subscript that can hold a literal, where an odd number of
+                // apostrophes puts the closing bracket inside that literal; as either reading could
+                // hide text from the other, such a bracket is refused.
+                if (closer == ']' && apostrophes % 2 == 1)
+                    throw new InvalidOperationException("The SQL statement contains a bracketed name with an unpaired apostrophe.");
             }
             else
             {
@@ -396,8 +445,16 @@ public static partial class ExtensionSqlSafety
     [GeneratedRegex(@"\{\{([A-Za-z][A-Za-z0-9_]*)\}\}", RegexOptions.CultureInvariant)]
     private static partial Regex TemplateParameterRegex();
 
+    /// <summary>
+    /// The word after DELETE, INSERT or MERGE is taken as a table even without FROM or INTO, unless
+    /// it is a modifier or keyword, or an alias that FROM or a comma follows; a foreign key's ON
+    /// DELETE is skipped. Every table of a comma-separated FROM list is captured.
+    /// </summary>
     [GeneratedRegex(
-        @"(?:FROM|JOIN|UPDATE|INTO|MERGE\s+INTO|DELETE\s+FROM|REFERENCES)\s+([A-Za-z0-9_$\.\[\]`""]+)",
+        @"(?:(?:FROM|JOIN|UPDATE|INTO|REFERENCES|(?<![A-Za-z_]|\bON\s+)(?:DELETE|INSERT|MERGE)"
+        + @"(?!\s+(?:(?:FROM|INTO|TOP|IGNORE|LOW_PRIORITY|QUICK|DELAYED|HIGH_PRIORITY|VALUES|DEFAULT|OUTPUT|WHEN|ALL|FIRST)\b"
+        + @"|[A-Za-z0-9_$\.\[\]`""]+(?:\s*,|\s+FROM\b))))\s+"
+        + @"|,(?<=FROM\s+[A-Za-z0-9_$\.\[\]`""]+(?:\s+(?:AS\s+)?[A-Za-z0-9_$\.\[\]`""]+)?(?:\s*,\s*[A-Za-z0-9_$\.\[\]`""]+(?:\s+(?:AS\s+)?[A-Za-z0-9_$\.\[\]`""]+)?)*\s*,)\s*)([A-Za-z0-9_$\.\[\]`""]+)",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant
     )]
     private static partial Regex TableReferenceRegex();
