@@ -624,10 +624,9 @@ namespace NorvaVel.Reports.Services
                             var dtb = new DataTable();
                             foreach (DataRow drw in dsVoV.Tables[tCount].Rows)
                             {
-                                // Casts directly to string, so column 0 must hold strings. A
-                                // DBNull or non-string value throws, and the method returns an
-                                // empty table.
-                                arrList.Add((string)drw[0]);
+                                // Taken as text, as the other levels compare keys; a DBNull
+                                // reads as "".
+                                arrList.Add(drw[0].ToString());
                             }
                         }
                         // Sorting puts equal strings next to each other, which the removal of
@@ -678,8 +677,9 @@ namespace NorvaVel.Reports.Services
                             {
                                 // Sets only the first column. The rest of the new row stays at
                                 // each column's default, which is DBNull unless a DefaultValue is
-                                // set. The later merges fill in the remaining columns.
-                                dsVoV.Tables[0].Rows.Add(new object[] { grpFld1Data });
+                                // set. The later merges fill in the remaining columns. A null key
+                                // ("") goes into a column that is not text as DBNull.
+                                dsVoV.Tables[0].Rows.Add(new object[] { grpFld1Data == "" && dsVoV.Tables[0].Columns[0].DataType != typeof(string) ? DBNull.Value : grpFld1Data });
                             }
                         }
 

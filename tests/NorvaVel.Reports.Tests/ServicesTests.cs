@@ -61,6 +61,31 @@ public class ServicesTests
     }
 
     /// <summary>
+    /// A one-level view of views joins its jobs' summaries on a numeric key, one that is null
+    /// in a later job only included.
+    /// </summary>
+    [Fact]
+    public void ViewOfViewsJoinsOneLevelSummariesOnANumericKey()
+    {
+        var data = new DataSet();
+        var orders = data.Tables.Add("Orders");
+        orders.Columns.Add("OrdersYear", typeof(int));
+        orders.Columns.Add("OrdersCount", typeof(int));
+        orders.Rows.Add(2024, 3);
+        var returns = data.Tables.Add("Returns");
+        returns.Columns.Add("ReturnsYear", typeof(int));
+        returns.Columns.Add("ReturnsCount", typeof(int));
+        returns.Rows.Add(2024, 1);
+        returns.Rows.Add(DBNull.Value, 2);
+        returns.Rows.Add(2025, 4);
+
+        var merged = new VoVService().ProcessVoVDS(data, new ViewInfo { VoVGroupLevel = 1 });
+
+        Assert.Equal([(null, null, 2), (2024, 3, 1), (2025, null, 4)],
+            merged.Rows.Cast<DataRow>().Select(r => (r["OrdersYear"] as int?, r["OrdersCount"] as int?, r["ReturnsCount"] as int?)));
+    }
+
+    /// <summary>
     /// The InterSystems clients get the user name and password as given, quote, ";" and "="
     /// included, in the connection string they open with (a listener stands in for the server).
     /// </summary>
