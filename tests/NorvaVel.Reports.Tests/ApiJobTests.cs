@@ -127,6 +127,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         Assert.Contains("API", await client.GetFromJsonAsync<string[]>("/api/ServiceOkta/Roles"));
         SetUpWarehouse();
         Assert.Equal("Success", await (await client.PostAsJsonAsync("/api/ServiceOkta/PublishReport", new { viewName = "Serviced", viewInfo = Definition, conProfiles = "Warehouse", roles = "User", reportTypes = "Finished Report" })).Content.ReadAsStringAsync());
+        Assert.Equal("Error adding Report Assignment: One or more selected reports could not be found.", await (await client.PostAsJsonAsync("/api/Service/AddReportAssignments", new[] { new { Name = "Unpublished", Connections = "Warehouse", Roles = "User", Types = "Finished Report" } })).Content.ReadAsStringAsync());
         // An unknown user among the others is skipped and reported.
         await client.PostAsJsonAsync("/api/Service/AddDefinedFields", new[] { new { Name = "Region54", QueryIdentifier = "REGION54" } });
         var fields = new[] { new { Name = "Region54", Value = "North" } };
@@ -165,6 +166,7 @@ public class ApiJobTests : IClassFixture<ApiJobTests.ApiHost>, IClassFixture<Api
         var api = KeyClient("manager", "key-manager", Caller);
 
         Assert.Equal("Success", await (await api.PostAsJsonAsync("/extapi/APIWebReport/PublishReport", new { viewName = "Orders", viewInfo = Definition, conProfiles = "Warehouse", roles = "User", reportTypes = "Finished Report" })).Content.ReadAsStringAsync());
+        Assert.Equal("Error adding report assignment: One or more selected reports could not be found.", await (await api.PostAsJsonAsync("/extapi/APIWebReport/AddReportAssignments", new[] { new { Name = "Unpublished", Connections = "Warehouse", Roles = "User", Types = "Finished Report" } })).Content.ReadAsStringAsync());
         Assert.Equal("Invalid User Provided", await (await api.PostAsJsonAsync("/extapi/APIWebReport/QueueReport", new { User = "nobody", Report = "Orders", Connection = "Warehouse", Type = "Finished Report" })).Content.ReadAsStringAsync());
         Assert.Equal("Success", await (await api.PostAsJsonAsync("/extapi/APIWebReport/QueueReport", new { User = "reader", Report = "Orders", Connection = "Warehouse", Type = "Finished Report", Download = true, ExportType = ".CSV(comma)" })).Content.ReadAsStringAsync());
         // A result is listed as soon as its row is saved, before its file is written (DataStoragesService.SaveForDownload).

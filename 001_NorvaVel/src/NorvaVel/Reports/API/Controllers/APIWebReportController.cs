@@ -1199,6 +1199,7 @@ namespace NorvaVel.Reports.API.Controllers
                     if (!result.Succeeded)
                     {
                         this.logger.LogApplication($"{Models.ApplicationNames.APIWEBREPORTCONTROLLER} | Error adding New Report Assignment: " + reportItem.Name, Models.ApplicationNames.WEBREPORTS, LogErrorType.Error, User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return Messages.Error.AppendErrorAddingReportAssignment + result.Message;
                     }
                     else
                     {

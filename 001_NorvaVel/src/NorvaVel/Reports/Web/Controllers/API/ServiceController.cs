@@ -903,6 +903,7 @@ namespace NorvaVel.Reports.Web.Controllers.API
                     var result = availableReports.AddReportAssignment(report).GetAwaiter().GetResult();
                     if (!result.Succeeded) {
                         logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Error adding New Report Assignment: " + report.Name, "Background", "Error", User?.FindFirstValue(ClaimTypes.NameIdentifier));
+                        return "Error adding Report Assignment: " + result.Message;
                     } else {
                         logger.LogApplication($"{Variables.SERVICE_CONTROLLER} | Added New Report Assignment: " + report.Name, "Background", userId: User?.FindFirstValue(ClaimTypes.NameIdentifier));
                     }
